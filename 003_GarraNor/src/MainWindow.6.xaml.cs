@@ -1,0 +1,90 @@
+using System;
+using System.CodeDom;
+using System.CodeDom.Compiler;
+using System.Collections.Concurrent;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using AppLimit.CloudComputing.SharpBox;
+using ZalneRio.Serialization;
+using ZalneRioUtility;
+using ZalneRioWin;
+using FTPSyncEngine;
+using FTPSyncEngine.MetadataStore;
+using Google.GData.Client;
+using Google.GData.Documents;
+using Google.GData.Extensions;
+using TaskDialogInterop;
+using Microsoft.Win32;
+using BoxNetSyncEngine.MetadataStore;
+
+namespace GarraNor
+{
+	public partial class MainWindow : Window, INotifyPropertyChanged, IComponentConnector, IStyleConnector
+	{
+		/// <summary>
+		/// Returns false when the account's metadata store reports an entry named folderName in the
+		/// target location, and true otherwise, including for any folder type not matched below.
+		/// </summary>
+		private bool AlreadyFolderExisted(string folderName, SyncFolder createdFolder)
+		{
+			// Only the null check on this is used; the matched name itself is never returned.
+			String existName = null;
+			if (createdFolder is GoogleDocsSyncFolder)
+			{
+
+			}
+			else if (createdFolder is BoxNetSyncFolder)
+			{
+				BoxNetSyncEngine engine = getEngine(createdFolder.Provider.AccountName, createdFolder.Provider.Name) as BoxNetSyncEngine;
+				BoxNetSyncFolder newlyCreatedFolder = createdFolder as BoxNetSyncFolder;
+				// Box is looked up by directory id, SugarSync by Id, and Dropbox and FTP by folder
+				// path; any non-null result counts as a match.
+				existName = (engine.BoxNetMetadataStore.FileOrFolderExist(folderName, newlyCreatedFolder.DirId));
+				if (existName != null)
+				{
+					return false;
+				}
+			}
+			else if (createdFolder is DropBoxSyncFolder)
+			{
+				DropBoxSyncEngine engine = getEngine(createdFolder.Provider.AccountName, createdFolder.Provider.Name) as DropBoxSyncEngine;
+				DropBoxSyncFolder newlyCreatedFolder = createdFolder as DropBoxSyncFolder;
+				existName = (engine.DropBoxMetadataStore.FileOrFolderExist(folderName, newlyCreatedFolder.FolderPath));
+				if (existName != null)
+				{
+					return false;
+				}
+			}
+			else if (createdFolder is SugarSyncFolder)
+			{
+				SugarSyncEngine engine = getEngine(createdFolder.Provider.AccountName, createdFolder.Provider.Name) as SugarSyncEngine;
+				SugarSyncFolder newlyCreatedFolder = createdFolder as SugarSyncFolder;
+				existName = (engine.SugarSyncMetadataStore.FileOrFolderExist(folderName, newlyCreatedFolder.Id));
+				if (existName != null)
+				{
+					return false;
+				}
+			}
+			else if (createdFolder is FTPSyncFolder)
+			{
+				FTPSyncEngine.FTPSyncEngine engine = getEngine(createdFolder.Provider.AccountName, createdFolder.Provider.Name) as FTPSyncEngine.FTPSyncEngine;
+				FTPSyncFolder newlyCreatedFolder = createdFolder as FTPSyncFolder;
+				existName = (engine.FTPMetadataStore.FileOrFolderExist(folderName, newlyCreatedFolder.FolderPath));
+				if (existName != null)
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+
+		private enum Registration
+		{
+			AlreadyRegistered,
+			NewRegistered,
+			RegistrationCancelled
+		}
+	}
+}

@@ -1,0 +1,1397 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Security;
+using System.IO;
+using System.ComponentModel;
+using GarraNor.Properties;
+using System.Diagnostics;
+using System.Threading;
+using System.Net;
+
+namespace GarraNor
+{
+    public class FTPSyncEngine : BaseSyncEngine
+    {
+        Stream streamToken = null;
+        private FTP storage;
+        private string ipaddress;
+        private bool ssl;
+        public override event SyncCompletedHandler SyncCompleted;
+        public FTPMetadataStore FTPMetadataStore;
+        private List<FTPMetadataEntry> changedEntry;
+        private List<FTPMetadataEntry> ftpEnumeratedResultList = null;
+        private List<FTPMetadataEntry> DBInsertList = null;
+        private List<FTPMetadataEntry> DBUpdateList, DBDeleteList, DBRenameList, DBMoveList;
+        private List<FTPMetadataEntry> LFInsertList = null;
+        private List<FTPMetadataEntry> LFUpdateList, LFDeleteList, LFRenameList, LFMoveList;
+
+        public long TotalStorage = 0L;
+
+        private int asyncCapacity;
+        private int asyncCompletedCount;
+        private int totalAsync;
+
+        AutoResetEvent asyncQueueEvent = new AutoResetEvent(false);
+        AutoResetEvent asyncCompleteEvent = new AutoResetEvent(false);
+       
+        
+
+        private enum DownloadType { Insert, Update };
+        
+
+        public FTPSyncEngine(string localPath, StorageProvider provider, string password, Stream token, string proxySetting, string ip, bool ssl)
+        {
+            if (!String.IsNullOrEmpty(proxySetting))
+            {
+                WebProxy webProxy = GetProxy(proxySetting) as WebProxy;
+                if (webProxy != null)
+                    SetProxySetting(webProxy);
+            }
+            CurrentProvider = provider;
+            this.ipaddress = ip;
+            this.ssl = ssl; 
+            string pureip = (ip.Contains(":")) ? ip.Substring(0, ip.IndexOf(":")) : ip;
+            // Backslashes are turned into forward slashes. Later code joins this path with
+            // remote-style paths and compares it against them.
+            storagePath = Path.Combine(Path.Combine(localPath, "Storage"), Path.Combine(Path.Combine(CurrentProvider.Name, pureip), CurrentProvider.AccountName)).Replace('\\','/');
+            this.password = password;
+            
+            // There is one metadata database per provider name and account, so different accounts
+            // never share rows.
+            metadataPath = Path.Combine(Path.Combine(localPath, "Metadata_plus"), provider.Name + "-Metadata-" + provider.AccountName + ".sdf");
+            FTPMetadataStore = new FTPMetadataStore(metadataPath, CurrentProvider);
+
+            localFilesBgEnumerator = new BackgroundWorker();
+            localFilesBgEnumerator.DoWork += new DoWorkEventHandler(localFilesBgEnumerator_DoWork);
+            localFilesBgEnumerator.RunWorkerCompleted += new RunWorkerCompletedEventHandler(localFilesBgEnumerator_RunWorkerCompleted);
+
+            providerBgEnumerator = new BackgroundWorker();
+            providerBgEnumerator.DoWork += new DoWorkEventHandler(ftpBgEnumerator_DoWork);
+            providerBgEnumerator.WorkerSupportsCancellation = true;
+            providerBgEnumerator.RunWorkerCompleted += new RunWorkerCompletedEventHandler(ftpBgEnumerator_RunWorkerCompleted);
+
+            executeChangesBgWorker = new BackgroundWorker();
+            executeChangesBgWorker.DoWork += new DoWorkEventHandler(executeChangesBgWorker_DoWork);
+            executeChangesBgWorker.WorkerSupportsCancellation = true;
+            executeChangesBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(executeChangesBgWorker_RunWorkerCompleted);
+            executeChangesBgWorker.ProgressChanged += new ProgressChangedEventHandler(executeChangesBgWorker_ProgressChanged);
+            executeChangesBgWorker.WorkerReportsProgress = true;
+
+            // The temp folder is created up front. enumerateLFDirectory and ClearTempFolder list
+            // it without checking that it exists.
+            CloudFuzeUtility.CreateLocalFolder(Path.Combine(storagePath, "temp"),false);
+        }
+
+        void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            SyncCompleted(this, ErrorList, NotificationList, e.UserState as UploadedSignal);
+        }
+
+        void localFilesBgEnumerator_DoWork(object sender, DoWorkEventArgs e)
+        {
+            this.OnPropertyChanged(new PropertyChangedEventArgs("IsEngineBusy"));
+
+            // Find new changes
+
+            changedEntry = FTPMetadataStore.GetChangedMetadataEntry();
+
+            enumerateLFDirectory();
+            doLFMetadataComparison();
+
+
+        }
+
+        /// <summary>
+        /// In SoloStart mode the remote listing is skipped and only local changes are pushed.
+        /// Otherwise the FTP enumeration runs next, and its completion starts execution.
+        /// </summary>
+        void localFilesBgEnumerator_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (!SoloStart)
+            {
+                if (!providerBgEnumerator.IsBusy)
+                {
+                    providerBgEnumerator.RunWorkerAsync();
+                }
+            }
+            else
+            {
+                if (!executeChangesBgWorker.IsBusy)
+                {
+                    executeChangesBgWorker.RunWorkerAsync();
+                }
+            }
+        }
+
+        void ftpBgEnumerator_DoWork(object sender, DoWorkEventArgs e)
+        {
+
+            currentIndexed = 0;
+            this.OnPropertyChanged(new PropertyChangedEventArgs("IsEngineBusy"));
+
+            try
+            {
+                // The list is rebuilt on every run. doFTPMetadataComparison treats anything
+                // missing from it as deleted on the server.
+                ftpEnumeratedResultList = new List<FTPMetadataEntry>();
+                enumerateFTPDirectory("");
+                doFTPMetadataComparison();
+            }
+            catch (Exception)
+            {
+                ErrorList.Add(new SyncError(Resources.failedToConnectServer, CurrentProvider, Operation.FTP, null));
+            }
+        }
+
+        private void doFTPMetadataComparison()
+        {
+            FTPMetadataEntry tempEntry;
+
+            FTPMetadataStore.LoadOldMetadataList();
+            foreach (FTPMetadataEntry enumeratedEntry in ftpEnumeratedResultList)
+            {
+                tempEntry = FTPMetadataStore.TryGetRow(enumeratedEntry.RelativeName);
+                if (tempEntry == null)
+                {
+                    DBInsertList.Add(enumeratedEntry);
+                }
+                else
+                {
+                    if ((tempEntry.Lmt != enumeratedEntry.Lmt) || tempEntry.Length != enumeratedEntry.Length)
+                    {
+                        DBUpdateList.Add(enumeratedEntry);
+                    }
+                }
+            }
+            // Entries that are in the old metadata but not in this listing become local deletions.
+            DBDeleteList = FTPMetadataStore.GetDeletedEntry(ftpEnumeratedResultList);
+
+        }
+
+        /// <summary>
+        /// Walks the remote tree depth-first, starting from the root passed as "". Paths are built
+        /// as "/dir/file". A folder that fails to list is reported, and its subtree is treated as
+        /// empty.
+        /// </summary>
+        private void enumerateFTPDirectory(string path)
+        {
+            OnPropertyChanged(new PropertyChangedEventArgs("CurrentIndexed"));
+
+            List<FileStruct> list = new List<FileStruct>();
+            try
+            {
+                list = storage.GetFilesDetailList(path);
+            }
+            catch (Exception)
+            {
+                ErrorList.Add(new SyncError(Resources.failedToConnectServer, CurrentProvider, Operation.FTP, ""));
+            }
+            if(list != null)
+            foreach (FileStruct ftpFile in list)
+            {
+                currentIndexed++;
+                if (ftpFile.IsDirectory)
+                {
+                    // The remote CreateTime is stored as Lmt. A change in that time or in the size
+                    // marks the entry as updated.
+                    ftpEnumeratedResultList.Add(new FTPMetadataEntry(null, path + "/" + ftpFile.Name, ftpFile.CreateTime.Ticks, ftpFile.size, true, true, false, true,"",false,false,null));
+                    enumerateFTPDirectory(path + "/" + ftpFile.Name);
+                }
+                else
+                {
+                    ftpEnumeratedResultList.Add(new FTPMetadataEntry(null, path + "/" + ftpFile.Name, ftpFile.CreateTime.Ticks, ftpFile.size, false, true, false, true, "", false, false, null));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Cleans each "/"-separated segment on its own and joins them again, then drops the
+        /// trailing "/" added after the last segment. For example, "a/b" becomes "a/b/" and then
+        /// "a/b".
+        /// </summary>
+        private string eliminateIllegalPathString(string relativeName)
+        {
+            string[] folders = relativeName.Split('/');
+            StringBuilder result = new StringBuilder();
+            foreach (string s in folders)
+            {
+                result.AppendFormat("{0}/", CloudFuzeUtility.RemoveIllegalChar(s));
+            }
+            result.Remove(result.Length-1, 1);
+
+            return result.ToString();
+        }
+
+        void ftpBgEnumerator_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        { 
+            if (!executeChangesBgWorker.IsBusy)
+            {
+                executeChangesBgWorker.RunWorkerAsync();
+            }
+        }
+
+        void executeChangesBgWorker_DoWork(object sender, DoWorkEventArgs e)
+        {
+            // The enumerator workers are disposed once execution starts. Each sync run is expected
+            // to build its engine state again.
+            if (providerBgEnumerator != null) providerBgEnumerator.Dispose();
+            if (localFilesBgEnumerator != null) localFilesBgEnumerator.Dispose();
+
+            // A local edit and a remote change to the same entry can both appear in one pass; this
+            // loop keeps only one side. When the local copy's last-write time is at least as new
+            // as a remote entry's time, the remote update is dropped and the next remote entry is
+            // compared. Otherwise the local update is dropped and the inner loop stops. Entries
+            // are compared by time alone, not by RelativeName, so one local file can remove remote
+            // updates for unrelated files.
+            if (LFUpdateList != null && DBUpdateList != null)
+                for (int i=0; i<LFUpdateList.Count; i++)
+                    for (int j = 0; j < DBUpdateList.Count; j++)
+                    {
+                        if (LFUpdateList[i].Lmt >= DBUpdateList[j].Lmt)
+                        {
+                            DBUpdateList.Remove(DBUpdateList[j]);
+                            // Step back after the removal so the entry that shifted into slot j is
+                            // still checked.
+                            j--;
+                        }
+                        else
+                        {
+                            LFUpdateList.Remove(LFUpdateList[i]);
+                            // Step back after the removal so the entry that shifted into slot i is
+                            // still checked; the break then moves on to it.
+                            i--;
+                            break;
+                        }
+                            
+                            
+                    }
+
+            // Deletes run first, server side then local, so inserts and updates never touch a path
+            // that is about to be removed. Server-side inserts run before server-side updates, and
+            // both run before renames and moves, which rely on flags that those steps reset in the
+            // store.
+            deleteToSP();
+            deleteToLF();
+            insertToSP();
+            insertToLF();
+            updateToSP();
+            updateToLF();
+
+            renameToSP();
+            renameToLF();
+            moveToSP();
+            moveToLF();
+        }
+
+        void executeChangesBgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            currentIndexed = 0;
+            currentUploaded = 0;
+            OnPropertyChanged(new PropertyChangedEventArgs("IsEngineBusy"));
+            OnPropertyChanged(new PropertyChangedEventArgs("CurrentIndexed"));
+            OnPropertyChanged(new PropertyChangedEventArgs("CurrentUploaded"));
+
+            if (ftpEnumeratedResultList != null)
+            {
+                ftpEnumeratedResultList.GetEnumerator().Dispose();
+            }
+
+            if (SyncCompleted != null)
+            {
+                SyncCompleted(this, ErrorList, NotificationList, null);
+            }
+        }
+
+        protected override void clearAllChangeList()
+        {
+            LFInsertList = new List<FTPMetadataEntry>();
+            LFUpdateList = new List<FTPMetadataEntry>();
+            LFDeleteList = new List<FTPMetadataEntry>();
+            LFRenameList = new List<FTPMetadataEntry>();
+            LFMoveList = new List<FTPMetadataEntry>();
+            DBInsertList = new List<FTPMetadataEntry>();
+            DBUpdateList = new List<FTPMetadataEntry>();
+            DBDeleteList = new List<FTPMetadataEntry>();
+            DBRenameList = new List<FTPMetadataEntry>();
+            DBMoveList = new List<FTPMetadataEntry>();
+        }
+
+        public override void QueryFilesAndFolders(SyncFolder folder, StorageProvider provider, CategoryObject category, out List<SyncFile> files, out List<SyncFolder> folders, bool ignoreFolder)
+        {
+            if (ignoreFolder)
+            {
+                folder = null;
+            }
+            if (folder != null)
+            {
+                if (folder.Provider.AccountName != CurrentProvider.AccountName || folder.Provider.Name != CurrentProvider.Name)
+                {
+                    files = new List<SyncFile>();
+                    folders = new List<SyncFolder>();
+                    return;
+                }
+            }
+            // Reference equality is used here. A different provider object with the same name
+            // yields empty results.
+            if (provider == CurrentProvider || provider == null)
+            {
+                FTPMetadataStore.QueryFilesAndFolders(folder, category, out files, out folders, ignoreFolder, out TotalStorage);
+            }
+            else
+            {
+                files = new List<SyncFile>();
+                folders = new List<SyncFolder>();
+                return;
+            }
+
+            StorageSize = TotalStorage;
+        }
+
+
+        protected override long GetStorageSize()
+        {
+            return TotalStorage;
+        }
+
+        public override void SearchFileAndFolder(string keyword, SyncFolder folder, out List<SyncFile> syncFiles, out List<SyncFolder> syncFolders)
+        {
+            if (folder != null && (folder.Provider.AccountName != CurrentProvider.AccountName || folder.Provider.Name != CurrentProvider.Name))
+            {
+                syncFiles = new List<SyncFile>();
+                syncFolders = new List<SyncFolder>();
+                return;
+            }
+            FTPMetadataStore.SearchFileAndFolderEntry(keyword, folder, out syncFiles, out syncFolders);
+        }
+
+        public override string OpenFile(SyncFile syncFile, bool openWith)
+        {
+            string srcPath = null;
+
+            string pid = GetFileSyncGuid(syncFile);
+
+            bool synced = false;
+            bool download = false;
+            if (string.IsNullOrEmpty(pid))
+            {
+                srcPath = System.IO.Path.Combine(storagePath, "Temp");
+                download = true;
+            }
+            else if (GuidManager.IsSyncGuid(pid))
+            {
+                if (System.IO.Directory.Exists(System.IO.Path.Combine(storagePath, pid)))
+                {
+                    srcPath = System.IO.Path.Combine(storagePath, pid);
+                    srcPath = GetFileInGuidFolder(srcPath);
+                }
+                else
+                {
+                    srcPath = storagePath;
+                    download = true;
+                }
+
+                synced = true;
+            }
+            else
+            {
+                if (System.IO.Directory.Exists(System.IO.Path.Combine(System.IO.Path.Combine(storagePath, "Temp"), pid)))
+                {
+                    srcPath = System.IO.Path.Combine(System.IO.Path.Combine(storagePath, "Temp"), pid);
+                    string str = GetFileInGuidFolder(srcPath);
+                    srcPath = str == null ? srcPath : str;
+                }
+                else
+                {
+                    srcPath = System.IO.Path.Combine(storagePath, "temp");
+                    download = true;
+                }
+            }
+
+            // Even with a known guid folder, the file inside it may be missing. In that case a
+            // fresh guid folder is created and the file is downloaded again.
+            if (!System.IO.File.Exists(srcPath))
+            {
+                download = true;
+            }
+
+            if (download)
+            {
+
+                // Synced files are downloaded under storagePath/<guid>; all other files go under
+                // the temp folder. This decides whether enumerateLFDirectory later treats an edit
+                // as a synced file or a temp copy.
+                if (synced)
+                {
+                    pid = GuidManager.GenSyncedGuid();
+                    srcPath = System.IO.Path.Combine(srcPath, pid);
+                }
+                else
+                {
+                    pid = GuidManager.GenNonSyncedGuid();
+                    srcPath = System.IO.Path.Combine(srcPath, pid);
+                }
+
+                CloudFuzeUtility.CreateLocalFolder(srcPath, false);
+
+                string folderPath = srcPath;
+                srcPath = System.IO.Path.Combine(folderPath, CloudFuzeUtility.RemoveIllegalChar(System.IO.Path.GetFileName(syncFile.FileName)));
+
+                // Files without an extension get syncFile.Type appended, so the shell can pick a
+                // program to open them.
+                if (!System.IO.Path.HasExtension(srcPath))
+                {
+                    srcPath = srcPath + "." + syncFile.Type;
+                }
+                // RemoveIllegalChar and the added extension still leave a name that must resolve
+                // to a direct child of the new guid folder. Names made of "..", or with separators
+                // it does not strip, would otherwise write the download outside that folder.
+                if (!IsDirectChildOf(folderPath, srcPath))
+                {
+                    throw new IOException("Invalid file name: " + syncFile.FileName);
+                }
+                if (storage == null)
+                {
+                    InitializeService();
+                }
+                    
+                storage.Download(System.IO.Path.GetDirectoryName(srcPath), (((FTPSyncFile)syncFile).FilePath));
+                FTPMetadataStore.SetGuid(pid, (((FTPSyncFile)syncFile).FilePath));
+                ClientFileMetadataManager.SetMetadata(srcPath, pid);
+            }
+
+            if (System.IO.File.Exists(srcPath))
+            {
+                if (openWith)
+                {
+                    // openWith shows the system's "Open with" dialog through rundll32 instead of
+                    // the default handler.
+                    ProcessStartInfo startInfo = new ProcessStartInfo("rundll32.exe");
+                    startInfo.CreateNoWindow = true;
+                    startInfo.UseShellExecute = true;
+
+                    startInfo.WindowStyle = ProcessWindowStyle.Normal;
+                    startInfo.Arguments = "shell32.dll, OpenAs_RunDLL " + srcPath;
+
+                    Process.Start(startInfo);
+                }
+                else
+                {
+                    Process.Start(srcPath);
+                }
+            }
+
+            return srcPath;
+        }
+
+        /// <summary>
+        /// The comparison ignores case and trailing separators. It is true only when the file's
+        /// full parent path equals the folder's full path. For example, "C:\s\g\f.txt" under
+        /// "C:\s\g\" is a direct child, but "C:\s\g\sub\f.txt" is not.
+        /// </summary>
+        private static bool IsDirectChildOf(string folderPath, string filePath)
+        {
+            string parent = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filePath));
+            string folder = System.IO.Path.GetFullPath(folderPath).TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
+            return parent != null && string.Equals(parent.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar), folder, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public override void ClientRenameFileAndFolder(string oriRelativeName, string newName)
+        {
+            // The new name replaces only the last segment of the path. For example, "/a/old.txt"
+            // renamed to "new.txt" gives "/a/new.txt".
+            string newRelativeName = Path.Combine(Path.GetDirectoryName(oriRelativeName), newName).Replace('\\', '/');
+            FTPMetadataStore.RenameFTPEntry(oriRelativeName, newRelativeName);
+        }
+
+        public override SyncFolder GetSyncFolder(string relativeName)
+        {
+            return FTPMetadataStore.GetSyncFolder(relativeName);
+        }
+
+        public override void ClientMoveFileAndFolder(string oldRelativeName, string destRelativeName)
+        {
+            string destinationRelativeName = Path.Combine(destRelativeName, Path.GetFileName(oldRelativeName)).Replace('\\', '/');
+            FTPMetadataStore.MoveFTPEntry(oldRelativeName, destinationRelativeName);
+        }
+
+        public override void ClientDeleteFileAndFolder(object obj)
+        {
+            if (obj is FTPSyncFolder)
+            {
+                FTPSyncFolder syncFolder = obj as FTPSyncFolder;
+                FTPMetadataStore.MarkDeleteFTPEntry(syncFolder.FolderPath);
+                List<SyncFile> files;
+                List<SyncFolder> folders;
+                // Only the children returned by the store are marked as deleted. The server
+                // deletes happen later in deleteToSP.
+                FTPMetadataStore.GetChildrenOf(syncFolder.FolderPath, out files, out folders);
+                foreach (FTPSyncFile file in files)
+                {
+                    FTPMetadataStore.MarkDeleteFTPEntry(file.FilePath);
+                }
+                foreach (FTPSyncFolder subFolder in folders)
+                {
+                    FTPMetadataStore.MarkDeleteFTPEntry(subFolder.FolderPath);
+                }
+            }
+            else if (obj is FTPSyncFile)
+            {
+                FTPSyncFile syncFile = obj as FTPSyncFile;
+                FTPMetadataStore.MarkDeleteFTPEntry(syncFile.FilePath);
+            }
+        }
+
+        public override void UnSynchronizeFile(SyncFile syncFile)
+        {
+            FTPSyncFile ftpSyncFile = syncFile as FTPSyncFile;
+            string guid = FTPMetadataStore.GetFileSyncGuid(ftpSyncFile.FilePath);
+            FTPMetadataStore.RemoveGuid(ftpSyncFile.FilePath);
+            string fileGuidFolder = Path.Combine(storagePath, guid);
+            if (System.IO.Directory.Exists(fileGuidFolder))
+            {
+                try
+                {
+                    CloudFuzeUtility.DeleteDirectory(fileGuidFolder);
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+
+        public override void ClientInsertFolder(string folderName, SyncFolder syncFolderWithoutTitle)
+        {
+            string newRelativeName;
+
+            // An existing local directory is added together with its whole non-hidden subtree. Any
+            // other value is treated as the name of a new empty folder under the selected folder,
+            // which must then be non-null.
+            if (Directory.Exists(folderName))
+            {
+                if (CloudFuzeUtility.IsHidden(folderName))
+                {
+                    return;
+                }
+
+                newRelativeName = "";
+
+                if (syncFolderWithoutTitle == null)
+                {
+                    newRelativeName = ("/" + Path.GetFileName(folderName)).Replace('\\', '/');
+                }
+                else
+                {
+                    newRelativeName = Path.Combine(((FTPSyncFolder)syncFolderWithoutTitle).FolderPath, Path.GetFileName(folderName)).Replace('\\', '/');
+                }
+
+                FTPMetadataStore.InsertFTPEntry(newRelativeName, DateTime.Now.Ticks, 0, true, false, "", true, false, folderName,null);
+                InsertSubFilesAndDirectories(folderName, newRelativeName);
+            }
+            else
+            {
+                newRelativeName = Path.Combine(((FTPSyncFolder)syncFolderWithoutTitle).FolderPath, folderName).Replace('\\', '/');
+                FTPMetadataStore.InsertFTPEntry(newRelativeName, DateTime.Now.Ticks, 0, true, false, "", true, false, "",null);
+            }
+
+
+        }
+
+        public override SyncFile GetSyncFile(string key)
+        {
+            return FTPMetadataStore.GetSyncFile(key);
+        }
+
+        public override System.IO.Stream GetServerStream(string key)
+        {
+            try
+            {
+                if (storage == null)
+                    InitializeService();
+
+                // The key is split into a remote folder and a file name. The returned MemoryStream
+                // is created empty and nothing is written into it here.
+                string filename = Path.GetFileName(key);
+                string remotepath = Path.GetDirectoryName(key).Replace('\\','/');
+                MemoryStream result = new MemoryStream();
+                storage.Download(remotepath, filename);
+                return result;
+            }
+            catch (Exception e)
+            {
+                throw e;
+            }
+        }
+
+        public override void ClearTempFolder()
+        {
+            string srcPath = CloudFuzeUtility.Combine(storagePath, "Temp");
+
+            // A temp copy is removed when its hidden "<guid>.meta" file is missing, or when the
+            // local file is no newer than the time recorded at download. Newer copies hold unsent
+            // edits and are kept.
+            string[] tempFolders = Directory.GetDirectories(srcPath);
+
+            foreach (string tempFolder in tempFolders)
+            {
+                bool shouldDelete = false;
+
+                long localLMT = 0;
+                long localLength = 0;
+                long remoteLMT = 0;
+                long remoteLength = 0;
+
+                string guid = Path.GetFileName(tempFolder);
+                string fileAbsPath = "";
+
+                string[] fileList = Directory.GetFiles(tempFolder);
+                if (!File.Exists(Path.Combine(tempFolder, guid)+".meta"))
+                {
+                    shouldDelete = true;
+                }
+
+                // Each folder is expected to hold one visible file. If there are several, the last
+                // one listed sets localLMT.
+                foreach (string remoteFile in fileList)
+                {
+                    if (!CloudFuzeUtility.IsHidden(remoteFile))
+                    {
+                        FileInfo f = new FileInfo(remoteFile);
+                        localLMT = f.LastWriteTime.Ticks;
+                        localLength = f.Length;
+                        fileAbsPath = remoteFile;
+                    }
+                    if (CloudFuzeUtility.IsHidden(remoteFile) && (Path.GetFileName(remoteFile) == Path.GetFileName(tempFolder) + ".meta"))
+                    {
+                        ClientFileMetadataManager.GetMetadata(remoteFile, out remoteLength, out remoteLMT);
+                    }
+                }
+
+                // With no meta file, remoteLMT stays 0. Any file with a positive time is then kept
+                // by this check, although the missing meta file has already marked the folder for
+                // deletion.
+                if (localLMT <= remoteLMT)
+                {
+                    shouldDelete = true;
+                }
+
+                if (shouldDelete)
+                {
+                    try
+                    {
+                        // The folder is deleted before the store is updated. An IOException leaves
+                        // both untouched, and the next run tries again.
+                        CloudFuzeUtility.DeleteDirectory(tempFolder);
+
+                        FTPMetadataEntry dbEntry = FTPMetadataStore.TryGetRowWithGuid(guid);
+
+                        FTPMetadataStore.RemoveGuid(dbEntry.RelativeName);
+                    }
+                    catch (IOException)
+                    {
+                    }
+                
+                }
+
+
+                
+            }
+        }
+
+        public override void ClientInsertFile(string localAbsoluteName, string destAbsoluteName)
+        {
+            FileInfo fileDetail = new FileInfo(localAbsoluteName);
+
+            FTPMetadataStore.InsertFTPEntry(Path.Combine(destAbsoluteName, fileDetail.Name).Replace('\\', '/'), fileDetail.LastWriteTime.Ticks, fileDetail.Length, false, false, "", true, false, localAbsoluteName,null);
+        }
+
+        public override string GetFileSyncGuid(SyncFile syncFile)
+        {
+            return FTPMetadataStore.GetFileSyncGuid(((FTPSyncFile)syncFile).FilePath);
+        }
+
+        /// <summary>
+        /// The download runs on its own worker, and failures are ignored. The guid is saved before
+        /// the download, so a failed download leaves an empty guid folder that OpenFile will fill
+        /// later.
+        /// </summary>
+        public override void SynchronizeFile(SyncFile syncFile)
+        {
+            BackgroundWorker backgroundWorker = new BackgroundWorker();
+            backgroundWorker.DoWork += new DoWorkEventHandler(delegate(object sender, DoWorkEventArgs e)
+            {
+                FTPSyncFile remoteFile = syncFile as FTPSyncFile;
+                string gid = GuidManager.GenSyncedGuid();
+                FTPMetadataStore.SetGuid(gid, remoteFile.FilePath);
+                Directory.CreateDirectory(Path.Combine(storagePath, gid));
+                string dstPath = Path.Combine(Path.Combine(storagePath, gid), CloudFuzeUtility.RemoveIllegalChar(remoteFile.FileName));
+                try
+                {
+                    storage.Download(Path.GetDirectoryName(dstPath).Replace('\\', '/'), remoteFile.FilePath);
+                    ClientFileMetadataManager.SetMetadata(dstPath, gid);
+                }
+                catch
+                {
+                }
+            });
+            backgroundWorker.RunWorkerAsync();
+        }
+
+        public override List<SyncFolder> GetSyncFolders(SyncFolder selectedFolder)
+        {
+            if (selectedFolder == null)
+            {
+                return FTPMetadataStore.GetLayerSyncFolders("/");
+            }
+            else
+            {
+                return FTPMetadataStore.GetLayerSyncFolders(((FTPSyncFolder)selectedFolder).FolderPath);
+            }
+
+        }
+
+        public override List<SyncFile> GetSyncFiles()
+        {
+            return FTPMetadataStore.GetAllSyncFiles();
+        }
+
+        /// <summary>
+        /// Clears the category from every file and from the top-level folders, recursing into their
+        /// subfolders.
+        /// </summary>
+        public override void RemoveAllCategoryOf(int categoryId)
+        {
+            FTPMetadataStore.DeleteAllCategory(categoryId);
+
+            List<SyncFile> allFiles = GetSyncFiles();
+            List<SyncFolder> allFolders = GetSyncFolders(null);
+
+            foreach (SyncFile file in allFiles)
+            {
+                RemoveIndividualCategory(((FTPSyncFile)file).FilePath, categoryId, false);
+            }
+            foreach (SyncFolder folder in allFolders)
+            {
+                RemoveIndividualCategory(((FTPSyncFolder)folder).FolderPath, categoryId, true);
+            }
+        }
+
+        public override void RemoveIndividualCategory(string relativeName, int categoryId, bool isDir)
+        {
+            if (isDir)
+            {
+                FTPMetadataStore.DeleteCategory(relativeName, categoryId);
+                List<SyncFolder> folders = FTPMetadataStore.GetAllSyncFolders();
+                FTPSyncFolder folder = null;
+                foreach (SyncFolder fd in folders)
+                {
+                    folder = fd as FTPSyncFolder;
+                    if (folder.ParentFolderPath == relativeName)
+                        RemoveIndividualCategory(folder.FolderPath, categoryId, true);
+                }
+
+                List<SyncFile> files = GetSyncFiles();
+                FTPSyncFile rootFile = null;
+                foreach (SyncFile fi in files)
+                {
+                    rootFile = fi as FTPSyncFile;
+                    if (rootFile.ParentFolderPath == relativeName)
+                        RemoveIndividualCategory(rootFile.FilePath, categoryId, false);
+                }
+
+            }
+            else
+            {
+                FTPMetadataStore.DeleteCategory(relativeName, categoryId);
+            }
+        }
+
+        /// <summary>
+        /// A folder passes the category to every direct child folder and file, and each child
+        /// folder repeats this for its own children. This walks the full subtree and reloads all
+        /// folders and files at each level.
+        /// </summary>
+        public override void SetCategory(string relativeName, int categoryId, bool isFolder)
+        {
+            FTPMetadataStore.SetCategory(relativeName, categoryId);
+
+            if (isFolder)
+            {
+                List<SyncFolder> folders = FTPMetadataStore.GetAllSyncFolders();
+                FTPSyncFolder folder = null;
+                foreach (SyncFolder fd in folders)
+                {
+                    folder = fd as FTPSyncFolder;
+                    if (folder.ParentFolderPath == relativeName)
+                        SetCategory(folder.FolderPath, categoryId, true);
+                }
+
+                List<SyncFile> files = GetSyncFiles();
+                FTPSyncFile rootFile = null;
+                foreach (SyncFile fi in files)
+                {
+                    rootFile = fi as FTPSyncFile;
+                    if (rootFile.ParentFolderPath == relativeName)
+                        SetCategory(rootFile.FilePath, categoryId, false);
+                }
+
+            }
+            else
+            {
+                FTPMetadataStore.SetCategory(relativeName, categoryId);
+            }
+        }
+
+        protected override bool InitializeService()
+        {
+            storage = new FTP(ipaddress, CurrentProvider.AccountName, password, ssl);
+            return true;
+        }
+
+        public override void UpdateCredential(string password)
+        {
+            this.password = password;
+        }
+
+        public override void StopSync()
+        {
+        }
+
+        public override void CloseMetadataConnection()
+        {
+            FTPMetadataStore.CloseStoreConnection();
+        }
+
+        /// <summary>
+        /// Each folder under storagePath other than Temp and TempMove is a synced guid folder. A
+        /// changed file in such a folder is matched back to its remote path through that guid.
+        /// </summary>
+        protected override void enumerateLFDirectory()
+        {
+            // The pause gives recent local writes a chance to finish before files are examined.
+            Thread.Sleep(500);
+
+            LFUpdateList = new List<FTPMetadataEntry>();
+            string[] folders = Directory.GetDirectories(storagePath);
+            foreach (string folder in folders)
+            {
+                if (String.Compare(Path.GetFileName(folder), "Temp", true) == 0 || String.Compare(Path.GetFileName(folder), "TempMove", true) == 0)
+                {
+                    continue;
+                }
+                FileInfo fInfo = isFileUpdated(folder);
+                if (fInfo != null)
+                {
+                    // The guid is the name of the file's parent folder. Folders with no matching
+                    // guid in the store are skipped.
+                    string relativeName = FTPMetadataStore.GetRelativeNameFromGuid(Path.GetFileName(Path.GetDirectoryName(fInfo.FullName)));
+                    if (relativeName == null)
+                        continue;
+                    FTPMetadataEntry row = FTPMetadataStore.TryGetRow(relativeName);
+                    if (row != null)
+                        LFUpdateList.Add(new FTPMetadataEntry(row.Id, relativeName, fInfo.LastWriteTime.Ticks, fInfo.Length, false, row.IsShared, row.IsDeleted, row.OnServer, fInfo.FullName,row.IsRenamed,row.IsMoved,row.Hash));
+                }
+            }
+
+            folders = Directory.GetDirectories(Path.Combine(storagePath, "Temp"));
+            foreach (string folder in folders)
+            {
+                FileInfo fInfo = isFileUpdated(folder);
+                if (fInfo != null)
+                {
+                    string relativeName = FTPMetadataStore.GetRelativeNameFromGuid(Path.GetFileName(Path.GetDirectoryName(fInfo.FullName)));
+                    if (relativeName == null)
+                        continue;
+                    FTPMetadataEntry row = FTPMetadataStore.TryGetRow(relativeName);
+                    LFUpdateList.Add(new FTPMetadataEntry(row.Id, relativeName, fInfo.LastWriteTime.Ticks, fInfo.Length, false, row.IsShared, row.IsDeleted, row.OnServer, fInfo.FullName,row.IsRenamed,row.IsMoved,row.Hash));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Deletion takes priority over the other flags. Entries not on the server are inserts,
+        /// even if they are also flagged renamed. One entry can be both renamed and moved.
+        /// </summary>
+        protected override void doLFMetadataComparison()
+        {
+            foreach (FTPMetadataEntry temp in changedEntry)
+            {
+                if (temp.IsDeleted)
+                {
+                    LFDeleteList.Add(temp);
+                }
+                else if (!temp.OnServer)
+                {
+                    LFInsertList.Add(temp);
+                }
+                else
+                {
+                    if (temp.IsRenamed)
+                    {
+                        LFRenameList.Add(temp);
+                    }
+                    if (temp.IsMoved)
+                    {
+                        LFMoveList.Add(temp);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Each finished operation frees a slot and wakes any waiter. The final completion also
+        /// raises the all-done event.
+        /// </summary>
+        void asyncOperation_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            asyncCompletedCount++;
+            
+            asyncCapacity++;
+            asyncQueueEvent.Set();
+            if (totalAsync == asyncCompletedCount)
+            {
+                asyncCompleteEvent.Set();
+            }
+            
+        }
+
+        protected override void insertToLF()
+        {
+            if (DBInsertList == null || DBInsertList.Count == 0)
+            {
+                return;
+            }
+
+            foreach (FTPMetadataEntry temp in DBInsertList)
+            {
+                FTPMetadataStore.InsertFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, temp.IsFolder, temp.IsShared, "", false, true, "",temp.Hash);
+            }
+            // The list is set to null so a repeated call in the same run does nothing.
+            DBInsertList = null;
+        }
+
+        protected override void insertToSP()
+        {
+
+            currentUploaded = 0;
+
+            if (LFInsertList == null || LFInsertList.Count == 0)
+            {
+                return;
+            }
+
+
+            // Sorting by client path length puts parent folders ahead of their children, so each
+            // MakeDir call runs after its parent exists. For example, "C:\x\a" (length 6) comes
+            // before "C:\x\a\b" (length 8). Paths of equal length keep no fixed order, because
+            // List.Sort is not stable.
+            LFInsertList.Sort(delegate(FTPMetadataEntry pi1, FTPMetadataEntry pi2)
+            {
+                if (pi1.ClientPath.Length == pi2.ClientPath.Length)
+                    return 0;
+                else if (pi1.ClientPath.Length < pi2.ClientPath.Length)
+                    return -1;
+                return 1;
+            });
+
+
+            // This pass creates only the folders; the next pass uploads the files into them.
+            foreach (FTPMetadataEntry temp in LFInsertList)
+            {
+                if (!temp.IsFolder)
+                {
+                    continue;
+                }
+                else
+                {
+                    // This decrement is not matched by any increment in this file, and nothing
+                    // here reads totalAsync, so it has no effect on the async counters used here.
+                    totalAsync--;
+                    try
+                    {
+                        bool flag = storage.MakeDir(temp.RelativeName);
+
+                        if (flag)
+                        {
+                            currentUploaded++;
+                            OnPropertyChanged(new PropertyChangedEventArgs("CurrentUploaded"));
+
+                            FTPMetadataStore.ResetFlags(temp.RelativeName);
+                            FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        ErrorList.Add(new SyncError(Resources.failedToCreateFolder, CurrentProvider, Operation.INSERT, temp.ClientPath));
+                    }
+                }
+            }
+            
+
+            foreach (FTPMetadataEntry temp in LFInsertList)
+            {
+                if (temp.IsFolder)
+                {
+                    continue;
+                }
+                else
+                { 
+                    try
+                    {
+                        string remoteFolder = Path.GetDirectoryName(temp.RelativeName).Replace("\\","/");
+
+                        bool flag = storage.Upload(remoteFolder, temp.ClientPath);
+
+                        if (flag)
+                        {
+                            currentUploaded++;
+                            OnPropertyChanged(new PropertyChangedEventArgs("CurrentUploaded"));
+                            executeChangesBgWorker.ReportProgress(0, new UploadedSignal(temp.RelativeName, true));
+
+
+
+
+                            FTPMetadataStore.ResetFlags(temp.RelativeName);
+                            FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        ErrorList.Add(new SyncError(Resources.failedToUpload, CurrentProvider, Operation.INSERT, temp.RelativeName));
+                    }
+                }
+            }
+
+            LFInsertList = null;
+        }
+
+        protected override void updateToLF()
+        {
+            if (DBUpdateList == null || DBUpdateList.Count == 0)
+            {
+                return;
+            }
+
+            // Paths are taken in reverse order by name, so deeper paths come first.
+            DBUpdateList.Sort(delegate(FTPMetadataEntry x, FTPMetadataEntry y)
+            {
+                return x.RelativeName.CompareTo(y.RelativeName);
+            });
+
+            DBUpdateList.Reverse();
+
+            foreach (FTPMetadataEntry temp in DBUpdateList)
+            {
+                string guid = FTPMetadataStore.GetFileSyncGuid(temp.RelativeName);
+                // Only files with a local sync folder (a guid) are downloaded again. Other entries
+                // only get their stored time and length refreshed.
+                if (!string.IsNullOrEmpty(guid))
+                {
+                    if (!System.IO.Directory.Exists(CloudFuzeUtility.Combine(storagePath, guid)))
+                    {
+                        System.IO.Directory.CreateDirectory(System.IO.Path.Combine(storagePath , guid));
+                    }
+                    string fullPath = System.IO.Path.Combine(System.IO.Path.Combine(storagePath, guid), System.IO.Path.GetFileName(temp.RelativeName));
+                    try
+                    {
+                        bool flag = storage.Download(Path.GetDirectoryName(fullPath), temp.RelativeName);
+                       
+                        FileInfo downloadedFile = new FileInfo(fullPath);
+                        if (flag && downloadedFile != null)
+                        {
+                            FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                            ClientFileMetadataManager.UpdateMetadata(guid, fullPath);
+                        }
+                        else
+                        {
+                            ErrorList.Add(new SyncError(Resources.failedToUpdateDesktop, CurrentProvider, Operation.DOWNLOAD, temp.RelativeName));
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        ErrorList.Add(new SyncError(Resources.failedToUpdateDesktop, CurrentProvider, Operation.DOWNLOAD, temp.RelativeName));
+                    }
+                }
+                else
+                {
+                    FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                }
+            }
+            DBUpdateList = null;
+        }
+
+        protected override void updateToSP()
+        {
+            if (LFUpdateList == null || LFUpdateList.Count == 0)
+            {
+                return;
+            }
+
+            foreach (FTPMetadataEntry temp in LFUpdateList)
+            {
+                try
+                {
+                    string remoteFolder = Path.GetDirectoryName(temp.RelativeName).Replace("\\","/");
+                    bool flag = storage.Upload(remoteFolder, temp.ClientPath);
+                    if (flag)
+                    {
+                        ClientFileMetadataManager.UpdateMetadata(FTPMetadataStore.GetFileSyncGuid(temp.RelativeName), temp.ClientPath);
+                        FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                    }
+                }
+                catch (Exception)
+                {
+                    ErrorList.Add(new SyncError(Resources.failedToUpdate, CurrentProvider, Operation.UPDATE, temp.RelativeName));
+                }
+
+            }
+            LFUpdateList = null;
+        }
+
+        void updateToDBWorker_DoWork(object sender, DoWorkEventArgs e)
+        {
+            FTPMetadataEntry temp = e.Argument as FTPMetadataEntry;
+
+            try
+            {
+                string remoteFolder = Path.GetDirectoryName(temp.RelativeName).Replace("\\", "/");
+                bool flag = storage.Upload(remoteFolder, temp.ClientPath);
+                if (flag)
+                {
+                    ClientFileMetadataManager.UpdateMetadata(FTPMetadataStore.GetFileSyncGuid(temp.RelativeName), temp.ClientPath);
+                    FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                }
+            }
+            catch (Exception)
+            {
+                ErrorList.Add(new SyncError(Resources.failedToUpdate, CurrentProvider, Operation.UPDATE, temp.RelativeName));
+            }
+        }
+
+        protected override void deleteToLF()
+        {
+            if (DBDeleteList == null || DBDeleteList.Count == 0)
+            {
+                return;
+            }
+
+            // Deepest paths are handled first, for the same reason as the server-side delete
+            // order.
+            DBDeleteList.Sort(delegate(FTPMetadataEntry x, FTPMetadataEntry y)
+            {
+                return x.RelativeName.CompareTo(y.RelativeName);
+            });
+
+            DBDeleteList.Reverse();
+
+            foreach (FTPMetadataEntry temp in DBDeleteList)
+            {
+                try
+                {
+                    FTPMetadataStore.DeleteFTPEntry(temp.RelativeName, temp.Id);
+                }
+                catch (Exception e)
+                {
+                    ErrorList.Add(new SyncError(e.Message, CurrentProvider, Operation.REMOVE, temp.RelativeName));
+                }
+            }
+        }
+
+        protected override void deleteToSP()
+        {
+            if (LFDeleteList == null || LFDeleteList.Count == 0)
+            {
+                return;
+            }
+            // Sorting by RelativeName and then reversing puts children ahead of their parents,
+            // since "/a/b" sorts after "/a". A folder's contents are therefore deleted before the
+            // folder. For example, "/a/b.txt" is removed before "/a".
+            LFDeleteList.Sort(delegate(FTPMetadataEntry x, FTPMetadataEntry y)
+            {
+                return x.RelativeName.CompareTo(y.RelativeName);
+            });
+
+            LFDeleteList.Reverse();
+
+            
+            foreach (FTPMetadataEntry temp in LFDeleteList)
+            {
+                try
+                {
+                    bool flag;
+                    // An entry that never reached the server only needs its database row removed,
+                    // so it counts as a success without any FTP call.
+                    if (!temp.OnServer)
+                        flag = true;
+                    else
+                        flag = storage.DeleteFTP(temp.RelativeName, temp.IsFolder);
+                    if (flag)
+                    {
+                        FTPMetadataStore.DeleteFTPEntry(temp.RelativeName, temp.Id);
+                    }
+                }
+                catch (Exception)
+                {
+                    ErrorList.Add(new SyncError(Resources.unableToDelete, CurrentProvider, Operation.DELETE, temp.RelativeName));
+                }
+            }
+        }
+
+        protected override void renameToLF()
+        {
+        }
+
+        protected override void renameToSP()
+        {
+            if (LFRenameList == null || LFRenameList.Count == 0)
+            {
+                return;
+            }
+            else
+            {
+                // Renames run deepest path first. A child is renamed under its parent's old name
+                // before the parent itself is renamed.
+                LFRenameList.Sort(delegate(FTPMetadataEntry x, FTPMetadataEntry y)
+                {
+                    return x.RelativeName.CompareTo(y.RelativeName);
+                });
+
+                LFRenameList.Reverse();
+
+                foreach (FTPMetadataEntry temp in LFRenameList)
+                {
+                    try
+                    {
+                        bool flag;
+                        // Rename is given the old full remote path and only the new leaf name. The
+                        // new name must stay in the same folder.
+                        flag = storage.Rename(temp.OriRelativeName, Path.GetFileName(temp.RelativeName));
+
+                        if (flag)
+                        {
+                            FTPMetadataStore.ResetFlags(temp.RelativeName);
+                            FTPMetadataStore.RemoveOriRelativeName(temp.RelativeName, temp.IsFolder);
+                            
+                        }
+                        else
+                        {
+                            FTPMetadataStore.ResetFlags(temp.RelativeName);
+                            FTPMetadataStore.RenameFTPEntry(temp.RelativeName, temp.OriRelativeName);
+                            FTPMetadataStore.RemoveOriRelativeName(temp.OriRelativeName, temp.IsFolder);
+                            throw new Exception();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        ErrorList.Add(new SyncError(Resources.failedToRename, CurrentProvider, Operation.RENAME, temp.RelativeName));
+                    }
+                }
+                LFRenameList = null;
+            }
+        }
+
+        protected override void moveToLF()
+        {
+        }
+
+        protected override void moveToSP()
+        {
+            if (LFMoveList == null || LFMoveList.Count == 0)
+            {
+                return;
+            }
+            else
+            {
+                LFMoveList.Sort(delegate(FTPMetadataEntry x, FTPMetadataEntry y)
+                {
+                    return x.RelativeName.CompareTo(y.RelativeName);
+                });
+
+                // Unlike the other steps, this list is not set to null afterwards.
+                foreach (FTPMetadataEntry temp in LFMoveList)
+                {
+                    try
+                    {
+                        bool flag;
+                        // A move is recorded as a success without any FTP call; only the store
+                        // flags are cleared.
+                        flag = true;
+
+                        if (flag)
+                        {
+                            FTPMetadataStore.ResetFlags(temp.RelativeName);
+                            FTPMetadataStore.RemoveOriRelativeName(temp.RelativeName, temp.IsFolder);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        ErrorList.Add(new SyncError(Resources.failedToMove, CurrentProvider, Operation.MOVE, temp.RelativeName));
+                    }
+                }
+
+            }
+        }
+
+
+        protected override void SetProxySetting(System.Net.WebProxy webProxy)
+        {
+            // Only the shape "host:port" is checked; the split parts are not applied anywhere
+            // here.
+            string[] splitSetting = webProxy.Address.OriginalString.Split(':');
+            if (splitSetting.Length < 2)
+                throw new Exception("proxy setting error");
+        }
+
+        /// <summary>
+        /// Every folder listed for insertion is counted, including ones that already exist locally.
+        /// Notifications are raised only for folders created now.
+        /// </summary>
+        private int generateFolderTree()
+        {
+            //create folder tree
+            int createdFolders = 0;
+
+            foreach (FTPMetadataEntry t in DBInsertList)
+            {
+                if (t.IsFolder)
+                {
+                    string path = CloudFuzeUtility.Combine(storagePath, t.RelativeName);
+                    if (!Directory.Exists(path))
+                    {
+                        Directory.CreateDirectory(path);
+                        NotificationList.Add(new Notification(t.RelativeName, CurrentProvider, Directory.GetLastWriteTime(path), NotificationStatus.On));
+                    }
+                    createdFolders++;
+                }
+            }
+
+            return createdFolders;
+        }
+
+        private void InsertSubFilesAndDirectories(string clientPath, string parentDir)
+        {
+            string[] folderPaths = Directory.GetDirectories(clientPath);
+            foreach (string f in folderPaths)
+            {
+                if(CloudFuzeUtility.IsHidden(f))
+                    continue;
+
+                string remotePath = Path.Combine(parentDir, Path.GetFileName(f)).Replace('\\','/');
+                FTPMetadataStore.InsertFTPEntry(remotePath, DateTime.Now.Ticks, 0, true, false, "", true, false, f,null);
+
+                InsertSubFilesAndDirectories(f, remotePath);
+            }
+
+            string[] filePaths = Directory.GetFiles(clientPath);
+            foreach (string f in filePaths)
+            {
+                if(CloudFuzeUtility.IsHidden(f))
+                    continue;
+
+                string remotePath = Path.Combine(parentDir, Path.GetFileName(f)).Replace('\\','/');
+                FTPMetadataStore.InsertFTPEntry(remotePath, DateTime.Now.Ticks, 0, false, false, "", true, false, f,null);
+            }
+        }
+    }
+}
