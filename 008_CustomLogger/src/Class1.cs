@@ -47,7 +47,7 @@ namespace CustomLogger
             StreamWriter = new StreamWriter(FileStream);
         }
 
-        public bool OnFunctionEntry(MethodBase Method, Expression<Func<object>>[] parameters)
+        public bool OnFunctionEntry(MethodBase Method, params Expression<Func<object>>[] parameters)
         {
             StringBuilder builder=new StringBuilder ();
             builder.AppendLine("Method Name :" + Method.Name);
@@ -110,7 +110,7 @@ namespace CustomLogger
             return true;
         }
 
-        public bool OnFunctionExit(MethodBase Method, String[] parameters)
+        public bool OnFunctionExit(MethodBase Method, params String[] parameters)
         {
             StringBuilder builder = new StringBuilder();
             builder.AppendLine("Method Name :" + Method.Name);
@@ -218,8 +218,8 @@ namespace CustomLogger
 
     public interface ILogger
     {
-         bool OnFunctionEntry(MethodBase Method, Expression<Func<object>>[] parameters);
-         bool OnFunctionExit(MethodBase Method, String[] parameters);
+         bool OnFunctionEntry(MethodBase Method, params Expression<Func<object>>[] parameters);
+         bool OnFunctionExit(MethodBase Method, params String[] parameters);
 
          bool OnException(MethodBase Method, Exception ex);
 
