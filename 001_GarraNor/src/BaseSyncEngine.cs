@@ -317,7 +317,7 @@ namespace GarraNor
             // not guarantee; null when the folder is empty or holds only hidden files.
             foreach (FileInfo fileInfo in info)
             {
-                if (!CloudFuzeUtility.IsHidden(fileInfo.FullName))
+                if (!ZalneRioUtility.IsHidden(fileInfo.FullName))
                     return fileInfo.FullName;
             }
             return null;
@@ -340,14 +340,14 @@ namespace GarraNor
             // filename.
             foreach (string f in files)
             {
-                if (!CloudFuzeUtility.IsHidden(f))
+                if (!ZalneRioUtility.IsHidden(f))
                 {
                     FileInfo info = new FileInfo(f);
                     newLen = info.Length;
                     newLmt = info.LastWriteTime.Ticks;
                     filename = f;
                 }
-                else if (CloudFuzeUtility.IsHidden(f) && Path.GetFileNameWithoutExtension(f) == Path.GetFileName(dir))
+                else if (ZalneRioUtility.IsHidden(f) && Path.GetFileNameWithoutExtension(f) == Path.GetFileName(dir))
                 {
                     // Stored values come from the hidden file named after the folder, e.g. folder
                     // "abc" matches hidden "abc.meta".
@@ -494,7 +494,7 @@ namespace GarraNor
                         webProxy.Credentials = null;
                     else
                         webProxy.Credentials = new System.Net.NetworkCredential(usr, pwd);
-
+                    return webProxy;
                 }
                 else
                 {

@@ -1,4 +1,3 @@
-using CloudFuzeUtility;
 
 namespace GarraNor
 {

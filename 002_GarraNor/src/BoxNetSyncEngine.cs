@@ -114,7 +114,7 @@ namespace GarraNor
 
             // This creates the folder that enumerateLFDirectory and OpenFile expect before any
             // sync pass runs.
-            CloudFuzeUtility.CreateLocalFolder(Path.Combine(storagePath, "temp"), false);
+            ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "temp"), false);
 
         }
         #endregion
@@ -708,7 +708,7 @@ namespace GarraNor
                 // only get the new metadata row values.
                 if(!string.IsNullOrEmpty(guid))
                 {
-                    if(!Directory.Exists(CloudFuzeUtility.Combine(storagePath,guid)))
+                    if(!Directory.Exists(ZalneRioUtility.Combine(storagePath,guid)))
                         Directory.CreateDirectory(Path.Combine(storagePath, guid));
                     localAbsolutePath = CombineLocalFilePath(Path.Combine(storagePath, guid), item.Name);
                     try
@@ -755,7 +755,7 @@ namespace GarraNor
                             // The upload reads a hidden copy, not the user's file. The copy drops
                             // the extension, so "report.docx" is copied to "report.tmp" beside it.
                             // Two files with the same base name in one folder share one temp path.
-                            string tempFilePath = CloudFuzeUtility.Combine(Path.GetDirectoryName(item.ClientPath),Path.GetFileNameWithoutExtension( item.ClientPath)+".tmp");
+                            string tempFilePath = ZalneRioUtility.Combine(Path.GetDirectoryName(item.ClientPath),Path.GetFileNameWithoutExtension( item.ClientPath)+".tmp");
                             // Any earlier copy is deleted first, because File.Copy with overwrite
                             // refuses to replace a hidden target.
                             if (System.IO.File.Exists(tempFilePath))
@@ -1142,7 +1142,7 @@ namespace GarraNor
                     guid = GuidManager.GenNonSyncedGuid();
                     filePath = Path.Combine(filePath, guid);
                 }
-                CloudFuzeUtility.CreateLocalFolder(filePath, false);
+                ZalneRioUtility.CreateLocalFolder(filePath, false);
                 filePath = CombineLocalFilePath(filePath, syncFile.FileName);
                 // Without an extension the shell cannot choose an app, so the type is appended.
                 // For example, "notes" with type "txt" becomes "notes.txt".
@@ -1278,7 +1278,7 @@ namespace GarraNor
                 {
                     // A failed folder delete is ignored, and the row has already lost its guid by
                     // then.
-                    CloudFuzeUtility.DeleteDirectory(guidFoder);
+                    ZalneRioUtility.DeleteDirectory(guidFoder);
                 }
                 catch (Exception)
                 {
@@ -1292,7 +1292,7 @@ namespace GarraNor
         {
             if (Directory.Exists(folderPath))
             {
-                if (CloudFuzeUtility.IsHidden(folderPath))
+                if (ZalneRioUtility.IsHidden(folderPath))
                     return;//hidden folder is not allowed to insert
 
                 var boxNetSyncFolder = syncFolder as BoxNetSyncFolder;
@@ -1365,7 +1365,7 @@ namespace GarraNor
         /// </summary>
         public override void ClearTempFolder()
         {
-            string tempFolder = CloudFuzeUtility.Combine(storagePath, "Temp");
+            string tempFolder = ZalneRioUtility.Combine(storagePath, "Temp");
             string[] childFolders = Directory.GetDirectories(tempFolder);
             foreach (var childFolder in childFolders)
             {
@@ -1384,7 +1384,7 @@ namespace GarraNor
                 }
                 foreach (var file in files)
                 {
-                    if (!CloudFuzeUtility.IsHidden(file))
+                    if (!ZalneRioUtility.IsHidden(file))
                     {
                         FileInfo fInfo = new FileInfo(file);
                         localLmt = fInfo.LastWriteTime.Ticks;
@@ -1395,7 +1395,7 @@ namespace GarraNor
 
                     // The sidecar is the hidden file named after its folder plus ".meta". It holds
                     // the length and time recorded when the file was cached.
-                    if (CloudFuzeUtility.IsHidden(file) && Path.GetFileName(file) == Path.GetFileName(childFolder) + ".meta")
+                    if (ZalneRioUtility.IsHidden(file) && Path.GetFileName(file) == Path.GetFileName(childFolder) + ".meta")
                     {
                         ClientFileMetadataManager.GetMetadata(file, out remoteLength, out remoteLmt);
                     }
@@ -1413,7 +1413,7 @@ namespace GarraNor
                 {
                     try
                     {
-                        CloudFuzeUtility.DeleteDirectory(childFolder);
+                        ZalneRioUtility.DeleteDirectory(childFolder);
 
                         //remove collmunar things
                         BoxNetMetadataEntry entry = BoxNetMetadataStore.TryGetRowWithGuid(guidFolderName);
@@ -1475,12 +1475,12 @@ namespace GarraNor
                     BoxNetMetadataStore.SetGuid(guid, file.Id);
                     Directory.CreateDirectory(Path.Combine(storagePath, guid));
                     // Characters not allowed in local names are stripped before the path is built.
-                    string localFileName = CombineLocalFilePath(Path.Combine(storagePath, guid), CloudFuzeUtility.RemoveIllegalChar(file.FileName));
+                    string localFileName = CombineLocalFilePath(Path.Combine(storagePath, guid), ZalneRioUtility.RemoveIllegalChar(file.FileName));
                     using (var fileStream = System.IO.File.Create(localFileName))
                     {
                         using (var wavestream = GetServerStream(file.Id))
                         {
-                            CloudFuzeUtility.CopyStream(wavestream, fileStream);
+                            ZalneRioUtility.CopyStream(wavestream, fileStream);
                         }
 
                     }
@@ -1620,7 +1620,7 @@ namespace GarraNor
                token.AccessToken + "::" + boxnetuserid,token.RefreshToken, email);
 
             SecurityManager manager = new SecurityManager(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/CloudFuze/");
-            manager.UpdateAccount(CurrentProvider.AccountName, token.RefreshToken, CurrentProvider, CloudFuzeUtility.GetByte(token.AccessToken), "");
+            manager.UpdateAccount(CurrentProvider.AccountName, token.RefreshToken, CurrentProvider, ZalneRioUtility.GetByte(token.AccessToken), "");
         }
         /// <summary>
         /// The method will be used to check or refresh the access token
@@ -1731,7 +1731,7 @@ namespace GarraNor
         #region download File usig System.net
         private FileInfo downloadBoxNetFile(string id, string relativeName, DateTime lastModified)
         {
-            string localAbsolutePath = CloudFuzeUtility.Combine(storagePath, relativeName); ;
+            string localAbsolutePath = ZalneRioUtility.Combine(storagePath, relativeName); ;
             bool success = false;
 
             #region download unsing cnet library
@@ -1745,7 +1745,7 @@ namespace GarraNor
                 {
                     using (var stream = System.IO.File.Create(localAbsolutePath))
                     {
-                        CloudFuzeUtility.CopyStream(ms, stream);
+                        ZalneRioUtility.CopyStream(ms, stream);
                     }
                     success = true;
                 }
@@ -1867,7 +1867,7 @@ namespace GarraNor
             var dirs = Directory.GetDirectories(currentDir);
             foreach (string dir in dirs)
             {
-                if (CloudFuzeUtility.IsHidden(dir))
+                if (ZalneRioUtility.IsHidden(dir))
                 {
                     continue;
                 }
@@ -1889,7 +1889,7 @@ namespace GarraNor
             var files = Directory.GetFiles(currentDir);
             foreach (string file in files)
             {
-                if(CloudFuzeUtility.IsHidden(file))
+                if(ZalneRioUtility.IsHidden(file))
                     continue;
                 var fileInfo = new FileInfo(file);
                 BoxNetMetadataStore.InsertBoxNetEntry(

@@ -24,7 +24,6 @@ using GarraNor.SingleSignOn;
 using GarraNor.Properties;
 using GarraNor.SharedClasses;
 using System.Configuration;
-using ZalneRioUtility;
 
 
 

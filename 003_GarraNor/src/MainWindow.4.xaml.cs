@@ -19,7 +19,6 @@ using Microsoft.Win32;
 using BaseSyncEngine;
 using System.Windows.Threading;
 using FTPSyncEngine;
-using ZalneRioUtility;
 using UserManagementAPI;
 using System.ServiceModel;
 using Delay;
@@ -153,7 +152,7 @@ namespace GarraNor
         /// <param name="syncFolder">The synchronized folder.</param>
         private void openFolder(SyncFolder syncFolder)
         {
-            var folderOpenPath = ZalneRioUtility.ZalneRioUtility.Combine(getStoragePath(syncFolder.Provider.AccountName, syncFolder.Provider.Name), syncFolder.FolderPath);
+            var folderOpenPath = ZalneRioUtility.Combine(getStoragePath(syncFolder.Provider.AccountName, syncFolder.Provider.Name), syncFolder.FolderPath);
             // Only an existing local folder is opened. Process.Start on a directory opens it in
             // Explorer.
             if (folderOpenPath != null && Directory.Exists(folderOpenPath))
@@ -201,7 +200,7 @@ namespace GarraNor
                 {
                     // No moves to a generated unique name, but only if that name stays under 260
                     // characters.
-                    var newDestPath = ZalneRioUtility.ZalneRioUtility.GetUniqueFolderPath(destAbsolutePath);
+                    var newDestPath = ZalneRioUtility.GetUniqueFolderPath(destAbsolutePath);
                     if (newDestPath.Length < 260)
                     {
                         localPathWatcher.EnableRaisingEvents = true;
@@ -253,7 +252,7 @@ namespace GarraNor
                 {
                     // The unique name comes from the folder helper and is used only if it stays
                     // under 260 characters.
-                    var newDestPath = ZalneRioUtility.ZalneRioUtility.GetUniqueFolderPath(destAbsoluteName);
+                    var newDestPath = ZalneRioUtility.GetUniqueFolderPath(destAbsoluteName);
                     if (newDestPath.Length < 260)
                     {
                         localPathWatcher.EnableRaisingEvents = true;
@@ -322,7 +321,7 @@ namespace GarraNor
                 }
                 // A failure from here on shows a message and returns false. The finally block
                 // still runs.
-                ZalneRioUtility.ZalneRioUtility.UnRegisterAccount(provider);
+                ZalneRioUtility.UnRegisterAccount(provider);
 
                 SecurityManager sManager = new SecurityManager(LOCALPATH);
                 sManager.DeleteAccount(provider.AccountName, provider);
@@ -788,10 +787,10 @@ namespace GarraNor
         {
             // The first-run flag is cleared when the device is already known or its registration
             // succeeds. A failed registration leaves the flag as it was.
-            SyncOutput retValue = AdminProxy.IsItRegisterdDevice(ZalneRioUtility.ZalneRioUtility.UniqueMachineId);
+            SyncOutput retValue = AdminProxy.IsItRegisterdDevice(ZalneRioUtility.UniqueMachineId);
             if (!retValue.IsSucess)
             {
-                retValue = AdminProxy.RegisterDevice(ZalneRioUtility.ZalneRioUtility.UniqueMachineId);
+                retValue = AdminProxy.RegisterDevice(ZalneRioUtility.UniqueMachineId);
                 if (retValue.IsSucess)
                 {
                     UserConfigManager.SaveAppSetting_Set_Item("IsFirstTimeLoggedIn", "false");

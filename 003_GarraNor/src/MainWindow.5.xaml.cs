@@ -35,7 +35,6 @@ using System.Windows.Documents;
 using Google.GData.Client;
 using Google.GData.Documents;
 using ZalneRioGoogleTranscode;
-using ZalneRioUtility;
 
 
 

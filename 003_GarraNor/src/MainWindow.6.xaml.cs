@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using AppLimit.CloudComputing.SharpBox;
 using ZalneRio.Serialization;
-using ZalneRioUtility;
 using ZalneRioWin;
 using FTPSyncEngine;
 using FTPSyncEngine.MetadataStore;

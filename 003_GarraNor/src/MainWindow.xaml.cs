@@ -35,7 +35,6 @@ using System.Collections;
 using System.Security;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using ZalneRioUtility;
 namespace GarraNor
 {
     /// <summary>

@@ -14,7 +14,6 @@ using System.Diagnostics;
 using System.Data.SqlServerCe;
 using System.Data;
 using System.Threading;
-using ZalneRioUtility;
 using System.ComponentModel;
 using System.Net;
 using AppLimit.CloudComputing.SharpBox.Common.Net.Web;
@@ -127,7 +126,7 @@ namespace GarraNor
             executeChangesBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(executeChangesBgWorker_RunWorkerCompleted);
             executeChangesBgWorker.ProgressChanged += new ProgressChangedEventHandler(executeChangesBgWorker_ProgressChanged);
             executeChangesBgWorker.WorkerReportsProgress = true;
-            ZalneRioUtility.ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "temp"), false);
+            ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "temp"), false);
         }
 
         /// <summary>
@@ -283,7 +282,7 @@ namespace GarraNor
             StringBuilder sb = new StringBuilder();
             foreach (string name in relativeNameArray)
             {
-                sb.AppendFormat("{0}/", ZalneRioUtility.ZalneRioUtility.RemoveIllegalChar(name));
+                sb.AppendFormat("{0}/", ZalneRioUtility.RemoveIllegalChar(name));
             }
             // Removes the single trailing '/' added by the loop. An empty input yields "/" here
             // and so comes back as "".
@@ -599,7 +598,7 @@ namespace GarraNor
                     tempPath = Path.Combine(tempPath, sycGuid);
                 }
 
-                ZalneRioUtility.ZalneRioUtility.CreateLocalFolder(tempPath, false);
+                ZalneRioUtility.CreateLocalFolder(tempPath, false);
                 tempPath = Path.Combine(tempPath, syncFile.FileName);
 
                 // A name without an extension gets syncFile.Type added, so the shell can choose an
@@ -715,7 +714,7 @@ namespace GarraNor
             {
                 try
                 {
-                    ZalneRioUtility.ZalneRioUtility.DeleteDirectory(sycGuidFolderPath);
+                    ZalneRioUtility.DeleteDirectory(sycGuidFolderPath);
                 }
                 catch (Exception )
                 { 
@@ -733,7 +732,7 @@ namespace GarraNor
             string createFolderPath;
             if (Directory.Exists(folderName))
             {
-                if (ZalneRioUtility.ZalneRioUtility.IsHidden(folderName))
+                if (ZalneRioUtility.IsHidden(folderName))
                 {
                     return;
                 }
@@ -787,7 +786,7 @@ namespace GarraNor
         /// </summary>
         public override void ClearTempFolder()
         {
-            string path = ZalneRioUtility.ZalneRioUtility.Combine(storagePath, "Temp");
+            string path = ZalneRioUtility.Combine(storagePath, "Temp");
             string[] folders = Directory.GetDirectories(path);
             foreach (string folder in folders)
             {
@@ -807,7 +806,7 @@ namespace GarraNor
                 }
                 foreach (string insideFile in insideFiles)
                 {
-                    if (!ZalneRioUtility.ZalneRioUtility.IsHidden(insideFile))
+                    if (!ZalneRioUtility.IsHidden(insideFile))
                     {
                         FileInfo info = new FileInfo(insideFile);
                         actualLMT = info.LastWriteTime.Ticks;
@@ -816,7 +815,7 @@ namespace GarraNor
                         eachActualFileName = insideFile;
                     }
 
-                    if (ZalneRioUtility.ZalneRioUtility.IsHidden(insideFile) && Path.GetFileName(insideFile) == Path.GetFileName(folder) + ".meta")
+                    if (ZalneRioUtility.IsHidden(insideFile) && Path.GetFileName(insideFile) == Path.GetFileName(folder) + ".meta")
                     {
                         ClientFileMetadataManager.GetMetadata(insideFile, out len_lmt_combination, out metaLMT);
                     }
@@ -832,7 +831,7 @@ namespace GarraNor
                 {
                     try
                     {
-                        ZalneRioUtility.ZalneRioUtility.DeleteDirectory(folder);
+                        ZalneRioUtility.DeleteDirectory(folder);
                         DropBoxMetadataEntry tem = DropBoxMetadataStore.TryGetRowWithGuid(currentGuid);
                         if (tem != null)
                         {
@@ -884,7 +883,7 @@ namespace GarraNor
                     string sycGuid = GuidManager.GenSyncedGuid();
                     DropBoxMetadataStore.SetGuid(sycGuid, simpleFile.FilePath);
                     Directory.CreateDirectory(Path.Combine(storagePath, sycGuid));
-                    string clientPath = Path.Combine(Path.Combine(storagePath, sycGuid), ZalneRioUtility.ZalneRioUtility.RemoveIllegalChar(simpleFile.FileName));
+                    string clientPath = Path.Combine(Path.Combine(storagePath, sycGuid), ZalneRioUtility.RemoveIllegalChar(simpleFile.FileName));
 
                     try
                     {
@@ -1017,7 +1016,7 @@ namespace GarraNor
             bool result = false;
             SecurityManager manager = new SecurityManager(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"/ZalneRio/");
             byte[] tokenByte = manager.GetToken(CurrentProvider, CurrentProvider.AccountName);
-            streamToken = ZalneRioUtility.ZalneRioUtility.GetStream(tokenByte);
+            streamToken = ZalneRioUtility.GetStream(tokenByte);
             AppLimit.CloudComputing.SharpBox.StorageProvider.DropBox.DropBoxConfiguration cfg = null;
             cfg = AppLimit.CloudComputing.SharpBox.StorageProvider.DropBox.DropBoxConfiguration.GetStandardConfiguration();
             cfg.APIVersion = DropBoxAPIVersion.V1;
@@ -1312,7 +1311,7 @@ namespace GarraNor
                 string sycGuid = DropBoxMetadataStore.GetFileSyncGuid(entry.RelativeName);
                 if (!string.IsNullOrEmpty(sycGuid))//download it
                 {
-                    if (!Directory.Exists(ZalneRioUtility.ZalneRioUtility.Combine(storagePath, sycGuid)))
+                    if (!Directory.Exists(ZalneRioUtility.Combine(storagePath, sycGuid)))
                     {
                         Directory.CreateDirectory(Path.Combine(storagePath, sycGuid));
                     }
@@ -1592,11 +1591,11 @@ namespace GarraNor
             {
                 if (entry.IsFolder)
                 {
-                    path = ZalneRioUtility.ZalneRioUtility.Combine(storagePath, entry.RelativeName);
+                    path = ZalneRioUtility.Combine(storagePath, entry.RelativeName);
                     if (!System.IO.Directory.Exists(path))
                     {
                         System.IO.Directory.CreateDirectory(path);
-                        NotificationList.Add(new Notification(entry.RelativeName, CurrentProvider, System.IO.Directory.GetLastWriteTime(path), NotificationStatus.Added));
+                        NotificationList.Add(new Notification(entry.RelativeName, CurrentProvider, System.IO.Directory.GetLastWriteTime(path), NotificationStatus.Inserted));
                     }
 
                     createdCount++;
@@ -1615,7 +1614,7 @@ namespace GarraNor
             string[] folders = Directory.GetDirectories(clientPath);
             foreach (string folder in folders)
             {
-                if (ZalneRioUtility.ZalneRioUtility.IsHidden(folder))
+                if (ZalneRioUtility.IsHidden(folder))
                 {
                     continue;
                 }
@@ -1627,7 +1626,7 @@ namespace GarraNor
             string[] files = Directory.GetFiles(clientPath);
             foreach (string file in files)
             {
-                if (ZalneRioUtility.ZalneRioUtility.IsHidden(file))
+                if (ZalneRioUtility.IsHidden(file))
                 {
                     continue;
                 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Data;
 using System.Data.SqlServerCe;
-using ZalneRioUtility;
 
 namespace GarraNor
 {

@@ -81,7 +81,7 @@ namespace GarraNor
 
             // The temp folder is created up front. enumerateLFDirectory and ClearTempFolder list
             // it without checking that it exists.
-            CloudFuzeUtility.CreateLocalFolder(Path.Combine(storagePath, "temp"),false);
+            ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "temp"),false);
         }
 
         void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -217,7 +217,7 @@ namespace GarraNor
             StringBuilder result = new StringBuilder();
             foreach (string s in folders)
             {
-                result.AppendFormat("{0}/", CloudFuzeUtility.RemoveIllegalChar(s));
+                result.AppendFormat("{0}/", ZalneRioUtility.RemoveIllegalChar(s));
             }
             result.Remove(result.Length-1, 1);
 
@@ -433,10 +433,10 @@ namespace GarraNor
                     srcPath = System.IO.Path.Combine(srcPath, pid);
                 }
 
-                CloudFuzeUtility.CreateLocalFolder(srcPath, false);
+                ZalneRioUtility.CreateLocalFolder(srcPath, false);
 
                 string folderPath = srcPath;
-                srcPath = System.IO.Path.Combine(folderPath, CloudFuzeUtility.RemoveIllegalChar(System.IO.Path.GetFileName(syncFile.FileName)));
+                srcPath = System.IO.Path.Combine(folderPath, ZalneRioUtility.RemoveIllegalChar(System.IO.Path.GetFileName(syncFile.FileName)));
 
                 // Files without an extension get syncFile.Type appended, so the shell can pick a
                 // program to open them.
@@ -553,7 +553,7 @@ namespace GarraNor
             {
                 try
                 {
-                    CloudFuzeUtility.DeleteDirectory(fileGuidFolder);
+                    ZalneRioUtility.DeleteDirectory(fileGuidFolder);
                 }
                 catch (Exception)
                 {
@@ -570,7 +570,7 @@ namespace GarraNor
             // which must then be non-null.
             if (Directory.Exists(folderName))
             {
-                if (CloudFuzeUtility.IsHidden(folderName))
+                if (ZalneRioUtility.IsHidden(folderName))
                 {
                     return;
                 }
@@ -626,7 +626,7 @@ namespace GarraNor
 
         public override void ClearTempFolder()
         {
-            string srcPath = CloudFuzeUtility.Combine(storagePath, "Temp");
+            string srcPath = ZalneRioUtility.Combine(storagePath, "Temp");
 
             // A temp copy is removed when its hidden "<guid>.meta" file is missing, or when the
             // local file is no newer than the time recorded at download. Newer copies hold unsent
@@ -655,14 +655,14 @@ namespace GarraNor
                 // one listed sets localLMT.
                 foreach (string remoteFile in fileList)
                 {
-                    if (!CloudFuzeUtility.IsHidden(remoteFile))
+                    if (!ZalneRioUtility.IsHidden(remoteFile))
                     {
                         FileInfo f = new FileInfo(remoteFile);
                         localLMT = f.LastWriteTime.Ticks;
                         localLength = f.Length;
                         fileAbsPath = remoteFile;
                     }
-                    if (CloudFuzeUtility.IsHidden(remoteFile) && (Path.GetFileName(remoteFile) == Path.GetFileName(tempFolder) + ".meta"))
+                    if (ZalneRioUtility.IsHidden(remoteFile) && (Path.GetFileName(remoteFile) == Path.GetFileName(tempFolder) + ".meta"))
                     {
                         ClientFileMetadataManager.GetMetadata(remoteFile, out remoteLength, out remoteLMT);
                     }
@@ -682,7 +682,7 @@ namespace GarraNor
                     {
                         // The folder is deleted before the store is updated. An IOException leaves
                         // both untouched, and the next run tries again.
-                        CloudFuzeUtility.DeleteDirectory(tempFolder);
+                        ZalneRioUtility.DeleteDirectory(tempFolder);
 
                         FTPMetadataEntry dbEntry = FTPMetadataStore.TryGetRowWithGuid(guid);
 
@@ -725,7 +725,7 @@ namespace GarraNor
                 string gid = GuidManager.GenSyncedGuid();
                 FTPMetadataStore.SetGuid(gid, remoteFile.FilePath);
                 Directory.CreateDirectory(Path.Combine(storagePath, gid));
-                string dstPath = Path.Combine(Path.Combine(storagePath, gid), CloudFuzeUtility.RemoveIllegalChar(remoteFile.FileName));
+                string dstPath = Path.Combine(Path.Combine(storagePath, gid), ZalneRioUtility.RemoveIllegalChar(remoteFile.FileName));
                 try
                 {
                     storage.Download(Path.GetDirectoryName(dstPath).Replace('\\', '/'), remoteFile.FilePath);
@@ -1088,7 +1088,7 @@ namespace GarraNor
                 // only get their stored time and length refreshed.
                 if (!string.IsNullOrEmpty(guid))
                 {
-                    if (!System.IO.Directory.Exists(CloudFuzeUtility.Combine(storagePath, guid)))
+                    if (!System.IO.Directory.Exists(ZalneRioUtility.Combine(storagePath, guid)))
                     {
                         System.IO.Directory.CreateDirectory(System.IO.Path.Combine(storagePath , guid));
                     }
@@ -1356,11 +1356,11 @@ namespace GarraNor
             {
                 if (t.IsFolder)
                 {
-                    string path = CloudFuzeUtility.Combine(storagePath, t.RelativeName);
+                    string path = ZalneRioUtility.Combine(storagePath, t.RelativeName);
                     if (!Directory.Exists(path))
                     {
                         Directory.CreateDirectory(path);
-                        NotificationList.Add(new Notification(t.RelativeName, CurrentProvider, Directory.GetLastWriteTime(path), NotificationStatus.On));
+                        NotificationList.Add(new Notification(t.RelativeName, CurrentProvider, Directory.GetLastWriteTime(path), NotificationStatus.Inserted));
                     }
                     createdFolders++;
                 }
@@ -1374,7 +1374,7 @@ namespace GarraNor
             string[] folderPaths = Directory.GetDirectories(clientPath);
             foreach (string f in folderPaths)
             {
-                if(CloudFuzeUtility.IsHidden(f))
+                if(ZalneRioUtility.IsHidden(f))
                     continue;
 
                 string remotePath = Path.Combine(parentDir, Path.GetFileName(f)).Replace('\\','/');
@@ -1386,7 +1386,7 @@ namespace GarraNor
             string[] filePaths = Directory.GetFiles(clientPath);
             foreach (string f in filePaths)
             {
-                if(CloudFuzeUtility.IsHidden(f))
+                if(ZalneRioUtility.IsHidden(f))
                     continue;
 
                 string remotePath = Path.Combine(parentDir, Path.GetFileName(f)).Replace('\\','/');

@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace GarraNor
+{
+    /// <summary>
+    /// File, path and stream helpers shared by the engines and the window.
+    /// </summary>
+    public static class ZalneRioUtility
+    {
+        static readonly char[] IllegalFileNameChars = "\\/:*?\"<>|".ToCharArray().Concat(Enumerable.Range(0, 32).Select(c => (char)c)).ToArray();
+
+        /// <summary>
+        /// Joins the account's storage path with a store key such as "/docs/a.txt" or "docs\a.txt";
+        /// unlike Path.Combine, a leading separator does not discard the root.
+        /// </summary>
+        public static string Combine(string root, string relative)
+        {
+            return Path.Combine(root, relative.Replace('\\', '/').TrimStart('/'));
+        }
+
+        public static void CopyStream(Stream source, Stream target)
+        {
+            byte[] buffer = new byte[8192];
+            int count;
+            while ((count = source.Read(buffer, 0, buffer.Length)) > 0)
+                target.Write(buffer, 0, count);
+        }
+
+        public static void CreateLocalFolder(string path, bool hidden)
+        {
+            if (!Directory.Exists(path))
+                Directory.CreateDirectory(path);
+            if (hidden)
+                new DirectoryInfo(path).Attributes |= FileAttributes.Hidden;
+        }
+
+        /// <summary>
+        /// Deletes the folder with its hidden sidecars; a file in use surfaces as IOException.
+        /// </summary>
+        public static void DeleteDirectory(string path)
+        {
+            foreach (string file in Directory.GetFiles(path, "*", SearchOption.AllDirectories))
+                File.SetAttributes(file, FileAttributes.Normal);
+            Directory.Delete(path, true);
+        }
+
+        /// <summary>
+        /// True for a file or folder marked Hidden. Mono keeps no Hidden attribute on Unix (it
+        /// reports only dot-names as hidden), so there the sidecars (.meta) and upload copies (.tmp)
+        /// that the engines mark hidden are recognised by their extension.
+        /// </summary>
+        public static bool IsHidden(string path)
+        {
+            if ((File.GetAttributes(path) & FileAttributes.Hidden) == FileAttributes.Hidden)
+                return true;
+            string extension = Path.GetExtension(path);
+            return Environment.OSVersion.Platform == PlatformID.Unix
+                && (string.Equals(extension, ".meta", StringComparison.OrdinalIgnoreCase) || string.Equals(extension, ".tmp", StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Drops the characters Windows does not allow in a file name.
+        /// </summary>
+        public static string RemoveIllegalChar(string name)
+        {
+            return new string(name.Where(c => !IllegalFileNameChars.Contains(c)).ToArray());
+        }
+
+        /// <summary>
+        /// 0 for null.
+        /// </summary>
+        public static int CountChar(string s, char c)
+        {
+            return s == null ? 0 : s.Count(each => each == c);
+        }
+
+        public static byte[] GetByte(string s)
+        {
+            return Encoding.UTF8.GetBytes(s);
+        }
+
+        public static Stream GetStream(byte[] bytes)
+        {
+            return new MemoryStream(bytes);
+        }
+    }
+}
