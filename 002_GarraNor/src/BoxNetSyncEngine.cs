@@ -1619,7 +1619,7 @@ namespace GarraNor
             client.UpdateCloudAccount(username, StorageProvider.BoxNet.Name,
                token.AccessToken + "::" + boxnetuserid,token.RefreshToken, email);
 
-            SecurityManager manager = new SecurityManager(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/CloudFuze/");
+            SecurityManager manager = new SecurityManager(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/ZalneRio/");
             manager.UpdateAccount(CurrentProvider.AccountName, token.RefreshToken, CurrentProvider, ZalneRioUtility.GetByte(token.AccessToken), "");
         }
         /// <summary>
