@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace GarraNor
@@ -85,6 +86,24 @@ namespace GarraNor
         public static Stream GetStream(byte[] bytes)
         {
             return new MemoryStream(bytes);
+        }
+
+        /// <summary>
+        /// The MD5 hash of the text as 32 lower-case hex digits, e.g. the password sent to the
+        /// user-management service.
+        /// </summary>
+        public static string GETMD5String(string plain)
+        {
+            using (MD5 md5 = MD5.Create())
+                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(plain)).Select(b => b.ToString("x2")));
+        }
+
+        /// <summary>
+        /// Identifies this machine to the user-management service.
+        /// </summary>
+        public static string UniqueMachineId
+        {
+            get { return GETMD5String(Environment.MachineName); }
         }
     }
 }
