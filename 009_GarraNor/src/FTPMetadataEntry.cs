@@ -1,5 +1,4 @@
 using System;
-using ZalneRio.Entities;
 using System.Data.SqlClient;
 
 namespace GarraNor

@@ -81,7 +81,7 @@ namespace GarraNor
 
             // The temp folder is created up front. enumerateLFDirectory and ClearTempFolder list
             // it without checking that it exists.
-            ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "temp"),false);
+            ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "Temp"),false);
         }
 
         void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -241,14 +241,14 @@ namespace GarraNor
 
             // A local edit and a remote change to the same entry can both appear in one pass; this
             // loop keeps only one side. When the local copy's last-write time is at least as new
-            // as a remote entry's time, the remote update is dropped and the next remote entry is
-            // compared. Otherwise the local update is dropped and the inner loop stops. Entries
-            // are compared by time alone, not by RelativeName, so one local file can remove remote
-            // updates for unrelated files.
+            // as the remote entry's time, the remote update is dropped. Otherwise the local update
+            // is dropped and the inner loop stops.
             if (LFUpdateList != null && DBUpdateList != null)
                 for (int i=0; i<LFUpdateList.Count; i++)
                     for (int j = 0; j < DBUpdateList.Count; j++)
                     {
+                        if (string.Compare(LFUpdateList[i].RelativeName, DBUpdateList[j].RelativeName, true) != 0)
+                            continue;
                         if (LFUpdateList[i].Lmt >= DBUpdateList[j].Lmt)
                         {
                             DBUpdateList.Remove(DBUpdateList[j]);
@@ -404,7 +404,7 @@ namespace GarraNor
                 }
                 else
                 {
-                    srcPath = System.IO.Path.Combine(storagePath, "temp");
+                    srcPath = System.IO.Path.Combine(storagePath, "Temp");
                     download = true;
                 }
             }
@@ -610,12 +610,14 @@ namespace GarraNor
                 if (storage == null)
                     InitializeService();
 
-                // The key is split into a remote folder and a file name. The returned MemoryStream
-                // is created empty and nothing is written into it here.
+                // The file is downloaded into a folder of its own and read into the returned
+                // MemoryStream.
                 string filename = Path.GetFileName(key);
-                string remotepath = Path.GetDirectoryName(key).Replace('\\','/');
-                MemoryStream result = new MemoryStream();
-                storage.Download(remotepath, filename);
+                string tempFolder = Path.Combine(Path.Combine(storagePath, "TempMove"), Guid.NewGuid().ToString());
+                Directory.CreateDirectory(tempFolder);
+                storage.Download(tempFolder, key);
+                MemoryStream result = new MemoryStream(File.ReadAllBytes(Path.Combine(tempFolder, filename)));
+                Directory.Delete(tempFolder, true);
                 return result;
             }
             catch (Exception e)
@@ -686,7 +688,8 @@ namespace GarraNor
 
                         FTPMetadataEntry dbEntry = FTPMetadataStore.TryGetRowWithGuid(guid);
 
-                        FTPMetadataStore.RemoveGuid(dbEntry.RelativeName);
+                        if (dbEntry != null)
+                            FTPMetadataStore.RemoveGuid(dbEntry.RelativeName);
                     }
                     catch (IOException)
                     {
@@ -1314,9 +1317,8 @@ namespace GarraNor
                     try
                     {
                         bool flag;
-                        // A move is recorded as a success without any FTP call; only the store
-                        // flags are cleared.
-                        flag = true;
+                        // The server entry is renamed from its old path to the new one.
+                        flag = storage.Rename(temp.OriRelativeName, temp.RelativeName);
 
                         if (flag)
                         {
