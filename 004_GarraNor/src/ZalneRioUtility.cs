@@ -83,6 +83,16 @@ namespace GarraNor
             return Encoding.UTF8.GetBytes(s);
         }
 
+        /// <summary>
+        /// The rest of the stream's content.
+        /// </summary>
+        public static byte[] GetByte(Stream stream)
+        {
+            MemoryStream bytes = new MemoryStream();
+            CopyStream(stream, bytes);
+            return bytes.ToArray();
+        }
+
         public static Stream GetStream(byte[] bytes)
         {
             return new MemoryStream(bytes);

@@ -151,7 +151,7 @@ namespace GarraNor
         /* database modification */
 
 
-        public void InsertDropBoxEntry(string relativeName, long lmt, long length, bool isDir, bool isShared, string category, bool isChanged, bool onServer, string clientPath, string hash)
+        public void InsertDropBoxEntry(string relativeName, long lmt, long length, bool isDir, bool isShared, string category, bool isChanged, bool onServer, string clientPath, string hash = null)
         {
             SqlCeCommand insertCommand = new SqlCeCommand();
             insertCommand.CommandText = @"INSERT INTO docEntry (relativeName, lmt, length, isDir, isShared, category, isChanged, onServer, clientPath, isDeleted, isRenamed, isMoved, hash)
@@ -832,6 +832,22 @@ namespace GarraNor
             return null;
         }
 
+        public SyncFile GetSyncFile(string relativeName)
+        {
+            SqlCeCommand selectCommand = new SqlCeCommand();
+            selectCommand.CommandText = "SELECT * FROM docEntry WHERE isDir = @isDir AND relativeName = @relativeName";
+            selectCommand.Parameters.Add("@isDir", false);
+            selectCommand.Parameters.Add("@relativeName", relativeName);
+            selectCommand.Connection = this.localMetadataConnection;
+
+            var reader = selectCommand.ExecuteReader(CommandBehavior.Default);
+            if (reader.Read())
+            {
+                return new DropBoxSyncFile((long)reader["id"], new DateTime((long)reader["lmt"]), (string)reader["relativeName"], currentProvider, GetExtType((string)reader["relativeName"], ""), (long)reader["length"], (bool)reader["isShared"], ParseCategories((string)reader["category"]), (bool)reader["isChanged"], reader["guidFolder"] as string);
+            }
+            return null;
+        }
+
         public void SetOnServer(string relativeName, bool value)
         {
             SqlCeCommand sccommand = new SqlCeCommand();
@@ -947,9 +963,7 @@ namespace GarraNor
             // handle serach and once
             if (ignoreFolder)
             {
-                // Even with ignoreFolder, folderPath is "/" and the layer check below still
-                // applies, so only entries one level under the root are listed. Deeper rows only
-                // add to TotalStore.
+                // With ignoreFolder every row of the account is listed, at any depth.
                 selectCommand.CommandText = "SELECT * FROM docEntry WHERE isDeleted = @isDeleted";
             }
             else
@@ -973,12 +987,12 @@ namespace GarraNor
             var reader = selectCommand.ExecuteReader(CommandBehavior.Default);
             while (reader.Read())
             {
-                // At the root, every row deeper than the first level adds its length to TotalStore
-                // before being skipped, whatever its category. Below the root, only direct child
-                // files that pass the category filter are counted.
+                // At the root, unless ignoreFolder is set, every row deeper than the first level
+                // adds its length to TotalStore before being skipped, whatever its category. Below
+                // the root, only direct child files that pass the category filter are counted.
                 if (folderPath == "/")
                 {
-                    if (ZalneRioUtility.CountChar((string)reader["relativeName"], '/') != 1)
+                    if (ZalneRioUtility.CountChar((string)reader["relativeName"], '/') != 1 && !ignoreFolder)
                     {
                         TotalStore += (long)reader["length"];
                         continue;

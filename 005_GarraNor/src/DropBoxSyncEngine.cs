@@ -5,7 +5,6 @@ using System.Text;
 using System.IO;
 using AppLimit.CloudComputing.SharpBox;
 using AppLimit.CloudComputing.SharpBox.StorageProvider.DropBox;
-using AppLimit.CloudComputing.SharpBox.Common.Net.Web.HTTP;
 using AppLimit.CloudComputing.SharpBox.DropBox;
 using System.IO.Compression;
 using System.IO.IsolatedStorage;
@@ -126,7 +125,7 @@ namespace GarraNor
             executeChangesBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(executeChangesBgWorker_RunWorkerCompleted);
             executeChangesBgWorker.ProgressChanged += new ProgressChangedEventHandler(executeChangesBgWorker_ProgressChanged);
             executeChangesBgWorker.WorkerReportsProgress = true;
-            ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "temp"), false);
+            ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "Temp"), false);
         }
 
         /// <summary>
@@ -394,17 +393,19 @@ namespace GarraNor
             if (localFilesBgEnumerator != null)
                 localFilesBgEnumerator.Dispose();
 
-            // Resolves conflicts between local and server updates before anything is applied. When
-            // a local entry's Lmt is at least a server entry's Lmt, the server entry is dropped
-            // and j steps back to re-read the shifted slot. Otherwise the local entry is dropped,
-            // i steps back and the inner scan restarts for the next local entry. The result is
-            // that at most one side keeps each contested change.
+            // Resolves conflicts between local and server updates of the same entry before anything
+            // is applied. When the local entry's Lmt is at least the server entry's Lmt, the server
+            // entry is dropped and j steps back to re-read the shifted slot. Otherwise the local
+            // entry is dropped, i steps back and the inner scan restarts for the next local entry.
+            // The result is that at most one side keeps each contested change.
             if (LFUpdateList != null && DBUpdateList != null)
             {
                 for (int i = 0; i < LFUpdateList.Count; i++)
                 {
                     for (int j = 0; j < DBUpdateList.Count; j++)
                     {
+                        if (string.Compare(LFUpdateList[i].RelativeName, DBUpdateList[j].RelativeName, true) != 0)
+                            continue;
                         if (LFUpdateList[i].Lmt >= DBUpdateList[j].Lmt)
                         {
                             DBUpdateList.Remove(DBUpdateList[j]);
@@ -528,6 +529,7 @@ namespace GarraNor
                 {
                     syncFiles = new List<SyncFile>();
                     syncFolders = new List<SyncFolder>();
+                    return;
                 }
             }
 
@@ -575,7 +577,7 @@ namespace GarraNor
                 }
                 else
                 {
-                    tempPath = Path.Combine(storagePath, "temp");
+                    tempPath = Path.Combine(storagePath, "Temp");
                     needToDownloadFromServer = true;
                 }
             }
@@ -759,7 +761,7 @@ namespace GarraNor
 
         public override SyncFile GetSyncFile(string key)
         {
-            throw new NotImplementedException();
+            return DropBoxMetadataStore.GetSyncFile(key);
         }
 
         public override Stream GetServerStream(string key)
@@ -770,6 +772,7 @@ namespace GarraNor
                 ICloudDirectoryEntry parentFolder = storage.GetFolder(Path.GetDirectoryName(key).Replace('\\', '/'));
                 MemoryStream result = new MemoryStream();
                 storage.DownloadFile(fileName, parentFolder, result);
+                result.Position = 0;
                 return result;
             }
             catch (Exception ex)
