@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using JalviTor.CloudFuze.GarraNor;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using JalviTor.CloudFuze.Framework;
 using System.Threading;
 using System.Threading.Tasks;
 using BoxApi.V2;
@@ -13,7 +11,6 @@ using BoxApi.V2.Model;
 using BoxApi.V2.Model.Enum;
 using System.ComponentModel;
 using System.Diagnostics;
-using PlusCloudManager;
 using Newtonsoft.Json;
 using System.ServiceModel.Security;
 using Newtonsoft.Json.Linq;
@@ -114,7 +111,7 @@ namespace GarraNor
 
             // This creates the folder that enumerateLFDirectory and OpenFile expect before any
             // sync pass runs.
-            ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "temp"), false);
+            ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "Temp"), false);
 
         }
         #endregion
@@ -254,8 +251,7 @@ namespace GarraNor
 
             }//end for
             #region temp update
-            // The Temp folder must exist or GetDirectories throws. The constructor creates "temp",
-            // and Windows paths ignore case.
+            // The Temp folder must exist or GetDirectories throws; the constructor creates it.
             dirs = Directory.GetDirectories(Path.Combine(storagePath, "Temp"));
             foreach (string dir in dirs)
             {
@@ -390,12 +386,10 @@ namespace GarraNor
                 if (detailInfo.SharedLink != null)
                     shared = true;
 
-                if (shared)
-                    parentIsShared = true;
                 //note: Heiarchy detail folder is used here
                 boxNetEnumeratedResultList.Add(new BoxNetMetadataEntry(detailInfo.Name, detailInfo.ContentModifiedAt.Value.Ticks,
                     (long)detailInfo.Size, false, detailInfo.Id.ToString(), folder.Id.ToString(),
-                    parentIsShared));
+                    shared || parentIsShared));
             }
             
         }
@@ -713,7 +707,7 @@ namespace GarraNor
                     localAbsolutePath = CombineLocalFilePath(Path.Combine(storagePath, guid), item.Name);
                     try
                     {
-                        info = downloadBoxNetFile(item.Id, localAbsolutePath, new DateTime(item.Lmt));
+                        info = downloadBoxNetFile(item.Id, localAbsolutePath.Substring(storagePath.Length), new DateTime(item.Lmt));
                         if (info != null)
                         {
                             //note: update the serverstream =flag value, and name
@@ -1119,8 +1113,7 @@ namespace GarraNor
                     }
                     else
                     {
-                        // Windows paths ignore case, so "temp" and "Temp" are the same folder.
-                        filePath = Path.Combine(storagePath, "temp");
+                        filePath = Path.Combine(storagePath, "Temp");
                         downFlag = true;
                     }
                 }
@@ -1516,7 +1509,7 @@ namespace GarraNor
             }
             foreach (var syncFolder in syncFolders)
             {
-                RemoveIndividualCategory(syncFolder.FolderPath, categoryId, true);
+                RemoveIndividualCategory((syncFolder as BoxNetSyncFolder).Id, categoryId, true);
             }
 
         }
@@ -1740,7 +1733,7 @@ namespace GarraNor
                 WebClient client = new WebClient();
                 // The whole download is held in memory before it is written. Any exception returns
                 // null, which updateToLF records as a failed desktop update.
-                byte[] buffer = client.DownloadData(string.Format("https://www.box.net/api/1.0/download/{0}/{1}", token, id));
+                byte[] buffer = client.DownloadData(string.Format("{0}/api/1.0/download/{1}/{2}", System.Configuration.ConfigurationManager.AppSettings["BoxDownloadAddress"], token, id));
                 using (var ms = new MemoryStream(buffer))
                 {
                     using (var stream = System.IO.File.Create(localAbsolutePath))
@@ -1811,7 +1804,7 @@ namespace GarraNor
 
             #region .net method
             string sharedLink=string.Empty;
-            HttpWebRequest getRequest = HttpWebRequest.Create("https://api.box.com/2.0/files/" + id) as HttpWebRequest;
+            HttpWebRequest getRequest = HttpWebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["BoxApiAddress"] + "/2.0/files/" + id) as HttpWebRequest;
             getRequest.Headers.Add("Authorization: Bearer " + token);
             //"shared_link":{"access":"open"
             string parameters = "{\"shared_link\":{\"access\":\""+accestype+"\"}}";
@@ -1915,8 +1908,6 @@ namespace GarraNor
                 },
                 error =>
                 {
-                    callback(false);
-
 					bool parentExist = BoxNetMetadataStore.ParentExist(id);
 					if (parentExist)
 					{
@@ -1925,7 +1916,10 @@ namespace GarraNor
 						{
 							var result = manager.GetFolder(id);
 							if (result != null)
+							{
+								callback(false);
 								return;//The folder is still existed in the server, skip it
+							}
 							else
 							{
 								try
@@ -1960,10 +1954,10 @@ namespace GarraNor
                     callback(true);
                 }, error =>
                 {
-                    callback(false);
 					bool parentExist = BoxNetMetadataStore.ParentExist(id);
 					if (parentExist)
 					{
+						callback(false);
 						//If no return, refresh to see again
 						if (isDir)
 						{
