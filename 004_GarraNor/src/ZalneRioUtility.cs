@@ -99,6 +99,25 @@ namespace GarraNor
         }
 
         /// <summary>
+        /// The MIME type of a file, by its extension, as the document services take it.
+        /// </summary>
+        public static string GetMimeType(string fileName)
+        {
+            return System.Web.MimeMapping.GetMimeMapping(fileName);
+        }
+
+        /// <summary>
+        /// The path itself when nothing is there yet, else the first free "name (n).ext" beside it.
+        /// </summary>
+        public static string GetUniqueFileName(string path)
+        {
+            string unique = path;
+            for (int n = 1; File.Exists(unique); n++)
+                unique = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + " (" + n + ")" + Path.GetExtension(path));
+            return unique;
+        }
+
+        /// <summary>
         /// The MD5 hash of the text as 32 lower-case hex digits, e.g. the password sent to the
         /// user-management service.
         /// </summary>

@@ -4,8 +4,8 @@ namespace GarraNor
     using System.Linq;
 
     /// <summary>
-    /// The base constructor receives null as its third argument, so the Google ids below are what
-    /// tie this folder to its remote entry.
+    /// The base constructor receives the folder's name as its path, so the Google ids below are
+    /// what tie this folder to its remote entry.
     /// </summary>
     public class GoogleDocsSyncFolder : SyncFolder
     {
@@ -48,7 +48,7 @@ namespace GarraNor
         /// <param name="isNewFolder">Indicates whether the folder is new.</param>
         public GoogleDocsSyncFolder(string resourceId, string parentId, string folderName, StorageProvider provider, long lmt, bool isShared,
             List<string> categories, bool isNewFolder)
-            : base(folderName, provider, null, lmt, isShared, categories, isNewFolder)
+            : base(folderName, provider, false, lmt, isShared, categories, isNewFolder)
         {
             ResourceId = resourceId;
             ParentId = parentId;

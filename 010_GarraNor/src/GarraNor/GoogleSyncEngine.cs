@@ -29,6 +29,7 @@ namespace GarraNor
     {
        
         #region private field
+        private static readonly string docsAddress = System.Configuration.ConfigurationManager.AppSettings["GoogleDocsAddress"];
         private string accessToken;
         private string refreshToken;
         private DateTime tokenExpiry;
@@ -156,7 +157,7 @@ namespace GarraNor
             executeChangesBgWorker.ProgressChanged += new ProgressChangedEventHandler(executeChangesBgWorker_ProgressChanged);
             executeChangesBgWorker.WorkerReportsProgress = true;
             // The temp and TempMove folders are created here and are skipped when scanning.
-            ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "temp"), false);
+            ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "Temp"), false);
             ZalneRioUtility.CreateLocalFolder(Path.Combine(storagePath, "TempMove"), false);
 
         }
@@ -605,7 +606,7 @@ namespace GarraNor
                         // X-Upload headers opens an upload session. The session URL comes back in
                         // the Location header, and the file bytes are then streamed to that URL.
                         var link = new AtomLink("application/atom+xml", ResumableUploader.EditMediaRelation);
-                        link.HRef = "https://docs.google.com/feeds/upload/create-session/default/private/full/" + HttpUtility.UrlEncode(lfChange.ResourceId);
+                        link.HRef = docsAddress + "/feeds/upload/create-session/default/private/full/" + HttpUtility.UrlEncode(lfChange.ResourceId);
 
                         var uri = ResumableUploader.GetResumableEditUri(new AtomLinkCollection { link });
 
@@ -624,6 +625,7 @@ namespace GarraNor
 
                         var response = (request.GetResponse() as HttpWebResponse);
                         Uri sessionUri = new Uri(response.Headers.Get("Location"));
+                        response.Close();
 
                          DateTime lastEndTime =  DateTime.Now;
                         if (sessionUri != null)
@@ -947,6 +949,7 @@ namespace GarraNor
             {
                 syncFiles = new List<SyncFile>();
                 syncFolders = new List<SyncFolder>();
+                return;
             }
             // The folder is passed as a Google Docs folder, so it must be one when it is not null.
             GoogleDocsMetadataStore.SearchFileAndFolderEntry(keyword, (GoogleDocsSyncFolder)folder, out syncFiles, out syncFolders);//this method does not take provider into account
@@ -993,7 +996,7 @@ namespace GarraNor
                 }
                 else
                 {
-                    absolutePath = Path.Combine(storagePath, "temp");
+                    absolutePath = Path.Combine(storagePath, "Temp");
                     copyOut = true;
                 }
             }
@@ -1232,7 +1235,7 @@ namespace GarraNor
                 Authenticator authenticator = new OAuth2Authenticator("ZalneRio", parameters);
                 var uploader = new ResumableUploader(4);
                 var createMediaLink = new AtomLink("application/atom+xml", ResumableUploader.CreateMediaRelation);
-                createMediaLink.HRef = "https://docs.google.com/feeds/upload/create-session/default/private/full";
+                createMediaLink.HRef = docsAddress + "/feeds/upload/create-session/default/private/full";
                 var resumableCreateUri = ResumableUploader.GetResumableCreateUri(new AtomLinkCollection { createMediaLink });
 
                 HttpWebRequest uploadResumeRequest;
@@ -1278,6 +1281,7 @@ namespace GarraNor
 
                 var request2 = uploadResumeRequest.GetResponse() as HttpWebResponse;
                 var uploadUrl = new Uri(request2.Headers.Get("Location"));
+                request2.Close();
 
                 if (uploadUrl != null)
                 {
@@ -1456,13 +1460,13 @@ namespace GarraNor
             foreach (SyncFile syncFile in syncFiles)
             {
 
-                // Files are matched by resource id. Folders are passed by their FolderPath.
+                // Files and folders are matched by resource id.
                 RemoveIndividualCategory((syncFile as GoogleDocsSyncFile).ResourceId, categoryId, false);
 
             }
             foreach (SyncFolder syncFolder in syncFolders)
             {
-                RemoveIndividualCategory(syncFolder.FolderPath, categoryId, true);
+                RemoveIndividualCategory((syncFolder as GoogleDocsSyncFolder).ResourceId, categoryId, true);
             }
         }
         /// <summary>
@@ -1590,12 +1594,16 @@ namespace GarraNor
         public override void UpdateCredential(string password)
         {
 
-            this.password = password;
+            this.refreshToken = password;
         }
 
         public override void CloseMetadataConnection()
         {
             GoogleDocsMetadataStore.CloseStoreConnection();
+        }
+
+        public override void StopSync()
+        {
         }
 
         protected override void enumerateLFDirectory()
@@ -1923,7 +1931,7 @@ namespace GarraNor
 
 
             HttpWebRequest request = WebRequest.Create
-                (new Uri("https://docs.google.com/feeds/default/private/full/" + destParentId + "/contents")) as HttpWebRequest;
+                (new Uri(docsAddress + "/feeds/default/private/full/" + destParentId + "/contents")) as HttpWebRequest;
 
             request.ContentLength = xmlBytes.Length;
             request.Method = "POST";
@@ -1952,7 +1960,7 @@ namespace GarraNor
             ImportFormat = new List<GoogleDocsFormat>();
             ExportFormat = new List<GoogleDocsFormat>();
 
-            var feedUri = "https://docs.google.com/feeds/metadata/default";
+            var feedUri = docsAddress + "/feeds/metadata/default";
             var feed = docRequest.Service.Get(feedUri);
 
 
@@ -2353,12 +2361,12 @@ namespace GarraNor
             Document doc = docRequest.Retrieve<Document>(new Uri(DocumentsListQuery.documentsBaseUri + "/" + resourceId));
 
             // A single download goes into temp, named after the server title.
-            string downloadPath = Path.Combine(Path.Combine(storagePath, "temp"), ZalneRioUtility.RemoveIllegalChar(doc.Title));
+            string downloadPath = Path.Combine(Path.Combine(storagePath, "Temp"), ZalneRioUtility.RemoveIllegalChar(doc.Title));
             if (!Path.HasExtension(downloadPath))
             {
                 downloadPath = downloadPath + "." + getExportFormat(doc);
             }
-            Directory.CreateDirectory(Path.Combine(storagePath, "temp"));
+            Directory.CreateDirectory(Path.Combine(storagePath, "Temp"));
             return DownloadFile(resourceId, downloadPath);
         }
         public string DownloadFile(string resourceId, string absolutePath)
