@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using EngineRegistrationInfo;
 using UserManagementAPI;
 using System.Data;
 using System.Windows.Input;
@@ -22,7 +21,6 @@ using AutoUpdaterDotNET;
 using System.ComponentModel.Design;
 using GarraNor.SingleSignOn;
 using GarraNor.Properties;
-using GarraNor.SharedClasses;
 using System.Configuration;
 
 

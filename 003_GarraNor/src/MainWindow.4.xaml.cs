@@ -11,14 +11,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using BoxNetSyncEngine;
-using DropBoxSyncEngine;
-using GoogleSyncEngine;
-using CloudStorage;
 using Microsoft.Win32;
-using BaseSyncEngine;
 using System.Windows.Threading;
-using FTPSyncEngine;
 using UserManagementAPI;
 using System.ServiceModel;
 using Delay;
@@ -59,7 +53,7 @@ namespace GarraNor
             }
         }
 
-        private void getAllProvidersFoldersList(SyncFolder selectedFolder, BaseSyncEngine.BaseSyncEngine folderEngine)
+        private void getAllProvidersFoldersList(SyncFolder selectedFolder, BaseSyncEngine folderEngine)
         {
             if (folderEngine == null)
                 foreach (var engine in engineList)
@@ -115,7 +109,7 @@ namespace GarraNor
         private void windowDeleteFile(SyncFile deleteFile)
         {
 
-            BaseSyncEngine.BaseSyncEngine getengine = getEngine(deleteFile.Provider.AccountName, deleteFile.Provider.Name);
+            BaseSyncEngine getengine = getEngine(deleteFile.Provider.AccountName, deleteFile.Provider.Name);
             getengine.ClientDeleteFileAndFolder(deleteFile);
         }
         private void openFiles(List<SyncFile> filesToOpen, bool openWith)
@@ -444,7 +438,7 @@ namespace GarraNor
             {
                 int color_index = 0;
                 int totalProviders = engineList.Count;
-                ProviderInformation = new System.Collections.ObjectModel.ObservableCollection<BaseSyncEngine.BaseSyncEngine>();
+                ProviderInformation = new System.Collections.ObjectModel.ObservableCollection<BaseSyncEngine>();
 
                 // Pixels per MB of the bar, from the window width less 180 over the total size.
                 // For example, width 1180 gives 1000 px; with 2000 MB in total that is 0.5 px per
@@ -515,8 +509,8 @@ namespace GarraNor
             {
                 this.Dispatcher.BeginInvoke((Action) (() =>
                                          {
-                                             ProviderInformation = new System.Collections.ObjectModel.ObservableCollection<BaseSyncEngine.BaseSyncEngine>();
-                                             BaseSyncEngine.BaseSyncEngine engine =
+                                             ProviderInformation = new System.Collections.ObjectModel.ObservableCollection<BaseSyncEngine>();
+                                             BaseSyncEngine engine =
                                                  engineList.SingleOrDefault(
                                                      each => string.Compare(each.CurrentProvider.UniqueName, Provider.UniqueName) == 0);
                                              if (engine != null)
@@ -576,11 +570,11 @@ namespace GarraNor
             string parentPath = null;
             // The root parent for inserted items depends on the engine type: "" for Google, "0"
             // for Box and "/" for Dropbox. Any other engine, FTP included, gets null.
-            if (engine is GoogleSyncEngine.GoogleSyncEngine)
+            if (engine is GoogleSyncEngine)
                 parentPath = "";
-            else if (engine is BoxNetSyncEngine.BoxNetSyncEngine)
+            else if (engine is BoxNetSyncEngine)
                 parentPath = "0";
-            else if (engine is DropBoxSyncEngine.DropBoxSyncEngine)
+            else if (engine is DropBoxSyncEngine)
                 parentPath = "/";
 
             foreach (var each in fileAndFolderList)
@@ -626,7 +620,7 @@ namespace GarraNor
         {
             foreach (var syncFile in fileList)
             {
-                BaseSyncEngine.BaseSyncEngine engine = getEngine(syncFile.Provider.AccountName, syncFile.Provider.Name);
+                BaseSyncEngine engine = getEngine(syncFile.Provider.AccountName, syncFile.Provider.Name);
                 engine.SynchronizeFile(syncFile);
             }
         }
@@ -635,7 +629,7 @@ namespace GarraNor
         {
             foreach (var syncFile in fileList)
             {
-                BaseSyncEngine.BaseSyncEngine engine = getEngine(syncFile.Provider.AccountName, syncFile.Provider.Name);
+                BaseSyncEngine engine = getEngine(syncFile.Provider.AccountName, syncFile.Provider.Name);
                 engine.UnSynchronizeFile(syncFile);
             }
         }
@@ -647,7 +641,7 @@ namespace GarraNor
         /// Returns null when no engine has that account and name. Callers that dereference the
         /// result need the provider to still be registered.
         /// </summary>
-        private BaseSyncEngine.BaseSyncEngine getEngine(string accountName, string name)
+        private BaseSyncEngine getEngine(string accountName, string name)
         {
             foreach (var each in engineList)
             {
@@ -787,7 +781,7 @@ namespace GarraNor
         {
             // The first-run flag is cleared when the device is already known or its registration
             // succeeds. A failed registration leaves the flag as it was.
-            SyncOutput retValue = AdminProxy.IsItRegisterdDevice(ZalneRioUtility.UniqueMachineId);
+            ResultInfo retValue = AdminProxy.IsItRegisterdDevice(ZalneRioUtility.UniqueMachineId);
             if (!retValue.IsSucess)
             {
                 retValue = AdminProxy.RegisterDevice(ZalneRioUtility.UniqueMachineId);

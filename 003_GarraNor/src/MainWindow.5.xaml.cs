@@ -9,12 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 
 using System.Security.Policy;
-using BoxNetSyncEngine;
-using SugarSyncEngine;
-using GoogleSyncEngine;
-using DropBoxSyncEngine;
-using FTPSyncEngine;
-using BaseSyncEngine;
 
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
@@ -34,7 +28,6 @@ using System.IO.Compression;
 using System.Windows.Documents;
 using Google.GData.Client;
 using Google.GData.Documents;
-using ZalneRioGoogleTranscode;
 
 
 

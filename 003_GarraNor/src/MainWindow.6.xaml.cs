@@ -7,16 +7,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using AppLimit.CloudComputing.SharpBox;
-using ZalneRio.Serialization;
-using ZalneRioWin;
-using FTPSyncEngine;
-using FTPSyncEngine.MetadataStore;
 using Google.GData.Client;
 using Google.GData.Documents;
 using Google.GData.Extensions;
-using TaskDialogInterop;
 using Microsoft.Win32;
-using BoxNetSyncEngine.MetadataStore;
 
 namespace GarraNor
 {
@@ -68,7 +62,7 @@ namespace GarraNor
 			}
 			else if (createdFolder is FTPSyncFolder)
 			{
-				FTPSyncEngine.FTPSyncEngine engine = getEngine(createdFolder.Provider.AccountName, createdFolder.Provider.Name) as FTPSyncEngine.FTPSyncEngine;
+				FTPSyncEngine engine = getEngine(createdFolder.Provider.AccountName, createdFolder.Provider.Name) as FTPSyncEngine;
 				FTPSyncFolder newlyCreatedFolder = createdFolder as FTPSyncFolder;
 				existName = (engine.FTPMetadataStore.FileOrFolderExist(folderName, newlyCreatedFolder.FolderPath));
 				if (existName != null)

@@ -1,14 +1,22 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 
 namespace GarraNor
 {
     /// <summary>
     /// One remote file as the metadata stores describe it. FilePath is "/dir/name" for DropBox and
-    /// FTP and "Parent\name" for Box and Google.
+    /// FTP and "Parent\name" for Box and Google. The window binds to it, and an inline rename
+    /// shows its validation message through Error.
     /// </summary>
-    public class SyncFile
+    public class SyncFile : INotifyPropertyChanged
     {
+        private bool fileIsChecked;
+        private bool isOpening;
+        private string error;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
         public SyncFile(DateTime lmt, string filePath, StorageProvider provider, string type, long length, bool isShared, List<string> categories, bool isChanged, string guidFolder)
         {
             LastModifiedDateTime = lmt;
@@ -54,6 +62,85 @@ namespace GarraNor
         public string ParentFolderPath
         {
             get { return SyncPath.Parent(FilePath); }
+        }
+
+        /// <summary>
+        /// Whether the file has a synchronized local copy.
+        /// </summary>
+        public bool IsSync
+        {
+            get { return GuidManager.IsSyncGuid(GuidFolder); }
+        }
+
+        public bool IsOpening
+        {
+            get { return isOpening; }
+            set { isOpening = value; Changed("IsOpening"); }
+        }
+
+        public bool IsRenameFile { get; set; }
+
+        public bool FileIsChecked
+        {
+            get { return fileIsChecked; }
+            set { fileIsChecked = value; Changed("FileIsChecked"); }
+        }
+
+        public string Error
+        {
+            get { return error; }
+        }
+
+        public void SetError(string message)
+        {
+            error = message;
+            Changed("Error");
+        }
+
+        public void ClearErrors()
+        {
+            SetError(null);
+        }
+
+        /// <summary>
+        /// False, with the message set, for an extension Windows would not allow in a name.
+        /// </summary>
+        public bool Extenstion(string extension)
+        {
+            if (ZalneRioUtility.ContainInvalidChar(extension))
+            {
+                SetError("The extension cannot contain \\ / : * ? \" < > |.");
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// False, with the message set, for an empty name or one Windows would not allow.
+        /// </summary>
+        public bool FileValidation(string name)
+        {
+            if (string.IsNullOrEmpty(name.Trim()))
+                SetError("Please enter file name.");
+            else if (ZalneRioUtility.ContainInvalidChar(name))
+                SetError("A file name cannot contain \\ / : * ? \" < > |.");
+            else
+            {
+                ClearErrors();
+                return true;
+            }
+            return false;
+        }
+
+        public void AlreadyFileExisted()
+        {
+            SetError("There is already a file with this name.");
+        }
+
+        private void Changed(string property)
+        {
+            if (PropertyChanged != null)
+                PropertyChanged(this, new PropertyChangedEventArgs(property));
         }
     }
 

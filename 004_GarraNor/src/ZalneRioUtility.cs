@@ -98,6 +98,116 @@ namespace GarraNor
             return new MemoryStream(bytes);
         }
 
+        public static string GetStringFromBytes(byte[] bytes)
+        {
+            return Encoding.UTF8.GetString(bytes);
+        }
+
+        /// <summary>
+        /// The text (an FTP password kept on the sign-on service) encrypted for every device of the
+        /// user to read back with Decrypt.
+        /// </summary>
+        public static string Encrypt(string plain)
+        {
+            using (Aes aes = AccountCipher())
+            using (ICryptoTransform encryptor = aes.CreateEncryptor())
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(plain);
+                return Convert.ToBase64String(encryptor.TransformFinalBlock(bytes, 0, bytes.Length));
+            }
+        }
+
+        public static string Decrypt(string encrypted)
+        {
+            using (Aes aes = AccountCipher())
+            using (ICryptoTransform decryptor = aes.CreateDecryptor())
+            {
+                byte[] bytes = Convert.FromBase64String(encrypted);
+                return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(bytes, 0, bytes.Length));
+            }
+        }
+
+        private static Aes AccountCipher()
+        {
+            Aes aes = Aes.Create();
+            using (Rfc2898DeriveBytes key = new Rfc2898DeriveBytes("ZalneRio cloud accounts", Encoding.UTF8.GetBytes("ZalneRio"), 1000))
+            {
+                aes.Key = key.GetBytes(32);
+                aes.IV = key.GetBytes(16);
+            }
+            return aes;
+        }
+
+        public static bool IsInteger(string s)
+        {
+            int value;
+            return int.TryParse(s, out value);
+        }
+
+        public static bool IsDirectory(string path)
+        {
+            return Directory.Exists(path);
+        }
+
+        /// <summary>
+        /// Whether the name holds a character Windows does not allow in a file name.
+        /// </summary>
+        public static bool ContainInvalidChar(string name)
+        {
+            return name.IndexOfAny(IllegalFileNameChars) >= 0;
+        }
+
+        /// <summary>
+        /// Whether Windows would refuse the name for a folder: a trailing dot or space, or a
+        /// device name such as CON or LPT1.
+        /// </summary>
+        public static bool FolderContainsAnyInvalidCharacter(string name)
+        {
+            string device = Path.GetFileNameWithoutExtension(name).ToUpperInvariant();
+            return name.EndsWith(".") || name.EndsWith(" ")
+                || new[] { "CON", "PRN", "AUX", "NUL", "COM1", "COM2", "COM3", "COM4", "LPT1", "LPT2", "LPT3" }.Contains(device);
+        }
+
+        /// <summary>
+        /// The path itself when no folder is there yet, else the first free "name (n)" beside it.
+        /// </summary>
+        public static string GetUniqueFolderPath(string path)
+        {
+            string unique = path;
+            for (int n = 1; Directory.Exists(unique); n++)
+                unique = path + " (" + n + ")";
+            return unique;
+        }
+
+        /// <summary>
+        /// Adds the Explorer command that sends files and folders to this account:
+        /// "ZalneRio.exe &lt;provider&gt; &lt;account&gt; &lt;paths&gt;", the form MainWindow.ParseArguments reads.
+        /// </summary>
+        public static void RegisterAccount(StorageProvider provider)
+        {
+            string program = System.Reflection.Assembly.GetEntryAssembly().Location;
+            foreach (string kind in new[] { "*", "Directory" })
+            {
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ExplorerCommandKey(kind, provider)))
+                {
+                    key.SetValue("", "Send to " + provider.DisplayName + " (" + provider.AccountName + ")");
+                    using (Microsoft.Win32.RegistryKey command = key.CreateSubKey("command"))
+                        command.SetValue("", "\"" + program + "\" " + provider.Name + " " + provider.AccountName + " %1?");
+                }
+            }
+        }
+
+        public static void UnRegisterAccount(StorageProvider provider)
+        {
+            foreach (string kind in new[] { "*", "Directory" })
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(ExplorerCommandKey(kind, provider), false);
+        }
+
+        private static string ExplorerCommandKey(string kind, StorageProvider provider)
+        {
+            return @"Software\Classes\" + kind + @"\shell\ZalneRio." + provider.Name + "." + provider.AccountName;
+        }
+
         /// <summary>
         /// The MIME type of a file, by its extension, as the document services take it.
         /// </summary>

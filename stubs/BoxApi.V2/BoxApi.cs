@@ -406,6 +406,12 @@ namespace BoxApi.V2
                     using (Stream content = System.IO.File.OpenRead(BoxStore.LocalPathOf(id)))
                         content.CopyTo(context.Response.OutputStream);
                 }
+                else if (context.Request.HttpMethod == "GET" && parts.Length == 2 && parts[1] == "authorize")
+                {
+                    byte[] page = Encoding.UTF8.GetBytes("<html><body>Access allowed. Your code: " + Guid.NewGuid().ToString("N") + "</body></html>");
+                    context.Response.ContentType = "text/html";
+                    context.Response.OutputStream.Write(page, 0, page.Length);
+                }
                 else if (context.Request.HttpMethod == "PUT" && parts.Length == 3 && parts[1] == "files")
                 {
                     string link = BoxStore.Share(id, ConfigurationManager.AppSettings["BoxApiAddress"]);
@@ -503,6 +509,20 @@ namespace BoxApi.V2.Authentication.OAuth2
     {
         public TokenProvider(string clientId, string clientSecret, IWebProxy proxy, BoxManagerOptions options)
         {
+        }
+
+        /// <summary>
+        /// The page where the user allows the program to use the account; it shows the code
+        /// GetAccessToken takes.
+        /// </summary>
+        public static string GetAuthorizationUrl(string clientId)
+        {
+            return ConfigurationManager.AppSettings["BoxApiAddress"].TrimEnd('/') + "/oauth2/authorize?response_type=code&client_id=" + Uri.EscapeDataString(clientId);
+        }
+
+        public OAuthToken GetAccessToken(string code)
+        {
+            return RefreshAccessToken(code);
         }
 
         public OAuthToken RefreshAccessToken(string refreshToken)

@@ -509,6 +509,14 @@ namespace GarraNor
                 SugarSyncMetadataStore.MarkDeleteSugarSyncEntry(((SugarSyncFile)obj).Id);
         }
 
+        /// <summary>
+        /// Whether the id is the account's top level, which holds only the sync folders.
+        /// </summary>
+        public bool IsWorkSpacEntry(string id)
+        {
+            return id == "0";
+        }
+
         public override void UpdateCredential(string password)
         {
             this.password = password;

@@ -117,5 +117,383 @@ namespace GarraNor.Properties {
                 return ResourceManager.GetString("unableToDelete", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The account was added..
+        /// </summary>
+        public static string accountAddedSuccessfully {
+            get {
+                return ResourceManager.GetString("accountAddedSuccessfully", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to This account is already added..
+        /// </summary>
+        public static string AccountAlreadyPresented {
+            get {
+                return ResourceManager.GetString("AccountAlreadyPresented", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The account was updated..
+        /// </summary>
+        public static string accountUpdatedSuccessfully {
+            get {
+                return ResourceManager.GetString("accountUpdatedSuccessfully", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A category name cannot be blank..
+        /// </summary>
+        public static string CategoryCannotBlank {
+            get {
+                return ResourceManager.GetString("CategoryCannotBlank", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A category name cannot contain \ / : * ? " &lt; &gt; |..
+        /// </summary>
+        public static string CategoryIllegarCharacter {
+            get {
+                return ResourceManager.GetString("CategoryIllegarCharacter", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to If you change a file name extension, the file might become unusable. Change it?.
+        /// </summary>
+        public static string changeFileExtension {
+            get {
+                return ResourceManager.GetString("changeFileExtension", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Are you sure you want to delete this file?.
+        /// </summary>
+        public static string confirmDelete {
+            get {
+                return ResourceManager.GetString("confirmDelete", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Are you sure you want to delete these {0} files?.
+        /// </summary>
+        public static string confirmDeleteN {
+            get {
+                return ResourceManager.GetString("confirmDeleteN", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Continue.
+        /// </summary>
+        public static string cont {
+            get {
+                return ResourceManager.GetString("cont", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Delete.
+        /// </summary>
+        public static string delete {
+            get {
+                return ResourceManager.GetString("delete", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Delete file.
+        /// </summary>
+        public static string deleteFile {
+            get {
+                return ResourceManager.GetString("deleteFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Delete folder.
+        /// </summary>
+        public static string deleteFolder {
+            get {
+                return ResourceManager.GetString("deleteFolder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The FTP user name and server cannot be left empty..
+        /// </summary>
+        public static string FTPusernameCannotLeftEmpty {
+            get {
+                return ResourceManager.GetString("FTPusernameCannotLeftEmpty", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to http://app.example/help.
+        /// </summary>
+        public static string helpUrl {
+            get {
+                return ResourceManager.GetString("helpUrl", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Enter the account's user name and password..
+        /// </summary>
+        public static string instruction {
+            get {
+                return ResourceManager.GetString("instruction", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Files can only be moved within the same account..
+        /// </summary>
+        public static string moveFileNotSupported {
+            get {
+                return ResourceManager.GetString("moveFileNotSupported", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Folders can only be moved within the same account..
+        /// </summary>
+        public static string moveFolderNotSupported {
+            get {
+                return ResourceManager.GetString("moveFolderNotSupported", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select an account first..
+        /// </summary>
+        public static string noProviderSelected {
+            get {
+                return ResourceManager.GetString("noProviderSelected", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Open.
+        /// </summary>
+        public static string open {
+            get {
+                return ResourceManager.GetString("open", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Open with.
+        /// </summary>
+        public static string openWith {
+            get {
+                return ResourceManager.GetString("openWith", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Password.
+        /// </summary>
+        public static string password {
+            get {
+                return ResourceManager.GetString("password", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The password cannot be left empty..
+        /// </summary>
+        public static string passwordCannotLeftEmpty {
+            get {
+                return ResourceManager.GetString("passwordCannotLeftEmpty", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please wait....
+        /// </summary>
+        public static string pleaseWait {
+            get {
+                return ResourceManager.GetString("pleaseWait", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Remove this account from ZalneRio?.
+        /// </summary>
+        public static string removeAccountConfirmation1 {
+            get {
+                return ResourceManager.GetString("removeAccountConfirmation1", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Remove category.
+        /// </summary>
+        public static string removeCategory {
+            get {
+                return ResourceManager.GetString("removeCategory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Rename.
+        /// </summary>
+        public static string rename {
+            get {
+                return ResourceManager.GetString("rename", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Search in all accounts.
+        /// </summary>
+        public static string searchInAllAccounts {
+            get {
+                return ResourceManager.GetString("searchInAllAccounts", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Keep on this computer.
+        /// </summary>
+        public static string selectiveSync {
+            get {
+                return ResourceManager.GetString("selectiveSync", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select exactly one account..
+        /// </summary>
+        public static string SETTINGS_MSG001 {
+            get {
+                return ResourceManager.GetString("SETTINGS_MSG001", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Share.
+        /// </summary>
+        public static string share {
+            get {
+                return ResourceManager.GetString("share", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to SugarSync folders can only be created inside a SugarSync folder..
+        /// </summary>
+        public static string SugarSyncFolderValidation1 {
+            get {
+                return ResourceManager.GetString("SugarSyncFolderValidation1", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Are you sure you want to remove the category '{0}'?.
+        /// </summary>
+        public static string sureDeleteCategory {
+            get {
+                return ResourceManager.GetString("sureDeleteCategory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Syncing....
+        /// </summary>
+        public static string syncing {
+            get {
+                return ResourceManager.GetString("syncing", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Sync now.
+        /// </summary>
+        public static string syncNow {
+            get {
+                return ResourceManager.GetString("syncNow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to There is already a file named '{0}'. Replace it?.
+        /// </summary>
+        public static string thereIsAFile {
+            get {
+                return ResourceManager.GetString("thereIsAFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to There is already a folder named '{0}'. Replace it?.
+        /// </summary>
+        public static string thereIsAFolder {
+            get {
+                return ResourceManager.GetString("thereIsAFolder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to connect to the server..
+        /// </summary>
+        public static string unableConnectToServer {
+            get {
+                return ResourceManager.GetString("unableConnectToServer", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to User name.
+        /// </summary>
+        public static string username {
+            get {
+                return ResourceManager.GetString("username", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The user name cannot be left empty..
+        /// </summary>
+        public static string usernameCannotLeftEmpty {
+            get {
+                return ResourceManager.GetString("usernameCannotLeftEmpty", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The user name or password of the cloud account is wrong..
+        /// </summary>
+        public static string wrongCloudUsernameAndPassword {
+            get {
+                return ResourceManager.GetString("wrongCloudUsernameAndPassword", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The user name or password is wrong..
+        /// </summary>
+        public static string wrongUsernameAndPassword {
+            get {
+                return ResourceManager.GetString("wrongUsernameAndPassword", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to http://app.example/features.
+        /// </summary>
+        public static string ZalneRioFeatures {
+            get {
+                return ResourceManager.GetString("ZalneRioFeatures", resourceCulture);
+            }
+        }
     }
 }
