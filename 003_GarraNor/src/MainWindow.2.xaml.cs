@@ -753,6 +753,7 @@ namespace GarraNor {
                 var categoryMenuItem = new MenuItem();
                 categoryMenuItem.DataContext = categoryObject;
                 categoryMenuItem.Header = categoryObject.Name;
+                categoryMenuItem.Click += folderCategoryMenuItem_Click;
                 // A category is ticked when its Id, as a string, is in the folder's Categories.
                 if (folderObject.Categories.Contains(categoryObject.Id.ToString()) == true) {
                     categoryMenuItem.IsChecked = true;

@@ -2,7 +2,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace GarraNor
 {
@@ -111,6 +113,78 @@ namespace GarraNor
             foreach (SearchObject hit in (List<SearchObject>)e.Result)
                 SearchBox.Items.Add(new ComboBoxItem { Content = hit });
             SearchBox.IsDropDownOpen = SearchBox.Items.Count > 0;
+        }
+
+        /// <summary>
+        /// Enter in the search box searches the selected account and folder for its text.
+        /// </summary>
+        private void SearchBox_KeyUp(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter || searchWorker == null || searchWorker.IsBusy || string.IsNullOrEmpty(SearchBox.Text))
+                return;
+            doneSearchRender = false;
+            searchWorker.RunWorkerAsync(new object[] { SearchBox.Text, getProviderSelection(), getSelectedSyncFolder() });
+        }
+
+        /// <summary>
+        /// Lists the user's own categories under the button; choosing one filters the files by it.
+        /// </summary>
+        private void categoryDownBtn_Click(object sender, RoutedEventArgs e)
+        {
+            ContextMenu menu = new ContextMenu { PlacementTarget = categoryDownBtn };
+            foreach (CategoryObject category in categoryManager.GetUserCategoryObjects(Properties.Settings.Default.email))
+            {
+                MenuItem item = new MenuItem { Header = category.Name, DataContext = category, IsCheckable = true };
+                item.Click += customCategoryMenuItem_Click;
+                item.Click += Filter_Click;
+                menu.Items.Add(item);
+            }
+            categoryDownBtn.ContextMenu = menu;
+            menu.IsOpen = true;
+        }
+
+        /// <summary>
+        /// A chosen custom category replaces the built-in one: the category radio buttons and the
+        /// other custom items are cleared before Filter_Click reads the selection.
+        /// </summary>
+        private void customCategoryMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            foreach (object child in fileCategoryPanel.Children)
+            {
+                if (child is RadioButton)
+                    ((RadioButton)child).IsChecked = false;
+            }
+            foreach (MenuItem item in categoryDownBtn.ContextMenu.Items)
+                item.IsChecked = item == sender;
+        }
+
+        /// <summary>
+        /// Gives the folder of the context menu, and everything in it, the chosen category, or
+        /// takes away a category it has.
+        /// </summary>
+        private void folderCategoryMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            MenuItem item = (MenuItem)sender;
+            CategoryObject category = (CategoryObject)item.DataContext;
+            SyncFolder folder = (SyncFolder)((ContextMenu)((MenuItem)item.Parent).Parent).Tag;
+            string key = folder is GoogleDocsSyncFolder ? ((GoogleDocsSyncFolder)folder).ResourceId
+                : folder is BoxNetSyncFolder ? ((BoxNetSyncFolder)folder).Id
+                : folder is SugarSyncFolder ? ((SugarSyncFolder)folder).Id
+                : folder.FolderPath;
+            BaseSyncEngine engine = getEngine(folder.Provider.AccountName, folder.Provider.Name);
+            if (item.IsChecked)
+                engine.RemoveIndividualCategory(key, category.Id, true);
+            else
+                engine.SetCategory(key, category.Id, true);
+            refreshAllList();
+        }
+
+        /// <summary>
+        /// The delete button shows while files are selected.
+        /// </summary>
+        private void filesListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            deleteBtn.Visibility = filesListView.SelectedItems.Count > 0 ? Visibility.Visible : Visibility.Hidden;
         }
     }
 }
