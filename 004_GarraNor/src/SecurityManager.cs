@@ -114,12 +114,7 @@ namespace GarraNor
         /// </summary>
         private SqlCeCommand Command(string sql, params object[] parameters)
         {
-            SqlCeCommand command = new SqlCeCommand();
-            command.CommandText = sql;
-            command.Connection = connection;
-            for (int i = 0; i < parameters.Length; i += 2)
-                command.Parameters.Add((string)parameters[i], parameters[i + 1]);
-            return command;
+            return StoreCommand.Create(connection, sql, parameters);
         }
     }
 }
