@@ -16,19 +16,13 @@ namespace Tests
     /// The Box engine on the stand-in for the Box service, whose account folder the BoxRoot setting
     /// names; the tests write to that folder directly, as another client of the account would.
     /// </summary>
-    public class BoxEngineTests
+    public class BoxEngineTests : ServerFolderTests
     {
-        static readonly string ServerFolder = ConfigurationManager.AppSettings["BoxRoot"];
         readonly BoxNetSyncEngine engine;
-        readonly string localPath;
         readonly string account = "box-" + Guid.NewGuid().ToString("N") + "@example.org";
 
-        public BoxEngineTests()
+        public BoxEngineTests() : base(ConfigurationManager.AppSettings["BoxRoot"])
         {
-            if (Directory.Exists(ServerFolder))
-                Directory.Delete(ServerFolder, true);
-            Directory.CreateDirectory(ServerFolder);
-            localPath = EngineRun.NewLocalPath();
             Directory.CreateDirectory(ZalneRioFolder);
             StorageProvider provider = StorageProvider.GetNewProvider(StorageProvider.BoxNet);
             provider.AccountName = account;
@@ -41,26 +35,9 @@ namespace Tests
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalneRio") + "/"; }
         }
 
-        static void OnServer(string path, string content)
+        protected override BaseSyncEngine SyncedEngine
         {
-            string local = Path.Combine(ServerFolder, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(local));
-            File.WriteAllText(local, content);
-        }
-
-        static string ServerText(string path)
-        {
-            return File.ReadAllText(Path.Combine(ServerFolder, path));
-        }
-
-        void FullSync()
-        {
-            Assert.Empty(EngineRun.Sync(engine, true));
-        }
-
-        void Apply()
-        {
-            Assert.Empty(EngineRun.Sync(engine, false));
+            get { return engine; }
         }
 
         BoxNetSyncFolder Folder(string name)

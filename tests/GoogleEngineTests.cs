@@ -19,43 +19,20 @@ namespace Tests
     /// GoogleDocsRoot setting names; the tests write to that folder directly, as another client of
     /// the account would.
     /// </summary>
-    public class GoogleEngineTests
+    public class GoogleEngineTests : ServerFolderTests
     {
-        static readonly string ServerFolder = ConfigurationManager.AppSettings["GoogleDocsRoot"];
         readonly GarraNor.GoogleSyncEngine engine;
-        readonly string localPath;
 
-        public GoogleEngineTests()
+        public GoogleEngineTests() : base(ConfigurationManager.AppSettings["GoogleDocsRoot"])
         {
-            if (Directory.Exists(ServerFolder))
-                Directory.Delete(ServerFolder, true);
-            Directory.CreateDirectory(ServerFolder);
-            localPath = EngineRun.NewLocalPath();
             StorageProvider provider = StorageProvider.GetNewProvider(StorageProvider.Google);
             provider.AccountName = ConfigurationManager.AppSettings["GoogleAccount"];
             engine = new GarraNor.GoogleSyncEngine(localPath, provider, "refresh", "access", "", DateTime.Now.AddHours(1));
         }
 
-        static void OnServer(string path, string content)
+        protected override BaseSyncEngine SyncedEngine
         {
-            string local = Path.Combine(ServerFolder, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(local));
-            File.WriteAllText(local, content);
-        }
-
-        static string ServerText(string path)
-        {
-            return File.ReadAllText(Path.Combine(ServerFolder, path));
-        }
-
-        void FullSync()
-        {
-            Assert.Empty(EngineRun.Sync(engine, true));
-        }
-
-        void Apply()
-        {
-            Assert.Empty(EngineRun.Sync(engine, false));
+            get { return engine; }
         }
 
         GoogleDocsSyncFolder Folder(string name)

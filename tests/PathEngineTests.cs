@@ -16,22 +16,18 @@ namespace Tests
     /// "/dir/name" (FTP and DropBox). The server's folder is written to directly, as another
     /// client of the account would.
     /// </summary>
-    public abstract class PathEngineTests
+    public abstract class PathEngineTests : ServerFolderTests
     {
         protected readonly BaseSyncEngine engine;
-        protected readonly string localPath;
-        readonly string ServerFolder;
 
-        protected PathEngineTests(string serverFolder)
+        protected PathEngineTests(string serverFolder) : base(serverFolder)
         {
-            ServerFolder = serverFolder;
-            Directory.CreateDirectory(ServerFolder);
-            foreach (string dir in Directory.GetDirectories(ServerFolder))
-                Directory.Delete(dir, true);
-            foreach (string file in Directory.GetFiles(ServerFolder))
-                File.Delete(file);
-            localPath = EngineRun.NewLocalPath();
             engine = NewEngine();
+        }
+
+        protected override BaseSyncEngine SyncedEngine
+        {
+            get { return engine; }
         }
 
         protected abstract BaseSyncEngine NewEngine();
@@ -40,28 +36,6 @@ namespace Tests
         /// The window's placeholder for a folder about to be named, under parentPath.
         /// </summary>
         protected abstract SyncFolder NewFolderPlaceholder(string parentPath);
-
-        protected void OnServer(string relativeName, string content)
-        {
-            string path = ServerFolder + relativeName;
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, content);
-        }
-
-        string ServerText(string relativeName)
-        {
-            return File.ReadAllText(ServerFolder + relativeName);
-        }
-
-        protected void FullSync()
-        {
-            Assert.Empty(EngineRun.Sync(engine, true));
-        }
-
-        void Apply()
-        {
-            Assert.Empty(EngineRun.Sync(engine, false));
-        }
 
         SyncFolder Folder(string path)
         {

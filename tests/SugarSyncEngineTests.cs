@@ -16,18 +16,12 @@ namespace Tests
     /// SugarSyncRoot setting names; the tests write to that folder directly, as another client of
     /// the account would.
     /// </summary>
-    public class SugarSyncEngineTests
+    public class SugarSyncEngineTests : ServerFolderTests
     {
-        static readonly string ServerFolder = ConfigurationManager.AppSettings["SugarSyncRoot"];
         readonly SugarSyncEngine engine;
-        readonly string localPath;
 
-        public SugarSyncEngineTests()
+        public SugarSyncEngineTests() : base(ConfigurationManager.AppSettings["SugarSyncRoot"])
         {
-            if (Directory.Exists(ServerFolder))
-                Directory.Delete(ServerFolder, true);
-            Directory.CreateDirectory(ServerFolder);
-            localPath = EngineRun.NewLocalPath();
             engine = NewEngine("secret");
         }
 
@@ -38,26 +32,9 @@ namespace Tests
             return new SugarSyncEngine(localPath, provider, password, "refresh");
         }
 
-        static void OnServer(string path, string content)
+        protected override BaseSyncEngine SyncedEngine
         {
-            string local = Path.Combine(ServerFolder, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(local));
-            File.WriteAllText(local, content);
-        }
-
-        static string ServerText(string path)
-        {
-            return File.ReadAllText(Path.Combine(ServerFolder, path));
-        }
-
-        void FullSync()
-        {
-            Assert.Empty(EngineRun.Sync(engine, true));
-        }
-
-        void Apply()
-        {
-            Assert.Empty(EngineRun.Sync(engine, false));
+            get { return engine; }
         }
 
         SugarSyncFolder Folder(string name)
