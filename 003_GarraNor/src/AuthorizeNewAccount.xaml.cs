@@ -86,7 +86,7 @@ namespace GarraNor
                     CloudStorage storage = new CloudStorage();
                     storage.Open(dropBoxConfiguration, accessToken);
                     token = ZalneRioUtility.GetStringFromBytes(ZalneRioUtility.GetByte(storage.SerializeSecurityToken(accessToken)));
-                    secret = "";
+                    secret = account; // the window reads a DropBox account's e-mail from its secret
                 }
                 if (token == null)
                 {

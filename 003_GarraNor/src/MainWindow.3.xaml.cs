@@ -295,6 +295,14 @@ namespace GarraNor
 
             validateWorker.RunWorkerCompleted += (sender, dowork) =>
             {
+                // An unpaid plan is offered the upgrade once per start, not on every round.
+                if (!this.isZalneRioPlus && !this.upgradeOffered)
+                {
+                    this.upgradeOffered = true;
+                    UpgradePopUp upgradePopUp = new UpgradePopUp { Owner = this };
+                    upgradePopUp.messageFromAPI(Properties.Resources.upgradeMessage);
+                    upgradePopUp.Show();
+                }
                 // With no accounts there is nothing to sync, and the timer stays enabled.
                 if (engineList.Count == 0)
                 {
@@ -733,7 +741,7 @@ namespace GarraNor
                 string cloudTokenSecret = cloudAccount.stokenSecret;
                 DateTime tokenExpiry = DateTime.MinValue;
                 // The FTP secret arrives encrypted and is stored decrypted. authtokenSecret is
-                // used only when inserting an account that is neither Google nor Box.
+                // stored for every account that is neither Google nor Box.
                 if (cloudAccount.sCloudstorageProvider.ToLower() == "ftp")
                 {
                     authtokenSecret = ZalneRioUtility.Decrypt(cloudAccount.stokenSecret);
@@ -781,7 +789,7 @@ namespace GarraNor
                     }
                     else
                     {
-                        securityManager.UpdateAccount(cloudAccount.sCloudaccountName, cloudAccount.stokenSecret,
+                        securityManager.UpdateAccount(cloudAccount.sCloudaccountName, authtokenSecret,
                             provider,
                         ZalneRioUtility.GetByte(cloudAccount.stoken), (provider.Name.ToLower() == "google") ? tokenExpiry.ToString() : string.Empty);
                     }

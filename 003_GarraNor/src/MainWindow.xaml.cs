@@ -39,6 +39,7 @@ namespace GarraNor
     {
         private const int IMB = 1024;
         private bool isZalneRioPlus;
+        private bool upgradeOffered;
         private string seletectedcategory;
         private bool IsDynamicTextBoxProcessing;
         private GridViewColumnHeader lastHeaderClicked;

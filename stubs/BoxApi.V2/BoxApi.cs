@@ -3,8 +3,9 @@
 // program's config file. Items get numeric ids, "0" being the root folder, kept in the hidden file
 // .box-ids of that folder with the items that have a shared link. The stand-in also answers, on
 // 127.0.0.1 at the BoxDownloadAddress and BoxApiAddress settings, the two requests the engine sends
-// to the service directly: a file download and the creation of a shared link. The token refresh is
-// a plain sign-in stand-in that hands back a new token pair. Only the members the project calls
+// to the service directly: a file download and the creation of a shared link, and serves the
+// sign-in page, which shows a code that the token exchange takes once. The token refresh is a plain
+// sign-in stand-in that hands back a new token pair. Only the members the project calls
 // are here.
 using System;
 using System.Collections.Generic;
@@ -23,15 +24,9 @@ namespace BoxApi.V2
 {
     public class BoxManager
     {
-        private static HttpListener listener;
-
         public BoxManager(string accessToken)
         {
-            lock (typeof(BoxManager))
-            {
-                if (listener == null)
-                    listener = BoxService.Start();
-            }
+            BoxService.Start();
         }
 
         public Folder GetFolder(string id)
@@ -381,7 +376,31 @@ namespace BoxApi.V2
     /// </summary>
     internal static class BoxService
     {
-        internal static HttpListener Start()
+        private static HttpListener listener;
+        private static readonly HashSet<string> issuedCodes = new HashSet<string>();
+
+        /// <summary>
+        /// Starts the service's listener once per process.
+        /// </summary>
+        internal static void Start()
+        {
+            lock (issuedCodes)
+            {
+                if (listener == null)
+                    listener = Listen();
+            }
+        }
+
+        /// <summary>
+        /// True once for each code the sign-in page showed.
+        /// </summary>
+        internal static bool Redeem(string code)
+        {
+            lock (issuedCodes)
+                return code != null && issuedCodes.Remove(code);
+        }
+
+        private static HttpListener Listen()
         {
             HttpListener listener = new HttpListener();
             foreach (string address in new[] { ConfigurationManager.AppSettings["BoxDownloadAddress"], ConfigurationManager.AppSettings["BoxApiAddress"] }.Distinct())
@@ -408,7 +427,10 @@ namespace BoxApi.V2
                 }
                 else if (context.Request.HttpMethod == "GET" && parts.Length == 2 && parts[1] == "authorize")
                 {
-                    byte[] page = Encoding.UTF8.GetBytes("<html><body>Access allowed. Your code: " + Guid.NewGuid().ToString("N") + "</body></html>");
+                    string code = Guid.NewGuid().ToString("N");
+                    lock (issuedCodes)
+                        issuedCodes.Add(code);
+                    byte[] page = Encoding.UTF8.GetBytes("<html><body>Access allowed. Your code: " + code + "</body></html>");
                     context.Response.ContentType = "text/html";
                     context.Response.OutputStream.Write(page, 0, page.Length);
                 }
@@ -517,11 +539,14 @@ namespace BoxApi.V2.Authentication.OAuth2
         /// </summary>
         public static string GetAuthorizationUrl(string clientId)
         {
+            BoxService.Start();
             return ConfigurationManager.AppSettings["BoxApiAddress"].TrimEnd('/') + "/oauth2/authorize?response_type=code&client_id=" + Uri.EscapeDataString(clientId);
         }
 
         public OAuthToken GetAccessToken(string code)
         {
+            if (!BoxService.Redeem(code))
+                throw new InvalidOperationException("Box: unknown code");
             return RefreshAccessToken(code);
         }
 

@@ -5,7 +5,8 @@
 // .gsheet, "presentation:N" for .gslides, "drawing:N" for .gdraw) and each document's sharing list
 // are kept in the hidden file .gdocs-ids of that folder. The service answers on 127.0.0.1 at the
 // GoogleDocsAddress setting the requests the engine sends it directly: the resumable upload
-// sessions and the adding of a document to a folder. ClientLogin accepts the GoogleAccount and
+// sessions and the adding of a document to a folder, and serves the OAuth sign-in page, which shows
+// a code that the token exchange takes once. ClientLogin accepts the GoogleAccount and
 // GooglePassword of the settings.
 using System;
 using System.Collections.Generic;
@@ -56,6 +57,7 @@ namespace Google.GData.Client
     {
         private static readonly object sync = new object();
         private static HttpListener listener;
+        private static readonly HashSet<string> issuedCodes = new HashSet<string>();
 
         internal static string Address
         {
@@ -95,6 +97,15 @@ namespace Google.GData.Client
                         Answer(listener.GetContext());
                 }) { IsBackground = true }.Start();
             }
+        }
+
+        /// <summary>
+        /// True once for each code the sign-in page showed.
+        /// </summary>
+        internal static bool Redeem(string code)
+        {
+            lock (issuedCodes)
+                return code != null && issuedCodes.Remove(code);
         }
 
         internal static List<StoredDocument> All()
@@ -272,7 +283,16 @@ namespace Google.GData.Client
             const string session = "/feeds/upload/session/default/private/full";
             try
             {
-                if (request.HttpMethod == "PUT" && path.StartsWith(createSession + "/"))
+                if (request.HttpMethod == "GET" && path == "/o/oauth2/auth")
+                {
+                    string code = Guid.NewGuid().ToString("N");
+                    lock (issuedCodes)
+                        issuedCodes.Add(code);
+                    byte[] page = System.Text.Encoding.UTF8.GetBytes("<html><body>Access allowed. Your code: " + code + "</body></html>");
+                    context.Response.ContentType = "text/html";
+                    context.Response.OutputStream.Write(page, 0, page.Length);
+                }
+                else if (request.HttpMethod == "PUT" && path.StartsWith(createSession + "/"))
                 {
                     // An upload session for a new version of an existing document.
                     string resourceId = HttpUtility.UrlDecode(path.Substring(createSession.Length + 1));

@@ -213,7 +213,8 @@ namespace Google.GData.Client
     }
 
     /// <summary>
-    /// The sign-in stand-in: a refresh token or an access code gets a new access token.
+    /// The sign-in stand-in: a refresh token, or a code the sign-in page showed, gets a new access
+    /// token.
     /// </summary>
     public static class OAuthUtil
     {
@@ -227,12 +228,13 @@ namespace Google.GData.Client
 
         public static string CreateOAuth2AuthorizationUrl(OAuth2Parameters parameters)
         {
+            DocumentsStore.EnsureService();
             return DocumentsStore.Address + "/o/oauth2/auth?client_id=" + HttpUtility.UrlEncode(parameters.ClientId) + "&redirect_uri=" + HttpUtility.UrlEncode(parameters.RedirectUri);
         }
 
         public static void GetAccessToken(OAuth2Parameters parameters)
         {
-            if (string.IsNullOrEmpty(parameters.AccessCode))
+            if (!DocumentsStore.Redeem(parameters.AccessCode))
                 throw new InvalidCredentialsException();
             parameters.AccessToken = Guid.NewGuid().ToString("N");
             parameters.RefreshToken = Guid.NewGuid().ToString("N");

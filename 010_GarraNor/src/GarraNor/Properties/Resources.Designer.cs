@@ -416,6 +416,15 @@ namespace GarraNor.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Your ZalneRio plan is the free one. Upgrade to keep every account in sync..
+        /// </summary>
+        public static string upgradeMessage {
+            get {
+                return ResourceManager.GetString("upgradeMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Sync now.
         /// </summary>
         public static string syncNow {
