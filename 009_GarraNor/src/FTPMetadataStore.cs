@@ -182,7 +182,7 @@ namespace GarraNor
         public void UpdateFTPEntry(string relativeName, long lmt, long length, bool onServer, string hash)
         {
             SqlCeCommand command = new SqlCeCommand();
-            command.CommandText = "UPDATE docEntry SET lmt = @lmt, length = @length, onServer = @onServer, hash = @hash  WHERE relativeName = @relativeName";
+            command.CommandText = "UPDATE docEntry SET onServer = @onServer, hash = @hash  WHERE relativeName = @relativeName";
             command.Parameters.Add("@lmt", lmt);
             command.Parameters.Add("@length", length);
             command.Parameters.Add("@onServer", onServer);
@@ -191,6 +191,9 @@ namespace GarraNor
             command.Parameters.Add("@hash", hash != null ? (object)hash : DBNull.Value);
 
             command.Connection = localMetadataConnection;
+            command.ExecuteNonQuery();
+            // The entry also takes the time and length it was updated to.
+            command.CommandText = "UPDATE docEntry SET lmt = @lmt, length = @length WHERE relativeName = @relativeName";
             command.ExecuteNonQuery();
         }
 
