@@ -2,8 +2,10 @@ using System;
 using System.Configuration;
 using System.IO;
 using AppLimit.CloudComputing.SharpBox;
+using AppLimit.CloudComputing.SharpBox.Common.Net.Web;
 using AppLimit.CloudComputing.SharpBox.StorageProvider.DropBox;
 using GarraNor;
+using Xunit;
 
 namespace Tests
 {
@@ -40,6 +42,15 @@ namespace Tests
         protected override SyncFolder NewFolderPlaceholder(string parentPath)
         {
             return new DropBoxSyncFolder(parentPath, engine.CurrentProvider, false, DateTime.Now.Ticks, false, null, true);
+        }
+
+        [Fact]
+        public void TheSettingsPagesManualProxyReachesTheLibrary()
+        {
+            new DropBoxSyncEngine(localPath, engine.CurrentProvider, "", null, "type=0&server=http://proxy.example&port=3128&username=&password=&proxytpe=3");
+            Uri proxy = WebRequestManager.Instance.Proxy.Address;
+            Assert.Equal("proxy.example", proxy.Host);
+            Assert.Equal(3128, proxy.Port);
         }
     }
 }

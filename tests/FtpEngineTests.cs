@@ -46,16 +46,25 @@ namespace Tests
         }
 
         [Fact]
-        public void AWrongPasswordIsReportedUntilTheCredentialIsUpdated()
+        public void AWrongPasswordIsReportedAndLeavesTheListingUntilTheCredentialIsUpdated()
         {
             OnServer("/a.txt", "a");
-            FTPSyncEngine wrong = NewEngine("wrong");
-            List<SyncError> errors = EngineRun.Sync(wrong, true);
-            Assert.Contains(errors, e => e.Operation == Operation.FTP);
+            OnServer("/b.txt", "b");
+            FullSync();
+            SyncFile file = engine.GetSyncFile("/a.txt");
+            engine.SynchronizeFile(file);
+            string guid = null;
+            Assert.True(SpinWait.SpinUntil(() => !string.IsNullOrEmpty(guid = engine.GetFileSyncGuid(file)), 10000));
 
-            wrong.UpdateCredential("secret");
-            Assert.Empty(EngineRun.Sync(wrong, true));
-            Assert.NotNull(wrong.GetSyncFile("/a.txt"));
+            engine.UpdateCredential("wrong");
+            List<SyncError> errors = EngineRun.Sync(engine, true);
+            Assert.Contains(errors, e => e.Operation == Operation.FTP);
+            Assert.Equal(2, engine.GetSyncFiles().Count);
+            Assert.Equal(guid, engine.GetFileSyncGuid(file));
+
+            engine.UpdateCredential("secret");
+            Assert.Empty(EngineRun.Sync(engine, true));
+            Assert.Equal(guid, engine.GetFileSyncGuid(engine.GetSyncFile("/a.txt")));
         }
     }
 }

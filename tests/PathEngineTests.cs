@@ -182,6 +182,7 @@ namespace Tests
         public void ASynchronizedFileIsKeptLocallyAndItsEditGoesUp()
         {
             OnServer("/docs/a.txt", "first");
+            OnServer("/docs/never.txt", "n");
             FullSync();
             SyncFile file = engine.GetSyncFile("/docs/a.txt");
             engine.SynchronizeFile(file);
@@ -200,6 +201,9 @@ namespace Tests
             Apply();
             Assert.Equal("edited here", ServerText("/docs/a.txt"));
 
+            // A selection unsynchronized together may hold a file that was never synchronized.
+            engine.UnSynchronizeFile(engine.GetSyncFile("/docs/never.txt"));
+            Assert.True(File.Exists(local));
             engine.UnSynchronizeFile(engine.GetSyncFile("/docs/a.txt"));
             Assert.False(Directory.Exists(Path.Combine(engine.storagePath, guid)));
             Assert.Equal("", engine.GetFileSyncGuid(file));

@@ -1259,13 +1259,13 @@ namespace GarraNor
         {
             BoxNetSyncFile boxNetSyncFile = syncFile as BoxNetSyncFile;
             // The guid is read before RemoveGuid clears it, because the folder path is built from
-            // it. A file without a guid makes Path.Combine throw ArgumentNullException.
+            // it. A file without a guid has no local copy to remove.
             string guid = BoxNetMetadataStore.GetFileSyncGuid(boxNetSyncFile.Id);
             //Remove guid in database
             BoxNetMetadataStore.RemoveGuid(boxNetSyncFile.Id);
             //Remove guid folder
             string guidFoder = Path.Combine(storagePath, guid);
-            if (Directory.Exists(guidFoder))
+            if (!string.IsNullOrEmpty(guid) && Directory.Exists(guidFoder))
             {
                 try
                 {

@@ -712,7 +712,7 @@ namespace GarraNor
             string sycGuid = DropBoxMetadataStore.GetFileSyncGuid(simpleFile.FilePath);
             DropBoxMetadataStore.RemoveGuid(simpleFile.FilePath);
             string sycGuidFolderPath = Path.Combine(storagePath, sycGuid);
-            if (Directory.Exists(sycGuidFolderPath))
+            if (!string.IsNullOrEmpty(sycGuid) && Directory.Exists(sycGuidFolderPath))
             {
                 try
                 {
@@ -1140,17 +1140,7 @@ namespace GarraNor
 
         protected override void SetProxySetting(WebProxy webProxy)
         {
-            string[] ipAndPort = webProxy.Address.OriginalString.Split(':');
-            if (ipAndPort.Length < 2)
-            {
-                throw new Exception("proxy setting error");
-            }
-
-            int port;
-            if (int.TryParse(ipAndPort[1], out port))
-            { 
-                WebRequestManager.Instance.SetProxySettings(ipAndPort[0], port, webProxy.Credentials);
-            }
+            WebRequestManager.Instance.SetProxySettings(webProxy.Address.Host, webProxy.Address.Port, webProxy.Credentials);
         }
 
         #region Insert Methods

@@ -36,7 +36,7 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// The folder's files and folders. A wrong login or an unreachable server throws.
+        /// The folder's files and folders, a folder with size 0. A wrong login or an unreachable server throws.
         /// </summary>
         public List<FileStruct> GetFilesDetailList(string remoteDir)
         {
@@ -44,7 +44,7 @@ namespace GarraNor
             lock (client)
             {
                 foreach (FtpListItem item in Connected().GetListing(Remote(remoteDir)))
-                    list.Add(new FileStruct { IsDirectory = item.Type == FtpObjectType.Directory, Name = item.Name, CreateTime = item.Modified, size = item.Size < 0 ? 0 : item.Size });
+                    list.Add(new FileStruct { IsDirectory = item.Type == FtpObjectType.Directory, Name = item.Name, CreateTime = item.Modified, size = item.Type == FtpObjectType.Directory || item.Size < 0 ? 0 : item.Size });
             }
             return list;
         }

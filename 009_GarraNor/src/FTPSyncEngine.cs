@@ -172,22 +172,15 @@ namespace GarraNor
 
         /// <summary>
         /// Walks the remote tree depth-first, starting from the root passed as "". Paths are built
-        /// as "/dir/file". A folder that fails to list is reported, and its subtree is treated as
-        /// empty.
+        /// as "/dir/file".
         /// </summary>
         private void enumerateFTPDirectory(string path)
         {
             OnPropertyChanged(new PropertyChangedEventArgs("CurrentIndexed"));
 
-            List<FileStruct> list = new List<FileStruct>();
-            try
-            {
-                list = storage.GetFilesDetailList(path);
-            }
-            catch (Exception)
-            {
-                ErrorList.Add(new SyncError(Resources.failedToConnectServer, CurrentProvider, Operation.FTP, ""));
-            }
+            // A listing that fails ends the walk: ftpBgEnumerator_DoWork reports it and skips the
+            // comparison, so the entries are not taken as deleted on the server.
+            List<FileStruct> list = storage.GetFilesDetailList(path);
             if(list != null)
             foreach (FileStruct ftpFile in list)
             {
@@ -549,7 +542,7 @@ namespace GarraNor
             string guid = FTPMetadataStore.GetFileSyncGuid(ftpSyncFile.FilePath);
             FTPMetadataStore.RemoveGuid(ftpSyncFile.FilePath);
             string fileGuidFolder = Path.Combine(storagePath, guid);
-            if (System.IO.Directory.Exists(fileGuidFolder))
+            if (!string.IsNullOrEmpty(guid) && System.IO.Directory.Exists(fileGuidFolder))
             {
                 try
                 {

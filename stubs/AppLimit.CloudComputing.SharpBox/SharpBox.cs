@@ -285,14 +285,18 @@ namespace AppLimit.CloudComputing.SharpBox.DropBox
 namespace AppLimit.CloudComputing.SharpBox.Common.Net.Web
 {
     /// <summary>
-    /// The proxy the library's requests go through; the folder stand-in sends none.
+    /// The proxy the library's requests go through; the folder stand-in keeps it but sends no
+    /// requests.
     /// </summary>
     public class WebRequestManager
     {
         public static readonly WebRequestManager Instance = new WebRequestManager();
 
+        public WebProxy Proxy { get; private set; }
+
         public void SetProxySettings(string host, int port, ICredentials credentials)
         {
+            Proxy = new WebProxy(host, port) { Credentials = credentials };
         }
     }
 }

@@ -197,7 +197,24 @@ namespace Google.GData.Client
                 if (document == null)
                     return false;
                 if (document.IsFolder)
+                {
+                    // As on the service, the folder's items stay in the account, at the top level,
+                    // until they are deleted themselves; one whose name is taken there goes with it.
+                    Map map = Map.Load();
+                    foreach (string child in Directory.GetFileSystemEntries(document.LocalPath).Where(c => !System.IO.Path.GetFileName(c).StartsWith(".")))
+                    {
+                        string name = System.IO.Path.GetFileName(child);
+                        if (Exists(name))
+                            continue;
+                        if (Directory.Exists(child))
+                            Directory.Move(child, Local(name));
+                        else
+                            File.Move(child, Local(name));
+                        map.Moved(Child(document.Path, name), name);
+                    }
+                    map.Save();
                     Directory.Delete(document.LocalPath, true);
+                }
                 else
                     File.Delete(document.LocalPath);
                 return true;

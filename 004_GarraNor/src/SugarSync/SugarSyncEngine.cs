@@ -510,11 +510,11 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// Whether the id is the account's top level, which holds only the sync folders.
+        /// Whether the id (null or "0") is the account's top level, which holds only the sync folders.
         /// </summary>
         public bool IsWorkSpacEntry(string id)
         {
-            return id == "0";
+            return id == null || id == "0";
         }
 
         public override void UpdateCredential(string password)

@@ -1325,7 +1325,7 @@ namespace GarraNor
             GoogleDocsMetadataStore.RemoveGuid(gdSyncFile.ResourceId);
             string path = Path.Combine(storagePath, guid);
 
-            if (Directory.Exists(path))
+            if (!string.IsNullOrEmpty(guid) && Directory.Exists(path))
             {
                 try
                 {
