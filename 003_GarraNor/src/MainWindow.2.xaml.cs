@@ -318,6 +318,7 @@ namespace GarraNor {
                 for (int index = 0; index < srcFilePath.Count; index++) {
                     fileList[index] = srcFilePath[index];
                 }
+                insertFiles(fileList, folderObj, folderObj == null ? getProviderSelection() : folderObj.Provider);
             }
             else if (selectMenu == "Share") {
                 if (folderObj == null) {
@@ -395,9 +396,9 @@ namespace GarraNor {
                     parentId = Path.GetDirectoryName((dropBoxFolder as SyncFolder).FolderPath).Replace('\\', '/');
                 }
                 else if (syncFolder is SugarSyncFolder) {
-                    // SugarSync folders leave the handler with nothing renamed and the box still
-                    // in place.
-                    return;
+                    SugarSyncFolder sugarSyncFolder = syncFolder as SugarSyncFolder;
+                    parentId = sugarSyncFolder.DirId;
+                    folderId = sugarSyncFolder.Id;
                 }
                 else if (syncFolder is FTPSyncFolder) {
                     if (syncFolder.FolderName == fileName) {
@@ -576,6 +577,7 @@ namespace GarraNor {
                 for (int index = 0; index < srcFilePath.Count; index++) {
                     fileList[index] = srcFilePath[index];
                 }
+                insertFiles(fileList, syncFolder, syncFolder == null ? storageProviderTo : syncFolder.Provider);
             }
             else if (selectMenu == GarraNor.Properties.Resources.selectiveSync) {
                 var selectedItem = filesListView.SelectedItem as SyncFile;

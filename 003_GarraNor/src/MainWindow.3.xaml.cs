@@ -211,9 +211,14 @@ namespace GarraNor
 
                 string provider = relativeFilePath.Split(new char[] { '\\' })[0];
                 string accountName = relativeFilePath.Split(new char[] { '\\' })[1];
+                // An FTP account's storage is FTP\<server>\<account>.
+                if (provider == StorageProvider.FTP.Name)
+                {
+                    accountName = pathArray[2];
+                }
 
-                // The first segment is passed as the provider and the second as the account. An
-                // event for a folder that matches no engine is ignored.
+                // The first segment is passed as the provider and the second (for FTP the third)
+                // as the account. An event for a folder that matches no engine is ignored.
                 BaseSyncEngine engine = getEngine(accountName, provider);
 
                 if (engine != null)

@@ -941,7 +941,7 @@ namespace GarraNor
                                 )
                         {
                             // Each provider keys its server stream differently: Google by
-                            // ResourceId, Box by Id, Dropbox and FTP by FilePath. The file must be
+                            // ResourceId, Box and SugarSync by Id, Dropbox and FTP by FilePath. The file must be
                             // of the matching SyncFile type for the cast.
                             if (engine.CurrentProvider.Name == StorageProvider.Google.Name)
                             {
@@ -1010,6 +1010,15 @@ namespace GarraNor
                                             break;
                                         stream.Write(buffer, 0, bytesRead);
                                     }
+                                }
+
+                                break;
+                            }
+                            else if (engine.CurrentProvider.Name == StorageProvider.SugarSync.Name)
+                            {
+                                using (var inputStream = engine.GetServerStream((tmpSyncFile as SugarSyncFile).Id))
+                                {
+                                    inputStream.CopyTo(stream, 32768);
                                 }
 
                                 break;

@@ -55,63 +55,71 @@ namespace GarraNor
                 }
 
                 var filelist = e.Data.GetData(DataFormats.FileDrop) as string[];
-                BaseSyncEngine engine = getEngine(provider.AccountName, provider.Name);
-                String destKey = null;
-
-                // With no folder selected, the upload goes to the account root. Google uses "",
-                // BoxNet uses "0", and DropBox and FTP use "/". SugarSync needs an explicit
-                // folder. Any other provider throws.
-                if (provider.Name == StorageProvider.Google.Name)
-                {
-                    GoogleDocsSyncFolder gFolder = destSyncFolder as GoogleDocsSyncFolder;
-                    destKey = gFolder == null ? "" : gFolder.ResourceId;   //default root folder id
-
-                }
-                else if (provider.Name == StorageProvider.BoxNet.Name)
-                {
-                    BoxNetSyncFolder  bFolder = destSyncFolder as BoxNetSyncFolder;
-                    destKey = bFolder == null ? "0" : bFolder.Id;
-                }
-                else if (provider.Name == StorageProvider.DropBox.Name)
-                {
-                    DropBoxSyncFolder dbFolder = destSyncFolder as DropBoxSyncFolder;
-                    destKey = dbFolder == null ? "/" : dbFolder.FolderPath;
-                }
-                else if (provider.Name == StorageProvider.SugarSync.Name)
-                {
-                    SugarSyncFolder ssFolder = destSyncFolder as SugarSyncFolder;
-                    if (ssFolder == null)
-                    {
-                        MessageBox.Show("Please select folder");
-                        return;
-                    }
-
-                    destKey = ssFolder == null ? "0" : ssFolder.Id;
-                }
-                else if (provider.Name == StorageProvider.FTP.Name)
-                {
-                    FTPSyncFolder ftpFolder = destSyncFolder as FTPSyncFolder;
-                    destKey = ftpFolder == null ? "/" : ftpFolder.FolderPath;
-                }
-                else
-                {
-                    throw new NotImplementedException("filesListView_MouseDrop");
-                }
-
-                foreach (var file in filelist)
-                {
-                    // Hidden local files and folders are never uploaded.
-                    if (!ZalneRioUtility.IsHidden(file))
-                        CheckInsertFileAndFolder(engine, file, destKey);
-                }
-                
+                insertFiles(filelist, destSyncFolder, provider);
                 e.Handled = true;
-
-                // Queued inserts only reach the account once this engine syncs, and the lists are
-                // refreshed after that.
-                StartSyncSingleEngine(engine,true);
-                this.refreshAllList();
             }
+        }
+
+        /// <summary>
+        /// Uploads local files and folders, dropped or pasted, into destSyncFolder, or into the
+        /// top level of provider's account when destSyncFolder is null.
+        /// </summary>
+        private void insertFiles(string[] filelist, SyncFolder destSyncFolder, StorageProvider provider)
+        {
+            BaseSyncEngine engine = getEngine(provider.AccountName, provider.Name);
+            String destKey = null;
+
+            // With no folder selected, the upload goes to the account root. Google uses "",
+            // BoxNet uses "0", and DropBox and FTP use "/". SugarSync needs an explicit
+            // folder. Any other provider throws.
+            if (provider.Name == StorageProvider.Google.Name)
+            {
+                GoogleDocsSyncFolder gFolder = destSyncFolder as GoogleDocsSyncFolder;
+                destKey = gFolder == null ? "" : gFolder.ResourceId;   //default root folder id
+
+            }
+            else if (provider.Name == StorageProvider.BoxNet.Name)
+            {
+                BoxNetSyncFolder  bFolder = destSyncFolder as BoxNetSyncFolder;
+                destKey = bFolder == null ? "0" : bFolder.Id;
+            }
+            else if (provider.Name == StorageProvider.DropBox.Name)
+            {
+                DropBoxSyncFolder dbFolder = destSyncFolder as DropBoxSyncFolder;
+                destKey = dbFolder == null ? "/" : dbFolder.FolderPath;
+            }
+            else if (provider.Name == StorageProvider.SugarSync.Name)
+            {
+                SugarSyncFolder ssFolder = destSyncFolder as SugarSyncFolder;
+                if (ssFolder == null)
+                {
+                    MessageBox.Show("Please select folder");
+                    return;
+                }
+
+                destKey = ssFolder == null ? "0" : ssFolder.Id;
+            }
+            else if (provider.Name == StorageProvider.FTP.Name)
+            {
+                FTPSyncFolder ftpFolder = destSyncFolder as FTPSyncFolder;
+                destKey = ftpFolder == null ? "/" : ftpFolder.FolderPath;
+            }
+            else
+            {
+                throw new NotImplementedException("filesListView_MouseDrop");
+            }
+
+            foreach (var file in filelist)
+            {
+                // Hidden local files and folders are never uploaded.
+                if (!ZalneRioUtility.IsHidden(file))
+                    CheckInsertFileAndFolder(engine, file, destKey);
+            }
+            
+            // Queued inserts only reach the account once this engine syncs, and the lists are
+            // refreshed after that.
+            StartSyncSingleEngine(engine,true);
+            this.refreshAllList();
         }
 
         private void filesListView_DragOver(object sender, DragEventArgs e)
@@ -253,7 +261,7 @@ namespace GarraNor
                     engine.ClientMoveFileAndFolder(reference_obj.ResourceId, dest_obj.ResourceId);
                 }
             }
-            if (e.Data.GetDataPresent(typeof(BoxNetSyncFolder)))
+            else if (e.Data.GetDataPresent(typeof(BoxNetSyncFolder)))
             {
                 var reference_obj = e.Data.GetData(typeof(BoxNetSyncFolder)) as BoxNetSyncFolder;
                 if (!this.sameAccount(reference_obj.Provider, dropFolder.Provider))
@@ -271,15 +279,16 @@ namespace GarraNor
                     CheckMoveFileAndFolder(engine, reference_obj.FolderName, true, reference_obj.Id, dest_obj.Id);
                 }
             }
-            if (e.Data.GetDataPresent(typeof(DropBoxSyncFolder)))
+            // DropBox and FTP folders are both keyed by their path.
+            else if (e.Data.GetDataPresent(typeof(DropBoxSyncFolder)) || e.Data.GetDataPresent(typeof(FTPSyncFolder)))
             {
-                var reference_obj = e.Data.GetData(typeof(DropBoxSyncFolder)) as DropBoxSyncFolder;
+                var reference_obj = (e.Data.GetData(typeof(DropBoxSyncFolder)) ?? e.Data.GetData(typeof(FTPSyncFolder))) as SyncFolder;
                 if (!this.sameAccount(reference_obj.Provider, dropFolder.Provider))
                 {
                     MessageBox.Show(ModernApplication.moveFolderNotSupported, "Not supported", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;
                 }
-                var dest_obj = dropFolder as DropBoxSyncFolder;
+                var dest_obj = dropFolder;
                 if (reference_obj.FolderPath == dest_obj.FolderPath)
                 {
                     return;
@@ -296,11 +305,11 @@ namespace GarraNor
                var filelist = e.Data.GetData(DataFormats.FileDrop) as string[];
 
                 // The drop target's own key becomes the upload destination. Folders of any other
-                // type, FTP included, throw NotSupportedException.
+                // type throw NotSupportedException.
                 var destKey = dropFolder is GoogleDocsSyncFolder ? (dropFolder as GoogleDocsSyncFolder).ResourceId
                 : (dropFolder is BoxNetSyncFolder ? (dropFolder as BoxNetSyncFolder).Id :
 
-                (dropFolder is DropBoxSyncFolder ? (dropFolder as DropBoxSyncFolder).FolderPath : 
+                (dropFolder is DropBoxSyncFolder || dropFolder is FTPSyncFolder ? dropFolder.FolderPath : 
                 (dropFolder is SugarSyncFolder ? (dropFolder as SugarSyncFolder).Id  : 
                 throw new NotSupportedException())));
 
@@ -350,10 +359,10 @@ namespace GarraNor
 
                         }
                     }
-                    else if (file is DropBoxSyncFile)
+                    else if (file is DropBoxSyncFile || file is FTPSyncFile)
                     {
-                        var dest_obj = dropFolder as DropBoxSyncFolder;
-                        var reference_obj = file as DropBoxSyncFile;
+                        var dest_obj = dropFolder;
+                        var reference_obj = file;
                         // Path.GetDirectoryName returns backslashes on Windows, so they are turned
                         // back into slashes before comparing with the DropBox folder path. For
                         // example, "/a/b.txt" gives "\a", which becomes "/a".
@@ -425,10 +434,10 @@ namespace GarraNor
                     e.Effects = DragDropEffects.Move;
                 }
             }
-            else if (e.Data.GetDataPresent(typeof(DropBoxSyncFolder)))
+            else if (e.Data.GetDataPresent(typeof(DropBoxSyncFolder)) || e.Data.GetDataPresent(typeof(FTPSyncFolder)))
             {
-                var item = e.Data.GetData(typeof(DropBoxSyncFolder)) as DropBoxSyncFolder;
-                if (string.Compare(item.FolderPath, (((ListViewItem)sender).Content as DropBoxSyncFolder).FolderPath, true) == 0)
+                var item = (e.Data.GetData(typeof(DropBoxSyncFolder)) ?? e.Data.GetData(typeof(FTPSyncFolder))) as SyncFolder;
+                if (string.Compare(item.FolderPath, (((ListViewItem)sender).Content as SyncFolder).FolderPath, true) == 0)
                 {
                     e.Effects = DragDropEffects.None;
                 }
@@ -492,8 +501,7 @@ namespace GarraNor
                 String destKey = null;
 
                 // Root keys when no folder is selected: Google uses "", BoxNet uses "0", DropBox
-                // uses "/" and SugarSync uses "0". This drop target has no FTP branch, so FTP
-                // accounts throw here.
+                // and FTP use "/" and SugarSync uses "0".
                 if (provider.Name == StorageProvider.Google.Name)
                 {
                     GoogleDocsSyncFolder gFolder = destSyncFolder as GoogleDocsSyncFolder;
@@ -505,10 +513,9 @@ namespace GarraNor
                     BoxNetSyncFolder  bFolder = destSyncFolder as BoxNetSyncFolder;
                     destKey = bFolder == null ? "0" : bFolder.Id;
                 }
-                else if (provider.Name == StorageProvider.DropBox.Name)
+                else if (provider.Name == StorageProvider.DropBox.Name || provider.Name == StorageProvider.FTP.Name)
                 {
-                    DropBoxSyncFolder dbFolder = destSyncFolder as DropBoxSyncFolder;
-                    destKey = dbFolder == null ? "/" : dbFolder.FolderPath;
+                    destKey = destSyncFolder == null ? "/" : destSyncFolder.FolderPath;
                 }
                 else if (provider.Name == StorageProvider.SugarSync.Name)
                 {
@@ -579,7 +586,7 @@ namespace GarraNor
             String destKey = null;
 
             // Dropping on an account button always targets that account's root. Google uses "",
-            // BoxNet uses "0" and DropBox uses "/". For any other provider destKey stays null.
+            // BoxNet uses "0", DropBox and FTP use "/". For any other provider destKey stays null.
             if (destProvider.Name == StorageProvider.Google.Name)
             {
                 destKey = "";
@@ -588,7 +595,7 @@ namespace GarraNor
             {
                 destKey = "0";
             }
-            else if (destProvider.Name == StorageProvider.DropBox.Name)
+            else if (destProvider.Name == StorageProvider.DropBox.Name || destProvider.Name == StorageProvider.FTP.Name)
             {
                 destKey = "/";
             }
@@ -643,9 +650,9 @@ namespace GarraNor
                     CheckMoveFileAndFolder(engine, reference_obj.FolderName, true, reference_obj.Id, destKey);
                 }
             }
-            else if (e.Data.GetDataPresent(typeof(DropBoxSyncFolder)))
+            else if (e.Data.GetDataPresent(typeof(DropBoxSyncFolder)) || e.Data.GetDataPresent(typeof(FTPSyncFolder)))
             {
-                var reference_obj = e.Data.GetData(typeof(DropBoxSyncFolder)) as DropBoxSyncFolder;
+                var reference_obj = (e.Data.GetData(typeof(DropBoxSyncFolder)) ?? e.Data.GetData(typeof(FTPSyncFolder))) as SyncFolder;
 
                 if (!this.sameAccount(reference_obj.Provider, destProvider))
                 {
@@ -688,9 +695,9 @@ namespace GarraNor
                         var reference_obj = file1 as BoxNetSyncFile;
                         CheckMoveFileAndFolder(engine, file1.FileName, false, reference_obj.Id, destKey);
                     }
-                    else if (file1 is DropBoxSyncFile)
+                    else if (file1 is DropBoxSyncFile || file1 is FTPSyncFile)
                     {
-                        var reference_obj = file1 as DropBoxSyncFile;
+                        var reference_obj = file1;
                         // A file directly under the DropBox root has the parent "\" (for example,
                         // "/x.txt" gives "\"), so it is already in the drop target and is left
                         // alone.

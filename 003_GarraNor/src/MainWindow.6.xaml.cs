@@ -32,7 +32,7 @@ namespace GarraNor
 			{
 				BoxNetSyncEngine engine = getEngine(createdFolder.Provider.AccountName, createdFolder.Provider.Name) as BoxNetSyncEngine;
 				BoxNetSyncFolder newlyCreatedFolder = createdFolder as BoxNetSyncFolder;
-				// Box is looked up by directory id, SugarSync by Id, and Dropbox and FTP by folder
+				// Box and SugarSync are looked up by directory id, and Dropbox and FTP by folder
 				// path; any non-null result counts as a match.
 				existName = (engine.BoxNetMetadataStore.FileOrFolderExist(folderName, newlyCreatedFolder.DirId));
 				if (existName != null)
@@ -54,7 +54,7 @@ namespace GarraNor
 			{
 				SugarSyncEngine engine = getEngine(createdFolder.Provider.AccountName, createdFolder.Provider.Name) as SugarSyncEngine;
 				SugarSyncFolder newlyCreatedFolder = createdFolder as SugarSyncFolder;
-				existName = (engine.SugarSyncMetadataStore.FileOrFolderExist(folderName, newlyCreatedFolder.Id));
+				existName = (engine.SugarSyncMetadataStore.FileOrFolderExist(folderName, newlyCreatedFolder.DirId));
 				if (existName != null)
 				{
 					return false;
