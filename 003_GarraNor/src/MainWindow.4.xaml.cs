@@ -941,8 +941,8 @@ namespace GarraNor
                                 )
                         {
                             // Each provider keys its server stream differently: Google by
-                            // ResourceId, Box and SugarSync by Id, Dropbox and FTP by FilePath. The file must be
-                            // of the matching SyncFile type for the cast.
+                            // ResourceId, Box and SugarSync by Id, Dropbox and FTP by FilePath. The
+                            // file must be of the matching SyncFile type for the cast.
                             if (engine.CurrentProvider.Name == StorageProvider.Google.Name)
                             {
                                 byte[] buffer = new byte[32768];

@@ -36,7 +36,8 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// The folder's files and folders, a folder with size 0. A wrong login or an unreachable server throws.
+        /// The folder's files and folders, a folder with size 0. A wrong login or an unreachable
+        /// server throws.
         /// </summary>
         public List<FileStruct> GetFilesDetailList(string remoteDir)
         {
