@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using CustomLogger;
 using Xunit;
 
@@ -27,6 +29,26 @@ namespace Tests
             Assert.Contains("emailId :user@example.org", log);
             Assert.Contains("value is  :42", log);
             Assert.Contains("exit message", log);
+        }
+
+        [Fact]
+        public void TwoInstancesWritingOnTwoThreadsLoseNoEntry()
+        {
+            string marker = "thread entry " + Guid.NewGuid();
+            var threads = new Thread[2];
+            for (int t = 0; t < threads.Length; t++)
+            {
+                var logger = new Logger();
+                threads[t] = new Thread(() =>
+                {
+                    for (int i = 0; i < 2000; i++)
+                        logger.OnFunctionExit(MethodBase.GetCurrentMethod(), marker);
+                });
+            }
+            foreach (var thread in threads) thread.Start();
+            foreach (var thread in threads) thread.Join();
+            new Logger().Dispose();
+            Assert.Equal(4000, File.ReadAllLines(TodaysLog()).Count(line => line == "   Parameterinfo :" + marker));
         }
 
         [Fact]

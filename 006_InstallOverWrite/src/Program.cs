@@ -46,6 +46,7 @@ namespace InstallOverWrite
             catch (Exception ex)
             {
                 EventLog.WriteEntry("ZalneRio Console Ex", ex.Message);
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -69,13 +69,15 @@ namespace UserManagementAPI
                 _HttpWReq.ContentLength = xml.Length;
                 
 
-                Stream stream = _HttpWReq.GetRequestStream();
-                stream.Write(xml, 0, xml.Length);
+                using (Stream stream = _HttpWReq.GetRequestStream())
+                    stream.Write(xml, 0, xml.Length);
 
-                HttpWebResponse httpres = (HttpWebResponse)_HttpWReq.GetResponse();
-
-                XmlSerializer xs = new XmlSerializer(typeof(ResultInfo));
-                ResultInfo objResuLtInFo = (ResultInfo)xs.Deserialize(httpres.GetResponseStream());
+                ResultInfo objResuLtInFo;
+                using (HttpWebResponse httpres = (HttpWebResponse)_HttpWReq.GetResponse())
+                {
+                    XmlSerializer xs = new XmlSerializer(typeof(ResultInfo));
+                    objResuLtInFo = (ResultInfo)xs.Deserialize(httpres.GetResponseStream());
+                }
 
                 Logger.OnFunctionExit(System.Reflection.MethodBase.GetCurrentMethod() as MethodInfo, objResuLtInFo.Message); 
 
@@ -199,12 +201,13 @@ namespace UserManagementAPI
                 _HttpWReq.Method = "GET";
                 _HttpWReq.ContentType = "text/xml";
 
-                HttpWebResponse httpres = (HttpWebResponse)_HttpWReq.GetResponse();
+                using (HttpWebResponse httpres = (HttpWebResponse)_HttpWReq.GetResponse())
+                {
+                    XmlSerializer xs = new XmlSerializer(typeof(ResultInfo));
+                    Logger.OnFunctionExit(System.Reflection.MethodBase.GetCurrentMethod() as MethodInfo, null); 
 
-                XmlSerializer xs = new XmlSerializer(typeof(ResultInfo));
-                Logger.OnFunctionExit(System.Reflection.MethodBase.GetCurrentMethod() as MethodInfo, null); 
-
-                return (ResultInfo)xs.Deserialize(httpres.GetResponseStream());
+                    return (ResultInfo)xs.Deserialize(httpres.GetResponseStream());
+                }
             }
             catch ( Exception ex)
             {
@@ -222,11 +225,10 @@ namespace UserManagementAPI
                 HttpWebRequest _HttpWReq;
                 _HttpWReq = (HttpWebRequest)WebRequest.Create(_url);
 
-                HttpWebResponse _HttpWrep = (HttpWebResponse)_HttpWReq.GetResponse();
-
-                StreamReader readStream = new StreamReader(_HttpWrep.GetResponseStream());
-
-                string outvalue = readStream.ReadToEnd();
+                string outvalue;
+                using (HttpWebResponse _HttpWrep = (HttpWebResponse)_HttpWReq.GetResponse())
+                using (StreamReader readStream = new StreamReader(_HttpWrep.GetResponseStream()))
+                    outvalue = readStream.ReadToEnd();
                 Logger.OnFunctionExit(System.Reflection.MethodBase.GetCurrentMethod() as MethodInfo, null); 
 
 

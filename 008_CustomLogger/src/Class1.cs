@@ -25,8 +25,9 @@ namespace CustomLogger
         public Logger()
         {
             this.CreateFolder(LOCALPATH, true);
-            if (FileStream == null)
-                GetFileStream();
+            lock (thisLock)
+                if (FileStream == null)
+                    GetFileStream();
         }
         private void GetFileStream()
         {
@@ -143,19 +144,20 @@ namespace CustomLogger
             WriteExeptionDetails(builder.ToString());
             return true;
         }
-        Object thisLock = new Object();
+        /// <summary>
+        /// Static like the stream and writer it guards, so every instance takes the same lock.
+        /// </summary>
+        static readonly Object thisLock = new Object();
         private void WriteExeptionDetails(string message)
         {
             try
             {
-                // This null check runs outside the lock, so two threads can both open the stream
-                // concurrently.
-                if (FileStream == null)
-                {
-                    GetFileStream();
-                }
                 lock (thisLock)
                 {
+                    if (FileStream == null)
+                    {
+                        GetFileStream();
+                    }
                     StreamWriter.WriteLine(message);
                     StreamWriter.Flush();
                 }
@@ -202,6 +204,7 @@ namespace CustomLogger
 
         public void Dispose()
         {
+           lock (thisLock)
            if(FileStream !=null)
            {
                StreamWriter.Flush();
