@@ -30,6 +30,9 @@ namespace Tests
             Assert.Equal(file, engine.IsFileUpdated(folder).FullName);
             ClientFileMetadataManager.UpdateMetadata(guid, file);
             Assert.Null(engine.IsFileUpdated(folder));
+            // Deleted locally: only the sidecar is left, and that is no edit.
+            File.Delete(file);
+            Assert.Null(engine.IsFileUpdated(folder));
         }
 
         [Fact]

@@ -126,8 +126,10 @@ namespace Tests
             OnServer("docs/a.txt", "a");
             FullSync();
             engine.ClientInsertFolder("New", new BoxNetSyncFolder(Guid.NewGuid().ToString(), Folder("docs").Id, "", engine.CurrentProvider, 0, false, null, true));
+            engine.ClientInsertFolder("Top", null);
             Apply();
             Assert.True(Directory.Exists(Path.Combine(ServerFolder, "docs/New")));
+            Assert.True(Directory.Exists(Path.Combine(ServerFolder, "Top")));
 
             string local = Path.Combine(localPath, "report.txt");
             File.WriteAllText(local, "report");
@@ -180,6 +182,10 @@ namespace Tests
             Assert.Equal("content of a", File.ReadAllText(Path.Combine(engine.storagePath, "Temp", guid, "a.txt")));
             engine.ClearTempFolder();
             Assert.False(Directory.Exists(Path.Combine(engine.storagePath, "Temp", guid)));
+
+            // A synchronized file gone from its guid folder is downloaded again.
+            File.Delete(Synchronized(file));
+            Assert.Equal("content of a", File.ReadAllText(Path.Combine(engine.storagePath, Opened(file), "a.txt")));
         }
 
         [Fact]
@@ -201,6 +207,14 @@ namespace Tests
 
             engine.UnSynchronizeFile(FileNamed("a.txt"));
             Assert.False(Directory.Exists(Path.GetDirectoryName(local)));
+
+            // A download that fails leaves the file unsynchronized.
+            OnServer("docs/b.txt", "b");
+            FullSync();
+            File.Delete(Path.Combine(ServerFolder, "docs/b.txt"));
+            engine.SynchronizeFile(FileNamed("b.txt"));
+            Thread.Sleep(3000);
+            Assert.True(string.IsNullOrEmpty(engine.GetFileSyncGuid(FileNamed("b.txt"))));
         }
 
         [Fact]
@@ -235,6 +249,7 @@ namespace Tests
             engine.QueryFilesAndFolders(null, engine.CurrentProvider, taxes, out files, out folders, true);
             Assert.Equal(new[] { "a.txt", "b.txt" }, files.Select(f => f.FileName).OrderBy(n => n));
             Assert.Equal(new[] { "docs", "sub" }, folders.Select(f => f.FolderName).OrderBy(n => n));
+            Assert.Equal(2, engine.BoxNetMetadataStore.GetTotalStorageSize(taxes));
 
             engine.RemoveIndividualCategory(Folder("sub").Id, taxes.Id, true);
             engine.QueryFilesAndFolders(null, engine.CurrentProvider, taxes, out files, out folders, true);

@@ -98,8 +98,9 @@ namespace GarraNor
         /// </summary>
         public void OnPropertyChanged(PropertyChangedEventArgs e)
         {
-            if (_propertyChanged != null)
-                _propertyChanged(this, e);
+            PropertyChangedEventHandler propertyChanged = _propertyChanged;
+            if (propertyChanged != null)
+                propertyChanged(this, e);
         }
 
         /// <summary>
@@ -329,7 +330,7 @@ namespace GarraNor
         /// </summary>
         protected FileInfo isFileUpdated(string dir)
         {
-            // Zero stands for both "no file" and "no stored metadata", so a folder with neither
+            // Zero stands for "no stored metadata"; a folder with no file left (deleted locally)
             // reports no change.
             long newLen = 0, newLmt = 0, oldLen = 0, oldLmt = 0;
             // dir must not end with a separator: Path.GetFileName would then give an empty string
@@ -357,7 +358,7 @@ namespace GarraNor
             // Any difference in size or in local last-write ticks counts as a change; e.g. equal
             // length 1024 but ticks moved by one second (10,000,000 ticks) returns the file.
             // Stored ticks must also be local LastWriteTime.
-            if (newLen != oldLen || newLmt != oldLmt)
+            if (filename != null && (newLen != oldLen || newLmt != oldLmt))
             {
                 return new FileInfo(filename);
             }

@@ -83,7 +83,8 @@ namespace GarraNor
             SqlCeCommand sqlComm = new SqlCeCommand();
             sqlComm.CommandText = "SELECT * FROM docEntry";
             sqlComm.Connection = localMetadataConnection;
-            SqlCeDataReader reader = sqlComm.ExecuteReader(CommandBehavior.Default);
+            using (sqlComm)
+            using (SqlCeDataReader reader = sqlComm.ExecuteReader(CommandBehavior.Default))
             while (reader.Read())
             {
                 oldMetadataList.Add(new BoxNetMetadataEntry((string)reader["id"], (string)reader["dirId"], (long)reader["lmt"],
@@ -105,7 +106,8 @@ namespace GarraNor
             selecCommand.Connection = localMetadataConnection;
             try
             {
-                SqlCeDataReader reader = selecCommand.ExecuteReader();
+                using (selecCommand)
+                using (SqlCeDataReader reader = selecCommand.ExecuteReader())
                 while (reader.Read())
                 {
                     if (!(bool)reader["isDir"])
@@ -135,7 +137,8 @@ namespace GarraNor
             selectCommand.Parameters.Add("@id", id);
             selectCommand.Connection = localMetadataConnection;
 
-            SqlCeDataReader reader = selectCommand.ExecuteReader(CommandBehavior.SingleRow);
+            using (selectCommand)
+            using (SqlCeDataReader reader = selectCommand.ExecuteReader(CommandBehavior.SingleRow))
             while (reader.Read())
                 return new BoxNetMetadataEntry((string)reader["id"], (string)reader["dirId"], (long)reader["lmt"],
                     (string)reader["name"], (bool)reader["isDir"], (bool)reader["isShared"], (bool)reader["isDeleted"], (bool)reader["onServer"],
@@ -709,21 +712,20 @@ namespace GarraNor
             return size;
         }
         /// <summary>
-        /// Compares the whole category column with category.Name by equality, so only rows whose
-        /// column is exactly that string are summed.
+        /// Sums the file rows whose comma-separated category ids hold the category's id.
         /// </summary>
         public long GetTotalStorageSize(CategoryObject category)
         {
             SqlCeCommand selectCommand = new SqlCeCommand();
-            selectCommand.CommandText = "SELECT length FROM docEntry WHERE isDir = @isDir and category=@category";
+            selectCommand.CommandText = "SELECT length, category FROM docEntry WHERE isDir = @isDir";
             selectCommand.Parameters.Add("@isDir", false);
-            selectCommand.Parameters.Add("@category", category.Name);
             selectCommand.Connection = localMetadataConnection;
             SqlCeDataReader reader = selectCommand.ExecuteReader();
             long size = 0;
             while (reader.Read())
             {
-                size += (long)reader["length"];
+                if (ParseCategories((string)reader["category"]).Contains(category.Id.ToString()))
+                    size += (long)reader["length"];
             }
             return size;
         }

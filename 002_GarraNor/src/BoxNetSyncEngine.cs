@@ -1095,7 +1095,8 @@ namespace GarraNor
                     if (Directory.Exists(Path.Combine(storagePath, guid)))
                     {
                         filePath = Path.Combine(storagePath, guid);
-                        filePath = GetFileInGuidFolder(filePath);
+                        // A guid folder that lost its file has it downloaded again.
+                        filePath = GetFileInGuidFolder(filePath) ?? storagePath;
                     }
                     else
                     {
@@ -1109,7 +1110,7 @@ namespace GarraNor
                     if (Directory.Exists(Path.Combine(Path.Combine(storagePath, "Temp"), guid)))//the file is in a common non_sync folder
                     {
                         filePath = Path.Combine(Path.Combine(storagePath, "Temp"), guid);
-                        filePath = GetFileInGuidFolder(filePath);
+                        filePath = GetFileInGuidFolder(filePath) ?? Path.Combine(storagePath, "Temp");
                     }
                     else
                     {
@@ -1310,7 +1311,7 @@ namespace GarraNor
                 var boxnSyncDyncFolder = syncFolder as BoxNetSyncFolder;
                 var id = syncFolder == null ? "0" : boxnSyncDyncFolder.DirId;
                 BoxNetMetadataStore.InsertBoxNetEntry(
-                    boxnSyncDyncFolder.Id, boxnSyncDyncFolder.DirId,
+                    syncFolder == null ? Guid.NewGuid().ToString() : boxnSyncDyncFolder.Id, id,
                         0,
                         0,
                         true,
@@ -1467,17 +1468,26 @@ namespace GarraNor
                     // its own worker so the caller is not blocked by the download.
                     BoxNetMetadataStore.SetGuid(guid, file.Id);
                     Directory.CreateDirectory(Path.Combine(storagePath, guid));
-                    // Characters not allowed in local names are stripped before the path is built.
-                    string localFileName = CombineLocalFilePath(Path.Combine(storagePath, guid), ZalneRioUtility.RemoveIllegalChar(file.FileName));
-                    using (var fileStream = System.IO.File.Create(localFileName))
+                    try
                     {
-                        using (var wavestream = GetServerStream(file.Id))
+                        // Characters not allowed in local names are stripped before the path is built.
+                        string localFileName = CombineLocalFilePath(Path.Combine(storagePath, guid), ZalneRioUtility.RemoveIllegalChar(file.FileName));
+                        using (var fileStream = System.IO.File.Create(localFileName))
                         {
-                            ZalneRioUtility.CopyStream(wavestream, fileStream);
-                        }
+                            using (var wavestream = GetServerStream(file.Id))
+                            {
+                                ZalneRioUtility.CopyStream(wavestream, fileStream);
+                            }
 
+                        }
+                        ClientFileMetadataManager.SetMetadata(localFileName, guid);
                     }
-                    ClientFileMetadataManager.SetMetadata(localFileName, guid);
+                    catch (Exception)
+                    {
+                        // A failed download leaves the file unsynchronized, with no guid folder.
+                        BoxNetMetadataStore.RemoveGuid(file.Id);
+                        ZalneRioUtility.DeleteDirectory(Path.Combine(storagePath, guid));
+                    }
                 };
             bw.RunWorkerAsync();
         }
@@ -1823,10 +1833,10 @@ namespace GarraNor
                 datastream.Close();
             }
 
-            HttpWebResponse response = getRequest.GetResponse() as HttpWebResponse;
-            Stream stream = response.GetResponseStream();
-            StreamReader reader = new StreamReader(stream, Encoding.UTF8);
-            string result = reader.ReadToEnd();
+            string result;
+            using (HttpWebResponse response = getRequest.GetResponse() as HttpWebResponse)
+            using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                result = reader.ReadToEnd();
             JObject jsonobj = JObject.Parse(result);
             sharedLink = jsonobj["shared_link"]["url"].ToString();
             return sharedLink;
