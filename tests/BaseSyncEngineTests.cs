@@ -42,6 +42,9 @@ namespace Tests
             var proxy = (WebProxy)engine.Proxy("type=1&server=http://proxy.local&port=8080&username=ann&password=pw&proxytpe=3");
             Assert.Equal(new Uri("http://proxy.local:8080"), proxy.Address);
             Assert.Equal("ann", ((NetworkCredential)proxy.Credentials).UserName);
+            // The settings page stores the username and password escaped.
+            proxy = (WebProxy)engine.Proxy("type=1&server=proxy.local&port=8080&username=ann&password=" + Uri.EscapeDataString("p=w&1") + "&proxytpe=3");
+            Assert.Equal("p=w&1", ((NetworkCredential)proxy.Credentials).Password);
 
             Assert.Null(engine.Proxy("type=1&server=proxy.local&port=8080&proxytpe=1"));
             Assert.Null(engine.Proxy(""));

@@ -473,11 +473,11 @@ namespace GarraNor
                             break;
                         case "username":
                             if (array2[1] != null)
-                                usr = array2[1];
+                                usr = Uri.UnescapeDataString(array2[1]);
                             break;
                         case "password":
                             if (array2[1] != null)
-                                pwd = array2[1];
+                                pwd = Uri.UnescapeDataString(array2[1]);
                             break;
                         // The type tested below comes only from the "proxytpe" key as spelled
                         // here; the "type" key only sets num.

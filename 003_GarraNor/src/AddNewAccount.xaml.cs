@@ -236,12 +236,16 @@ namespace GarraNor
 
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
                         // Any exception from the update or insert steps lands here, including from
-                        // bool.Parse or RegisterAccount. The dialog still closes below with
-                        // DialogResult true.
-                        MessageBox.Show("Account already exists in this system.");
+                        // bool.Parse or RegisterAccount. The dialog stays open and shows why.
+                        errorLabel.Dispatcher.BeginInvoke(DispatcherPriority.Background,
+                            new Action(delegate()
+                            {
+                                this.errorLabel.Content = ex.Message;
+                            }));
+                        return;
                     }
 
                     // DialogResult and Close act on the window, so they are sent to the UI thread.
@@ -462,10 +466,10 @@ namespace GarraNor
                 // the stored byte form.
                 storage1.Open(dropBoxConfiguration, accesToken);
 
-                System.IO.Stream accessTokenSerialized =
-               storage1.SerializeSecurityToken(accesToken);
-
-                token = ZalneRioUtility.GetByte(accessTokenSerialized);
+                using (System.IO.Stream accessTokenSerialized =
+               storage1.SerializeSecurityToken(accesToken))
+                    token = ZalneRioUtility.GetByte(accessTokenSerialized);
+                storage1.Close();
             }
             else if (provider.Name == StorageProvider.SugarSync.Name)
             {

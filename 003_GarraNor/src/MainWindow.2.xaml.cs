@@ -215,7 +215,7 @@ namespace GarraNor {
         /// <summary>
         /// Open, Rename and Delete are matched by header text against resource strings. Copy, Paste
         /// and Share are matched against fixed literals. folderObj is null when the menu was not
-        /// opened on a folder item. Only Paste and Share check for that.
+        /// opened on a folder item. Only Copy, Paste and Share check for that.
         /// </summary>
         private void folderMenuItem_Click(object sender, RoutedEventArgs e) {
             var menuItem = sender as MenuItem;
@@ -294,6 +294,9 @@ namespace GarraNor {
                 }//if dlgResult yes
             }
             else if (selectMenu == "Copy") {
+                if (folderObj == null) {
+                    return;
+                }
                 // The clipboard gets the folder's local path, the storage root joined with
                 // FolderPath, as a file drop list.
                 var localFullFilePath = ZalneRioUtility.Combine(getStoragePath(folderObj.Provider.AccountName, folderObj.Provider.Name), folderObj.FolderPath);
@@ -524,6 +527,7 @@ namespace GarraNor {
                         }
                         catch {
                             result = false;
+                            System.Windows.MessageBox.Show(Properties.Resources.failedToShare);
                         }
                     }
                     else if (syncFile.Provider.Name == StorageProvider.BoxNet.Name) {
@@ -631,7 +635,7 @@ namespace GarraNor {
                     // index is 5 and name becomes "notes".
                     int index = fileInfo.Name.LastIndexOf(fileInfo.Extension);
                     var name = fileInfo.Name;
-                    if (index >= 0)
+                    if (index >= 0 && fileInfo.Extension.Length > 0)
                         name = name.Remove(index);
                     if (syncFile.FileValidation(name) == false) return;
                     // Changing the extension needs a confirmation. No keeps the box open for more

@@ -345,6 +345,8 @@ namespace GarraNor
                     foreach (BaseSyncEngine engine in engineList)
                     {
                         engine.StartSync();
+                        // Subscribed once per engine, however many rounds run.
+                        engine.SyncCompleted -= engine_SyncCompleted;
                         engine.SyncCompleted +=
                             new BaseSyncEngine.SyncCompletedHandler(engine_SyncCompleted);
                     }
@@ -794,9 +796,10 @@ namespace GarraNor
                     }
                     else
                     {
-                        securityManager.UpdateAccount(cloudAccount.sCloudaccountName, authtokenSecret,
+                        // A Google account keeps the token and secret the helper refreshed.
+                        securityManager.UpdateAccount(cloudAccount.sCloudaccountName, (provider.Name.ToLower() == "google") ? cloudTokenSecret : authtokenSecret,
                             provider,
-                        ZalneRioUtility.GetByte(cloudAccount.stoken), (provider.Name.ToLower() == "google") ? tokenExpiry.ToString() : string.Empty);
+                        ZalneRioUtility.GetByte(cloudToken), (provider.Name.ToLower() == "google") ? tokenExpiry.ToString() : string.Empty);
                     }
                 }
             }

@@ -128,13 +128,15 @@ namespace GarraNor
                 };
 
             // If OpenFile throws, the loop stops early. This resets IsOpening on every file,
-            // including those not yet reached.
+            // including those not yet reached, and shows the error.
             test.RunWorkerCompleted += (sender, e) =>
                 {
                     foreach (var file in filesToOpen)
                     {
                         file.IsOpening = false;
                     }
+                    if (e.Error != null)
+                        System.Windows.MessageBox.Show(e.Error.Message);
                 };
             test.RunWorkerAsync();
 
@@ -172,7 +174,7 @@ namespace GarraNor
             }
 
             // The watcher is off during the dialog and the delete. It is switched back on before
-            // each Directory.Move, so the move itself is seen.
+            // each Directory.Move, so the move itself is seen, and before each early return.
             localPathWatcher.EnableRaisingEvents = false;
 
             //replace target item
@@ -202,9 +204,12 @@ namespace GarraNor
                         return true;
                     }
                     //else get new path exceed 260, do nothing.
+                    localPathWatcher.EnableRaisingEvents = true;
+                    return false;
                 }
                 else
                 {
+                    localPathWatcher.EnableRaisingEvents = true;
                     return false;
                 }
             }
@@ -254,13 +259,18 @@ namespace GarraNor
                         return true;
                     }
                     //else get new path exceed 260, do nothing.
+                    localPathWatcher.EnableRaisingEvents = true;
+                    return false;
                 }
                 else
                 {
+                    localPathWatcher.EnableRaisingEvents = true;
                     return false;
                 }
             }
 
+            localPathWatcher.EnableRaisingEvents = true;
+            System.IO.File.Move(sourceAbsoluteName, destAbsoluteName);
             return true;
         }
         
@@ -603,7 +613,7 @@ namespace GarraNor
                 }
             }
             //to solve the close problem
-            else if (ni != null)
+            if (ni != null)
             {
                 ni.Visible = false;
                 ni = null;
@@ -828,7 +838,7 @@ namespace GarraNor
             {
                 System.Windows.MessageBox.Show("Current ZalneRio Version Number:" + versionnumber);
             }
-            if (e.Key == Key.B && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            else if (e.Key == Key.B && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
                 System.Windows.MessageBox.Show("Current ZalneRio Version Number:" + versionnumber);
             }

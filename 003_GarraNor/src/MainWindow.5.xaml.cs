@@ -228,9 +228,10 @@ namespace GarraNor
             // start the drag drop!
             DragDrop.DoDragDrop(item, dragFolder, DragDropEffects.Move);
 
-            // DoDragDrop blocks until the drop finishes or is cancelled, so the feedback handler
-            // is only removed once the drag is over.
+            // DoDragDrop blocks until the drop finishes or is cancelled, so the feedback and
+            // drag-over handlers are only removed once the drag is over.
             item.GiveFeedback -= foldersListViewItem_GiveFeedback;
+            item.PreviewDragOver -= foldersListViewItem_PreviewDragOver;
         }
 
 
@@ -980,15 +981,14 @@ namespace GarraNor
                 if (overwrite == true)
                 {
 
-                    // The move runs before the clashing item is deleted. clashedId was looked up
-                    // before the move, so the delete still targets the item that was already in
-                    // the destination, not the one just moved.
-                    engine.ClientMoveFileAndFolder(sourceId, destId);
-
+                    // The clashing item is deleted before the move. DropBox and FTP key items by
+                    // path, so after the move clashedId would name the moved item as well.
                     if (isDir)
                         engine.ClientDeleteFileAndFolder(engine.GetSyncFolder(clashedId));
                     else
                         engine.ClientDeleteFileAndFolder(engine.GetSyncFile(clashedId));
+
+                    engine.ClientMoveFileAndFolder(sourceId, destId);
                 }
 
             }

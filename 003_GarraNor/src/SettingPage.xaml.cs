@@ -146,10 +146,12 @@ namespace GarraNor
                 // order must not change.
                 string type = "type=" + this.proxyTypeCBox.SelectedIndex;
                 string server = "&server=" + this.serverUriTBox.Text;
-                // A non-integer port falls back to 8080, e.g. "abc" gives "&port=8080".
+                // A non-integer port gives "&port=8080", e.g. for "abc"; the checks below then
+                // keep such a setting from being saved.
                 string port = "&port=" + (ZalneRioUtility.IsInteger(this.portTBox.Text) ? this.portTBox.Text : "8080");
-                string user = "&username=" + this.usernameTBox.Text;
-                string pass = "&password=" + this.passwordTBox.Text;
+                // Escaped, so an '&' or '=' in them does not end the value early.
+                string user = "&username=" + Uri.EscapeDataString(this.usernameTBox.Text);
+                string pass = "&password=" + Uri.EscapeDataString(this.passwordTBox.Text);
                 proxytype = 3;  
                 proxySetting = type + server + port + user + pass;
             }
@@ -161,21 +163,26 @@ namespace GarraNor
 
             SecurityManager sManager = new SecurityManager(localAppPath);
 
-            // This check runs in every mode, so an empty port box also stops saving for no proxy
-            // and auto-detect.
-            if (portTBox.Text == "")
+            // The port is checked only for a manual proxy; no proxy and auto-detect store none.
+            if (proxytype == 3 && portTBox.Text == "")
             {
                 System.Windows.MessageBox.Show("Port number cannot be empty");
                 return;
             }
 
-            if (portTBox.Text.Length > 5)
+            if (proxytype == 3 && portTBox.Text.Length > 5)
             {
                 System.Windows.MessageBox.Show("Entered port number is not supported.");
                 return;
             }
 
-            charValidation(portTBox.Text);
+            if (proxytype == 3)
+            {
+                charValidation(portTBox.Text);
+                // A port that is not a number is not saved.
+                if (!ZalneRioUtility.IsInteger(portTBox.Text))
+                    return;
+            }
 
             sManager.UpdateProxy(account, proxySetting);
 
@@ -351,7 +358,7 @@ namespace GarraNor
             proxytype = "-1";
             if (!string.IsNullOrEmpty(proxySetting))
             {
-                // Values are not escaped, so an '&' or '=' inside a password cuts it short.
+                // The username and password are stored escaped, so an '&' or '=' in them stays.
                 // "&proxytpe=1" splits into "" and "proxytpe=1", and the empty item matches no
                 // case.
                 string[] tmp = proxySetting.Split('&');
@@ -386,11 +393,11 @@ namespace GarraNor
                             break;
                         case "username":
                             if (keyvalue[1] == null) break;
-                            username = keyvalue[1];
+                            username = Uri.UnescapeDataString(keyvalue[1]);
                             break;
                         case "password":
                             if (keyvalue[1] == null) break;
-                            password = keyvalue[1];
+                            password = Uri.UnescapeDataString(keyvalue[1]);
                             break;
                         case "proxytpe":
                             if (keyvalue[1] == null) break;

@@ -51,6 +51,11 @@ namespace AppLimit.CloudComputing.SharpBox
                 throw new UnauthorizedAccessException("No DropBox account at " + root);
         }
 
+        public void Close()
+        {
+            root = null;
+        }
+
         public ICloudStorageAccessToken DeserializeSecurityToken(Stream tokenStream)
         {
             using (StreamReader reader = new StreamReader(tokenStream))
