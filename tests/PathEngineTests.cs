@@ -128,6 +128,13 @@ namespace Tests
 
             FullSync();
             Assert.Equal(new[] { "/archive/d.txt", "/archive/keep.txt", "/docs/new/b.txt", "/docs/renamed.txt" }, engine.GetSyncFiles().Select(f => f.FilePath).OrderBy(p => p));
+
+            // A folder renamed here and sent up by a full run keeps its synchronized file.
+            string local = Synchronized("/docs/new/b.txt");
+            engine.ClientRenameFileAndFolder("/docs/new", "newer");
+            FullSync();
+            Assert.Equal("b", ServerText("/docs/newer/b.txt"));
+            Assert.Equal(Path.GetFileName(Path.GetDirectoryName(local)), engine.GetFileSyncGuid(engine.GetSyncFile("/docs/newer/b.txt")));
         }
 
         [Fact]
@@ -146,6 +153,10 @@ namespace Tests
             engine.ClearTempFolder();
             Assert.False(Directory.Exists(Path.Combine(engine.storagePath, "Temp", guid)));
             Assert.Equal("", engine.GetFileSyncGuid(file));
+
+            // A synchronized file gone from its guid folder is downloaded again.
+            File.Delete(Synchronized(file.FilePath));
+            Assert.Equal("content of a", File.ReadAllText(Path.Combine(engine.storagePath, Opened(file.FilePath), "a.txt")));
         }
 
         [Fact]

@@ -85,8 +85,8 @@ namespace GarraNor
             SqlCeCommand getCommand = new SqlCeCommand();
             getCommand.CommandText = "SELECT * FROM docEntry";
             getCommand.Connection = localMetadataConnection;
-            var reader = getCommand.ExecuteReader(CommandBehavior.Default);
-
+            using (getCommand)
+            using (var reader = getCommand.ExecuteReader(CommandBehavior.Default))
             while (reader.Read())
             {
                 // clientPath is cast directly, so every row is expected to hold a non-null
@@ -297,10 +297,10 @@ namespace GarraNor
                     SqlCeCommand childUpdateCommand = new SqlCeCommand();
                     childUpdateCommand.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName, oriRelativeName = @oriRelativeName WHERE relativeName = @oldRelativeName";
                     childUpdateCommand.Parameters.Add("@newRelativeName", updatedRelativeName);
-                    // A child's oriRelativeName is written back as it was, so after a rename
-                    // children are not recorded under their old path, unlike in MoveDropBoxEntry.
-                    // Children also keep their isChanged and isRenamed flags.
-                    childUpdateCommand.Parameters.Add("@oriRelativeName", childs["oriRelativeName"] == null ? "" : childs["oriRelativeName"]);
+                    // As in MoveDropBoxEntry, a child with no earlier original name is given its
+                    // own path before the rename, so GetDeletedEntry does not report it deleted on
+                    // the server. Children keep their isChanged and isRenamed flags.
+                    childUpdateCommand.Parameters.Add("@oriRelativeName", childs["oriRelativeName"] as string ?? (string)childs["relativeName"]);
                     childUpdateCommand.Parameters.Add("@oldRelativeName", (string)childs["relativeName"]);
                     childUpdateCommand.Connection = localMetadataConnection;
                     childUpdateCommand.ExecuteNonQuery();

@@ -247,7 +247,7 @@ namespace GarraNor
                 currentIndexed++;
                 if (entry is ICloudDirectoryEntry)
                 {
-                    string icon = string.Empty;
+                    string icon = entry.GetPropertyValue("icon");
                     bool isShared = false;
                     if (parentIsShared)
                     {
@@ -559,7 +559,8 @@ namespace GarraNor
                 if (Directory.Exists(Path.Combine(storagePath, sycGuid)))
                 {
                     tempPath = Path.Combine(storagePath, sycGuid);
-                    tempPath = GetFileInGuidFolder(tempPath);
+                    // A guid folder that lost its file has it downloaded again.
+                    tempPath = GetFileInGuidFolder(tempPath) ?? storagePath;
                 }
                 else
                 {
@@ -573,7 +574,7 @@ namespace GarraNor
                 if (Directory.Exists(Path.Combine(Path.Combine(storagePath, "Temp"), sycGuid)))
                 {
                     tempPath = Path.Combine(Path.Combine(storagePath, "Temp"), sycGuid);
-                    tempPath = GetFileInGuidFolder(tempPath);
+                    tempPath = GetFileInGuidFolder(tempPath) ?? Path.Combine(storagePath, "Temp");
                 }
                 else
                 {
@@ -890,10 +891,19 @@ namespace GarraNor
 
                     try
                     {
+                        if (storage == null)
+                        {
+                            InitializeService();
+                        }
                         storage.DownloadFile(simpleFile.FilePath, Path.GetDirectoryName(clientPath).Replace('\\', '/'));
                         ClientFileMetadataManager.SetMetadata(clientPath, sycGuid);
                     }
-                    catch { }
+                    catch
+                    {
+                        // A failed download leaves the file unsynchronized, with no guid folder.
+                        DropBoxMetadataStore.RemoveGuid(simpleFile.FilePath);
+                        ZalneRioUtility.DeleteDirectory(Path.Combine(storagePath, sycGuid));
+                    }
                 };
             downloadFile.RunWorkerAsync();            
         }

@@ -64,7 +64,8 @@ namespace GarraNor
             SqlCeCommand command = new SqlCeCommand();
             command.CommandText = "SELECT * FROM docEntry";
             command.Connection = localMetadataConnection;
-            SqlCeDataReader reader = command.ExecuteReader(CommandBehavior.Default);
+            using (command)
+            using (SqlCeDataReader reader = command.ExecuteReader(CommandBehavior.Default))
             while (reader.Read())
             {
                 FTPMetadataEntry entry = new FTPMetadataEntry(reader["id"].ToString(), (string)reader["relativeName"], (long)reader["lmt"], (long)reader["length"], (bool)reader["isDir"], (bool)reader["isShared"], (bool)reader["isDeleted"], (bool)reader["onServer"], (string)reader["clientPath"], (bool)reader["isRenamed"], (bool)reader["isMoved"], (reader["hash"] as string));
@@ -268,8 +269,9 @@ namespace GarraNor
                 while (reader2.Read())
                 {
                     // Substring keeps the part from the slash on, so renaming "/docs" to "/papers"
-                    // turns "/docs/a/x.txt" into "/papers/a/x.txt". Descendants only get a new
-                    // relativeName here; their flags and oriRelativeName are left as they were.
+                    // turns "/docs/a/x.txt" into "/papers/a/x.txt". Descendants keep their flags; one
+                    // with no original name is given its path before the rename, as in MoveFTPEntry,
+                    // so GetDeletedEntry does not report it deleted on the server.
                     newSubRelativeName = newRelativeName + ((string)reader2["relativeName"]).Substring(oldRelativeName.Length);
                     SqlCeCommand command4 = new SqlCeCommand();
                     command4.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName WHERE relativeName = @oldRelativeName";
@@ -277,6 +279,12 @@ namespace GarraNor
                     command4.Parameters.Add("@oldRelativeName", (string)reader2["relativeName"]);
                     command4.Connection = localMetadataConnection;
                     command4.ExecuteNonQuery();
+                    if (reader2["oriRelativeName"] as string == null)
+                    {
+                        command4.CommandText = "UPDATE docEntry SET oriRelativeName = @oriRelativeName WHERE relativeName = @newRelativeName";
+                        command4.Parameters.Add("@oriRelativeName", (string)reader2["relativeName"]);
+                        command4.ExecuteNonQuery();
+                    }
                 }
             }
         }

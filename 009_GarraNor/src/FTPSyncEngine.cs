@@ -377,7 +377,8 @@ namespace GarraNor
                 if (System.IO.Directory.Exists(System.IO.Path.Combine(storagePath, pid)))
                 {
                     srcPath = System.IO.Path.Combine(storagePath, pid);
-                    srcPath = GetFileInGuidFolder(srcPath);
+                    // A guid folder that lost its file has it downloaded again.
+                    srcPath = GetFileInGuidFolder(srcPath) ?? storagePath;
                 }
                 else
                 {
@@ -708,9 +709,8 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// The download runs on its own worker, and failures are ignored. The guid is saved before
-        /// the download, so a failed download leaves an empty guid folder that OpenFile will fill
-        /// later.
+        /// The download runs on its own worker. The guid is saved before the download, and a failed
+        /// download removes it and its folder again, so the file shows unsynchronized.
         /// </summary>
         public override void SynchronizeFile(SyncFile syncFile)
         {
@@ -724,11 +724,15 @@ namespace GarraNor
                 string dstPath = Path.Combine(Path.Combine(storagePath, gid), ZalneRioUtility.RemoveIllegalChar(remoteFile.FileName));
                 try
                 {
+                    if (storage == null)
+                        InitializeService();
                     storage.Download(Path.GetDirectoryName(dstPath).Replace('\\', '/'), remoteFile.FilePath);
                     ClientFileMetadataManager.SetMetadata(dstPath, gid);
                 }
                 catch
                 {
+                    FTPMetadataStore.RemoveGuid(remoteFile.FilePath);
+                    ZalneRioUtility.DeleteDirectory(Path.Combine(storagePath, gid));
                 }
             });
             backgroundWorker.RunWorkerAsync();
@@ -980,12 +984,12 @@ namespace GarraNor
 
             // Sorting by client path length puts parent folders ahead of their children, so each
             // MakeDir call runs after its parent exists. For example, "C:\x\a" (length 6) comes
-            // before "C:\x\a\b" (length 8). Paths of equal length keep no fixed order, because
-            // List.Sort is not stable.
+            // before "C:\x\a\b" (length 8). Paths of equal length, such as the empty client path
+            // of folders made in the window, are ordered by their path in the account.
             LFInsertList.Sort(delegate(FTPMetadataEntry pi1, FTPMetadataEntry pi2)
             {
                 if (pi1.ClientPath.Length == pi2.ClientPath.Length)
-                    return 0;
+                    return pi1.RelativeName.Length.CompareTo(pi2.RelativeName.Length);
                 else if (pi1.ClientPath.Length < pi2.ClientPath.Length)
                     return -1;
                 return 1;
