@@ -94,6 +94,23 @@ namespace Tests
             File.SetLastWriteTime(Path.Combine(ServerFolder, "docs/a.txt"), DateTime.Now.AddMinutes(5));
             FullSync();
             Assert.Equal(new[] { "a.txt", "b.jpg" }, engine.GetSyncFiles().Select(f => f.FileName).OrderBy(n => n, StringComparer.Ordinal));
+
+            // A listing that fails is reported and changes nothing that is stored.
+            string local = Path.Combine(localPath, "new.txt");
+            File.WriteAllText(local, "new");
+            engine.ClientInsertFile(local, Folder("docs").ResourceId);
+            Apply();
+            string ids = File.ReadAllText(Path.Combine(ServerFolder, ".gdocs-ids"));
+            File.WriteAllText(Path.Combine(ServerFolder, ".gdocs-ids"), "unreadable");
+            try
+            {
+                Assert.Contains(EngineRun.Sync(engine, true), e => e.Operation == Operation.ConnectingToServer);
+            }
+            finally
+            {
+                File.WriteAllText(Path.Combine(ServerFolder, ".gdocs-ids"), ids);
+            }
+            Assert.Equal(new[] { "a.txt", "b.jpg", "new.txt" }, engine.GetSyncFiles().Select(f => f.FileName).OrderBy(n => n, StringComparer.Ordinal));
         }
 
         [Fact]
@@ -148,18 +165,29 @@ namespace Tests
             GoogleDocsSyncFile file = FileNamed("a.txt");
             using (var reader = new StreamReader(engine.GetServerStream(file.ResourceId)))
                 Assert.Equal("content of a", reader.ReadToEnd());
+            string guid = Opened(file);
+            Assert.Equal("content of a", File.ReadAllText(Path.Combine(engine.storagePath, "Temp", guid, "a.txt")));
+            engine.ClearTempFolder();
+            Assert.False(Directory.Exists(Path.Combine(engine.storagePath, "Temp", guid)));
+
+            // A synchronized document gone from its guid folder is downloaded again.
+            File.Delete(Synchronized(file));
+            Assert.Equal("content of a", File.ReadAllText(Path.Combine(engine.storagePath, Opened(file), "a.txt")));
+        }
+
+        /// <summary>
+        /// OpenFile, whose last step, starting the program that shows the file, needs a desktop.
+        /// </summary>
+        string Opened(GoogleDocsSyncFile file)
+        {
             try
             {
                 engine.OpenFile(file, false);
             }
             catch (Win32Exception)
             {
-                // Starting the program that shows the file needs a desktop.
             }
-            string guid = engine.GetFileSyncGuid(file);
-            Assert.Equal("content of a", File.ReadAllText(Path.Combine(engine.storagePath, "Temp", guid, "a.txt")));
-            engine.ClearTempFolder();
-            Assert.False(Directory.Exists(Path.Combine(engine.storagePath, "Temp", guid)));
+            return engine.GetFileSyncGuid(file);
         }
 
         [Fact]
@@ -219,6 +247,7 @@ namespace Tests
             engine.QueryFilesAndFolders(null, engine.CurrentProvider, taxes, out files, out folders, true);
             Assert.Equal(new[] { "a.txt", "b.txt" }, files.Select(f => f.FileName).OrderBy(n => n));
             Assert.Equal(new[] { "docs", "sub" }, folders.Select(f => f.FolderName).OrderBy(n => n));
+            Assert.Equal(2, engine.GoogleDocsMetadataStore.GetTotalStorageSize(taxes));
 
             engine.RemoveIndividualCategory(Folder("sub").ResourceId, taxes.Id, true);
             engine.QueryFilesAndFolders(null, engine.CurrentProvider, taxes, out files, out folders, true);

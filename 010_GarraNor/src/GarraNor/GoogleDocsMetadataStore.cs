@@ -65,7 +65,8 @@ namespace GarraNor
             command.CommandText = "SELECT * FROM " + "docEntry";
             command.Connection = localMetadataConnection;
 
-            SqlCeDataReader query = command.ExecuteReader();
+            using (command)
+            using (SqlCeDataReader query = command.ExecuteReader())
             while (query.Read())
             {
                 oldMetadataList.Add(new GoogleDocsMetadataEntry(
@@ -725,7 +726,8 @@ namespace GarraNor
             command.Connection = localMetadataConnection;
             try
             {
-                SqlCeDataReader query = command.ExecuteReader();
+                using (command)
+                using (SqlCeDataReader query = command.ExecuteReader())
                 while (query.Read())
                 {
                     if (((bool)query["isFolder"]) == false)
@@ -1046,17 +1048,16 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// A null category falls back to the total for all files. Otherwise only rows whose
-        /// category column equals category.Name exactly are summed, not ids inside the comma list.
+        /// A null category falls back to the total for all files. Otherwise the file rows whose
+        /// comma-separated category ids hold the category's id are summed.
         /// </summary>
         public long GetTotalStorageSize(CategoryObject category)
         {
             if (category == null) return GetTotalStorageSize();
 
             SqlCeCommand command = new SqlCeCommand();
-            command.CommandText = "SELECT * FROM docEntry WHERE isFolder = @isDir and category=@category";
+            command.CommandText = "SELECT * FROM docEntry WHERE isFolder = @isDir";
             command.Parameters.Add("@isDir", false);
-            command.Parameters.Add("@category", category.Name);
             command.Connection = localMetadataConnection;
 
             SqlCeDataReader query = command.ExecuteReader();
@@ -1064,7 +1065,8 @@ namespace GarraNor
 
             while (query.Read())
             {
-                res += (long)query["length"];
+                if (ParseCategories((string)query["category"]).Contains(category.Id.ToString()))
+                    res += (long)query["length"];
             }
 
             return res;
@@ -1111,7 +1113,8 @@ namespace GarraNor
             command.Parameters.Add("@isDeleted", false);
             command.Connection = localMetadataConnection;
 
-            SqlCeDataReader query = command.ExecuteReader();
+            using (command)
+            using (SqlCeDataReader query = command.ExecuteReader())
             while (query.Read())
             {
                 if ((bool)query["isFolder"])

@@ -240,13 +240,18 @@ namespace GarraNor
                             GoogleDocsMetadataEntry GDEntry = GDUpdateList[j];
                             if (LFEntry.ResourceId == GDEntry.ResourceId)
                             {
+                                // Each removal steps its index back, so the entry that moved into
+                                // the freed slot is still checked.
                                 if (LFEntry.Lmt > GDEntry.Lmt)
                                 {
                                     GDUpdateList.Remove(GDEntry);
+                                    j--;
                                 }
                                 else
                                 {
                                     LFUpdateList.Remove(LFEntry);
+                                    i--;
+                                    break;
                                 }
                             }
 
@@ -290,6 +295,7 @@ namespace GarraNor
             if (documentsFeed != null)
             {
                 documentsFeed.Entries.GetEnumerator().Dispose();
+                documentsFeed = null;
             }
             if (googleDocsEnumeratedResultList != null)
             {
@@ -314,10 +320,12 @@ namespace GarraNor
             {
                 executeChangesBgWorker.ReportProgress(0, e.Result);
             }
-            asyncCompletedCount++;
-            asyncCapacity++;
+            // Handlers of workers started off the UI thread run on pool threads at the same time,
+            // so the counters change atomically.
+            int completed = Interlocked.Increment(ref asyncCompletedCount);
+            Interlocked.Increment(ref asyncCapacity);
             asyncQueueEvent.Set();
-            if (totalAsync == asyncCompletedCount)
+            if (totalAsync == completed)
             {
                 asyncCompleteEvent.Set();
             }
@@ -450,7 +458,7 @@ namespace GarraNor
                 asyncOperation.DoWork += new DoWorkEventHandler(insertToGDWorker_DoWork);
                 asyncOperation.RunWorkerCompleted += new RunWorkerCompletedEventHandler(asyncOperation_RunWorkerCompleted);
                 asyncOperation.RunWorkerAsync(lfEntry);
-                asyncCapacity--;
+                Interlocked.Decrement(ref asyncCapacity);
 
             }
             // If no file workers were started, nothing would ever set the completion event, so the
@@ -543,15 +551,17 @@ namespace GarraNor
 
                     try
                     {
-                        using (Stream clientStream = File.Create(absolutePath))
+                        // The server stream is opened first, so a failed request leaves the local
+                        // file as it was.
+                        using (Stream serverStream = GetServerStream(gdChange.ResourceId))
                         {
-                            using (Stream serverStream = GetServerStream(gdChange.ResourceId))
+                            using (Stream clientStream = File.Create(absolutePath))
                             {
                                 ZalneRioUtility.CopyStream(serverStream, clientStream);
                             }
                         }
                     }
-                    catch (IOException ioException)
+                    catch (Exception)
                     {
                         ErrorList.Add(new SyncError(GarraNor.Properties.Resources.failedToUpdateDesktop, CurrentProvider, Operation.Update, gdChange.FileName));
                         // When the download fails, the store row keeps its old time, so the update
@@ -853,7 +863,7 @@ namespace GarraNor
                 asyncOperation.DoWork += new DoWorkEventHandler(downloadToLFWorker_DoWork);
                 asyncOperation.RunWorkerCompleted += new RunWorkerCompletedEventHandler(asyncOperation_RunWorkerCompleted);
                 asyncOperation.RunWorkerAsync(downloadEntry);
-                asyncCapacity--;
+                Interlocked.Decrement(ref asyncCapacity);
             }
 
             if (totalAsync != 0)
@@ -975,7 +985,8 @@ namespace GarraNor
                 if (Directory.Exists(Path.Combine(storagePath, guid)))
                 {
                     absolutePath = Path.Combine(storagePath, guid);
-                    absolutePath = GetFileInGuid(absolutePath);
+                    // A guid folder that lost its file has it downloaded again.
+                    absolutePath = GetFileInGuid(absolutePath) ?? storagePath;
 
                 }
                 else
@@ -992,7 +1003,7 @@ namespace GarraNor
                 if (Directory.Exists(Path.Combine(Path.Combine(storagePath, "Temp"), guid)))
                 {
                     absolutePath = Path.Combine(Path.Combine(storagePath, "Temp"), guid);
-                    absolutePath = GetFileInGuid(absolutePath);
+                    absolutePath = GetFileInGuid(absolutePath) ?? Path.Combine(storagePath, "Temp");
                 }
                 else
                 {
@@ -2150,6 +2161,9 @@ namespace GarraNor
             catch (Exception e)
             {
                 ErrorList.Add(new SyncError(GarraNor.Properties.Resources.failedToConnectServer, CurrentProvider, Operation.ConnectingToServer, ""));
+                // With no listing, doGDMetadataComparison builds no server-side changes.
+                googleDocsEnumeratedResultList = null;
+                return;
             }
             googleDocsEnumeratedResultList = new List<GoogleDocsMetadataEntry>();
             foreach (Document doc in documentsFeed.Entries)

@@ -166,9 +166,9 @@ namespace GoogleSyncEngineToken
                     string textToFindStrStart = "<title>Available Documents - ";
                     string textToFindStrEnd = "</title>";
 
-                    // If the start marker is missing, IndexOf returns -1 and the start lands at
-                    // the marker length minus one, so Substring usually throws and the method
-                    // returns null.
+                    // Without the start marker there is no user name, and the method returns null.
+                    if (resstr.IndexOf(textToFindStrStart) < 0)
+                        return null;
                     int textToFindStrPosStart = resstr.IndexOf(textToFindStrStart) + textToFindStrStart.Length;
                     int textToFindStrPosEnd = resstr.IndexOf(textToFindStrEnd);
                     string userName = resstr.Substring(textToFindStrPosStart, textToFindStrPosEnd - textToFindStrPosStart);
