@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Configuration;
 using System.Data;
 using System.IO;
@@ -48,21 +47,6 @@ namespace Tests
         BoxNetSyncFile FileNamed(string name)
         {
             return engine.GetSyncFiles().Cast<BoxNetSyncFile>().Single(f => f.FileName == name);
-        }
-
-        /// <summary>
-        /// OpenFile, whose last step, starting the program that shows the file, needs a desktop.
-        /// </summary>
-        string Opened(BoxNetSyncFile file)
-        {
-            try
-            {
-                engine.OpenFile(file, false);
-            }
-            catch (Win32Exception)
-            {
-            }
-            return engine.GetFileSyncGuid(file);
         }
 
         string Synchronized(BoxNetSyncFile file)

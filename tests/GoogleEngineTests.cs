@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -174,22 +173,6 @@ namespace Tests
             File.Delete(Synchronized(file));
             Assert.Equal("content of a", File.ReadAllText(Path.Combine(engine.storagePath, Opened(file), "a.txt")));
         }
-
-        /// <summary>
-        /// OpenFile, whose last step, starting the program that shows the file, needs a desktop.
-        /// </summary>
-        string Opened(GoogleDocsSyncFile file)
-        {
-            try
-            {
-                engine.OpenFile(file, false);
-            }
-            catch (Win32Exception)
-            {
-            }
-            return engine.GetFileSyncGuid(file);
-        }
-
         [Fact]
         public void ASynchronizedDocumentTakesRemoteEditsAndSendsItsOwn()
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -173,20 +172,9 @@ namespace Tests
             Assert.All(guids, guid => Assert.False(Directory.Exists(Path.Combine(engine.storagePath, "Temp", guid))));
         }
 
-        /// <summary>
-        /// OpenFile, whose last step, starting the program that shows the file, needs a desktop.
-        /// </summary>
         string Opened(string relativeName)
         {
-            SyncFile file = engine.GetSyncFile(relativeName);
-            try
-            {
-                engine.OpenFile(file, false);
-            }
-            catch (Win32Exception)
-            {
-            }
-            return engine.GetFileSyncGuid(file);
+            return Opened(engine.GetSyncFile(relativeName));
         }
 
         [Fact]

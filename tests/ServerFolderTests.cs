@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.IO;
 using GarraNor;
 using Xunit;
@@ -39,6 +40,22 @@ namespace Tests
         protected string ServerText(string path)
         {
             return File.ReadAllText(Path.Combine(ServerFolder, path.TrimStart('/')));
+        }
+
+        /// <summary>
+        /// OpenFile, whose last step, starting the program that shows the file, needs a desktop;
+        /// then the file's guid.
+        /// </summary>
+        protected string Opened(SyncFile file)
+        {
+            try
+            {
+                SyncedEngine.OpenFile(file, false);
+            }
+            catch (Win32Exception)
+            {
+            }
+            return SyncedEngine.GetFileSyncGuid(file);
         }
 
         protected void FullSync()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -141,15 +140,7 @@ namespace Tests
             SugarSyncFile file = FileNamed("a.txt");
             using (var reader = new StreamReader(engine.GetServerStream(file.Id)))
                 Assert.Equal("content of a", reader.ReadToEnd());
-            try
-            {
-                engine.OpenFile(file, false);
-            }
-            catch (Win32Exception)
-            {
-                // Starting the program that shows the file needs a desktop.
-            }
-            string guid = engine.GetFileSyncGuid(file);
+            string guid = Opened(file);
             Assert.Equal("content of a", File.ReadAllText(Path.Combine(engine.storagePath, "Temp", guid, "a.txt")));
             engine.ClearTempFolder();
             Assert.False(Directory.Exists(Path.Combine(engine.storagePath, "Temp", guid)));
