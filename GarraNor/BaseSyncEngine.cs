@@ -67,11 +67,11 @@ namespace GarraNor
                 do
                 {
                     comparand = propertyChanged;
-                    PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)Delegate.Combine(comparand, value);
+                    PropertyChangedEventHandler combined = (PropertyChangedEventHandler)Delegate.Combine(comparand, value);
                     // If another thread replaced the list after it was read, CompareExchange
                     // returns that newer list and the loop retries against it; it ends only when
                     // the swap lands on the value it read.
-                    propertyChanged = Interlocked.CompareExchange(ref _propertyChanged, value2, comparand);
+                    propertyChanged = Interlocked.CompareExchange(ref _propertyChanged, combined, comparand);
                 }
                 while (propertyChanged != comparand);
             }
@@ -85,8 +85,8 @@ namespace GarraNor
                 do
                 {
                     comparand = propertyChanged;
-                    PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)Delegate.Remove(comparand, value);
-                    propertyChanged = Interlocked.CompareExchange(ref _propertyChanged, value2, comparand);
+                    PropertyChangedEventHandler combined = (PropertyChangedEventHandler)Delegate.Remove(comparand, value);
+                    propertyChanged = Interlocked.CompareExchange(ref _propertyChanged, combined, comparand);
                 }
                 while (propertyChanged != comparand);
             }
@@ -117,8 +117,8 @@ namespace GarraNor
                 do
                 {
                     comparand = syncCompleted;
-                    SyncCompletedHandler value2 = (SyncCompletedHandler)Delegate.Combine(comparand, value);
-                    syncCompleted = Interlocked.CompareExchange(ref _syncCompleted, value2, comparand);
+                    SyncCompletedHandler combined = (SyncCompletedHandler)Delegate.Combine(comparand, value);
+                    syncCompleted = Interlocked.CompareExchange(ref _syncCompleted, combined, comparand);
                 }
                 while (syncCompleted != comparand);
             }
@@ -131,8 +131,8 @@ namespace GarraNor
                 do
                 {
                     comparand = syncCompleted;
-                    SyncCompletedHandler value2 = (SyncCompletedHandler)Delegate.Remove(comparand, value);
-                    syncCompleted = Interlocked.CompareExchange(ref _syncCompleted, value2, comparand);
+                    SyncCompletedHandler combined = (SyncCompletedHandler)Delegate.Remove(comparand, value);
+                    syncCompleted = Interlocked.CompareExchange(ref _syncCompleted, combined, comparand);
                 }
                 while (syncCompleted != comparand);
             }
@@ -437,9 +437,9 @@ namespace GarraNor
         protected System.Net.IWebProxy GetProxy(string proxySetting)
         {
             System.Net.WebProxy webProxy = new System.Net.WebProxy();
-            int num = 0;
+            int typeNumber = 0;
             // Null becomes empty so Split cannot throw; the empty case skips the parse below.
-            string[] array = (proxySetting ?? "").Split(new char[] { '&' });
+            string[] pairs = (proxySetting ?? "").Split(new char[] { '&' });
             string host = "";
             int port = 80;
             string usr = null;
@@ -447,43 +447,43 @@ namespace GarraNor
             string type = "-1";
             if (!string.IsNullOrEmpty(proxySetting))
             {
-                foreach (string pair in array)
+                foreach (string pair in pairs)
                 {
                     // Only the text between the first and second '=' is used as the value. A known
                     // key with no '=' throws IndexOutOfRangeException, and int.Parse throws
                     // FormatException for a non-numeric type or port.
-                    string[] array2 = pair.Split(new char[] { '=' });
+                    string[] keyValue = pair.Split(new char[] { '=' });
                     // Keys are matched case-sensitively; unknown keys are ignored.
-                    switch (array2[0])
+                    switch (keyValue[0])
                     {
                         case "type":
-                            num = int.Parse(array2[1]);
+                            typeNumber = int.Parse(keyValue[1]);
                             break;
                         case "server":
-                            if (array2[1].Contains("http://") || array2[1].Contains("http:\\"))
-                                host = array2[1].Substring(7);
-                            else if (array2[1].Contains("https://") || array2[1].Contains("https:\\"))
-                                host = array2[1].Substring(8);
+                            if (keyValue[1].Contains("http://") || keyValue[1].Contains("http:\\"))
+                                host = keyValue[1].Substring(7);
+                            else if (keyValue[1].Contains("https://") || keyValue[1].Contains("https:\\"))
+                                host = keyValue[1].Substring(8);
                             else
-                                host = array2[1];
+                                host = keyValue[1];
                             break;
                         case "port":
                             // Port stays 80 when absent.
-                            port = int.Parse(array2[1]);
+                            port = int.Parse(keyValue[1]);
                             break;
                         case "username":
-                            if (array2[1] != null)
-                                usr = Uri.UnescapeDataString(array2[1]);
+                            if (keyValue[1] != null)
+                                usr = Uri.UnescapeDataString(keyValue[1]);
                             break;
                         case "password":
-                            if (array2[1] != null)
-                                pwd = Uri.UnescapeDataString(array2[1]);
+                            if (keyValue[1] != null)
+                                pwd = Uri.UnescapeDataString(keyValue[1]);
                             break;
                         // The type tested below comes only from the "proxytpe" key as spelled
-                        // here; the "type" key only sets num.
+                        // here; the "type" key only sets typeNumber.
                         case "proxytpe":
-                            if (array2[1] != null)
-                                type = array2[1];
+                            if (keyValue[1] != null)
+                                type = keyValue[1];
                             break;
                     }
                 }
