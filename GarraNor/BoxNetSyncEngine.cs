@@ -614,7 +614,7 @@ namespace GarraNor
                             // the parent instead. A non-numeric DirId makes Int64.Parse throw. A
                             // null lookup result makes the Id access throw. Both end in the catch,
                             // which records a folder error.
-                            var createdExceptionFolder = UpdateExceptionParcel(item.ClientPath, Int64.Parse(item.DirId));
+                            var createdExceptionFolder = FindExistingSubFolder(item.ClientPath, Int64.Parse(item.DirId));
                             currentUploaded++;
                             OnPropertyChanged(new PropertyChangedEventArgs("CurrentUploaded"));
                             
@@ -1265,14 +1265,14 @@ namespace GarraNor
             //Remove guid in database
             BoxNetMetadataStore.RemoveGuid(boxNetSyncFile.Id);
             //Remove guid folder
-            string guidFoder = Path.Combine(storagePath, guid);
-            if (!string.IsNullOrEmpty(guid) && Directory.Exists(guidFoder))
+            string guidFolderPath = Path.Combine(storagePath, guid);
+            if (!string.IsNullOrEmpty(guid) && Directory.Exists(guidFolderPath))
             {
                 try
                 {
                     // A failed folder delete is ignored, and the row has already lost its guid by
                     // then.
-                    ZalneRioUtility.DeleteDirectory(guidFoder);
+                    ZalneRioUtility.DeleteDirectory(guidFolderPath);
                 }
                 catch (Exception)
                 {
@@ -1308,10 +1308,10 @@ namespace GarraNor
             }
             else
             {
-                var boxnSyncDyncFolder = syncFolder as BoxNetSyncFolder;
-                var id = syncFolder == null ? "0" : boxnSyncDyncFolder.DirId;
+                var boxNetSyncFolder = syncFolder as BoxNetSyncFolder;
+                var id = syncFolder == null ? "0" : boxNetSyncFolder.DirId;
                 BoxNetMetadataStore.InsertBoxNetEntry(
-                    syncFolder == null ? Guid.NewGuid().ToString() : boxnSyncDyncFolder.Id, id,
+                    syncFolder == null ? Guid.NewGuid().ToString() : boxNetSyncFolder.Id, id,
                         0,
                         0,
                         true,
@@ -1474,9 +1474,9 @@ namespace GarraNor
                         string localFileName = CombineLocalFilePath(Path.Combine(storagePath, guid), ZalneRioUtility.RemoveIllegalChar(file.FileName));
                         using (var fileStream = System.IO.File.Create(localFileName))
                         {
-                            using (var wavestream = GetServerStream(file.Id))
+                            using (var serverStream = GetServerStream(file.Id))
                             {
-                                ZalneRioUtility.CopyStream(wavestream, fileStream);
+                                ZalneRioUtility.CopyStream(serverStream, fileStream);
                             }
 
                         }
@@ -1809,32 +1809,32 @@ namespace GarraNor
             return result;
         }
 
-        public string GetSharedLink(string id, string accestype)
+        public string GetSharedLink(string id, string accessType)
         {
 
             #region .net method
             string sharedLink=string.Empty;
-            HttpWebRequest getRequest = HttpWebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["BoxApiAddress"] + "/2.0/files/" + id) as HttpWebRequest;
-            getRequest.Headers.Add("Authorization: Bearer " + token);
+            HttpWebRequest putRequest = HttpWebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["BoxApiAddress"] + "/2.0/files/" + id) as HttpWebRequest;
+            putRequest.Headers.Add("Authorization: Bearer " + token);
             //"shared_link":{"access":"open"
-            string parameters = "{\"shared_link\":{\"access\":\""+accestype+"\"}}";
+            string parameters = "{\"shared_link\":{\"access\":\""+accessType+"\"}}";
             
             // A PUT with a shared_link body sets the link's access level on the file. The link's
             // url is read from the JSON response. A non-success status makes GetResponse throw
             // WebException.
-            getRequest.Method = "PUT";
-            getRequest.ContentLength = parameters.Length;
-            getRequest.ContentType = "application/json";
+            putRequest.Method = "PUT";
+            putRequest.ContentLength = parameters.Length;
+            putRequest.ContentType = "application/json";
             UTF8Encoding encoder = new UTF8Encoding();
             
-            using (Stream datastream = getRequest.GetRequestStream())
+            using (Stream requestStream = putRequest.GetRequestStream())
             {
-                datastream.Write(encoder.GetBytes(parameters), 0, parameters.Length);
-                datastream.Close();
+                requestStream.Write(encoder.GetBytes(parameters), 0, parameters.Length);
+                requestStream.Close();
             }
 
             string result;
-            using (HttpWebResponse response = getRequest.GetResponse() as HttpWebResponse)
+            using (HttpWebResponse response = putRequest.GetResponse() as HttpWebResponse)
             using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 result = reader.ReadToEnd();
             JObject jsonobj = JObject.Parse(result);
@@ -1934,8 +1934,8 @@ namespace GarraNor
 							{
 								try
 								{
-									var result1 = manager.GetFile(id);
-									if (result1 != null)
+									var existingFile = manager.GetFile(id);
+									if (existingFile != null)
 									{
 										//It's the same id with file, skip it
 									}
@@ -1978,8 +1978,8 @@ namespace GarraNor
 							{
 								try
 								{
-									var result1 = manager.GetFile(id);
-									if (result1 != null)
+									var existingFile = manager.GetFile(id);
+									if (existingFile != null)
 									{
 										//It's the same id with file, skip it
 									}
@@ -2036,7 +2036,7 @@ namespace GarraNor
             BoxNetMetadataStore.MarkIsSharedBoxNetEntry(id, isShared);
         }
 
-        public Folder UpdateExceptionParcel(string name, long ParentId)
+        public Folder FindExistingSubFolder(string name, long parentId)
         {
             /*
              * Principle: The reason that the folder is removed is its parent folder is removed. The method here is to check five times of its parents. 
@@ -2045,7 +2045,7 @@ namespace GarraNor
             for (int i = 0; i < 5; i++)
             {
                 // There are up to five lookups, and the first non-null match returns at once.
-                var parentFolder=manager.GetFolder(ParentId.ToString());
+                var parentFolder=manager.GetFolder(parentId.ToString());
                 if (parentFolder != null)
                 {
                     // Names are compared without regard to case. SingleOrDefault throws

@@ -514,9 +514,9 @@ namespace GarraNor
                         parentDirName = dirReader.Name;
                     }
 
-                    BoxNetSyncFile GoogleFile = new BoxNetSyncFile((string)reader["id"], dirId, (long)reader["lmt"], Path.Combine(parentDirName, (string)reader["name"]),
+                    BoxNetSyncFile boxFile = new BoxNetSyncFile((string)reader["id"], dirId, (long)reader["lmt"], Path.Combine(parentDirName, (string)reader["name"]),
                     currentProvider, "", (long)reader["length"], (bool)reader["isShared"], ParseCategories((string)reader["category"]), (bool)reader["isChanged"], (reader["guidFolder"] != System.DBNull.Value)? (string)reader["guidFolder"] : "");
-                    files.Add(GoogleFile);
+                    files.Add(boxFile);
                 }
                 catch (Exception e)
                 { }
