@@ -605,9 +605,9 @@ namespace GarraNor {
         /// then runs the end-of-edit handler.
         /// </summary>
         private void dynamicTextBox_Loaded(object sender, RoutedEventArgs e) {
-            var test = sender as TextBox;
-            Keyboard.Focus(sender as TextBox);
-            test.LostKeyboardFocus += dynamicTextBox_LostKeyboardFocus;
+            var textBox = sender as TextBox;
+            Keyboard.Focus(textBox);
+            textBox.LostKeyboardFocus += dynamicTextBox_LostKeyboardFocus;
         }
 
         /// <summary>

@@ -37,10 +37,10 @@ namespace GarraNor
         /// </summary>
         public bool SeleactAllDeselect
         {
-            get { return seleactAllDeselect; }
+            get { return selectAllDeselect; }
             set
             {
-                seleactAllDeselect = value;
+                selectAllDeselect = value;
                 foreach (SyncFile file in syncFiles)
                     file.FileIsChecked = value;
                 OnPropertyChanged(new PropertyChangedEventArgs("SeleactAllDeselect"));

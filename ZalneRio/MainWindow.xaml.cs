@@ -40,7 +40,7 @@ namespace GarraNor
         private const int IMB = 1024;
         private bool isZalneRioPlus;
         private bool upgradeOffered;
-        private string seletectedcategory;
+        private string selectedCategoryName;
         private bool IsDynamicTextBoxProcessing;
         private GridViewColumnHeader lastHeaderClicked;
         private ListSortDirection lastDirection;
@@ -185,7 +185,7 @@ namespace GarraNor
         private List<SyncError> errorList = new List<SyncError>();
         private ObservableCollectionEx<Notification> notificationList = new ObservableCollectionEx<Notification>();
 
-        private bool seleactAllDeselect;
+        private bool selectAllDeselect;
         private DispatcherTimer syncTimer;
         private FileSystemWatcher localPathWatcher;
         private string[] args;
@@ -541,8 +541,8 @@ namespace GarraNor
                     this.refreshAllList();
                     return;
                 }
-                var ng = getEngine(folder.Provider.AccountName, folder.Provider.Name);
-                ng.QueryFilesAndFolders(folder, getProviderSelection(), null, out var syncFileList, out var folders, false);
+                var folderEngine = getEngine(folder.Provider.AccountName, folder.Provider.Name);
+                folderEngine.QueryFilesAndFolders(folder, getProviderSelection(), null, out var syncFileList, out var folders, false);
                 refreshList(syncFileList, folders);
                 // The stack records the path walked into. folderBackBtn.Tag holds the folder
                 // currently shown.
@@ -792,12 +792,12 @@ namespace GarraNor
         {
             if (foldersListView.ItemContainerGenerator.Status == GeneratorStatus.ContainersGenerated)
             {
-                ListViewItem lbi = foldersListView.ItemContainerGenerator.
+                ListViewItem listViewItem = foldersListView.ItemContainerGenerator.
                 ContainerFromIndex(foldersListView.Items.Count - 1) as ListViewItem;
-                if (lbi.Name != "addFolderItem")
+                if (listViewItem.Name != "addFolderItem")
                 {
-                    lbi.Name = "addFolderItem";
-                    System.Windows.Controls.Label nameLbl = this.findVisualChild<System.Windows.Controls.Label>(lbi);
+                    listViewItem.Name = "addFolderItem";
+                    System.Windows.Controls.Label nameLbl = this.findVisualChild<System.Windows.Controls.Label>(listViewItem);
                     System.Windows.Controls.TextBox tempTBox = new System.Windows.Controls.TextBox();
                     tempTBox.Name = "addFolderTBox";
                     // The width is the list width minus 80; a 400-wide list gives a 320-wide box.

@@ -7,7 +7,7 @@ namespace GarraNor
     /// </summary>
     public partial class ZalneRioStartUp : Window
     {
-        public bool dilogresult;
+        public bool dialogResult;
         public bool CreateAccount;
 
         public ZalneRioStartUp()
@@ -18,13 +18,13 @@ namespace GarraNor
         private void createAccountBtn_Click(object sender, RoutedEventArgs e)
         {
             CreateAccount = true;
-            dilogresult = true;
+            dialogResult = true;
             Close();
         }
 
         private void signInBtn_Click(object sender, RoutedEventArgs e)
         {
-            dilogresult = true;
+            dialogResult = true;
             Close();
         }
     }

@@ -109,14 +109,14 @@ namespace GarraNor
         private void windowDeleteFile(SyncFile deleteFile)
         {
 
-            BaseSyncEngine getengine = getEngine(deleteFile.Provider.AccountName, deleteFile.Provider.Name);
-            getengine.ClientDeleteFileAndFolder(deleteFile);
+            BaseSyncEngine engine = getEngine(deleteFile.Provider.AccountName, deleteFile.Provider.Name);
+            engine.ClientDeleteFileAndFolder(deleteFile);
         }
         private void openFiles(List<SyncFile> filesToOpen, bool openWith)
         {
             // Opening may download, so it runs off the UI thread.
-            var test = new BackgroundWorker();
-            test.DoWork += (sender, e) =>
+            var openWorker = new BackgroundWorker();
+            openWorker.DoWork += (sender, e) =>
                 {
                     foreach (var file in filesToOpen)
                     {
@@ -129,7 +129,7 @@ namespace GarraNor
 
             // If OpenFile throws, the loop stops early. This resets IsOpening on every file,
             // including those not yet reached, and shows the error.
-            test.RunWorkerCompleted += (sender, e) =>
+            openWorker.RunWorkerCompleted += (sender, e) =>
                 {
                     foreach (var file in filesToOpen)
                     {
@@ -138,7 +138,7 @@ namespace GarraNor
                     if (e.Error != null)
                         System.Windows.MessageBox.Show(e.Error.Message);
                 };
-            test.RunWorkerAsync();
+            openWorker.RunWorkerAsync();
 
         }
 
@@ -405,12 +405,12 @@ namespace GarraNor
             // none.
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); i++)
             {
-                var childtorVE = VisualTreeHelper.GetChild(obj, i);
-                if (childtorVE != null && childtorVE is T)
+                var child = VisualTreeHelper.GetChild(obj, i);
+                if (child != null && child is T)
                 {
-                    return (T)childtorVE;
+                    return (T)child;
                 }
-                T childOfChild = findVisualChild<T>(childtorVE);
+                T childOfChild = findVisualChild<T>(child);
                 if (childOfChild != null)
                 {
                     return childOfChild;
@@ -437,7 +437,7 @@ namespace GarraNor
             }
             this.SearchBox.Text = string.Empty;
             // This is saved so that SearchBox_LostFocus can bring the placeholder back.
-            localofseachboxplaceholdertext = searchDirectoryText.Text;
+            searchBoxPlaceholderText = searchDirectoryText.Text;
         }
         #endregion
         #region Display provider information
@@ -446,39 +446,39 @@ namespace GarraNor
         {
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
-                int color_index = 0;
+                int colorIndex = 0;
                 int totalProviders = engineList.Count;
                 ProviderInformation = new System.Collections.ObjectModel.ObservableCollection<BaseSyncEngine>();
 
                 // Pixels per MB of the bar, from the window width less 180 over the total size.
                 // For example, width 1180 gives 1000 px; with 2000 MB in total that is 0.5 px per
                 // MB.
-                double base_width_pr_mb = ((this.ActualWidth == double.NaN ? 1050 : this.ActualWidth - 180) /
+                double widthPerMB = ((this.ActualWidth == double.NaN ? 1050 : this.ActualWidth - 180) /
                 (GetTotalSpaceInOutCloudInMBs()));
                 // A zero total makes the division infinite, so every bar is set to zero width.
-                if (double.IsInfinity(base_width_pr_mb))
+                if (double.IsInfinity(widthPerMB))
                 {
-                    base_width_pr_mb = 0;
+                    widthPerMB = 0;
                 }
 
                 foreach (var engine in engineList)
                 {
                     // (i % 16) + 1 cycles through indexes 1 to 16. colors must hold at least 17
                     // entries, and index 0 is never used.
-                    engine.Color = colors[(color_index++ % 16) + 1];
+                    engine.Color = colors[(colorIndex++ % 16) + 1];
                     // StorageSize / 1024, on the same scale as the total. For example, 512000
                     // gives 500, which at 0.5 px per MB is a 250 px bar.
                     double row = engine.StorageSize / 1024d;
 
-                    engine.Width = base_width_pr_mb * row;
+                    engine.Width = widthPerMB * row;
                     // The size label is shown only if the bar is wider than the digit count of row
                     // plus 18.9. For example, row 500 gives "500" and a 21.9 px threshold. Decimal
                     // places count as characters too.
-                    double trace_value = row.ToString().Length + 18.9;
+                    double labelMinWidth = row.ToString().Length + 18.9;
                     // Zero-width engines are still listed. Their label text is left as it was.
                     if (engine.Width != 0)
                     {
-                        if (engine.Width > trace_value)
+                        if (engine.Width > labelMinWidth)
                             engine.StorageSizeInString = String.Format(new FileSizeFormatProvider(), "{0:fs}", engine.StorageSize);
                         else
                             engine.StorageSizeInString = null;
@@ -496,17 +496,17 @@ namespace GarraNor
 
         private double GetTotalSpaceInOutCloudInMBs()
         {
-            double total_space = 0;
-            total_space = engineList.Sum(each => each.StorageSize);
-            total_space = 0;
+            double totalSpace = 0;
+            totalSpace = engineList.Sum(each => each.StorageSize);
+            totalSpace = 0;
             foreach (var engine in engineList)
             {
                 // StorageSize is read through reflection and unboxed as long. A property of any
                 // other type throws InvalidCastException here.
-                total_space += (long)engine.GetType().GetProperty("StorageSize").GetValue(engine, null);
+                totalSpace += (long)engine.GetType().GetProperty("StorageSize").GetValue(engine, null);
             }
             // The sum is divided by 1024 to match the per-engine row value above.
-            return total_space / 1024;
+            return totalSpace / 1024;
         }
 
         private void DisplayProviderInformation(StorageProvider Provider)
@@ -669,7 +669,7 @@ namespace GarraNor
             // The placeholder is restored only when the box holds nothing but whitespace.
             if (SearchBox.Text.Trim().Length == 0)
             {
-                searchDirectoryText.Text = localofseachboxplaceholdertext.Trim();
+                searchDirectoryText.Text = searchBoxPlaceholderText.Trim();
             }
         }
 
@@ -737,13 +737,13 @@ namespace GarraNor
 
         private bool ShowStartUpPage()
         {
-            ZalneRioStartUp csu = new ZalneRioStartUp();
+            ZalneRioStartUp startUpPage = new ZalneRioStartUp();
             bool bOpenNextPage = false;
-            csu.ShowDialog();
+            startUpPage.ShowDialog();
             UserManagementAPI.IAdmin Proxy = new Admin();
-            if (csu.dilogresult)
+            if (startUpPage.dialogResult)
             {
-                if (csu.CreateAccount)
+                if (startUpPage.CreateAccount)
                     bOpenNextPage = OpenRegistrationWindow();
                 else
                     bOpenNextPage = OpenLoginWindow();
@@ -956,9 +956,9 @@ namespace GarraNor
                             if (engine.CurrentProvider.Name == StorageProvider.Google.Name)
                             {
                                 byte[] buffer = new byte[32768];
-                                var googledocsfile = tmpSyncFile as GoogleDocsSyncFile;
+                                var googleDocsFile = tmpSyncFile as GoogleDocsSyncFile;
 
-                                using (var inputStream = engine.GetServerStream(googledocsfile.ResourceId))
+                                using (var inputStream = engine.GetServerStream(googleDocsFile.ResourceId))
                                 {
                                     while (true)
                                     {
@@ -975,8 +975,8 @@ namespace GarraNor
                             else if (engine.CurrentProvider.Name == StorageProvider.BoxNet.Name)
                             {
                                 byte[] buffer = new byte[32768];
-                                var boxfile = tmpSyncFile as BoxNetSyncFile;
-                                using (var inputStream = engine.GetServerStream(boxfile.Id.ToString()))
+                                var boxFile = tmpSyncFile as BoxNetSyncFile;
+                                using (var inputStream = engine.GetServerStream(boxFile.Id.ToString()))
                                 {
                                     while (true)
                                     {
@@ -992,8 +992,8 @@ namespace GarraNor
                             else if (engine.CurrentProvider.Name == StorageProvider.DropBox.Name)
                             {
                                 byte[] buffer = new byte[32768];
-                                var boxfile = tmpSyncFile as DropBoxSyncFile;
-                                using (var inputStream = engine.GetServerStream(boxfile.FilePath))
+                                var dropBoxFile = tmpSyncFile as DropBoxSyncFile;
+                                using (var inputStream = engine.GetServerStream(dropBoxFile.FilePath))
                                 {
                                     while (true)
                                     {
@@ -1010,8 +1010,8 @@ namespace GarraNor
                             {
                                 byte[] buffer = new byte[32768];
 
-                                var boxfile = tmpSyncFile as FTPSyncFile;
-                                using (var inputStream = engine.GetServerStream(boxfile.FilePath))
+                                var ftpFile = tmpSyncFile as FTPSyncFile;
+                                using (var inputStream = engine.GetServerStream(ftpFile.FilePath))
                                 {
                                     while (true)
                                     {

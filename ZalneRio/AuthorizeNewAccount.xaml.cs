@@ -43,7 +43,7 @@ namespace GarraNor
             {
                 dropBoxConfiguration = DropBoxConfiguration.GetStandardConfiguration();
                 dropBoxConfiguration.APIVersion = DropBoxAPIVersion.V1;
-                dropBoxRequestToken = DropBoxStorageProviderTools.GetDropBoxRequestToken(dropBoxConfiguration, DropboxConstants.APIKEY, DropboxConstants.APPSECRETE);
+                dropBoxRequestToken = DropBoxStorageProviderTools.GetDropBoxRequestToken(dropBoxConfiguration, DropboxConstants.APIKEY, DropboxConstants.APPSECRET);
                 Process.Start(DropBoxStorageProviderTools.GetDropBoxAuthorizationUrl(dropBoxConfiguration, dropBoxRequestToken));
             }
         }
@@ -82,7 +82,7 @@ namespace GarraNor
                 }
                 else
                 {
-                    ICloudStorageAccessToken accessToken = DropBoxStorageProviderTools.ExchangeDropBoxRequestTokenIntoAccessToken(dropBoxConfiguration, DropboxConstants.APIKEY, DropboxConstants.APPSECRETE, dropBoxRequestToken);
+                    ICloudStorageAccessToken accessToken = DropBoxStorageProviderTools.ExchangeDropBoxRequestTokenIntoAccessToken(dropBoxConfiguration, DropboxConstants.APIKEY, DropboxConstants.APPSECRET, dropBoxRequestToken);
                     CloudStorage storage = new CloudStorage();
                     storage.Open(dropBoxConfiguration, accessToken);
                     token = ZalneRioUtility.GetStringFromBytes(ZalneRioUtility.GetByte(storage.SerializeSecurityToken(accessToken)));

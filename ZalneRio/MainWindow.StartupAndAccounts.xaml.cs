@@ -36,7 +36,7 @@ namespace GarraNor
         bool _IsuserValidForUpdates = true;
         bool doneSearchRender = true;
         Dictionary<int, string> colors = new Dictionary<int, string>();
-        string localofseachboxplaceholdertext = string.Empty;
+        string searchBoxPlaceholderText = string.Empty;
 
         /// <summary>
         /// Field initialisers run before the constructor body, so a failure here is not caught by
@@ -182,7 +182,7 @@ namespace GarraNor
             // controls are ready.
             this.ParseArguments(args);
             this.searchDirectoryText.Text = Properties.Resources.searchInAllAccounts;
-            this.localofseachboxplaceholdertext = Properties.Resources.searchInAllAccounts;
+            this.searchBoxPlaceholderText = Properties.Resources.searchInAllAccounts;
         }
 
         void localPathWatcher_Changed(object sender, FileSystemEventArgs e)

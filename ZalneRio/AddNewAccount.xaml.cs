@@ -436,7 +436,7 @@ namespace GarraNor
                 DropBoxRequestToken requestToken =
                           DropBoxStorageProviderTools.GetDropBoxRequestToken(dropBoxConfiguration,
                              DropboxConstants.APIKEY,
-                             DropboxConstants.APPSECRETE);
+                             DropboxConstants.APPSECRET);
 
             
 
@@ -454,7 +454,7 @@ namespace GarraNor
                 ICloudStorageAccessToken accesToken =
                     DropBoxStorageProviderTools.ExchangeDropBoxRequestTokenIntoAccessToken(dropBoxConfiguration,
                     DropboxConstants.APIKEY,
-                    DropboxConstants.APPSECRETE,
+                    DropboxConstants.APPSECRET,
                     requestToken);
 
                 // open the storage and discover the root directory

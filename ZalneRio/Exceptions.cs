@@ -22,6 +22,6 @@ namespace GarraNor
     public static class DropboxConstants
     {
         public const string APIKEY = "zalnerio-dropbox-key";
-        public const string APPSECRETE = "zalnerio-dropbox-secret";
+        public const string APPSECRET = "zalnerio-dropbox-secret";
     }
 }

@@ -245,58 +245,58 @@ namespace GarraNor
             // Each provider is checked in turn, and a folder dropped on itself is ignored.
             if (e.Data.GetDataPresent(typeof(GoogleDocsSyncFolder)))
             {
-                var reference_obj = e.Data.GetData(typeof(GoogleDocsSyncFolder)) as GoogleDocsSyncFolder;
-                if (!this.sameAccount(reference_obj.Provider, dropFolder.Provider))
+                var draggedItem = e.Data.GetData(typeof(GoogleDocsSyncFolder)) as GoogleDocsSyncFolder;
+                if (!this.sameAccount(draggedItem.Provider, dropFolder.Provider))
                 {
                     MessageBox.Show(ModernApplication.moveFolderNotSupported, "Not supported", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;
                 }
-                GoogleDocsSyncFolder dest_obj = dropFolder as GoogleDocsSyncFolder;
-                if (dest_obj.ResourceId == reference_obj.ResourceId)
+                GoogleDocsSyncFolder destFolder = dropFolder as GoogleDocsSyncFolder;
+                if (destFolder.ResourceId == draggedItem.ResourceId)
                 {
                     return;
                 }
                 else
                 {
                     // Google folder moves call the engine directly and get no overwrite prompt.
-                    engine.ClientMoveFileAndFolder(reference_obj.ResourceId, dest_obj.ResourceId);
+                    engine.ClientMoveFileAndFolder(draggedItem.ResourceId, destFolder.ResourceId);
                 }
             }
             else if (e.Data.GetDataPresent(typeof(BoxNetSyncFolder)))
             {
-                var reference_obj = e.Data.GetData(typeof(BoxNetSyncFolder)) as BoxNetSyncFolder;
-                if (!this.sameAccount(reference_obj.Provider, dropFolder.Provider))
+                var draggedItem = e.Data.GetData(typeof(BoxNetSyncFolder)) as BoxNetSyncFolder;
+                if (!this.sameAccount(draggedItem.Provider, dropFolder.Provider))
                 {
                     MessageBox.Show(ModernApplication.moveFolderNotSupported, "Not supported", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;
                 }
-                var dest_obj = dropFolder as BoxNetSyncFolder;
-                if (reference_obj.Id == dest_obj.Id)
+                var destFolder = dropFolder as BoxNetSyncFolder;
+                if (draggedItem.Id == destFolder.Id)
                 {
                     return;
                 }
                 else
                 {
-                    CheckMoveFileAndFolder(engine, reference_obj.FolderName, true, reference_obj.Id, dest_obj.Id);
+                    CheckMoveFileAndFolder(engine, draggedItem.FolderName, true, draggedItem.Id, destFolder.Id);
                 }
             }
             // DropBox and FTP folders are both keyed by their path.
             else if (e.Data.GetDataPresent(typeof(DropBoxSyncFolder)) || e.Data.GetDataPresent(typeof(FTPSyncFolder)))
             {
-                var reference_obj = (e.Data.GetData(typeof(DropBoxSyncFolder)) ?? e.Data.GetData(typeof(FTPSyncFolder))) as SyncFolder;
-                if (!this.sameAccount(reference_obj.Provider, dropFolder.Provider))
+                var draggedItem = (e.Data.GetData(typeof(DropBoxSyncFolder)) ?? e.Data.GetData(typeof(FTPSyncFolder))) as SyncFolder;
+                if (!this.sameAccount(draggedItem.Provider, dropFolder.Provider))
                 {
                     MessageBox.Show(ModernApplication.moveFolderNotSupported, "Not supported", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;
                 }
-                var dest_obj = dropFolder;
-                if (reference_obj.FolderPath == dest_obj.FolderPath)
+                var destFolder = dropFolder;
+                if (draggedItem.FolderPath == destFolder.FolderPath)
                 {
                     return;
                 }
                 else
                 {
-                    CheckMoveFileAndFolder(engine, reference_obj.FolderName, true, reference_obj.FolderPath, dest_obj.FolderPath);
+                    CheckMoveFileAndFolder(engine, draggedItem.FolderName, true, draggedItem.FolderPath, destFolder.FolderPath);
                 }
             }
 
@@ -333,60 +333,60 @@ namespace GarraNor
                     }
                     else if (file is GoogleDocsSyncFile)
                     {
-                        var dest_obj = dropFolder as GoogleDocsSyncFolder;
-                        var reference_obj = file as GoogleDocsSyncFile;
+                        var destFolder = dropFolder as GoogleDocsSyncFolder;
+                        var draggedItem = file as GoogleDocsSyncFile;
                         // A file whose parent is already the drop folder is skipped, so no move
                         // request is sent for it.
-                        if (reference_obj.ParentId == dest_obj.ResourceId)
+                        if (draggedItem.ParentId == destFolder.ResourceId)
                         {
                             continue;
                         }
                         else
                         {
-                            CheckMoveFileAndFolder(engine, file.FileName, false, reference_obj.ResourceId, dest_obj.ResourceId);
+                            CheckMoveFileAndFolder(engine, file.FileName, false, draggedItem.ResourceId, destFolder.ResourceId);
                         }
                     }
                     else if (file is BoxNetSyncFile)
                     {
-                        var dest_obj = dropFolder as BoxNetSyncFolder;
-                        var reference_obj = file as BoxNetSyncFile;
-                        if (reference_obj.DirId == dest_obj.Id)
+                        var destFolder = dropFolder as BoxNetSyncFolder;
+                        var draggedItem = file as BoxNetSyncFile;
+                        if (draggedItem.DirId == destFolder.Id)
                         {
                             continue;
                         }
                         else
                         {
-                            CheckMoveFileAndFolder(engine, file.FileName, false, reference_obj.Id, dest_obj.Id);
+                            CheckMoveFileAndFolder(engine, file.FileName, false, draggedItem.Id, destFolder.Id);
 
                         }
                     }
                     else if (file is DropBoxSyncFile || file is FTPSyncFile)
                     {
-                        var dest_obj = dropFolder;
-                        var reference_obj = file;
+                        var destFolder = dropFolder;
+                        var draggedItem = file;
                         // Path.GetDirectoryName returns backslashes on Windows, so they are turned
                         // back into slashes before comparing with the DropBox folder path. For
                         // example, "/a/b.txt" gives "\a", which becomes "/a".
-                        if (Path.GetDirectoryName(reference_obj.FilePath).Replace('\\','/') == dest_obj.FolderPath)
+                        if (Path.GetDirectoryName(draggedItem.FilePath).Replace('\\','/') == destFolder.FolderPath)
                         {
                             continue;
                         }
                         else
                         {
-                            CheckMoveFileAndFolder(engine, file.FileName, false, reference_obj.FilePath, dest_obj.FolderPath);
+                            CheckMoveFileAndFolder(engine, file.FileName, false, draggedItem.FilePath, destFolder.FolderPath);
                         }
                     }
                     else if (file is SugarSyncFile)
                     {
-                        var dest_obj = dropFolder as SugarSyncFolder;
-                        var reference_obj = file as SugarSyncFile;
-                        if (reference_obj.DirId == dest_obj.Id)
+                        var destFolder = dropFolder as SugarSyncFolder;
+                        var draggedItem = file as SugarSyncFile;
+                        if (draggedItem.DirId == destFolder.Id)
                         {
                             continue;
                         }
                         else
                         {
-                            CheckMoveFileAndFolder(engine, file.FileName, false, reference_obj.Id, dest_obj.Id);
+                            CheckMoveFileAndFolder(engine, file.FileName, false, draggedItem.Id, destFolder.Id);
                         }
                     }
                     else
@@ -615,47 +615,47 @@ namespace GarraNor
             }
             else if (e.Data.GetDataPresent(typeof(GoogleDocsSyncFolder)))
             {
-                var reference_obj = e.Data.GetData(typeof(GoogleDocsSyncFolder)) as GoogleDocsSyncFolder;
+                var draggedItem = e.Data.GetData(typeof(GoogleDocsSyncFolder)) as GoogleDocsSyncFolder;
 
-                if (!this.sameAccount(reference_obj.Provider, destProvider))
+                if (!this.sameAccount(draggedItem.Provider, destProvider))
                 {
                     MessageBox.Show(ModernApplication.moveFolderNotSupported, "Not supported", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;
                 }
 
-                if (reference_obj.ParentId == destKey)
+                if (draggedItem.ParentId == destKey)
                 {
                     return;
                 }
                 else
                 {
-                    engine.ClientMoveFileAndFolder(reference_obj.ResourceId, destKey);
+                    engine.ClientMoveFileAndFolder(draggedItem.ResourceId, destKey);
                 }
             }
             else if (e.Data.GetDataPresent(typeof(BoxNetSyncFolder)))
             {
-                var reference_obj = e.Data.GetData(typeof(BoxNetSyncFolder)) as BoxNetSyncFolder;
+                var draggedItem = e.Data.GetData(typeof(BoxNetSyncFolder)) as BoxNetSyncFolder;
 
-                if (!this.sameAccount(reference_obj.Provider, destProvider))
+                if (!this.sameAccount(draggedItem.Provider, destProvider))
                 {
                     MessageBox.Show(ModernApplication.moveFolderNotSupported, "Not supported", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;
                 }
 
-                if (reference_obj.DirId == destKey)
+                if (draggedItem.DirId == destKey)
                 {
                     return;
                 }
                 else
                 {
-                    CheckMoveFileAndFolder(engine, reference_obj.FolderName, true, reference_obj.Id, destKey);
+                    CheckMoveFileAndFolder(engine, draggedItem.FolderName, true, draggedItem.Id, destKey);
                 }
             }
             else if (e.Data.GetDataPresent(typeof(DropBoxSyncFolder)) || e.Data.GetDataPresent(typeof(FTPSyncFolder)))
             {
-                var reference_obj = (e.Data.GetData(typeof(DropBoxSyncFolder)) ?? e.Data.GetData(typeof(FTPSyncFolder))) as SyncFolder;
+                var draggedItem = (e.Data.GetData(typeof(DropBoxSyncFolder)) ?? e.Data.GetData(typeof(FTPSyncFolder))) as SyncFolder;
 
-                if (!this.sameAccount(reference_obj.Provider, destProvider))
+                if (!this.sameAccount(draggedItem.Provider, destProvider))
                 {
                     MessageBox.Show(ModernApplication.moveFolderNotSupported, "Not supported", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;
@@ -663,13 +663,13 @@ namespace GarraNor
 
                 // The parent of the dragged folder is compared with the root key. For example,
                 // "/a" gives "\", which becomes "/", so a folder already at the root is not moved.
-                if (Path.GetDirectoryName(reference_obj.FolderPath).Replace('\\', '/') == destKey)
+                if (Path.GetDirectoryName(draggedItem.FolderPath).Replace('\\', '/') == destKey)
                 {
                     return;
                 }
                 else
                 {
-                    engine.ClientMoveFileAndFolder(reference_obj.FolderPath, destKey);
+                    engine.ClientMoveFileAndFolder(draggedItem.FolderPath, destKey);
                 }
             }
             else
@@ -683,34 +683,34 @@ namespace GarraNor
                     else if (file1 is GoogleDocsSyncFile)
                     {
 
-                        var reference_obj = file1 as GoogleDocsSyncFile;
+                        var draggedItem = file1 as GoogleDocsSyncFile;
                         // An empty ParentId is treated as already being in the Google root, which
                         // is also the destKey used here, so such files are not moved.
-                        if (reference_obj.ParentId != "")
+                        if (draggedItem.ParentId != "")
                         {
-                            engine.ClientMoveFileAndFolder(reference_obj.ResourceId, destKey);
+                            engine.ClientMoveFileAndFolder(draggedItem.ResourceId, destKey);
                         }
                     }
                     else if (file1 is BoxNetSyncFile)
                     {
-                        var reference_obj = file1 as BoxNetSyncFile;
-                        CheckMoveFileAndFolder(engine, file1.FileName, false, reference_obj.Id, destKey);
+                        var draggedItem = file1 as BoxNetSyncFile;
+                        CheckMoveFileAndFolder(engine, file1.FileName, false, draggedItem.Id, destKey);
                     }
                     else if (file1 is DropBoxSyncFile || file1 is FTPSyncFile)
                     {
-                        var reference_obj = file1;
+                        var draggedItem = file1;
                         // A file directly under the DropBox root has the parent "\" (for example,
                         // "/x.txt" gives "\"), so it is already in the drop target and is left
                         // alone.
-                        if (Path.GetDirectoryName(reference_obj.FilePath) != "\\")
+                        if (Path.GetDirectoryName(draggedItem.FilePath) != "\\")
                         {
-                            CheckMoveFileAndFolder(engine, file1.FileName, false, reference_obj.FilePath, destKey);
+                            CheckMoveFileAndFolder(engine, file1.FileName, false, draggedItem.FilePath, destKey);
                         }
                     }
                     else if (file1 is SugarSyncFile)
                     {
-                        var reference_obj = file1 as SugarSyncFile;
-                        CheckMoveFileAndFolder(engine, file1.FileName, false, reference_obj.Id, destKey);
+                        var draggedItem = file1 as SugarSyncFile;
+                        CheckMoveFileAndFolder(engine, file1.FileName, false, draggedItem.Id, destKey);
                     }
                     else
                     {
@@ -870,11 +870,11 @@ namespace GarraNor
             }
             else if (engine is SugarSyncEngine)
             {
-                var sugaryengine = engine as SugarSyncEngine;
-                clashedId = sugaryengine.SugarSyncMetadataStore.FileOrFolderExist(name, destId);
+                var sugarSyncEngine = engine as SugarSyncEngine;
+                clashedId = sugarSyncEngine.SugarSyncMetadataStore.FileOrFolderExist(name, destId);
                 // A SugarSync workspace entry with no clashing name still returns true with
                 // overwrite false, so every caller skips the drop after the message.
-                if (clashedId == null && sugaryengine.IsWorkSpacEntry(destId))
+                if (clashedId == null && sugarSyncEngine.IsWorkSpacEntry(destId))
                 {
                     overwrite = false;
                     MessageBox.Show("You required to drag on to the sync folders");
@@ -1030,8 +1030,8 @@ namespace GarraNor
             }
             else if (engine is SugarSyncEngine)
             {
-                var sugaryengine = engine as SugarSyncEngine;
-                clashedId = sugaryengine.SugarSyncMetadataStore.FileOrFolderExist(folderName, parentFolderId);
+                var sugarSyncEngine = engine as SugarSyncEngine;
+                clashedId = sugarSyncEngine.SugarSyncMetadataStore.FileOrFolderExist(folderName, parentFolderId);
                 if (clashedId != null)
                 {
                     return false;

@@ -215,8 +215,8 @@ namespace GarraNor
                     {
                         engine.RemoveAllCategoryOf(category.Id);
                     }
-                    var cManager = new CategoryManager(categoryPath);
-                    cManager.DeleteCategory(category.Id);
+                    var categoryManager = new CategoryManager(categoryPath);
+                    categoryManager.DeleteCategory(category.Id);
 
                     LoadCategories();
                 }
@@ -268,7 +268,7 @@ namespace GarraNor
                 var renameTBox = sender as TextBox;
                 var listViewItem = renameTBox.Tag as ListViewItem;
                 var category = listViewItem.Content as CategoryObject;
-                var cManager = new CategoryManager(categoryPath);
+                var categoryManager = new CategoryManager(categoryPath);
                 try
                 {
                     // On invalid names the editor stays open, and the validator has already shown
@@ -277,7 +277,7 @@ namespace GarraNor
                     {
                         return;
                     }
-                    cManager.RenameCategory(renameTBox.Text, category.Id);
+                    categoryManager.RenameCategory(renameTBox.Text, category.Id);
                     var label = UIUtilities.FindVisualChild<Label>(listViewItem);
                     // Reloading replaces ItemsSource, which rebuilds the rows and removes the
                     // editor.
@@ -426,8 +426,8 @@ namespace GarraNor
         /// </summary>
         private void LoadCategories()
         {
-            var cManager = new CategoryManager(categoryPath);
-            var categories = cManager.GetUserCategoryObjects(Properties.Settings.Default.email);
+            var categoryManager = new CategoryManager(categoryPath);
+            var categories = categoryManager.GetUserCategoryObjects(Properties.Settings.Default.email);
             categoryListView.ItemsSource = categories;
         }
 
