@@ -874,7 +874,7 @@ namespace GarraNor
                 clashedId = sugarSyncEngine.SugarSyncMetadataStore.FileOrFolderExist(name, destId);
                 // A SugarSync workspace entry with no clashing name still returns true with
                 // overwrite false, so every caller skips the drop after the message.
-                if (clashedId == null && sugarSyncEngine.IsWorkSpacEntry(destId))
+                if (clashedId == null && sugarSyncEngine.IsWorkSpaceEntry(destId))
                 {
                     overwrite = false;
                     MessageBox.Show("You required to drag on to the sync folders");

@@ -630,7 +630,7 @@ namespace GarraNor {
                         syncFile.SetError("Please enter file name.");
                         return;
                     }
-                    if (syncFile.Extenstion(fileInfo.Extension) == false) return;
+                    if (syncFile.ExtensionValidation(fileInfo.Extension) == false) return;
                     // The name without its extension is validated on its own. For "notes.txt", the
                     // index is 5 and name becomes "notes".
                     int index = fileInfo.Name.LastIndexOf(fileInfo.Extension);

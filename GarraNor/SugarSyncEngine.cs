@@ -512,7 +512,7 @@ namespace GarraNor
         /// <summary>
         /// Whether the id (null or "0") is the account's top level, which holds only the sync folders.
         /// </summary>
-        public bool IsWorkSpacEntry(string id)
+        public bool IsWorkSpaceEntry(string id)
         {
             return id == null || id == "0";
         }

@@ -1,13 +1,5 @@
 using System;
-using System.Data.SqlServerCe;
 using System.IO;
-using System.Management;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
-using GarraNor;
 
 namespace GarraNor
 {

@@ -105,7 +105,7 @@ namespace GarraNor
         /// <summary>
         /// False, with the message set, for an extension Windows would not allow in a name.
         /// </summary>
-        public bool Extenstion(string extension)
+        public bool ExtensionValidation(string extension)
         {
             if (ZalneRioUtility.ContainInvalidChar(extension))
             {
