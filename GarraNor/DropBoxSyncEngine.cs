@@ -545,20 +545,20 @@ namespace GarraNor
         public override string OpenFile(SyncFile syncFile, bool openWith)
         {
             string tempPath = null;
-            string sycGuid = GetFileSyncGuid(syncFile);
+            string syncGuid = GetFileSyncGuid(syncFile);
             bool isFileInSyncFolder = false;
             bool needToDownloadFromServer = false;
 
-            if (string.IsNullOrEmpty(sycGuid))
+            if (string.IsNullOrEmpty(syncGuid))
             {
                 tempPath = Path.Combine(storagePath, "Temp");
                 needToDownloadFromServer = true;
             }
-            else if (GuidManager.IsSyncGuid(sycGuid))
+            else if (GuidManager.IsSyncGuid(syncGuid))
             {
-                if (Directory.Exists(Path.Combine(storagePath, sycGuid)))
+                if (Directory.Exists(Path.Combine(storagePath, syncGuid)))
                 {
-                    tempPath = Path.Combine(storagePath, sycGuid);
+                    tempPath = Path.Combine(storagePath, syncGuid);
                     // A guid folder that lost its file has it downloaded again.
                     tempPath = GetFileInGuidFolder(tempPath) ?? storagePath;
                 }
@@ -571,9 +571,9 @@ namespace GarraNor
             }
             else//SynGuid, not syc
             {
-                if (Directory.Exists(Path.Combine(Path.Combine(storagePath, "Temp"), sycGuid)))
+                if (Directory.Exists(Path.Combine(Path.Combine(storagePath, "Temp"), syncGuid)))
                 {
-                    tempPath = Path.Combine(Path.Combine(storagePath, "Temp"), sycGuid);
+                    tempPath = Path.Combine(Path.Combine(storagePath, "Temp"), syncGuid);
                     tempPath = GetFileInGuidFolder(tempPath) ?? Path.Combine(storagePath, "Temp");
                 }
                 else
@@ -592,13 +592,13 @@ namespace GarraNor
             {
                 if (isFileInSyncFolder)
                 {
-                    sycGuid = GuidManager.GenSyncedGuid();
-                    tempPath = Path.Combine(tempPath, sycGuid);
+                    syncGuid = GuidManager.GenSyncedGuid();
+                    tempPath = Path.Combine(tempPath, syncGuid);
                 }
                 else
                 {
-                    sycGuid = GuidManager.GenNonSyncedGuid();
-                    tempPath = Path.Combine(tempPath, sycGuid);
+                    syncGuid = GuidManager.GenNonSyncedGuid();
+                    tempPath = Path.Combine(tempPath, syncGuid);
                 }
 
                 ZalneRioUtility.CreateLocalFolder(tempPath, false);
@@ -621,8 +621,8 @@ namespace GarraNor
                 // file opened afterwards is the one at tempPath, and it is opened only if it
                 // exists.
                 storage.DownloadFile((syncFile as DropBoxSyncFile).FilePath, Path.GetDirectoryName(tempPath));
-                DropBoxMetadataStore.SetGuid(sycGuid, (syncFile as DropBoxSyncFile).FilePath);
-                ClientFileMetadataManager.SetMetadata(tempPath, sycGuid);
+                DropBoxMetadataStore.SetGuid(syncGuid, (syncFile as DropBoxSyncFile).FilePath);
+                ClientFileMetadataManager.SetMetadata(tempPath, syncGuid);
             }
 
             if (File.Exists(tempPath))
@@ -710,14 +710,14 @@ namespace GarraNor
         public override void UnSynchronizeFile(SyncFile syncFile)
         {
             DropBoxSyncFile simpleFile=syncFile as DropBoxSyncFile;
-            string sycGuid = DropBoxMetadataStore.GetFileSyncGuid(simpleFile.FilePath);
+            string syncGuid = DropBoxMetadataStore.GetFileSyncGuid(simpleFile.FilePath);
             DropBoxMetadataStore.RemoveGuid(simpleFile.FilePath);
-            string sycGuidFolderPath = Path.Combine(storagePath, sycGuid);
-            if (!string.IsNullOrEmpty(sycGuid) && Directory.Exists(sycGuidFolderPath))
+            string syncGuidFolderPath = Path.Combine(storagePath, syncGuid);
+            if (!string.IsNullOrEmpty(syncGuid) && Directory.Exists(syncGuidFolderPath))
             {
                 try
                 {
-                    ZalneRioUtility.DeleteDirectory(sycGuidFolderPath);
+                    ZalneRioUtility.DeleteDirectory(syncGuidFolderPath);
                 }
                 catch (Exception )
                 { 
@@ -797,8 +797,8 @@ namespace GarraNor
                 bool toDelete = false;
 
                 long actualLMT = 0, metaLMT = 0;
-                long actualNameLen = 0, metaNameLen = 0;
-                long len_lmt_combination = 0;
+                long actualLength = 0;
+                long metaLength = 0;
 
                 string currentGuid = Path.GetFileName(folder);
                 string eachActualFileName = "";
@@ -814,14 +814,14 @@ namespace GarraNor
                     {
                         FileInfo info = new FileInfo(insideFile);
                         actualLMT = info.LastWriteTime.Ticks;
-                        actualNameLen = info.Length;
+                        actualLength = info.Length;
 
                         eachActualFileName = insideFile;
                     }
 
                     if (ZalneRioUtility.IsHidden(insideFile) && Path.GetFileName(insideFile) == Path.GetFileName(folder) + ".meta")
                     {
-                        ClientFileMetadataManager.GetMetadata(insideFile, out len_lmt_combination, out metaLMT);
+                        ClientFileMetadataManager.GetMetadata(insideFile, out metaLength, out metaLMT);
                     }
                 }
                 // An empty folder leaves actualLMT at 0, which is never greater than metaLMT, so
@@ -836,10 +836,10 @@ namespace GarraNor
                     try
                     {
                         ZalneRioUtility.DeleteDirectory(folder);
-                        DropBoxMetadataEntry tem = DropBoxMetadataStore.TryGetRowWithGuid(currentGuid);
-                        if (tem != null)
+                        DropBoxMetadataEntry guidEntry = DropBoxMetadataStore.TryGetRowWithGuid(currentGuid);
+                        if (guidEntry != null)
                         {
-                            DropBoxMetadataStore.RemoveGuid(tem.RelativeName);
+                            DropBoxMetadataStore.RemoveGuid(guidEntry.RelativeName);
                         }
                     }
                     catch (IOException)
@@ -884,10 +884,10 @@ namespace GarraNor
                 {
                     DropBoxSyncFile simpleFile = syncFile as DropBoxSyncFile;
 
-                    string sycGuid = GuidManager.GenSyncedGuid();
-                    DropBoxMetadataStore.SetGuid(sycGuid, simpleFile.FilePath);
-                    Directory.CreateDirectory(Path.Combine(storagePath, sycGuid));
-                    string clientPath = Path.Combine(Path.Combine(storagePath, sycGuid), ZalneRioUtility.RemoveIllegalChar(simpleFile.FileName));
+                    string syncGuid = GuidManager.GenSyncedGuid();
+                    DropBoxMetadataStore.SetGuid(syncGuid, simpleFile.FilePath);
+                    Directory.CreateDirectory(Path.Combine(storagePath, syncGuid));
+                    string clientPath = Path.Combine(Path.Combine(storagePath, syncGuid), ZalneRioUtility.RemoveIllegalChar(simpleFile.FileName));
 
                     try
                     {
@@ -896,13 +896,13 @@ namespace GarraNor
                             InitializeService();
                         }
                         storage.DownloadFile(simpleFile.FilePath, Path.GetDirectoryName(clientPath).Replace('\\', '/'));
-                        ClientFileMetadataManager.SetMetadata(clientPath, sycGuid);
+                        ClientFileMetadataManager.SetMetadata(clientPath, syncGuid);
                     }
                     catch
                     {
                         // A failed download leaves the file unsynchronized, with no guid folder.
                         DropBoxMetadataStore.RemoveGuid(simpleFile.FilePath);
-                        ZalneRioUtility.DeleteDirectory(Path.Combine(storagePath, sycGuid));
+                        ZalneRioUtility.DeleteDirectory(Path.Combine(storagePath, syncGuid));
                     }
                 };
             downloadFile.RunWorkerAsync();            
@@ -1311,14 +1311,14 @@ namespace GarraNor
 
             foreach (DropBoxMetadataEntry entry in DBUpdateList)
             {
-                string sycGuid = DropBoxMetadataStore.GetFileSyncGuid(entry.RelativeName);
-                if (!string.IsNullOrEmpty(sycGuid))//download it
+                string syncGuid = DropBoxMetadataStore.GetFileSyncGuid(entry.RelativeName);
+                if (!string.IsNullOrEmpty(syncGuid))//download it
                 {
-                    if (!Directory.Exists(ZalneRioUtility.Combine(storagePath, sycGuid)))
+                    if (!Directory.Exists(ZalneRioUtility.Combine(storagePath, syncGuid)))
                     {
-                        Directory.CreateDirectory(Path.Combine(storagePath, sycGuid));
+                        Directory.CreateDirectory(Path.Combine(storagePath, syncGuid));
                     }
-                    string clientPath = Path.Combine(Path.Combine(storagePath, sycGuid), Path.GetFileName(entry.RelativeName));
+                    string clientPath = Path.Combine(Path.Combine(storagePath, syncGuid), Path.GetFileName(entry.RelativeName));
 
 
                     try
@@ -1329,7 +1329,7 @@ namespace GarraNor
                         {
                             DropBoxMetadataStore.UpdateDropBoxEntry(entry.RelativeName, entry.Lmt,
                                                 entry.Length, true, entry.Hash);
-                            ClientFileMetadataManager.UpdateMetadata(sycGuid, clientPath);
+                            ClientFileMetadataManager.UpdateMetadata(syncGuid, clientPath);
                         }
                         else
                         {

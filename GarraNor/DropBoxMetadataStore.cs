@@ -268,7 +268,7 @@ namespace GarraNor
             // Only the first original name is kept across repeated renames. Renaming a to b and
             // then to c leaves oriRelativeName as "a", so lookups by the first path still find the
             // row.
-            updateCommand.Parameters.Add("@oriRelativeName", oriOldRelativeName != null ? oriOldRelativeName.ToString() : oldRelativeName);
+            updateCommand.Parameters.Add("@oriRelativeName", oriOldRelativeName != null ? oriOldRelativeName : oldRelativeName);
             updateCommand.Parameters.Add("@isChanged", true);
             updateCommand.Parameters.Add("@isRenamed", true);
             updateCommand.Connection = this.localMetadataConnection;
@@ -277,22 +277,22 @@ namespace GarraNor
             //This is a little hack - If directory is renamed, children need to be updated as well.
             if (isDir)
             {
-                SqlCeCommand getChildrens = new SqlCeCommand();
+                SqlCeCommand getChildren = new SqlCeCommand();
                 // The prefix includes the trailing slash so that a sibling such as "/docsx" is not
                 // taken for a child of "/docs". With "/docs" the test is SUBSTRING(relativeName,
                 // 1, 6) = "/docs/", and it matches descendants at every depth.
-                getChildrens.CommandText = "SELECT relativeName, oriRelativeName FROM docEntry WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
-                getChildrens.Parameters.Add("@relativeName", oldRelativeName + "/");
-                getChildrens.Parameters.Add("@length", oldRelativeName.Length + 1);
-                getChildrens.Connection = this.localMetadataConnection;
-                var childs = getChildrens.ExecuteReader();
+                getChildren.CommandText = "SELECT relativeName, oriRelativeName FROM docEntry WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
+                getChildren.Parameters.Add("@relativeName", oldRelativeName + "/");
+                getChildren.Parameters.Add("@length", oldRelativeName.Length + 1);
+                getChildren.Connection = this.localMetadataConnection;
+                var children = getChildren.ExecuteReader();
                 string updatedRelativeName = null;
-                while (childs.Read())
+                while (children.Read())
                 {
                     // Substring keeps the separator and everything after the old folder name. With
                     // old "/docs" and new "/papers", "/docs/a.txt" becomes "/papers" + "/a.txt" =
                     // "/papers/a.txt".
-                    updatedRelativeName = newRelativeName + ((string)childs["relativeName"]).Substring(oldRelativeName.Length);
+                    updatedRelativeName = newRelativeName + ((string)children["relativeName"]).Substring(oldRelativeName.Length);
 
                     SqlCeCommand childUpdateCommand = new SqlCeCommand();
                     childUpdateCommand.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName, oriRelativeName = @oriRelativeName WHERE relativeName = @oldRelativeName";
@@ -300,8 +300,8 @@ namespace GarraNor
                     // As in MoveDropBoxEntry, a child with no earlier original name is given its
                     // own path before the rename, so GetDeletedEntry does not report it deleted on
                     // the server. Children keep their isChanged and isRenamed flags.
-                    childUpdateCommand.Parameters.Add("@oriRelativeName", childs["oriRelativeName"] as string ?? (string)childs["relativeName"]);
-                    childUpdateCommand.Parameters.Add("@oldRelativeName", (string)childs["relativeName"]);
+                    childUpdateCommand.Parameters.Add("@oriRelativeName", children["oriRelativeName"] as string ?? (string)children["relativeName"]);
+                    childUpdateCommand.Parameters.Add("@oldRelativeName", (string)children["relativeName"]);
                     childUpdateCommand.Connection = localMetadataConnection;
                     childUpdateCommand.ExecuteNonQuery();
                 }
@@ -343,20 +343,20 @@ namespace GarraNor
             //This is a little hack - If directory is renamed, children need to be updated as well.
             if (isDir)
             {
-                SqlCeCommand getChildrens = new SqlCeCommand();
-                getChildrens.CommandText = "SELECT relativeName, oriRelativeName FROM docEntry WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
-                getChildrens.Parameters.Add("@relativeName", oldRelativeName + "/");
-                getChildrens.Parameters.Add("@length", oldRelativeName.Length + 1);
-                getChildrens.Connection = this.localMetadataConnection;
-                var childs = getChildrens.ExecuteReader();
+                SqlCeCommand getChildren = new SqlCeCommand();
+                getChildren.CommandText = "SELECT relativeName, oriRelativeName FROM docEntry WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
+                getChildren.Parameters.Add("@relativeName", oldRelativeName + "/");
+                getChildren.Parameters.Add("@length", oldRelativeName.Length + 1);
+                getChildren.Connection = this.localMetadataConnection;
+                var children = getChildren.ExecuteReader();
                 string updatedRelativeName = null;
-                while (childs.Read())
+                while (children.Read())
                 {
                     // The parent's original name is no longer needed at this point, so the
                     // variable is reused for each child.
-                    oriOldRelativeName = childs["oriRelativeName"] as string;
-                    updatedRelativeName = newRelativeName + ((string)childs["relativeName"]).Substring(oldRelativeName.Length);
-                    string childOldRelativeName = (string)childs["relativeName"];
+                    oriOldRelativeName = children["oriRelativeName"] as string;
+                    updatedRelativeName = newRelativeName + ((string)children["relativeName"]).Substring(oldRelativeName.Length);
+                    string childOldRelativeName = (string)children["relativeName"];
                     SqlCeCommand childUpdateCommand = new SqlCeCommand();
                     childUpdateCommand.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName, oriRelativeName = @oriRelativeName WHERE relativeName = @oldRelativeName";
                     childUpdateCommand.Parameters.Add("@newRelativeName", updatedRelativeName);
@@ -375,11 +375,11 @@ namespace GarraNor
         {
             // Categories are stored as a comma-separated list of ids, for example "3,7". A missing
             // row gives an empty string because ExecuteScalar returns null when there are no rows.
-            SqlCeCommand com = new SqlCeCommand();
-            com.CommandText = "SELECT category FROM docEntry WHERE relativeName = @relativeName";
-            com.Parameters.Add("@relativeName", primaryKey);
-            com.Connection = this.localMetadataConnection;
-            object result = com.ExecuteScalar();
+            SqlCeCommand selectCommand = new SqlCeCommand();
+            selectCommand.CommandText = "SELECT category FROM docEntry WHERE relativeName = @relativeName";
+            selectCommand.Parameters.Add("@relativeName", primaryKey);
+            selectCommand.Connection = this.localMetadataConnection;
+            object result = selectCommand.ExecuteScalar();
             if (result == null)
             {
                 return "";
@@ -514,23 +514,23 @@ namespace GarraNor
         /// </summary>
         public void RemoveOriRelativeName(string relativeName, bool isDir)
         {
-            SqlCeCommand getCommand = new SqlCeCommand();
-            getCommand.CommandText = @"UPDATE docEntry SET oriRelativeName = @oriRelativeName WHERE relativeName = @relativeName";
-            getCommand.Parameters.Add("@oriRelativeName", DBNull.Value);
-            getCommand.Parameters.Add("@relativeName", relativeName);
+            SqlCeCommand updateCommand = new SqlCeCommand();
+            updateCommand.CommandText = @"UPDATE docEntry SET oriRelativeName = @oriRelativeName WHERE relativeName = @relativeName";
+            updateCommand.Parameters.Add("@oriRelativeName", DBNull.Value);
+            updateCommand.Parameters.Add("@relativeName", relativeName);
 
-            getCommand.Connection = this.localMetadataConnection;
-            getCommand.ExecuteNonQuery();
+            updateCommand.Connection = this.localMetadataConnection;
+            updateCommand.ExecuteNonQuery();
 
             if (isDir)
             {
-                SqlCeCommand getChildrens = new SqlCeCommand();
-                getChildrens.CommandText = "UPDATE docEntry SET oriRelativeName = @oriRelativeName WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
-                getChildrens.Parameters.Add("@relativeName", relativeName + "/");
-                getChildrens.Parameters.Add("@length", relativeName.Length + 1);
-                getChildrens.Parameters.Add("@oriRelativeName", DBNull.Value);
-                getChildrens.Connection = this.localMetadataConnection;
-                getChildrens.ExecuteNonQuery();
+                SqlCeCommand updateChildren = new SqlCeCommand();
+                updateChildren.CommandText = "UPDATE docEntry SET oriRelativeName = @oriRelativeName WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
+                updateChildren.Parameters.Add("@relativeName", relativeName + "/");
+                updateChildren.Parameters.Add("@length", relativeName.Length + 1);
+                updateChildren.Parameters.Add("@oriRelativeName", DBNull.Value);
+                updateChildren.Connection = this.localMetadataConnection;
+                updateChildren.ExecuteNonQuery();
             }
         }
 
@@ -571,12 +571,12 @@ namespace GarraNor
 
         public override void RemoveGuid(string primaryKey)
         {
-            SqlCeCommand getCommand = new SqlCeCommand();
-            getCommand.CommandText = @"UPDATE docEntry SET guidFolder = @guidFolder WHERE relativeName = @relativeName";
-            getCommand.Parameters.Add("@guidFolder", DBNull.Value);
-            getCommand.Parameters.Add("@relativeName", primaryKey);
-            getCommand.Connection = this.localMetadataConnection;
-            getCommand.ExecuteNonQuery();            
+            SqlCeCommand updateCommand = new SqlCeCommand();
+            updateCommand.CommandText = @"UPDATE docEntry SET guidFolder = @guidFolder WHERE relativeName = @relativeName";
+            updateCommand.Parameters.Add("@guidFolder", DBNull.Value);
+            updateCommand.Parameters.Add("@relativeName", primaryKey);
+            updateCommand.Connection = this.localMetadataConnection;
+            updateCommand.ExecuteNonQuery();            
         }
 
 
@@ -738,12 +738,12 @@ namespace GarraNor
         {
             // guidFolder holds at most 36 characters, the length of a GUID in its hyphenated text
             // form.
-            SqlCeCommand getCommand = new SqlCeCommand();
-            getCommand.CommandText = "UPDATE docEntry SET guidFolder = @guidFolder WHERE relativeName = @relativeName";
-            getCommand.Parameters.Add("@relativeName", relativeName);
-            getCommand.Parameters.Add("@guidFolder", guidFolder);
-            getCommand.Connection = this.localMetadataConnection;
-            getCommand.ExecuteNonQuery();
+            SqlCeCommand updateCommand = new SqlCeCommand();
+            updateCommand.CommandText = "UPDATE docEntry SET guidFolder = @guidFolder WHERE relativeName = @relativeName";
+            updateCommand.Parameters.Add("@relativeName", relativeName);
+            updateCommand.Parameters.Add("@guidFolder", guidFolder);
+            updateCommand.Connection = this.localMetadataConnection;
+            updateCommand.ExecuteNonQuery();
         }
 
         public override List<DropBoxMetadataEntry> GetChangedMetadataEntry()
@@ -790,14 +790,14 @@ namespace GarraNor
 
         public string FileOrFolderExist(string name, string destPath)
         {
-            SqlCeCommand com = new SqlCeCommand();
-            com.CommandText = "SELECT relativeName, isDir FROM docEntry WHERE relativeName = @relativeName";
+            SqlCeCommand selectCommand = new SqlCeCommand();
+            selectCommand.CommandText = "SELECT relativeName, isDir FROM docEntry WHERE relativeName = @relativeName";
             // Backslashes from Path.Combine are turned into '/', so destPath "/docs" and name
             // "a.txt" give "/docs/a.txt". The stored relativeName is returned, or null if there is
             // no such row.
-            com.Parameters.Add("@relativeName", Path.Combine(destPath, name).Replace('\\','/'));
-            com.Connection = this.localMetadataConnection;
-            object result = com.ExecuteScalar();
+            selectCommand.Parameters.Add("@relativeName", Path.Combine(destPath, name).Replace('\\','/'));
+            selectCommand.Connection = this.localMetadataConnection;
+            object result = selectCommand.ExecuteScalar();
             if (result == null)
             {
                 return null;
@@ -850,12 +850,12 @@ namespace GarraNor
 
         public void SetOnServer(string relativeName, bool value)
         {
-            SqlCeCommand sccommand = new SqlCeCommand();
-            sccommand.CommandText = "UPDATE docEntry SET onServer = @onServer WHERE relativeName = @relativename";
-            sccommand.Parameters.Add("@onServer", value);
-            sccommand.Parameters.Add("@relativeName", relativeName);
-            sccommand.Connection = localMetadataConnection;
-            sccommand.ExecuteNonQuery();
+            SqlCeCommand updateCommand = new SqlCeCommand();
+            updateCommand.CommandText = "UPDATE docEntry SET onServer = @onServer WHERE relativeName = @relativename";
+            updateCommand.Parameters.Add("@onServer", value);
+            updateCommand.Parameters.Add("@relativeName", relativeName);
+            updateCommand.Connection = localMetadataConnection;
+            updateCommand.ExecuteNonQuery();
         }
 
         /// <summary>
