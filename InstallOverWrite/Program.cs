@@ -18,9 +18,9 @@ namespace InstallOverWrite
 
                 EventLog.WriteEntry("ZalneRio Console", Uri.UnescapeDataString(args[0]));
                 EventLog.WriteEntry("ZalneRio Console", Uri.UnescapeDataString(args[1]));
-                string accessKey = Uri.UnescapeDataString(args[1]);
-                FileInfo fileinfo = new FileInfo(accessKey);
-                Zipping.UnzipFiles(Uri.UnescapeDataString(args[0]), fileinfo.DirectoryName);
+                string installedFilePath = Uri.UnescapeDataString(args[1]);
+                FileInfo installedFile = new FileInfo(installedFilePath);
+                Zipping.UnzipFiles(Uri.UnescapeDataString(args[0]), installedFile.DirectoryName);
                 string registryPath = @"Software\ZalneRio\Lite\";
 
                 EventLog.WriteEntry("ZalneRio Console", "Before Registry");
