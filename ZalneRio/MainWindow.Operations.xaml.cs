@@ -791,7 +791,7 @@ namespace GarraNor
         {
             // The first-run flag is cleared when the device is already known or its registration
             // succeeds. A failed registration leaves the flag as it was.
-            ResultInfo retValue = AdminProxy.IsItRegisterdDevice(ZalneRioUtility.UniqueMachineId);
+            ResultInfo retValue = AdminProxy.IsItRegisteredDevice(ZalneRioUtility.UniqueMachineId);
             if (!retValue.IsSucess)
             {
                 retValue = AdminProxy.RegisterDevice(ZalneRioUtility.UniqueMachineId);

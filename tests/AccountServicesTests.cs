@@ -19,9 +19,9 @@ namespace Tests
         {
             IAdmin admin = new Admin();
             string device = ZalneRioUtility.UniqueMachineId + Guid.NewGuid().ToString("N");
-            Assert.False(admin.IsItRegisterdDevice(device).IsSucess);
+            Assert.False(admin.IsItRegisteredDevice(device).IsSucess);
             Assert.True(admin.RegisterDevice(device).IsSucess);
-            Assert.True(admin.IsItRegisterdDevice(device).IsSucess);
+            Assert.True(admin.IsItRegisteredDevice(device).IsSucess);
         }
 
         [Fact]
@@ -39,7 +39,7 @@ namespace Tests
         {
             Admin admin = new Admin();
             typeof(Admin).GetField("JkuServiceRootPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(admin, "http://127.0.0.1:9/UserManagement/");
-            foreach (ResultInfo result in new[] { admin.IsItRegisterdDevice("device"), admin.CheckIsAuthorizedUser("user@example.org", "secret", 1, "device") })
+            foreach (ResultInfo result in new[] { admin.IsItRegisteredDevice("device"), admin.CheckIsAuthorizedUser("user@example.org", "secret", 1, "device") })
             {
                 Assert.False(result.IsSucess);
                 Assert.Equal(FaultCode.UNHANDLED_APPLICATION_ERROR.ToInt16(), result.Response);

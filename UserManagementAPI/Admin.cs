@@ -26,7 +26,7 @@ namespace UserManagementAPI
         private const string USER_EMAIL = "EmailId";
         private const string USER_FIRSTNAME = "FirstName";
         private const string USER_LASTNAME = "LastName";
-        private const string USER_PASSEWORD = "Password";
+        private const string USER_PASSWORD = "Password";
         private const string USER_DEVICEID = "DeviceId";
         private const string USER_DEVICEUNIQUEID = "DeviceUniqueId";
         private const string USER_OBJ = "User";
@@ -58,30 +58,29 @@ namespace UserManagementAPI
             {
                 Logger.OnFunctionEntry(MethodInfo.GetCurrentMethod(), () => DeviceUniqueId);
 
-                string _url = Path.Combine(JkuServiceRootPath, ConfigurationManager.AppSettings["JKuServices_RegisterDevice"].ToString());
+                string _url = Path.Combine(JkuServiceRootPath, ConfigurationManager.AppSettings["JKuServices_RegisterDevice"]);
                 byte[] xml = GenerateXMLDevice(DeviceUniqueId);
 
-                HttpWebRequest _HttpWReq;
-                _HttpWReq = (HttpWebRequest)WebRequest.Create(_url);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_url);
 
-                _HttpWReq.Method = "POST";
-                _HttpWReq.ContentType = "text/xml";
-                _HttpWReq.ContentLength = xml.Length;
+                request.Method = "POST";
+                request.ContentType = "text/xml";
+                request.ContentLength = xml.Length;
                 
 
-                using (Stream stream = _HttpWReq.GetRequestStream())
+                using (Stream stream = request.GetRequestStream())
                     stream.Write(xml, 0, xml.Length);
 
-                ResultInfo objResuLtInFo;
-                using (HttpWebResponse httpres = (HttpWebResponse)_HttpWReq.GetResponse())
+                ResultInfo resultInfo;
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    XmlSerializer xs = new XmlSerializer(typeof(ResultInfo));
-                    objResuLtInFo = (ResultInfo)xs.Deserialize(httpres.GetResponseStream());
+                    XmlSerializer serializer = new XmlSerializer(typeof(ResultInfo));
+                    resultInfo = (ResultInfo)serializer.Deserialize(response.GetResponseStream());
                 }
 
-                Logger.OnFunctionExit(System.Reflection.MethodBase.GetCurrentMethod() as MethodInfo, objResuLtInFo.Message); 
+                Logger.OnFunctionExit(System.Reflection.MethodBase.GetCurrentMethod() as MethodInfo, resultInfo.Message); 
 
-                return objResuLtInFo;
+                return resultInfo;
             }
             catch (Exception ex)
             {
@@ -95,7 +94,7 @@ namespace UserManagementAPI
         /// </summary>
         /// <param name="DeviceUniqueId"></param>
         /// <returns></returns>
-        public ResultInfo IsItRegisterdDevice(string DeviceUniqueId)
+        public ResultInfo IsItRegisteredDevice(string DeviceUniqueId)
         {
             try
             {
@@ -103,7 +102,7 @@ namespace UserManagementAPI
 
                 string _Method = "?DeviceUniqueId={0}";
 
-                string _url = Path.Combine(JkuServiceRootPath, ConfigurationManager.AppSettings["JKuServices_IsItRegisterdDevice"].ToString() + _Method);
+                string _url = Path.Combine(JkuServiceRootPath, ConfigurationManager.AppSettings["JKuServices_IsItRegisterdDevice"] + _Method);
 
                 _url = string.Format(_url , Uri.EscapeDataString(DeviceUniqueId ?? string.Empty));
 
@@ -111,21 +110,21 @@ namespace UserManagementAPI
 
                 return MakeGetServiceCall(_url);
             }
-            catch (WebServiceExceptionReturn exfault)
+            catch (WebServiceExceptionReturn fault)
             {
-                ResultInfo resultinfo = new ResultInfo();
-                resultinfo.Message = exfault.FaultMessage.ToString();
-                resultinfo.Response = exfault.FaultCode.ToInt16();
+                ResultInfo resultInfo = new ResultInfo();
+                resultInfo.Message = fault.FaultMessage.ToString();
+                resultInfo.Response = fault.FaultCode.ToInt16();
 
-                return resultinfo;
+                return resultInfo;
             }
             catch (Exception ex)
             {
-                ResultInfo resultinfo = new ResultInfo();
-                resultinfo.Message = ex.ToString();
-                resultinfo.Response = FaultCode.UNHANDLED_APPLICATION_ERROR.ToInt16();
+                ResultInfo resultInfo = new ResultInfo();
+                resultInfo.Message = ex.ToString();
+                resultInfo.Response = FaultCode.UNHANDLED_APPLICATION_ERROR.ToInt16();
 
-                return resultinfo;
+                return resultInfo;
             }
         }
 
@@ -153,7 +152,7 @@ namespace UserManagementAPI
 
                 string _Method = "?emailid={0}&encryptedPassword={1}&DeviceTypeId={2}&DevinceUniqueId={3}";
 
-                string _url = Path.Combine(JkuServiceRootPath, ConfigurationManager.AppSettings["JKuServices_IsAuthorizedUser"].ToString() + _Method);
+                string _url = Path.Combine(JkuServiceRootPath, ConfigurationManager.AppSettings["JKuServices_IsAuthorizedUser"] + _Method);
 
                 _url = string.Format(_url, Uri.EscapeDataString(EmailId ?? string.Empty), Uri.EscapeDataString(_EncryptedPassword ?? string.Empty), DeviceId, Uri.EscapeDataString(DeviceUniqueId ?? string.Empty));
 
@@ -162,21 +161,21 @@ namespace UserManagementAPI
 
                 return MakeGetServiceCall(_url);
             }
-            catch (WebServiceExceptionReturn exfault)
+            catch (WebServiceExceptionReturn fault)
             {
-                ResultInfo resultinfo = new ResultInfo();
-                resultinfo.Message = exfault.FaultMessage.ToString();
-                resultinfo.Response = exfault.FaultCode.ToInt16();
+                ResultInfo resultInfo = new ResultInfo();
+                resultInfo.Message = fault.FaultMessage.ToString();
+                resultInfo.Response = fault.FaultCode.ToInt16();
 
-                return resultinfo;
+                return resultInfo;
             }
             catch (Exception ex)
             {
-                ResultInfo resultinfo = new ResultInfo();
-                resultinfo.Message = ex.ToString();
-                resultinfo.Response = FaultCode.UNHANDLED_APPLICATION_ERROR.ToInt16();
+                ResultInfo resultInfo = new ResultInfo();
+                resultInfo.Message = ex.ToString();
+                resultInfo.Response = FaultCode.UNHANDLED_APPLICATION_ERROR.ToInt16();
 
-                return resultinfo;
+                return resultInfo;
             }
         }
                 
@@ -195,18 +194,17 @@ namespace UserManagementAPI
             {
                 Logger.OnFunctionEntry(MethodInfo.GetCurrentMethod(), () => _url);
 
-                HttpWebRequest _HttpWReq;
-                _HttpWReq = (HttpWebRequest)WebRequest.Create(_url);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_url);
 
-                _HttpWReq.Method = "GET";
-                _HttpWReq.ContentType = "text/xml";
+                request.Method = "GET";
+                request.ContentType = "text/xml";
 
-                using (HttpWebResponse httpres = (HttpWebResponse)_HttpWReq.GetResponse())
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    XmlSerializer xs = new XmlSerializer(typeof(ResultInfo));
+                    XmlSerializer serializer = new XmlSerializer(typeof(ResultInfo));
                     Logger.OnFunctionExit(System.Reflection.MethodBase.GetCurrentMethod() as MethodInfo, null); 
 
-                    return (ResultInfo)xs.Deserialize(httpres.GetResponseStream());
+                    return (ResultInfo)serializer.Deserialize(response.GetResponseStream());
                 }
             }
             catch ( Exception ex)
@@ -222,17 +220,16 @@ namespace UserManagementAPI
             {
                 Logger.OnFunctionEntry(MethodInfo.GetCurrentMethod(), () => _url);
 
-                HttpWebRequest _HttpWReq;
-                _HttpWReq = (HttpWebRequest)WebRequest.Create(_url);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_url);
 
-                string outvalue;
-                using (HttpWebResponse _HttpWrep = (HttpWebResponse)_HttpWReq.GetResponse())
-                using (StreamReader readStream = new StreamReader(_HttpWrep.GetResponseStream()))
-                    outvalue = readStream.ReadToEnd();
+                string responseText;
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader readStream = new StreamReader(response.GetResponseStream()))
+                    responseText = readStream.ReadToEnd();
                 Logger.OnFunctionExit(System.Reflection.MethodBase.GetCurrentMethod() as MethodInfo, null); 
 
 
-                return Convert.ToBoolean(outvalue);
+                return Convert.ToBoolean(responseText);
             }
             catch ( Exception ex)
             {
@@ -244,23 +241,23 @@ namespace UserManagementAPI
 
         public static byte[] GenerateXMLDevice(string DeviceUniqueId)
         {
-            MemoryStream objMemoryStream = new MemoryStream();
-            XmlTextWriter objXmlTextWriter = new XmlTextWriter(objMemoryStream, System.Text.Encoding.UTF8);
+            MemoryStream memoryStream = new MemoryStream();
+            XmlTextWriter xmlWriter = new XmlTextWriter(memoryStream, System.Text.Encoding.UTF8);
 
-            objXmlTextWriter.Formatting = Formatting.Indented;            
+            xmlWriter.Formatting = Formatting.Indented;            
             
-            objXmlTextWriter.WriteStartDocument();
+            xmlWriter.WriteStartDocument();
 
-            objXmlTextWriter.WriteStartElement(USER_DEVICEUNIQUEID);
-            objXmlTextWriter.WriteString(DeviceUniqueId);
-            objXmlTextWriter.WriteEndElement();
+            xmlWriter.WriteStartElement(USER_DEVICEUNIQUEID);
+            xmlWriter.WriteString(DeviceUniqueId);
+            xmlWriter.WriteEndElement();
 
-            objXmlTextWriter.WriteEndDocument();
+            xmlWriter.WriteEndDocument();
 
-            objXmlTextWriter.Flush();
-            objXmlTextWriter.Close();
+            xmlWriter.Flush();
+            xmlWriter.Close();
 
-            return objMemoryStream.ToArray();
+            return memoryStream.ToArray();
         }
         #endregion
         

@@ -23,7 +23,7 @@ namespace UserManagementAPI
         ResultInfo RegisterDevice(string DeviceUniqueId);
 
         //Check Registered device
-        ResultInfo IsItRegisterdDevice(string DeviceUniqueId);
+        ResultInfo IsItRegisteredDevice(string DeviceUniqueId);
 
         #endregion
 
