@@ -54,7 +54,9 @@ namespace Tests
             SyncFile file = engine.GetSyncFile("/a.txt");
             engine.SynchronizeFile(file);
             string guid = null;
-            Assert.True(SpinWait.SpinUntil(() => !string.IsNullOrEmpty(guid = engine.GetFileSyncGuid(file)), 10000));
+            // The guid is stored before the download starts; its sidecar is written once it is done.
+            Assert.True(SpinWait.SpinUntil(() => !string.IsNullOrEmpty(guid = engine.GetFileSyncGuid(file))
+                && File.Exists(Path.Combine(engine.storagePath, guid, guid + ".meta")), 10000));
 
             engine.UpdateCredential("wrong");
             List<SyncError> errors = EngineRun.Sync(engine, true);
