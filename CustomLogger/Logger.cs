@@ -25,7 +25,7 @@ namespace CustomLogger
         public Logger()
         {
             this.CreateFolder(LOCALPATH, true);
-            lock (thisLock)
+            lock (writerLock)
                 if (FileStream == null)
                     GetFileStream();
         }
@@ -74,7 +74,7 @@ namespace CustomLogger
                 }
             }
 
-            WriteExeptionDetails(builder.ToString());
+            WriteEntry(builder.ToString());
             return true;
         }
 
@@ -107,7 +107,7 @@ namespace CustomLogger
 
                 }
             }
-            WriteExeptionDetails(builder.ToString());
+            WriteEntry(builder.ToString());
             return true;
         }
 
@@ -117,13 +117,13 @@ namespace CustomLogger
             builder.AppendLine("Method Name :" + Method.Name);
             if (parameters != null)
             {
-                foreach (var Parameterinfo in parameters)
+                foreach (var parameter in parameters)
                 {
-                    if(Parameterinfo!=null)
-                    builder.AppendLine("   "+GetMemberName(()=> Parameterinfo) + " :" + Parameterinfo);
+                    if(parameter!=null)
+                    builder.AppendLine("   "+GetMemberName(()=> parameter) + " :" + parameter);
                 }
             }
-            WriteExeptionDetails(builder.ToString());
+            WriteEntry(builder.ToString());
             return true;
         }
 
@@ -131,28 +131,28 @@ namespace CustomLogger
         {
             StringBuilder builder = new StringBuilder();
             builder.AppendLine("MethodName :" +Method.Name );
-            foreach (var Parameterinfo in Method.GetParameters())
+            foreach (var parameter in Method.GetParameters())
             {
-               if(Parameterinfo !=null)
-                   builder.AppendLine("   "+Parameterinfo.Name + " :" + Parameterinfo.RawDefaultValue);
+               if(parameter !=null)
+                   builder.AppendLine("   "+parameter.Name + " :" + parameter.RawDefaultValue);
             }
             builder.AppendLine("Message :" + ex.Message);
             builder.AppendLine("Source :" + ex.Source);
             // ex.Data is an IDictionary, so this prints its type name rather than its entries.
             builder.AppendLine("Source :" + ex.Data);
             builder.AppendLine("StackTrace :" + ex.StackTrace);
-            WriteExeptionDetails(builder.ToString());
+            WriteEntry(builder.ToString());
             return true;
         }
         /// <summary>
         /// Static like the stream and writer it guards, so every instance takes the same lock.
         /// </summary>
-        static readonly Object thisLock = new Object();
-        private void WriteExeptionDetails(string message)
+        static readonly Object writerLock = new Object();
+        private void WriteEntry(string message)
         {
             try
             {
-                lock (thisLock)
+                lock (writerLock)
                 {
                     if (FileStream == null)
                     {
@@ -204,7 +204,7 @@ namespace CustomLogger
 
         public void Dispose()
         {
-           lock (thisLock)
+           lock (writerLock)
            if(FileStream !=null)
            {
                StreamWriter.Flush();
