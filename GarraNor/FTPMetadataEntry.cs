@@ -11,7 +11,7 @@ namespace GarraNor
         /// The constructor does not set this, so it stays null until a caller assigns it. It is the
         /// only publicly writable property this class declares.
         /// </summary>
-        private string _OriRelativeName;
+        private string _oriRelativeName;
 
         private string _id;
         private string _name;
@@ -22,12 +22,12 @@ namespace GarraNor
         #region Properties
 
         /// <summary>
-        /// Gets or Sets _OriRelativeName 
+        /// Gets or Sets _oriRelativeName 
         /// </summary>
         public String OriRelativeName
         {
-            get { return _OriRelativeName; }
-            set { _OriRelativeName = value; }
+            get { return _oriRelativeName; }
+            set { _oriRelativeName = value; }
         }
         /// <summary>
         /// Gets _id

@@ -243,47 +243,47 @@ namespace GarraNor
                 isDir = (bool)reader["isDir"];
             }
 
-            SqlCeCommand command2 = new SqlCeCommand();
-            command2.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName, oriRelativeName = @oriRelativeName, isChanged = @isChanged, isRenamed = @isRenamed WHERE relativeName = @relativeName";
-            command2.Parameters.Add("@newRelativeName", newRelativeName);
-            command2.Parameters.Add("@relativeName", oldRelativeName);
+            SqlCeCommand updateCommand = new SqlCeCommand();
+            updateCommand.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName, oriRelativeName = @oriRelativeName, isChanged = @isChanged, isRenamed = @isRenamed WHERE relativeName = @relativeName";
+            updateCommand.Parameters.Add("@newRelativeName", newRelativeName);
+            updateCommand.Parameters.Add("@relativeName", oldRelativeName);
             // Keeps the earliest name. After renaming a to b and then b to c, oriRelativeName is
             // still a.
-            command2.Parameters.Add("@oriRelativeName", (oriRelativeName != null) ? oriRelativeName.ToString() : oldRelativeName);
-            command2.Parameters.Add("@isChanged", true);
-            command2.Parameters.Add("@isRenamed", true);
-            command2.Connection = localMetadataConnection;
-            command2.ExecuteNonQuery();
+            updateCommand.Parameters.Add("@oriRelativeName", (oriRelativeName != null) ? oriRelativeName : oldRelativeName);
+            updateCommand.Parameters.Add("@isChanged", true);
+            updateCommand.Parameters.Add("@isRenamed", true);
+            updateCommand.Connection = localMetadataConnection;
+            updateCommand.ExecuteNonQuery();
 
             if (isDir)
             {
-                SqlCeCommand command3 = new SqlCeCommand();
-                command3.CommandText = "SELECT relativeName, oriRelativeName FROM docEntry WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
+                SqlCeCommand childrenCommand = new SqlCeCommand();
+                childrenCommand.CommandText = "SELECT relativeName, oriRelativeName FROM docEntry WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
                 // The trailing slash keeps "/docs" from matching "/docs2/x". The length covers the
                 // name plus the slash, e.g. 6 for "/docs/".
-                command3.Parameters.Add("@relativeName", oldRelativeName + "/");
-                command3.Parameters.Add("@length", oldRelativeName.Length + 1);
-                command3.Connection = localMetadataConnection;
-                SqlCeDataReader reader2 = command3.ExecuteReader();
+                childrenCommand.Parameters.Add("@relativeName", oldRelativeName + "/");
+                childrenCommand.Parameters.Add("@length", oldRelativeName.Length + 1);
+                childrenCommand.Connection = localMetadataConnection;
+                SqlCeDataReader children = childrenCommand.ExecuteReader();
                 string newSubRelativeName = null;
-                while (reader2.Read())
+                while (children.Read())
                 {
                     // Substring keeps the part from the slash on, so renaming "/docs" to "/papers"
                     // turns "/docs/a/x.txt" into "/papers/a/x.txt". Descendants keep their flags; one
                     // with no original name is given its path before the rename, as in MoveFTPEntry,
                     // so GetDeletedEntry does not report it deleted on the server.
-                    newSubRelativeName = newRelativeName + ((string)reader2["relativeName"]).Substring(oldRelativeName.Length);
-                    SqlCeCommand command4 = new SqlCeCommand();
-                    command4.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName WHERE relativeName = @oldRelativeName";
-                    command4.Parameters.Add("@newRelativeName", newSubRelativeName);
-                    command4.Parameters.Add("@oldRelativeName", (string)reader2["relativeName"]);
-                    command4.Connection = localMetadataConnection;
-                    command4.ExecuteNonQuery();
-                    if (reader2["oriRelativeName"] as string == null)
+                    newSubRelativeName = newRelativeName + ((string)children["relativeName"]).Substring(oldRelativeName.Length);
+                    SqlCeCommand childUpdateCommand = new SqlCeCommand();
+                    childUpdateCommand.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName WHERE relativeName = @oldRelativeName";
+                    childUpdateCommand.Parameters.Add("@newRelativeName", newSubRelativeName);
+                    childUpdateCommand.Parameters.Add("@oldRelativeName", (string)children["relativeName"]);
+                    childUpdateCommand.Connection = localMetadataConnection;
+                    childUpdateCommand.ExecuteNonQuery();
+                    if (children["oriRelativeName"] as string == null)
                     {
-                        command4.CommandText = "UPDATE docEntry SET oriRelativeName = @oriRelativeName WHERE relativeName = @newRelativeName";
-                        command4.Parameters.Add("@oriRelativeName", (string)reader2["relativeName"]);
-                        command4.ExecuteNonQuery();
+                        childUpdateCommand.CommandText = "UPDATE docEntry SET oriRelativeName = @oriRelativeName WHERE relativeName = @newRelativeName";
+                        childUpdateCommand.Parameters.Add("@oriRelativeName", (string)children["relativeName"]);
+                        childUpdateCommand.ExecuteNonQuery();
                     }
                 }
             }
@@ -304,42 +304,42 @@ namespace GarraNor
                 isDir = (bool)reader["isDir"];
             }
 
-            SqlCeCommand command2 = new SqlCeCommand();
-            command2.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName, oriRelativeName = @oriRelativeName, isChanged = @isChanged, isMoved = @isMoved WHERE relativeName = @oldRelativeName";
-            command2.Parameters.Add("@newRelativeName", newRelativeName);
+            SqlCeCommand updateCommand = new SqlCeCommand();
+            updateCommand.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName, oriRelativeName = @oriRelativeName, isChanged = @isChanged, isMoved = @isMoved WHERE relativeName = @oldRelativeName";
+            updateCommand.Parameters.Add("@newRelativeName", newRelativeName);
             // Same earliest-name rule as in RenameFTPEntry.
-            command2.Parameters.Add("@oriRelativeName", (oriRelativeName != null) ? oriRelativeName : oldRelativeName);
-            command2.Parameters.Add("@oldRelativeName", oldRelativeName);
-            command2.Parameters.Add("@isChanged", true);
-            command2.Parameters.Add("@isMoved", true);
-            command2.Connection = localMetadataConnection;
-            command2.ExecuteNonQuery();
+            updateCommand.Parameters.Add("@oriRelativeName", (oriRelativeName != null) ? oriRelativeName : oldRelativeName);
+            updateCommand.Parameters.Add("@oldRelativeName", oldRelativeName);
+            updateCommand.Parameters.Add("@isChanged", true);
+            updateCommand.Parameters.Add("@isMoved", true);
+            updateCommand.Connection = localMetadataConnection;
+            updateCommand.ExecuteNonQuery();
 
             if (isDir)
             {
                 // CAUTION: if it is a dir, modify all oriRelativeNames, it is slow...
-                SqlCeCommand command3 = new SqlCeCommand();
-                command3.CommandText = "SELECT relativeName, oriRelativeName FROM docEntry WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
-                command3.Parameters.Add("@relativeName", oldRelativeName + "/");
-                command3.Parameters.Add("@length", oldRelativeName.Length + 1);
-                command3.Connection = localMetadataConnection;
-                SqlCeDataReader reader2 = command3.ExecuteReader();
+                SqlCeCommand childrenCommand = new SqlCeCommand();
+                childrenCommand.CommandText = "SELECT relativeName, oriRelativeName FROM docEntry WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
+                childrenCommand.Parameters.Add("@relativeName", oldRelativeName + "/");
+                childrenCommand.Parameters.Add("@length", oldRelativeName.Length + 1);
+                childrenCommand.Connection = localMetadataConnection;
+                SqlCeDataReader children = childrenCommand.ExecuteReader();
                 string newSubRelativeName = null;
-                while (reader2.Read())
+                while (children.Read())
                 {
                     // Unlike a rename, each descendant also records its own pre-move path as
                     // oriRelativeName. A descendant that already carries one from an earlier
                     // pending change keeps it.
-                    oriRelativeName = (reader2["oriRelativeName"] as string);
-                    newSubRelativeName = newRelativeName + ((string)reader2["relativeName"]).Substring(oldRelativeName.Length);
-                    string oldRelativeNameForReal = (string)reader2["relativeName"];
-                    SqlCeCommand command4 = new SqlCeCommand();
-                    command4.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName, oriRelativeName = @oriRelativeName WHERE relativeName = @oldRelativeName";
-                    command4.Parameters.Add("@newRelativeName", newSubRelativeName);
-                    command4.Parameters.Add("@oriRelativeName", (oriRelativeName != null) ? oriRelativeName : oldRelativeNameForReal);
-                    command4.Parameters.Add("@oldRelativeName", oldRelativeNameForReal);
-                    command4.Connection = localMetadataConnection;
-                    command4.ExecuteNonQuery();
+                    oriRelativeName = (children["oriRelativeName"] as string);
+                    newSubRelativeName = newRelativeName + ((string)children["relativeName"]).Substring(oldRelativeName.Length);
+                    string childOldRelativeName = (string)children["relativeName"];
+                    SqlCeCommand childUpdateCommand = new SqlCeCommand();
+                    childUpdateCommand.CommandText = "UPDATE docEntry SET relativeName = @newRelativeName, oriRelativeName = @oriRelativeName WHERE relativeName = @oldRelativeName";
+                    childUpdateCommand.Parameters.Add("@newRelativeName", newSubRelativeName);
+                    childUpdateCommand.Parameters.Add("@oriRelativeName", (oriRelativeName != null) ? oriRelativeName : childOldRelativeName);
+                    childUpdateCommand.Parameters.Add("@oldRelativeName", childOldRelativeName);
+                    childUpdateCommand.Connection = localMetadataConnection;
+                    childUpdateCommand.ExecuteNonQuery();
                 }
             }
         }
@@ -429,12 +429,12 @@ namespace GarraNor
 				}
 				string newCategory = string.Join(",", cats);
 				
-				SqlCeCommand command2 = new SqlCeCommand();
-				command2.CommandText = "UPDATE docEntry SET category = @category WHERE relativeName = @relativeName";
-				command2.Parameters.Add("@category", newCategory);
-				command2.Parameters.Add("@relativeName", oldRelativeName);
-				command2.Connection = localMetadataConnection;
-				command2.ExecuteNonQuery();
+				SqlCeCommand updateCommand = new SqlCeCommand();
+				updateCommand.CommandText = "UPDATE docEntry SET category = @category WHERE relativeName = @relativeName";
+				updateCommand.Parameters.Add("@category", newCategory);
+				updateCommand.Parameters.Add("@relativeName", oldRelativeName);
+				updateCommand.Connection = localMetadataConnection;
+				updateCommand.ExecuteNonQuery();
             }
         }
 
@@ -482,13 +482,13 @@ namespace GarraNor
 
             if (isDir)
             {
-                SqlCeCommand command2 = new SqlCeCommand();
-                command2.CommandText = "UPDATE docEntry SET oriRelativeName = @oriRelativeName WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
-                command2.Parameters.Add("@relativeName", relativeName + "/");
-                command2.Parameters.Add("@length", relativeName.Length + 1);
-                command2.Parameters.Add("@oriRelativeName", DBNull.Value);
-                command2.Connection = localMetadataConnection;
-                command2.ExecuteNonQuery();
+                SqlCeCommand updateChildren = new SqlCeCommand();
+                updateChildren.CommandText = "UPDATE docEntry SET oriRelativeName = @oriRelativeName WHERE SUBSTRING(relativeName, 1, @length) = @relativeName";
+                updateChildren.Parameters.Add("@relativeName", relativeName + "/");
+                updateChildren.Parameters.Add("@length", relativeName.Length + 1);
+                updateChildren.Parameters.Add("@oriRelativeName", DBNull.Value);
+                updateChildren.Connection = localMetadataConnection;
+                updateChildren.ExecuteNonQuery();
             }
         }
 		

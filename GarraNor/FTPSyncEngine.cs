@@ -52,10 +52,10 @@ namespace GarraNor
             CurrentProvider = provider;
             this.ipaddress = ip;
             this.ssl = ssl; 
-            string pureip = (ip.Contains(":")) ? ip.Substring(0, ip.IndexOf(":")) : ip;
+            string hostWithoutPort = (ip.Contains(":")) ? ip.Substring(0, ip.IndexOf(":")) : ip;
             // Backslashes are turned into forward slashes. Later code joins this path with
             // remote-style paths and compares it against them.
-            storagePath = Path.Combine(Path.Combine(localPath, "Storage"), Path.Combine(Path.Combine(CurrentProvider.Name, pureip), CurrentProvider.AccountName)).Replace('\\','/');
+            storagePath = Path.Combine(Path.Combine(localPath, "Storage"), Path.Combine(Path.Combine(CurrentProvider.Name, hostWithoutPort), CurrentProvider.AccountName)).Replace('\\','/');
             this.password = password;
             
             // There is one metadata database per provider name and account, so different accounts
@@ -393,8 +393,8 @@ namespace GarraNor
                 if (System.IO.Directory.Exists(System.IO.Path.Combine(System.IO.Path.Combine(storagePath, "Temp"), pid)))
                 {
                     srcPath = System.IO.Path.Combine(System.IO.Path.Combine(storagePath, "Temp"), pid);
-                    string str = GetFileInGuidFolder(srcPath);
-                    srcPath = str == null ? srcPath : str;
+                    string fileInGuidFolder = GetFileInGuidFolder(srcPath);
+                    srcPath = fileInGuidFolder == null ? srcPath : fileInGuidFolder;
                 }
                 else
                 {
@@ -718,21 +718,21 @@ namespace GarraNor
             backgroundWorker.DoWork += new DoWorkEventHandler(delegate(object sender, DoWorkEventArgs e)
             {
                 FTPSyncFile remoteFile = syncFile as FTPSyncFile;
-                string gid = GuidManager.GenSyncedGuid();
-                FTPMetadataStore.SetGuid(gid, remoteFile.FilePath);
-                Directory.CreateDirectory(Path.Combine(storagePath, gid));
-                string dstPath = Path.Combine(Path.Combine(storagePath, gid), ZalneRioUtility.RemoveIllegalChar(remoteFile.FileName));
+                string guid = GuidManager.GenSyncedGuid();
+                FTPMetadataStore.SetGuid(guid, remoteFile.FilePath);
+                Directory.CreateDirectory(Path.Combine(storagePath, guid));
+                string dstPath = Path.Combine(Path.Combine(storagePath, guid), ZalneRioUtility.RemoveIllegalChar(remoteFile.FileName));
                 try
                 {
                     if (storage == null)
                         InitializeService();
                     storage.Download(Path.GetDirectoryName(dstPath).Replace('\\', '/'), remoteFile.FilePath);
-                    ClientFileMetadataManager.SetMetadata(dstPath, gid);
+                    ClientFileMetadataManager.SetMetadata(dstPath, guid);
                 }
                 catch
                 {
                     FTPMetadataStore.RemoveGuid(remoteFile.FilePath);
-                    ZalneRioUtility.DeleteDirectory(Path.Combine(storagePath, gid));
+                    ZalneRioUtility.DeleteDirectory(Path.Combine(storagePath, guid));
                 }
             });
             backgroundWorker.RunWorkerAsync();
@@ -915,25 +915,25 @@ namespace GarraNor
         /// </summary>
         protected override void doLFMetadataComparison()
         {
-            foreach (FTPMetadataEntry temp in changedEntry)
+            foreach (FTPMetadataEntry entry in changedEntry)
             {
-                if (temp.IsDeleted)
+                if (entry.IsDeleted)
                 {
-                    LFDeleteList.Add(temp);
+                    LFDeleteList.Add(entry);
                 }
-                else if (!temp.OnServer)
+                else if (!entry.OnServer)
                 {
-                    LFInsertList.Add(temp);
+                    LFInsertList.Add(entry);
                 }
                 else
                 {
-                    if (temp.IsRenamed)
+                    if (entry.IsRenamed)
                     {
-                        LFRenameList.Add(temp);
+                        LFRenameList.Add(entry);
                     }
-                    if (temp.IsMoved)
+                    if (entry.IsMoved)
                     {
-                        LFMoveList.Add(temp);
+                        LFMoveList.Add(entry);
                     }
                 }
             }
@@ -963,9 +963,9 @@ namespace GarraNor
                 return;
             }
 
-            foreach (FTPMetadataEntry temp in DBInsertList)
+            foreach (FTPMetadataEntry entry in DBInsertList)
             {
-                FTPMetadataStore.InsertFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, temp.IsFolder, temp.IsShared, "", false, true, "",temp.Hash);
+                FTPMetadataStore.InsertFTPEntry(entry.RelativeName, entry.Lmt, entry.Length, entry.IsFolder, entry.IsShared, "", false, true, "",entry.Hash);
             }
             // The list is set to null so a repeated call in the same run does nothing.
             DBInsertList = null;
@@ -997,9 +997,9 @@ namespace GarraNor
 
 
             // This pass creates only the folders; the next pass uploads the files into them.
-            foreach (FTPMetadataEntry temp in LFInsertList)
+            foreach (FTPMetadataEntry entry in LFInsertList)
             {
-                if (!temp.IsFolder)
+                if (!entry.IsFolder)
                 {
                     continue;
                 }
@@ -1010,28 +1010,28 @@ namespace GarraNor
                     totalAsync--;
                     try
                     {
-                        bool flag = storage.MakeDir(temp.RelativeName);
+                        bool success = storage.MakeDir(entry.RelativeName);
 
-                        if (flag)
+                        if (success)
                         {
                             currentUploaded++;
                             OnPropertyChanged(new PropertyChangedEventArgs("CurrentUploaded"));
 
-                            FTPMetadataStore.ResetFlags(temp.RelativeName);
-                            FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                            FTPMetadataStore.ResetFlags(entry.RelativeName);
+                            FTPMetadataStore.UpdateFTPEntry(entry.RelativeName, entry.Lmt, entry.Length, true, entry.Hash);
                         }
                     }
                     catch (Exception)
                     {
-                        ErrorList.Add(new SyncError(Resources.failedToCreateFolder, CurrentProvider, Operation.INSERT, temp.ClientPath));
+                        ErrorList.Add(new SyncError(Resources.failedToCreateFolder, CurrentProvider, Operation.INSERT, entry.ClientPath));
                     }
                 }
             }
             
 
-            foreach (FTPMetadataEntry temp in LFInsertList)
+            foreach (FTPMetadataEntry entry in LFInsertList)
             {
-                if (temp.IsFolder)
+                if (entry.IsFolder)
                 {
                     continue;
                 }
@@ -1039,26 +1039,26 @@ namespace GarraNor
                 { 
                     try
                     {
-                        string remoteFolder = Path.GetDirectoryName(temp.RelativeName).Replace("\\","/");
+                        string remoteFolder = Path.GetDirectoryName(entry.RelativeName).Replace("\\","/");
 
-                        bool flag = storage.Upload(remoteFolder, temp.ClientPath);
+                        bool success = storage.Upload(remoteFolder, entry.ClientPath);
 
-                        if (flag)
+                        if (success)
                         {
                             currentUploaded++;
                             OnPropertyChanged(new PropertyChangedEventArgs("CurrentUploaded"));
-                            executeChangesBgWorker.ReportProgress(0, new UploadedSignal(temp.RelativeName, true));
+                            executeChangesBgWorker.ReportProgress(0, new UploadedSignal(entry.RelativeName, true));
 
 
 
 
-                            FTPMetadataStore.ResetFlags(temp.RelativeName);
-                            FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                            FTPMetadataStore.ResetFlags(entry.RelativeName);
+                            FTPMetadataStore.UpdateFTPEntry(entry.RelativeName, entry.Lmt, entry.Length, true, entry.Hash);
                         }
                     }
                     catch (Exception)
                     {
-                        ErrorList.Add(new SyncError(Resources.failedToUpload, CurrentProvider, Operation.INSERT, temp.RelativeName));
+                        ErrorList.Add(new SyncError(Resources.failedToUpload, CurrentProvider, Operation.INSERT, entry.RelativeName));
                     }
                 }
             }
@@ -1081,9 +1081,9 @@ namespace GarraNor
 
             DBUpdateList.Reverse();
 
-            foreach (FTPMetadataEntry temp in DBUpdateList)
+            foreach (FTPMetadataEntry entry in DBUpdateList)
             {
-                string guid = FTPMetadataStore.GetFileSyncGuid(temp.RelativeName);
+                string guid = FTPMetadataStore.GetFileSyncGuid(entry.RelativeName);
                 // Only files with a local sync folder (a guid) are downloaded again. Other entries
                 // only get their stored time and length refreshed.
                 if (!string.IsNullOrEmpty(guid))
@@ -1092,30 +1092,30 @@ namespace GarraNor
                     {
                         System.IO.Directory.CreateDirectory(System.IO.Path.Combine(storagePath , guid));
                     }
-                    string fullPath = System.IO.Path.Combine(System.IO.Path.Combine(storagePath, guid), System.IO.Path.GetFileName(temp.RelativeName));
+                    string fullPath = System.IO.Path.Combine(System.IO.Path.Combine(storagePath, guid), System.IO.Path.GetFileName(entry.RelativeName));
                     try
                     {
-                        bool flag = storage.Download(Path.GetDirectoryName(fullPath), temp.RelativeName);
+                        bool success = storage.Download(Path.GetDirectoryName(fullPath), entry.RelativeName);
                        
                         FileInfo downloadedFile = new FileInfo(fullPath);
-                        if (flag && downloadedFile != null)
+                        if (success && downloadedFile != null)
                         {
-                            FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                            FTPMetadataStore.UpdateFTPEntry(entry.RelativeName, entry.Lmt, entry.Length, true, entry.Hash);
                             ClientFileMetadataManager.UpdateMetadata(guid, fullPath);
                         }
                         else
                         {
-                            ErrorList.Add(new SyncError(Resources.failedToUpdateDesktop, CurrentProvider, Operation.DOWNLOAD, temp.RelativeName));
+                            ErrorList.Add(new SyncError(Resources.failedToUpdateDesktop, CurrentProvider, Operation.DOWNLOAD, entry.RelativeName));
                         }
                     }
                     catch (Exception)
                     {
-                        ErrorList.Add(new SyncError(Resources.failedToUpdateDesktop, CurrentProvider, Operation.DOWNLOAD, temp.RelativeName));
+                        ErrorList.Add(new SyncError(Resources.failedToUpdateDesktop, CurrentProvider, Operation.DOWNLOAD, entry.RelativeName));
                     }
                 }
                 else
                 {
-                    FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                    FTPMetadataStore.UpdateFTPEntry(entry.RelativeName, entry.Lmt, entry.Length, true, entry.Hash);
                 }
             }
             DBUpdateList = null;
@@ -1128,21 +1128,21 @@ namespace GarraNor
                 return;
             }
 
-            foreach (FTPMetadataEntry temp in LFUpdateList)
+            foreach (FTPMetadataEntry entry in LFUpdateList)
             {
                 try
                 {
-                    string remoteFolder = Path.GetDirectoryName(temp.RelativeName).Replace("\\","/");
-                    bool flag = storage.Upload(remoteFolder, temp.ClientPath);
-                    if (flag)
+                    string remoteFolder = Path.GetDirectoryName(entry.RelativeName).Replace("\\","/");
+                    bool success = storage.Upload(remoteFolder, entry.ClientPath);
+                    if (success)
                     {
-                        ClientFileMetadataManager.UpdateMetadata(FTPMetadataStore.GetFileSyncGuid(temp.RelativeName), temp.ClientPath);
-                        FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                        ClientFileMetadataManager.UpdateMetadata(FTPMetadataStore.GetFileSyncGuid(entry.RelativeName), entry.ClientPath);
+                        FTPMetadataStore.UpdateFTPEntry(entry.RelativeName, entry.Lmt, entry.Length, true, entry.Hash);
                     }
                 }
                 catch (Exception)
                 {
-                    ErrorList.Add(new SyncError(Resources.failedToUpdate, CurrentProvider, Operation.UPDATE, temp.RelativeName));
+                    ErrorList.Add(new SyncError(Resources.failedToUpdate, CurrentProvider, Operation.UPDATE, entry.RelativeName));
                 }
 
             }
@@ -1151,21 +1151,21 @@ namespace GarraNor
 
         void updateToDBWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            FTPMetadataEntry temp = e.Argument as FTPMetadataEntry;
+            FTPMetadataEntry entry = e.Argument as FTPMetadataEntry;
 
             try
             {
-                string remoteFolder = Path.GetDirectoryName(temp.RelativeName).Replace("\\", "/");
-                bool flag = storage.Upload(remoteFolder, temp.ClientPath);
-                if (flag)
+                string remoteFolder = Path.GetDirectoryName(entry.RelativeName).Replace("\\", "/");
+                bool success = storage.Upload(remoteFolder, entry.ClientPath);
+                if (success)
                 {
-                    ClientFileMetadataManager.UpdateMetadata(FTPMetadataStore.GetFileSyncGuid(temp.RelativeName), temp.ClientPath);
-                    FTPMetadataStore.UpdateFTPEntry(temp.RelativeName, temp.Lmt, temp.Length, true, temp.Hash);
+                    ClientFileMetadataManager.UpdateMetadata(FTPMetadataStore.GetFileSyncGuid(entry.RelativeName), entry.ClientPath);
+                    FTPMetadataStore.UpdateFTPEntry(entry.RelativeName, entry.Lmt, entry.Length, true, entry.Hash);
                 }
             }
             catch (Exception)
             {
-                ErrorList.Add(new SyncError(Resources.failedToUpdate, CurrentProvider, Operation.UPDATE, temp.RelativeName));
+                ErrorList.Add(new SyncError(Resources.failedToUpdate, CurrentProvider, Operation.UPDATE, entry.RelativeName));
             }
         }
 
@@ -1185,15 +1185,15 @@ namespace GarraNor
 
             DBDeleteList.Reverse();
 
-            foreach (FTPMetadataEntry temp in DBDeleteList)
+            foreach (FTPMetadataEntry entry in DBDeleteList)
             {
                 try
                 {
-                    FTPMetadataStore.DeleteFTPEntry(temp.RelativeName, temp.Id);
+                    FTPMetadataStore.DeleteFTPEntry(entry.RelativeName, entry.Id);
                 }
                 catch (Exception e)
                 {
-                    ErrorList.Add(new SyncError(e.Message, CurrentProvider, Operation.REMOVE, temp.RelativeName));
+                    ErrorList.Add(new SyncError(e.Message, CurrentProvider, Operation.REMOVE, entry.RelativeName));
                 }
             }
         }
@@ -1215,25 +1215,25 @@ namespace GarraNor
             LFDeleteList.Reverse();
 
             
-            foreach (FTPMetadataEntry temp in LFDeleteList)
+            foreach (FTPMetadataEntry entry in LFDeleteList)
             {
                 try
                 {
-                    bool flag;
+                    bool success;
                     // An entry that never reached the server only needs its database row removed,
                     // so it counts as a success without any FTP call.
-                    if (!temp.OnServer)
-                        flag = true;
+                    if (!entry.OnServer)
+                        success = true;
                     else
-                        flag = storage.DeleteFTP(temp.RelativeName, temp.IsFolder);
-                    if (flag)
+                        success = storage.DeleteFTP(entry.RelativeName, entry.IsFolder);
+                    if (success)
                     {
-                        FTPMetadataStore.DeleteFTPEntry(temp.RelativeName, temp.Id);
+                        FTPMetadataStore.DeleteFTPEntry(entry.RelativeName, entry.Id);
                     }
                 }
                 catch (Exception)
                 {
-                    ErrorList.Add(new SyncError(Resources.unableToDelete, CurrentProvider, Operation.DELETE, temp.RelativeName));
+                    ErrorList.Add(new SyncError(Resources.unableToDelete, CurrentProvider, Operation.DELETE, entry.RelativeName));
                 }
             }
         }
@@ -1259,32 +1259,32 @@ namespace GarraNor
 
                 LFRenameList.Reverse();
 
-                foreach (FTPMetadataEntry temp in LFRenameList)
+                foreach (FTPMetadataEntry entry in LFRenameList)
                 {
                     try
                     {
-                        bool flag;
+                        bool success;
                         // Rename is given the old full remote path and only the new leaf name. The
                         // new name must stay in the same folder.
-                        flag = storage.Rename(temp.OriRelativeName, Path.GetFileName(temp.RelativeName));
+                        success = storage.Rename(entry.OriRelativeName, Path.GetFileName(entry.RelativeName));
 
-                        if (flag)
+                        if (success)
                         {
-                            FTPMetadataStore.ResetFlags(temp.RelativeName);
-                            FTPMetadataStore.RemoveOriRelativeName(temp.RelativeName, temp.IsFolder);
+                            FTPMetadataStore.ResetFlags(entry.RelativeName);
+                            FTPMetadataStore.RemoveOriRelativeName(entry.RelativeName, entry.IsFolder);
                             
                         }
                         else
                         {
-                            FTPMetadataStore.ResetFlags(temp.RelativeName);
-                            FTPMetadataStore.RenameFTPEntry(temp.RelativeName, temp.OriRelativeName);
-                            FTPMetadataStore.RemoveOriRelativeName(temp.OriRelativeName, temp.IsFolder);
+                            FTPMetadataStore.ResetFlags(entry.RelativeName);
+                            FTPMetadataStore.RenameFTPEntry(entry.RelativeName, entry.OriRelativeName);
+                            FTPMetadataStore.RemoveOriRelativeName(entry.OriRelativeName, entry.IsFolder);
                             throw new Exception();
                         }
                     }
                     catch (Exception)
                     {
-                        ErrorList.Add(new SyncError(Resources.failedToRename, CurrentProvider, Operation.RENAME, temp.RelativeName));
+                        ErrorList.Add(new SyncError(Resources.failedToRename, CurrentProvider, Operation.RENAME, entry.RelativeName));
                     }
                 }
                 LFRenameList = null;
@@ -1309,23 +1309,23 @@ namespace GarraNor
                 });
 
                 // Unlike the other steps, this list is not set to null afterwards.
-                foreach (FTPMetadataEntry temp in LFMoveList)
+                foreach (FTPMetadataEntry entry in LFMoveList)
                 {
                     try
                     {
-                        bool flag;
+                        bool success;
                         // The server entry is renamed from its old path to the new one.
-                        flag = storage.Rename(temp.OriRelativeName, temp.RelativeName);
+                        success = storage.Rename(entry.OriRelativeName, entry.RelativeName);
 
-                        if (flag)
+                        if (success)
                         {
-                            FTPMetadataStore.ResetFlags(temp.RelativeName);
-                            FTPMetadataStore.RemoveOriRelativeName(temp.RelativeName, temp.IsFolder);
+                            FTPMetadataStore.ResetFlags(entry.RelativeName);
+                            FTPMetadataStore.RemoveOriRelativeName(entry.RelativeName, entry.IsFolder);
                         }
                     }
                     catch (Exception)
                     {
-                        ErrorList.Add(new SyncError(Resources.failedToMove, CurrentProvider, Operation.MOVE, temp.RelativeName));
+                        ErrorList.Add(new SyncError(Resources.failedToMove, CurrentProvider, Operation.MOVE, entry.RelativeName));
                     }
                 }
 
