@@ -117,10 +117,11 @@ namespace CustomLogger
             builder.AppendLine("Method Name :" + Method.Name);
             if (parameters != null)
             {
-                foreach (var parameter in parameters)
+                // The loop variable's name is what the entry prints before each value.
+                foreach (var Parameterinfo in parameters)
                 {
-                    if(parameter!=null)
-                    builder.AppendLine("   "+GetMemberName(()=> parameter) + " :" + parameter);
+                    if(Parameterinfo!=null)
+                    builder.AppendLine("   "+GetMemberName(()=> Parameterinfo) + " :" + Parameterinfo);
                 }
             }
             WriteEntry(builder.ToString());
