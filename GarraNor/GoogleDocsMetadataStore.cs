@@ -94,7 +94,7 @@ namespace GarraNor
         /// </summary>
         public override List<GoogleDocsMetadataEntry> GetDeletedEntry(List<GoogleDocsMetadataEntry> newMetadataTable)
         {
-            List<GoogleDocsMetadataEntry> res = new List<GoogleDocsMetadataEntry>();
+            List<GoogleDocsMetadataEntry> deletedEntries = new List<GoogleDocsMetadataEntry>();
             foreach (var gdMetaEntry in oldMetadataList)
             {
                 GoogleDocsMetadataEntry entry = newMetadataTable.Find(e => e.ResourceId == (gdMetaEntry as GoogleDocsMetadataEntry).ResourceId);
@@ -102,11 +102,11 @@ namespace GarraNor
                 {
                     if ((gdMetaEntry as GoogleDocsMetadataEntry).OnServer)
                     {
-                        res.Add(gdMetaEntry);
+                        deletedEntries.Add(gdMetaEntry);
                     }
                 }
             }
-            return res;
+            return deletedEntries;
         }
 
         /// <summary>
@@ -133,10 +133,10 @@ namespace GarraNor
 
             if (query != null)
             {
-                GoogleDocsMetadataEntry temp = null;
+                GoogleDocsMetadataEntry entry = null;
                 while (query.Read())
                 {
-                    temp = new GoogleDocsMetadataEntry(
+                    entry = new GoogleDocsMetadataEntry(
                     (string)query["resourceId"],
                     (string)query["parentId"],
                     (long)query["lmt"],
@@ -150,7 +150,7 @@ namespace GarraNor
                     (bool)query["isRenamed"],
                     (bool)query["isMoved"]);
                 }
-                return temp;
+                return entry;
             }
             else
             {
@@ -223,10 +223,10 @@ namespace GarraNor
 
             if (query != null)
             {
-                GoogleDocsMetadataEntry temp = null;
+                GoogleDocsMetadataEntry entry = null;
                 while (query.Read())
                 {
-                    temp = new GoogleDocsMetadataEntry(
+                    entry = new GoogleDocsMetadataEntry(
                     (string)query["resourceId"],
                     (string)query["parentId"],
                     (long)query["lmt"],
@@ -235,7 +235,7 @@ namespace GarraNor
                     (string)query["type"],
                     (bool)query["isShared"]);
                 }
-                return temp;
+                return entry;
             }
             else
             {
@@ -381,12 +381,12 @@ namespace GarraNor
 
             // This runs after the row itself is renamed, so no row is left holding the temporary
             // id as its own key.
-            SqlCeCommand commandtemp = new SqlCeCommand();
-            commandtemp.CommandText = "UPDATE docEntry SET parentId = @finalResourceId WHERE parentId = @tempResourceId";
-            commandtemp.Parameters.Add("@finalResourceId", finalResourceId);
-            commandtemp.Parameters.Add("@tempResourceId", tempResourceId);
-            commandtemp.Connection = localMetadataConnection;
-            commandtemp.ExecuteNonQuery();
+            SqlCeCommand updateChildren = new SqlCeCommand();
+            updateChildren.CommandText = "UPDATE docEntry SET parentId = @finalResourceId WHERE parentId = @tempResourceId";
+            updateChildren.Parameters.Add("@finalResourceId", finalResourceId);
+            updateChildren.Parameters.Add("@tempResourceId", tempResourceId);
+            updateChildren.Connection = localMetadataConnection;
+            updateChildren.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -417,10 +417,10 @@ namespace GarraNor
             command.Connection = localMetadataConnection;
             try
             {
-                var querry = command.ExecuteReader();
-                while (querry.Read())
+                var reader = command.ExecuteReader();
+                while (reader.Read())
                 {
-                    GoogleDocsSyncFile file = new GoogleDocsSyncFile(querry["resourceId"].ToString(), querry["parentId"].ToString(), (long)querry["lmt"], querry["fileName"].ToString(), currentProvider, querry["type"].ToString(), (long)querry["length"], (bool)querry["isShared"], this.ParseCategories((string)querry["category"]), (bool)querry["isChanged"], querry["guidFolder"] as string);
+                    GoogleDocsSyncFile file = new GoogleDocsSyncFile(reader["resourceId"].ToString(), reader["parentId"].ToString(), (long)reader["lmt"], reader["fileName"].ToString(), currentProvider, reader["type"].ToString(), (long)reader["length"], (bool)reader["isShared"], this.ParseCategories((string)reader["category"]), (bool)reader["isChanged"], reader["guidFolder"] as string);
                     result.Add(file);
                 }
             }
@@ -1037,14 +1037,14 @@ namespace GarraNor
             command.Connection = localMetadataConnection;
 
             SqlCeDataReader query = command.ExecuteReader();
-            long res = 0;
+            long totalSize = 0;
 
             while (query.Read())
             {
-                res += (long)query["length"];
+                totalSize += (long)query["length"];
             }
 
-            return res;
+            return totalSize;
         }
 
         /// <summary>
@@ -1061,15 +1061,15 @@ namespace GarraNor
             command.Connection = localMetadataConnection;
 
             SqlCeDataReader query = command.ExecuteReader();
-            long res = 0;
+            long totalSize = 0;
 
             while (query.Read())
             {
                 if (ParseCategories((string)query["category"]).Contains(category.Id.ToString()))
-                    res += (long)query["length"];
+                    totalSize += (long)query["length"];
             }
 
-            return res;
+            return totalSize;
         }
 
 

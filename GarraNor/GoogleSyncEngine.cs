@@ -1137,21 +1137,21 @@ namespace GarraNor
         }
         public override void ClearTempFolder()
         {
-            string storagePath_temp = ZalneRioUtility.Combine(storagePath, "Temp");
+            string tempStoragePath = ZalneRioUtility.Combine(storagePath, "Temp");
 
-            string[] levelDirInGuid = Directory.GetDirectories(storagePath_temp);
-            foreach (string temp in levelDirInGuid)
+            string[] levelDirInGuid = Directory.GetDirectories(tempStoragePath);
+            foreach (string guidDir in levelDirInGuid)
             {
                 bool isOldMetadata = false;
-                long azureBlobLmt = 0;
+                long localLmt = 0;
                 long size = 0;
                 long newLmt = 0;
                 long newSize = 0;
-                string guid = System.IO.Path.GetFileName(temp);
+                string guid = System.IO.Path.GetFileName(guidDir);
                 string fileName = "";
-                string[] guidDirectories = Directory.GetFiles(temp);
+                string[] guidDirectories = Directory.GetFiles(guidDir);
                 // A Temp Guid folder without its hidden <guid>.meta file is always removed.
-                if (!File.Exists(Path.Combine(temp, guid) + ".meta"))
+                if (!File.Exists(Path.Combine(guidDir, guid) + ".meta"))
                 {
                     isOldMetadata = true;
                 }
@@ -1160,12 +1160,12 @@ namespace GarraNor
                 {
                     if (!ZalneRioUtility.IsHidden(gd))
                     {
-                        FileInfo fi = new FileInfo(gd);
-                        azureBlobLmt = fi.LastWriteTime.Ticks;
-                        size = fi.Length;
+                        FileInfo fileInfo = new FileInfo(gd);
+                        localLmt = fileInfo.LastWriteTime.Ticks;
+                        size = fileInfo.Length;
                         fileName = gd;
                     }
-                    if (ZalneRioUtility.IsHidden(gd) && (Path.GetFileName(gd) == Path.GetFileName(temp) + ".meta"))
+                    if (ZalneRioUtility.IsHidden(gd) && (Path.GetFileName(gd) == Path.GetFileName(guidDir) + ".meta"))
                     {
                         ClientFileMetadataManager.GetMetadata(gd, out newSize, out newLmt);
                     }
@@ -1173,7 +1173,7 @@ namespace GarraNor
                 // A copy whose write time is not later than the time recorded in its .meta file
                 // has not been edited since download, so it is removed along with its Guid link.
                 // An edited copy is kept.
-                if (azureBlobLmt <= newLmt)
+                if (localLmt <= newLmt)
                 {
                     isOldMetadata = true;
                 }
@@ -1182,7 +1182,7 @@ namespace GarraNor
                 {
                     try
                     {
-                        ZalneRioUtility.DeleteDirectory(temp);
+                        ZalneRioUtility.DeleteDirectory(guidDir);
                         GoogleDocsMetadataEntry entry = this.GoogleDocsMetadataStore.TryGetRowWithGuid(Path.GetFileName(guid));
                         this.GoogleDocsMetadataStore.RemoveGuid(entry.ResourceId);
                     }
@@ -1217,18 +1217,18 @@ namespace GarraNor
                 throw new FileNotFoundException(GarraNor.Properties.Resources.sourceFileChanged, sourceAbsoluteName);
             }
 
-            using (Stream fStream = File.OpenRead(sourceAbsoluteName))
+            using (Stream fileStream = File.OpenRead(sourceAbsoluteName))
             {
-                return customUploadMethod(fStream, sourceAbsoluteName, parentId);
+                return customUploadMethod(fileStream, sourceAbsoluteName, parentId);
             }
         }
 
         /// <summary>
         /// The stream is disposed when this method returns.
         /// </summary>
-        private string customUploadMethod(Stream fStream, string sourceAbsoluteName, string parentId)
+        private string customUploadMethod(Stream fileStream, string sourceAbsoluteName, string parentId)
         {
-            using (fStream)
+            using (fileStream)
             {
                 if (docRequest == null)
                 {
@@ -1274,31 +1274,31 @@ namespace GarraNor
                 uploadResumeRequest.Headers.Add("Authorization", "GoogleLogin auth=" + docRequest.Service.QueryClientLoginToken());
                 uploadResumeRequest.ContentType = "application/atom+xml";
                 uploadResumeRequest.Headers.Add("X-Upload-Content-Type", ZalneRioUtility.GetMimeType(sourceAbsoluteName));
-                uploadResumeRequest.Headers.Add("X-Upload-Content-Length", fStream.Length.ToString());
+                uploadResumeRequest.Headers.Add("X-Upload-Content-Length", fileStream.Length.ToString());
 
                 Stream newStream = uploadResumeRequest.GetRequestStream();
-                Stream doc = new MemoryStream();
+                Stream entryXml = new MemoryStream();
 
                 // The first POST carries only the Atom metadata, which holds the title. The file
                 // content is sent afterwards to the session URL taken from the Location header.
-                resultDocEntry.SaveToXml(doc);
+                resultDocEntry.SaveToXml(entryXml);
 
-                doc.Position = 0;
-                ZalneRioUtility.CopyStream(doc, newStream);
+                entryXml.Position = 0;
+                ZalneRioUtility.CopyStream(entryXml, newStream);
                 newStream.Close();
-                doc.Close();
+                entryXml.Close();
 
 
 
-                var request2 = uploadResumeRequest.GetResponse() as HttpWebResponse;
-                var uploadUrl = new Uri(request2.Headers.Get("Location"));
-                request2.Close();
+                var resumeResponse = uploadResumeRequest.GetResponse() as HttpWebResponse;
+                var uploadUrl = new Uri(resumeResponse.Headers.Get("Location"));
+                resumeResponse.Close();
 
                 if (uploadUrl != null)
                 {
-                    using (var response = uploader.UploadStream("PUT", uploadUrl, authenticator, fStream, uploadResumeRequest.ContentType,null) as HttpWebResponse)
+                    using (var response = uploader.UploadStream("PUT", uploadUrl, authenticator, fileStream, uploadResumeRequest.ContentType,null) as HttpWebResponse)
                     {
-                        string stringID = response.ResponseUri.AbsolutePath;
+                        string responsePath = response.ResponseUri.AbsolutePath;
                         string ID = null;
 
                         // The new resource id is cut from the final response path. It is the text
@@ -1306,13 +1306,13 @@ namespace GarraNor
                         // uploads to the root. The offsets 9 and 5 are the lengths of "contents"
                         // and "full" plus the slash that follows. The result is URL-decoded
                         // because the id contains an escaped colon.
-                        if (stringID.Contains("contents"))
+                        if (responsePath.Contains("contents"))
                         {
-                            ID = stringID.Substring(stringID.IndexOf("contents") + 9);
+                            ID = responsePath.Substring(responsePath.IndexOf("contents") + 9);
                         }
                         else
                         {
-                            ID = stringID.Substring(stringID.IndexOf("full") + 5);
+                            ID = responsePath.Substring(responsePath.IndexOf("full") + 5);
                         }
                         ID = HttpUtility.UrlDecode(ID);
                         return ID;
@@ -1375,12 +1375,12 @@ namespace GarraNor
                         }
                     }
 
-                    FileInfo fi = new FileInfo(absolutePath);
+                    FileInfo fileInfo = new FileInfo(absolutePath);
                     // The hidden .meta file records the file's size and last-write ticks at
                     // download, separated by ";". For example, "2048;634712345678901234". Local
                     // edits are detected by comparing against it.
                     string metadataFile = Path.Combine(Path.GetDirectoryName(absolutePath), guid + ".meta");//symbol of the size and lmt of the file when last sync
-                    File.WriteAllText(metadataFile, fi.Length + ";" + fi.LastWriteTime.Ticks);
+                    File.WriteAllText(metadataFile, fileInfo.Length + ";" + fileInfo.LastWriteTime.Ticks);
                     File.SetAttributes(metadataFile, FileAttributes.Hidden);
                     GoogleDocsMetadataStore.SetGuid(guid, gdSyncFile.ResourceId);
                 });
@@ -1649,10 +1649,10 @@ namespace GarraNor
             // Copies under Temp are also checked, so edits made to files opened without syncing
             // are uploaded as well.
             string[] tempDir = Directory.GetDirectories(Path.Combine(storagePath, "Temp"));
-            foreach (string temp in tempDir)
+            foreach (string tempGuidDir in tempDir)
             {
 
-                FileInfo fileInfo = isFileUpdated(temp);
+                FileInfo fileInfo = isFileUpdated(tempGuidDir);
                 if (fileInfo != null)
                 {
                     string resourceId = GoogleDocsMetadataStore.GetResourceIdFromGuid(Path.GetFileName(Path.GetDirectoryName(fileInfo.FullName)));
@@ -1950,9 +1950,9 @@ namespace GarraNor
             request.Headers.Add("Authorization: GoogleLogin auth=" + docRequest.Service.QueryClientLoginToken());
             request.ContentType = "application/atom+xml";
 
-            Stream oStreamOut = request.GetRequestStream();
-            oStreamOut.Write(xmlBytes, 0, xmlBytes.Length);
-            oStreamOut.Close();
+            Stream requestStream = request.GetRequestStream();
+            requestStream.Write(xmlBytes, 0, xmlBytes.Length);
+            requestStream.Close();
 
             using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
             {
@@ -2483,8 +2483,8 @@ namespace GarraNor
                                         // built from the document id, the scope type, an encoded
                                         // colon and the scope value.
                                         string idString = "https://docs.google.com/feeds/default/private/full/" + HttpUtility.UrlEncode(resourceId) + "/acl/" + scope.Type.ToString().ToLower() + "%3A" + originalScopeValue;
-                                        GDataBatchEntryData bd = new GDataBatchEntryData(GDataBatchOperationType.update);
-                                        entry.BatchData = bd;
+                                        GDataBatchEntryData batchData = new GDataBatchEntryData(GDataBatchOperationType.update);
+                                        entry.BatchData = batchData;
                                         AtomId id = new AtomId(idString);
                                         entry.Id = id;
                                         acl.Entries.Add(entry);
@@ -2504,8 +2504,8 @@ namespace GarraNor
                         {
                             // Batch inserts need a unique batch id, so a new Guid is used for each
                             // one. Updates and deletes are matched by entry id instead.
-                            var bd = new GDataBatchEntryData(System.Guid.NewGuid().ToString(), GDataBatchOperationType.insert);
-                            entry.BatchData = bd;
+                            var batchData = new GDataBatchEntryData(System.Guid.NewGuid().ToString(), GDataBatchOperationType.insert);
+                            entry.BatchData = batchData;
 
                             acl.Entries.Add(entry);
 
@@ -2521,11 +2521,11 @@ namespace GarraNor
                         string originalScopeValue;
                         extractShareData(entry, out originalScopeValue, out originalType, out originalRole);
 
-                        var entry2 = new AclEntry();
-                        var scope2 = new AclScope();
+                        var originalEntry = new AclEntry();
+                        var originalScope = new AclScope();
 
-                        scope2.Type = originalType.ToString().ToLower();
-                        scope2.Value = originalScopeValue;
+                        originalScope.Type = originalType.ToString().ToLower();
+                        originalScope.Value = originalScopeValue;
 
                         string roleString;
                         if (originalRole == ShareUser.RoleValue.Writer)
@@ -2540,17 +2540,17 @@ namespace GarraNor
                         {
                             roleString = "owner";
                         }
-                        entry2.Role = new AclRole(roleString);
+                        originalEntry.Role = new AclRole(roleString);
 
 
-                        entry2.Scope = scope2;
+                        originalEntry.Scope = originalScope;
 
                         string idString = "https://docs.google.com/feeds/default/private/full/" + HttpUtility.UrlEncode(resourceId) + "/acl/" + originalType.ToString().ToLower() + "%3A" + originalScopeValue;
-                        GDataBatchEntryData bd2 = new GDataBatchEntryData(GDataBatchOperationType.delete);
-                        entry2.BatchData = bd2;
+                        GDataBatchEntryData deleteBatchData = new GDataBatchEntryData(GDataBatchOperationType.delete);
+                        originalEntry.BatchData = deleteBatchData;
                         var id = new AtomId(idString);
-                        entry2.Id = id;
-                        acl.Entries.Add(entry2);
+                        originalEntry.Id = id;
+                        acl.Entries.Add(originalEntry);
                     }
                     try
                     {

@@ -146,32 +146,32 @@ namespace GoogleSyncEngineToken
             OAuth2Authenticator authenticator = new OAuth2Authenticator("ZalneRio", oauthParameters);
             // Asking for a single entry keeps the response small, because only the feed title is
             // read.
-            HttpWebRequest req = authenticator.CreateHttpWebRequest("GET", new Uri(DocumentsListQuery.documentsBaseUri + "?max-results=1"));
+            HttpWebRequest request = authenticator.CreateHttpWebRequest("GET", new Uri(DocumentsListQuery.documentsBaseUri + "?max-results=1"));
 
-            req.ContentLength = 0;
+            request.ContentLength = 0;
             // The title text parsed below is expected in the form returned for this protocol
             // version.
-            req.Headers.Add("GData-Version", "3.0");
-            req.ContentType = "application/atom+xml";
-            req.Accept = "*/*";
+            request.Headers.Add("GData-Version", "3.0");
+            request.ContentType = "application/atom+xml";
+            request.Accept = "*/*";
 
             try
             {
 
-                HttpWebResponse response = req.GetResponse() as HttpWebResponse;
+                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                 using (Stream stream = response.GetResponseStream())
                 {
                     StreamReader sr = new StreamReader(stream);
-                    string resstr = sr.ReadToEnd();
+                    string responseText = sr.ReadToEnd();
                     string textToFindStrStart = "<title>Available Documents - ";
                     string textToFindStrEnd = "</title>";
 
                     // Without the start marker there is no user name, and the method returns null.
-                    if (resstr.IndexOf(textToFindStrStart) < 0)
+                    if (responseText.IndexOf(textToFindStrStart) < 0)
                         return null;
-                    int textToFindStrPosStart = resstr.IndexOf(textToFindStrStart) + textToFindStrStart.Length;
-                    int textToFindStrPosEnd = resstr.IndexOf(textToFindStrEnd);
-                    string userName = resstr.Substring(textToFindStrPosStart, textToFindStrPosEnd - textToFindStrPosStart);
+                    int textToFindStrPosStart = responseText.IndexOf(textToFindStrStart) + textToFindStrStart.Length;
+                    int textToFindStrPosEnd = responseText.IndexOf(textToFindStrEnd);
+                    string userName = responseText.Substring(textToFindStrPosStart, textToFindStrPosEnd - textToFindStrPosStart);
 
                     return userName;
                 }
