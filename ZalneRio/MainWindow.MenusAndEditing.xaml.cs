@@ -396,7 +396,7 @@ namespace GarraNor {
                     }
                     DropBoxSyncFolder dropBoxFolder = syncFolder as DropBoxSyncFolder;
                     folderId = dropBoxFolder.FolderPath;
-                    parentId = Path.GetDirectoryName((dropBoxFolder as SyncFolder).FolderPath).Replace('\\', '/');
+                    parentId = Path.GetDirectoryName(dropBoxFolder.FolderPath).Replace('\\', '/');
                 }
                 else if (syncFolder is SugarSyncFolder) {
                     SugarSyncFolder sugarSyncFolder = syncFolder as SugarSyncFolder;
@@ -411,7 +411,7 @@ namespace GarraNor {
                     }
                     FTPSyncFolder ftpFolder = syncFolder as FTPSyncFolder;
                     folderId = ftpFolder.FolderPath;
-                    parentId = Path.GetDirectoryName((ftpFolder as SyncFolder).FolderPath).Replace('\\', '/');
+                    parentId = Path.GetDirectoryName(ftpFolder.FolderPath).Replace('\\', '/');
                 }
                 // When the check fails, the box stays open and the folder shows the existing-name
                 // state.
@@ -673,8 +673,8 @@ namespace GarraNor {
                             return;
                         }
                         DropBoxSyncFile dropBoxFile = syncFile as DropBoxSyncFile;
-                        fileId = (dropBoxFile as SyncFile).FilePath;
-                        parentId = Path.GetDirectoryName((dropBoxFile as SyncFile).FilePath).Replace('\\', '/');
+                        fileId = dropBoxFile.FilePath;
+                        parentId = Path.GetDirectoryName(dropBoxFile.FilePath).Replace('\\', '/');
                     }
                     else if (syncFile is SugarSyncFile) {
                         if (syncFile.FileName == fileName) {
@@ -693,8 +693,8 @@ namespace GarraNor {
                             return;
                         }
                         FTPSyncFile ftpFile = syncFile as FTPSyncFile;
-                        fileId = (ftpFile as SyncFile).FilePath;
-                        parentId = Path.GetDirectoryName((ftpFile as SyncFile).FilePath).Replace('\\', '/');
+                        fileId = ftpFile.FilePath;
+                        parentId = Path.GetDirectoryName(ftpFile.FilePath).Replace('\\', '/');
                     }
                     else {
                         // A file of any other type leaves the box open with nothing renamed.

@@ -506,7 +506,7 @@ namespace GarraNor
                 totalSpace += (long)engine.GetType().GetProperty("StorageSize").GetValue(engine, null);
             }
             // The sum is divided by 1024 to match the per-engine row value above.
-            return totalSpace / 1024;
+            return totalSpace / IMB;
         }
 
         private void DisplayProviderInformation(StorageProvider Provider)

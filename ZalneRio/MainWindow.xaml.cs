@@ -65,12 +65,12 @@ namespace GarraNor
                 // 4 uncheck it.
                 if (categorySelection != null && categorySelection.Id > 4)
                 {
-                    customCategoryBtn.Content = (object)categorySelection.Name;
+                    customCategoryBtn.Content = categorySelection.Name;
                     customCategoryBtn.IsChecked = new bool?(true);
                 }
                 else
                 {
-                    customCategoryBtn.Content = (object)null;
+                    customCategoryBtn.Content = null;
                     customCategoryBtn.IsChecked = new bool?(false);
                 }
                 updateSearchBoxText(providerSelection);
@@ -83,13 +83,13 @@ namespace GarraNor
                     if (stackPanel == providersPanel)
                     {
                         FolderStack.Clear();
-                        folderNameLbl.Text = (string)null;
-                        folderBackBtn.Tag = (object)null;
+                        folderNameLbl.Text = null;
+                        folderBackBtn.Tag = null;
                         foreach (BaseSyncEngine engine in engineList)
                         {
                             List<SyncFile> syncFileList;
                             List<SyncFolder> folders;
-                            engine.QueryFilesAndFolders((SyncFolder)null, providerSelection, categorySelection, out syncFileList, out folders, false);
+                            engine.QueryFilesAndFolders(null, providerSelection, categorySelection, out syncFileList, out folders, false);
                             syncFiles.AddRange(syncFileList);
                             syncFolders.AddRange(folders);
                         }
@@ -121,8 +121,8 @@ namespace GarraNor
                     if (!(sender is System.Windows.Controls.MenuItem))
                         return;
                     FolderStack.Clear();
-                    folderNameLbl.Text = (string)null;
-                    folderBackBtn.Tag = (object)null;
+                    folderNameLbl.Text = null;
+                    folderBackBtn.Tag = null;
                     foreach (BaseSyncEngine engine in engineList)
                     {
                         List<SyncFile> syncFileList;
@@ -153,7 +153,7 @@ namespace GarraNor
             {
                 // Single throws when no matching Box account, or more than one, exists. In that
                 // case the user is never prompted.
-                SingleSignOnZalneRioUser signOnZalneRioUser = ((IEnumerable<SingleSignOnZalneRioUser>)zalneRioUserArray).Single<SingleSignOnZalneRioUser>((Func<SingleSignOnZalneRioUser, bool>)(x => x.sCloudstorageProvider.Equals(StorageProvider.BoxNet.DisplayName) && x.sCloudaccountName.Equals(provider.AccountName)));
+                SingleSignOnZalneRioUser signOnZalneRioUser = zalneRioUserArray.Single(x => x.sCloudstorageProvider.Equals(StorageProvider.BoxNet.DisplayName) && x.sCloudaccountName.Equals(provider.AccountName));
                 // A stored Box token containing "::" counts as already re-authorized.
                 if (signOnZalneRioUser.stoken.Contains("::"))
                     return;
@@ -393,7 +393,7 @@ namespace GarraNor
 
         private void showProviderOptionsBtn_Click(System.Object sender, System.Windows.RoutedEventArgs e)
         {
-            this.addProviderContextMenu.PlacementTarget = (UIElement)this;
+            this.addProviderContextMenu.PlacementTarget = this;
             this.addProviderContextMenu.IsOpen = true;
         }
 
