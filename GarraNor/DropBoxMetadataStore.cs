@@ -627,7 +627,7 @@ namespace GarraNor
                 {
                     var syncFile = new DropBoxSyncFile((long)reader["id"], new DateTime((long)reader["lmt"]), (string)reader["relativeName"], currentProvider, "", (long)reader["length"], (bool)reader["isShared"], ParseCategories((string)reader["category"]), (bool)reader["isChanged"],
                                                                 ((reader["guidFolder"] != DBNull.Value ? (string)reader["guidFolder"] : "")));
-                    syncFileList.Add((SyncFile)syncFile);
+                    syncFileList.Add(syncFile);
                 }
                 catch(Exception) { }
 
@@ -698,7 +698,7 @@ namespace GarraNor
 
 
                     var syncFolder = new DropBoxSyncFolder((string)reader["relativeName"], currentProvider, false, (long)reader["lmt"], (bool)reader["isShared"], ParseCategories((string)reader["category"]), false);
-                    folderList.Add((SyncFolder)syncFolder);
+                    folderList.Add(syncFolder);
                 }
 
                 return folderList;
@@ -724,7 +724,7 @@ namespace GarraNor
                 while (reader.Read())
                 {
                     var syncFolder = new DropBoxSyncFolder((string)reader["relativeName"], currentProvider, false, (long)reader["lmt"], (bool)reader["isShared"], ParseCategories((string)reader["category"]), false);
-                    folderList.Add((SyncFolder)syncFolder);
+                    folderList.Add(syncFolder);
                 }
 
                 return folderList;
@@ -882,12 +882,12 @@ namespace GarraNor
                     if (!(bool)reader["isDir"])
                     {
                         var dropboxFile = new DropBoxSyncFile((long)reader["id"], new DateTime((long)reader["lmt"]), (string)reader["relativeName"], currentProvider, base.GetExtType((string)reader["relativeName"], ""), (long)reader["length"], (bool)reader["isShared"], ParseCategories((string)reader["category"]), (bool)reader["isChanged"], (reader["guidFolder"] as string));
-                        fileList.Add((SyncFile)dropboxFile);
+                        fileList.Add(dropboxFile);
                     }
                     else
                     {
                         var dropboxFolder = new DropBoxSyncFolder((string)reader["relativeName"], currentProvider, false, (long)reader["lmt"], (bool)reader["isShared"], ParseCategories((string)reader["category"]), false);
-                        folderList.Add((SyncFolder)dropboxFolder);
+                        folderList.Add(dropboxFolder);
                     }
 
                 }
@@ -1022,7 +1022,7 @@ namespace GarraNor
                         (long)reader["lmt"], (bool)reader["isShared"], 
                         categoryList,
                         false);
-                    folders.Add((SyncFolder)dropboxFolder);
+                    folders.Add(dropboxFolder);
                 }
                 else
                 {
@@ -1042,7 +1042,7 @@ namespace GarraNor
                          (bool)reader["isShared"], 
                          categoryList,
                          (bool)reader["isChanged"], ((reader["guidFolder"] != DBNull.Value ? (string)reader["guidFolder"] : "")));
-                    files.Add((SyncFile)dropboxFile);
+                    files.Add(dropboxFile);
                 }
 
             }

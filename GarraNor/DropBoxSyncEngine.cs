@@ -135,7 +135,7 @@ namespace GarraNor
         /// </summary>
         private void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            syncCompletedEvent((object)this, ErrorList, NotificationList, e.UserState as UploadedSignal);
+            syncCompletedEvent(this, ErrorList, NotificationList, e.UserState as UploadedSignal);
         }
 
         /// <summary>
@@ -456,7 +456,7 @@ namespace GarraNor
 
             if (syncCompletedEvent != null)
             {
-                syncCompletedEvent((object)this, ErrorList, NotificationList, null);
+                syncCompletedEvent(this, ErrorList, NotificationList, null);
             }
         }
 
