@@ -97,10 +97,10 @@ namespace GarraNor
             List<GoogleDocsMetadataEntry> deletedEntries = new List<GoogleDocsMetadataEntry>();
             foreach (var gdMetaEntry in oldMetadataList)
             {
-                GoogleDocsMetadataEntry entry = newMetadataTable.Find(e => e.ResourceId == (gdMetaEntry as GoogleDocsMetadataEntry).ResourceId);
+                GoogleDocsMetadataEntry entry = newMetadataTable.Find(e => e.ResourceId == gdMetaEntry.ResourceId);
                 if (entry == null)
                 {
-                    if ((gdMetaEntry as GoogleDocsMetadataEntry).OnServer)
+                    if (gdMetaEntry.OnServer)
                     {
                         deletedEntries.Add(gdMetaEntry);
                     }

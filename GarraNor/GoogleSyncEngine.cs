@@ -1255,11 +1255,11 @@ namespace GarraNor
                 // the file as an uploaded file instead of converting it to a native document type.
                 if (parentId == "")
                 {
-                    uploadResumeRequest = (authenticator.CreateHttpWebRequest("POST", new Uri(resumableCreateUri.AbsoluteUri + "?convert=false"))) as HttpWebRequest;
+                    uploadResumeRequest = authenticator.CreateHttpWebRequest("POST", new Uri(resumableCreateUri.AbsoluteUri + "?convert=false"));
                 }
                 else
                 {
-                    uploadResumeRequest = (authenticator.CreateHttpWebRequest("POST", new Uri(resumableCreateUri.AbsoluteUri + "/" + parentId + "/contents" + "?convert=false"))) as HttpWebRequest;
+                    uploadResumeRequest = authenticator.CreateHttpWebRequest("POST", new Uri(resumableCreateUri.AbsoluteUri + "/" + parentId + "/contents" + "?convert=false"));
                 }
                 DocumentEntry resultDocEntry;
 
