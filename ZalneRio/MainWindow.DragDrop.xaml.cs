@@ -852,7 +852,7 @@ namespace GarraNor
             // overwriting.
             if (engine is GoogleSyncEngine)
             {
-                GoogleSyncEngineToken.GoogleTokenHelper.TokenExpairEventHandler handler = new GoogleSyncEngineToken.GoogleTokenHelper.TokenExpairEventHandler(GoogleSyncEngineToken.GoogleTokenHelper.ChecknRefreshToken);
+                GoogleSyncEngineToken.GoogleTokenHelper.TokenExpireEventHandler handler = new GoogleSyncEngineToken.GoogleTokenHelper.TokenExpireEventHandler(GoogleSyncEngineToken.GoogleTokenHelper.CheckAndRefreshToken);
                 handler.Invoke();
                 clashedId = "";
                 overwrite = false;

@@ -17,11 +17,11 @@ namespace GoogleSyncEngineToken
         /// <summary>
         /// Parameterless callback type for reporting token expiry.
         /// </summary>
-        public delegate void TokenExpairEventHandler();
+        public delegate void TokenExpireEventHandler();
 
         private static OAuth2Parameters parameters = null;
 
-        public static void ChecknRefreshToken()
+        public static void CheckAndRefreshToken()
         {
             if (parameters != null)
             {
@@ -100,7 +100,7 @@ namespace GoogleSyncEngineToken
                 // The renewed tokens are reported to the account service before the ref arguments
                 // are written, and any failure of that call is swallowed, so the caller still
                 // receives the new tokens.
-                var resultstr = zalneRioClient.UpdateCloudAccount(accountName, provider.Name,
+                zalneRioClient.UpdateCloudAccount(accountName, provider.Name,
                                             parameters.AccessToken, parameters.RefreshToken, zalnerioUserName);
             }
             catch (Exception ex)
@@ -125,8 +125,7 @@ namespace GoogleSyncEngineToken
                 Scope = GoogleAppConstants.SCOPE
             };
 
-            string url = OAuthUtil.CreateOAuth2AuthorizationUrl(parameters);
-            return url;
+            return OAuthUtil.CreateOAuth2AuthorizationUrl(parameters);
         }
 
         /// <summary>
