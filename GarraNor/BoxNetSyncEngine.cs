@@ -2005,8 +2005,6 @@ namespace GarraNor
         #region renameFileAndFolder
         private bool renameFileAndFolder(long id, string newName, bool isDir)
         {
-
-            bool success = false;
             if (isDir)
                 return manager.RenameFolder(id.ToString(), newName) != null;
             else
