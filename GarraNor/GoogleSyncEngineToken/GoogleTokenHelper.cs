@@ -197,8 +197,7 @@ namespace GoogleSyncEngineToken
                 RedirectUri = GoogleAppConstants.REDIRECT_URL,
                 AccessCode = accessCode
             };
-            // Never read afterwards; an invalid code shows up only as unchanged ref arguments.
-            bool isValidAccessCode = true;
+            // An invalid code shows up only as unchanged ref arguments.
             try
             {
                 OAuthUtil.GetAccessToken(parameters);
