@@ -100,14 +100,14 @@ namespace GarraNor
         /// </summary>
         public void GetChildrenOf(ref List<object> children, string dirId)
         {
-            SqlCeCommand selecCommand = new SqlCeCommand();
-            selecCommand.CommandText = "SELECT * FROM docEntry WHERE dirId = @dirId";
-            selecCommand.Parameters.Add("@dirId", dirId);
-            selecCommand.Connection = localMetadataConnection;
+            SqlCeCommand selectCommand = new SqlCeCommand();
+            selectCommand.CommandText = "SELECT * FROM docEntry WHERE dirId = @dirId";
+            selectCommand.Parameters.Add("@dirId", dirId);
+            selectCommand.Connection = localMetadataConnection;
             try
             {
-                using (selecCommand)
-                using (SqlCeDataReader reader = selecCommand.ExecuteReader())
+                using (selectCommand)
+                using (SqlCeDataReader reader = selectCommand.ExecuteReader())
                 while (reader.Read())
                 {
                     if (!(bool)reader["isDir"])

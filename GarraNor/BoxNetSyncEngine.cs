@@ -1632,10 +1632,10 @@ namespace GarraNor
         {
             //check the original refreshtoken
             TokenProvider provider = new TokenProvider(BoxNetConstants.CONSUMER_KEY, BoxNetConstants.CONSUMER_SECRET, null, BoxManagerOptions.None);
-            OAuthToken tobj = null;
+            OAuthToken newToken = null;
             try
             {
-                tobj = provider.RefreshAccessToken(password);
+                newToken = provider.RefreshAccessToken(password);
             }
             catch (Exception ex)
             {
@@ -1653,10 +1653,10 @@ namespace GarraNor
                         if (item.sIdDeviceType == 3)
                         {
                             provider = new TokenProvider(BoxNetConstants.CONSUMER_KEY_IOS, BoxNetConstants.CONSUMER_SECRET_IOS, null, BoxManagerOptions.None);
-                            tobj = provider.RefreshAccessToken(item.stokenSecret);
+                            newToken = provider.RefreshAccessToken(item.stokenSecret);
                         }
                         else
-                            tobj = provider.RefreshAccessToken(item.stokenSecret);
+                            newToken = provider.RefreshAccessToken(item.stokenSecret);
                     }
 
                 }
@@ -1665,27 +1665,27 @@ namespace GarraNor
                     //service exception
                     ErrorList.Add(new SyncError(GarraNor.Properties.Resources.failedToConnectServer,
                 CurrentProvider, Operation.Journaling, null));
-                    // Both refresh paths have failed, so tobj stays null and manager is left
+                    // Both refresh paths have failed, so newToken stays null and manager is left
                     // unchanged. The completed handler is called directly to reset the counters
                     // and raise SyncCompleted with the error. It does not read sender or e, so
                     // nulls are accepted.
                     executeChangesBgWorker_RunWorkerCompleted(null, null);
                 }
             }
-            if (tobj != null)
+            if (newToken != null)
             {
                 // Each refresh hands back a new refresh token, and the one just used stops
                 // working. The new token must replace password and be persisted before the next
                 // refresh.
-                password = tobj.RefreshToken;//remember to refresh refreshtoken here, may cause problem if not refreshed
-                token = tobj.AccessToken;
+                password = newToken.RefreshToken;//remember to refresh refreshtoken here, may cause problem if not refreshed
+                token = newToken.AccessToken;
                 //save to cloud and local database
 
-                SaveToCloudAndLocalDB(tobj);
+                SaveToCloudAndLocalDB(newToken);
 
                 // manager is only ever built here. Any BoxManager call before a successful refresh
                 // uses whatever manager held before, which is null on first use.
-                manager = new BoxManager(tobj.AccessToken);
+                manager = new BoxManager(newToken.AccessToken);
             }
 
         }
