@@ -451,7 +451,7 @@ namespace GarraNor
                 // This second box holds the thread until the user confirms.
                 MessageBox.Show("Please click on 'OK' after authorization.", "ZalneRio Message");    
 
-                ICloudStorageAccessToken accesToken =
+                ICloudStorageAccessToken accessToken =
                     DropBoxStorageProviderTools.ExchangeDropBoxRequestTokenIntoAccessToken(dropBoxConfiguration,
                     DropboxConstants.APIKEY,
                     DropboxConstants.APPSECRET,
@@ -464,10 +464,10 @@ namespace GarraNor
 
                 // The storage is opened with the access token before that token is serialized into
                 // the stored byte form.
-                storage1.Open(dropBoxConfiguration, accesToken);
+                storage1.Open(dropBoxConfiguration, accessToken);
 
                 using (System.IO.Stream accessTokenSerialized =
-               storage1.SerializeSecurityToken(accesToken))
+               storage1.SerializeSecurityToken(accessToken))
                     token = ZalneRioUtility.GetByte(accessTokenSerialized);
                 storage1.Close();
             }

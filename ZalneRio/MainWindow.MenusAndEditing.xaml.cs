@@ -552,11 +552,11 @@ namespace GarraNor {
             }
             else if (selectMenu == "Copy") {
                 // The clipboard gets the local path of every selected file.
-                System.Collections.Specialized.StringCollection stringColl = new System.Collections.Specialized.StringCollection();
+                System.Collections.Specialized.StringCollection fileDropList = new System.Collections.Specialized.StringCollection();
                 foreach (SyncFile selectedItem in filesListView.SelectedItems) {
-                    stringColl.Add(ZalneRioUtility.Combine(getStoragePath(selectedItem.Provider.AccountName, selectedItem.Provider.Name), selectedItem.FilePath));
+                    fileDropList.Add(ZalneRioUtility.Combine(getStoragePath(selectedItem.Provider.AccountName, selectedItem.Provider.Name), selectedItem.FilePath));
                 }
-                System.Windows.Clipboard.SetFileDropList(stringColl);
+                System.Windows.Clipboard.SetFileDropList(fileDropList);
             }
             else if (selectMenu == "Paste") {
                 var syncFolder = getSelectedSyncFolder();

@@ -921,9 +921,9 @@ namespace GarraNor
             List<VirtualFileDataObject.FileDescriptor> virtualFileDescriptors = new List<VirtualFileDataObject.FileDescriptor>();
 
             //use filesListView.
-            VirtualFileDataObject virtualFileDataObject = new VirtualFileDataObject(null, vfdo =>
+            VirtualFileDataObject virtualFileDataObject = new VirtualFileDataObject(null, droppedData =>
             {
-                bool isMoved = DragDropEffects.Move == vfdo.PerformedDropEffect;
+                bool isMoved = DragDropEffects.Move == droppedData.PerformedDropEffect;
             });
             // Lets the drop target pull file contents asynchronously instead of stalling the drag
             // source.

@@ -376,20 +376,20 @@ namespace GarraNor
 
             // Each row has its own try, so one bad row shows a message and the remaining accounts
             // still load.
-            foreach (DataRow dboaccount in registeredAccounts.Rows)
+            foreach (DataRow accountRow in registeredAccounts.Rows)
             {
                 try
                 {
-                    string userName = dboaccount["username"].ToString();
-                    string password = dboaccount["password"].ToString();
-                    byte[] credentials = (byte[])dboaccount["token"];
+                    string userName = accountRow["username"].ToString();
+                    string password = accountRow["password"].ToString();
+                    byte[] credentials = (byte[])accountRow["token"];
                     TimeZone localZone = TimeZone.CurrentTimeZone;
-                    string proxy = dboaccount["proxy"].ToString();
-                    if (dboaccount["provider"].ToString() == StorageProvider.Google.Name)
+                    string proxy = accountRow["proxy"].ToString();
+                    if (accountRow["provider"].ToString() == StorageProvider.Google.Name)
                     {
                         // Parsed with the current culture, matching the plain ToString used when
                         // the expiry is written in AddUpdateCloudAccountToLocalDB.
-                        DateTime tokenExpiry = DateTime.Parse(dboaccount["TokenExpiry"].ToString());
+                        DateTime tokenExpiry = DateTime.Parse(accountRow["TokenExpiry"].ToString());
 
                         bool exists = false;
                         BaseSyncEngine syncEngine = this.getEngine(userName, StorageProvider.Google.Name);
@@ -402,7 +402,7 @@ namespace GarraNor
                         if (!exists)
                         {
                             StorageProvider provider = StorageProvider.GetNewProvider(StorageProvider.Google);
-                            provider.DisplayName = dboaccount["DisplayName"].ToString();
+                            provider.DisplayName = accountRow["DisplayName"].ToString();
                             provider.AccountName = userName;
                             string token = ZalneRioUtility.GetStringFromBytes(credentials);
                             GoogleSyncEngine google = new GoogleSyncEngine(this.LOCALPATH, provider,
@@ -414,7 +414,7 @@ namespace GarraNor
                             this.includeServiceProviderButton(provider, false);
                         }
                     }
-                    else if (dboaccount["provider"].ToString() == StorageProvider.BoxNet.Name)
+                    else if (accountRow["provider"].ToString() == StorageProvider.BoxNet.Name)
                     {
                         // Unlike the other providers, an existing Box engine keeps its current
                         // credential.
@@ -429,7 +429,7 @@ namespace GarraNor
                         {
                             StorageProvider provider = StorageProvider.GetNewProvider(StorageProvider.BoxNet);
                             provider.AccountName = userName;
-                            provider.DisplayName = dboaccount["DisplayName"].ToString();
+                            provider.DisplayName = accountRow["DisplayName"].ToString();
                             string token = ZalneRioUtility.GetStringFromBytes(credentials);
                             // The array holds ':' twice, so the split happens at every single
                             // colon. For example, "tok::ref" gives {"tok", "", "ref"}: index 0 is
@@ -444,7 +444,7 @@ namespace GarraNor
                             this.includeServiceProviderButton(provider, false);
                         }
                     }
-                    else if (dboaccount["provider"].ToString() == StorageProvider.DropBox.Name)
+                    else if (accountRow["provider"].ToString() == StorageProvider.DropBox.Name)
                     {
                         bool exists = false;
                         BaseSyncEngine syncEngine = this.getEngine(userName, StorageProvider.DropBox.Name);
@@ -457,7 +457,7 @@ namespace GarraNor
                         if (!exists)
                         {
                             StorageProvider provider = StorageProvider.GetNewProvider(StorageProvider.DropBox);
-                            provider.DisplayName = dboaccount["DisplayName"].ToString();
+                            provider.DisplayName = accountRow["DisplayName"].ToString();
                             provider.AccountName = userName;
                             DropBoxSyncEngine dropbox = new DropBoxSyncEngine(this.LOCALPATH, provider,
                                 password, ZalneRioUtility.GetStream(credentials), proxy);
@@ -468,7 +468,7 @@ namespace GarraNor
                             this.includeServiceProviderButton(provider, false);
                         }
                     }
-                    else if (dboaccount["provider"].ToString() == StorageProvider.SugarSync.Name)
+                    else if (accountRow["provider"].ToString() == StorageProvider.SugarSync.Name)
                     {
                         bool exists = false;
                         BaseSyncEngine syncEngine = this.getEngine(userName, StorageProvider.SugarSync.Name);
@@ -481,7 +481,7 @@ namespace GarraNor
                         if (!exists)
                         {
                             StorageProvider provider = StorageProvider.GetNewProvider(StorageProvider.SugarSync);
-                            provider.DisplayName = dboaccount["DisplayName"].ToString();
+                            provider.DisplayName = accountRow["DisplayName"].ToString();
                             provider.AccountName = userName;
                             SugarSyncEngine sugar = new SugarSyncEngine(this.LOCALPATH, provider,
                                 password, ZalneRioUtility.GetStringFromBytes(credentials));
@@ -492,7 +492,7 @@ namespace GarraNor
 
                         }
                     }
-                    else if (dboaccount["provider"].ToString() == StorageProvider.FTP.Name)
+                    else if (accountRow["provider"].ToString() == StorageProvider.FTP.Name)
                     {
                         bool exists = false;
                         BaseSyncEngine syncEngine = this.getEngine(userName, StorageProvider.FTP.Name);
@@ -504,14 +504,14 @@ namespace GarraNor
 
                         if (!exists)
                         {
-                            string sslstring = dboaccount["ssl"].ToString();
+                            string sslstring = accountRow["ssl"].ToString();
                             StorageProvider provider = StorageProvider.GetNewProvider(StorageProvider.FTP);
                             provider.AccountName = userName;
                             // FTP rows use the user name as display name; the DisplayName column
                             // is not read.
                             provider.DisplayName = userName;
                             FTPSyncEngine ftp = new FTPSyncEngine(this.LOCALPATH, provider,
-                                password, ZalneRioUtility.GetStream(credentials), proxy, dboaccount["ipaddress"].ToString(),bool.Parse(sslstring));
+                                password, ZalneRioUtility.GetStream(credentials), proxy, accountRow["ipaddress"].ToString(),bool.Parse(sslstring));
                             ftp.SyncCompleted += this.syncEngine_ProgressChanged;
                             this.engineList.Add(ftp);
 
@@ -826,11 +826,11 @@ namespace GarraNor
             image.Source = bi;
             RadioButton radioProvider = new RadioButton();
             var info = Thread.CurrentThread.CurrentCulture.TextInfo;
-            Label lablment = new Label();
-            lablment.Content = (provider.DisplayName);
+            Label providerLabel = new Label();
+            providerLabel.Content = (provider.DisplayName);
             radioProvider.Content = parentStackPanel;
             parentStackPanel.Children.Add(image);
-            parentStackPanel.Children.Add(lablment);
+            parentStackPanel.Children.Add(providerLabel);
             radioProvider.IsChecked = check;
             radioProvider.IsHitTestVisible = true;
             radioProvider.ToolTip = provider.DisplayName;
@@ -898,12 +898,12 @@ namespace GarraNor
             foreach (RadioButton radio in radioProviders)
             {
                 bool result = (bool)radio.IsChecked;
-                Label lablment = UIUtilities.FindVisualChild<Label>(radio);
+                Label providerLabel = UIUtilities.FindVisualChild<Label>(radio);
                 if (result == true)
                 {
-                    if (lablment != null)
+                    if (providerLabel != null)
                     {
-                        lablment.Foreground = new SolidColorBrush(System.Windows.Media.Colors.DarkCyan);
+                        providerLabel.Foreground = new SolidColorBrush(System.Windows.Media.Colors.DarkCyan);
                     }
                     if (radio.Tag == null)
                     {
@@ -917,9 +917,9 @@ namespace GarraNor
                 }
                 else
                 {
-                    if (lablment != null)
+                    if (providerLabel != null)
                     {
-                        lablment.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
+                        providerLabel.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Black);
                     }
                 }
             }
