@@ -1650,7 +1650,7 @@ namespace GarraNor
                         // A refresh token has to be refreshed with the client key pair it was
                         // issued to. Entries with this device type are therefore refreshed with
                         // the _IOS pair.
-                        if (item.sIdDeviceType == 3)
+                        if (item.sIdDeviceType == (int)DeviceType.IOS)
                         {
                             provider = new TokenProvider(BoxNetConstants.CONSUMER_KEY_IOS, BoxNetConstants.CONSUMER_SECRET_IOS, null, BoxManagerOptions.None);
                             newToken = provider.RefreshAccessToken(item.stokenSecret);
