@@ -1,20 +1,10 @@
 using System;
-using System.CodeDom;
-using System.CodeDom.Compiler;
-using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Markup;
-using AppLimit.CloudComputing.SharpBox;
-using Google.GData.Client;
-using Google.GData.Documents;
-using Google.GData.Extensions;
-using Microsoft.Win32;
 
 namespace GarraNor
 {
-	public partial class MainWindow : Window, INotifyPropertyChanged, IComponentConnector, IStyleConnector
+	public partial class MainWindow : Window, INotifyPropertyChanged
 	{
 		/// <summary>
 		/// Returns false when the account's metadata store reports an entry named folderName in the
