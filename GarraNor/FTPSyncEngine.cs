@@ -649,18 +649,18 @@ namespace GarraNor
 
                 // Each folder is expected to hold one visible file. If there are several, the last
                 // one listed sets localLMT.
-                foreach (string remoteFile in fileList)
+                foreach (string localFile in fileList)
                 {
-                    if (!ZalneRioUtility.IsHidden(remoteFile))
+                    if (!ZalneRioUtility.IsHidden(localFile))
                     {
-                        FileInfo f = new FileInfo(remoteFile);
-                        localLMT = f.LastWriteTime.Ticks;
-                        localLength = f.Length;
-                        fileAbsPath = remoteFile;
+                        FileInfo fileInfo = new FileInfo(localFile);
+                        localLMT = fileInfo.LastWriteTime.Ticks;
+                        localLength = fileInfo.Length;
+                        fileAbsPath = localFile;
                     }
-                    if (ZalneRioUtility.IsHidden(remoteFile) && (Path.GetFileName(remoteFile) == Path.GetFileName(tempFolder) + ".meta"))
+                    if (ZalneRioUtility.IsHidden(localFile) && (Path.GetFileName(localFile) == Path.GetFileName(tempFolder) + ".meta"))
                     {
-                        ClientFileMetadataManager.GetMetadata(remoteFile, out remoteLength, out remoteLMT);
+                        ClientFileMetadataManager.GetMetadata(localFile, out remoteLength, out remoteLMT);
                     }
                 }
 
@@ -793,9 +793,9 @@ namespace GarraNor
 
                 List<SyncFile> files = GetSyncFiles();
                 FTPSyncFile rootFile = null;
-                foreach (SyncFile fi in files)
+                foreach (SyncFile file in files)
                 {
-                    rootFile = fi as FTPSyncFile;
+                    rootFile = file as FTPSyncFile;
                     if (rootFile.ParentFolderPath == relativeName)
                         RemoveIndividualCategory(rootFile.FilePath, categoryId, false);
                 }
@@ -829,9 +829,9 @@ namespace GarraNor
 
                 List<SyncFile> files = GetSyncFiles();
                 FTPSyncFile rootFile = null;
-                foreach (SyncFile fi in files)
+                foreach (SyncFile file in files)
                 {
-                    rootFile = fi as FTPSyncFile;
+                    rootFile = file as FTPSyncFile;
                     if (rootFile.ParentFolderPath == relativeName)
                         SetCategory(rootFile.FilePath, categoryId, false);
                 }
@@ -1351,15 +1351,15 @@ namespace GarraNor
             //create folder tree
             int createdFolders = 0;
 
-            foreach (FTPMetadataEntry t in DBInsertList)
+            foreach (FTPMetadataEntry entry in DBInsertList)
             {
-                if (t.IsFolder)
+                if (entry.IsFolder)
                 {
-                    string path = ZalneRioUtility.Combine(storagePath, t.RelativeName);
+                    string path = ZalneRioUtility.Combine(storagePath, entry.RelativeName);
                     if (!Directory.Exists(path))
                     {
                         Directory.CreateDirectory(path);
-                        NotificationList.Add(new Notification(t.RelativeName, CurrentProvider, Directory.GetLastWriteTime(path), NotificationStatus.Inserted));
+                        NotificationList.Add(new Notification(entry.RelativeName, CurrentProvider, Directory.GetLastWriteTime(path), NotificationStatus.Inserted));
                     }
                     createdFolders++;
                 }

@@ -909,10 +909,10 @@ namespace GarraNor
                 {
                     if (sf is GoogleDocsSyncFolder)
                     {
-                        GoogleDocsSyncFolder gdSF = sf as GoogleDocsSyncFolder;
-                        if (currentParentId == gdSF.ResourceId)
+                        GoogleDocsSyncFolder googleDocsFolder = sf as GoogleDocsSyncFolder;
+                        if (currentParentId == googleDocsFolder.ResourceId)
                         {
-                            return gdCheckIfIsSubFile(gdSF.ParentId, folderParentId, allSyncFolders);
+                            return gdCheckIfIsSubFile(googleDocsFolder.ParentId, folderParentId, allSyncFolders);
                         }
                     }
                 }

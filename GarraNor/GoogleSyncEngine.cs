@@ -1156,18 +1156,18 @@ namespace GarraNor
                     isOldMetadata = true;
                 }
 
-                foreach (string gd in guidDirectories)
+                foreach (string guidFile in guidDirectories)
                 {
-                    if (!ZalneRioUtility.IsHidden(gd))
+                    if (!ZalneRioUtility.IsHidden(guidFile))
                     {
-                        FileInfo fileInfo = new FileInfo(gd);
+                        FileInfo fileInfo = new FileInfo(guidFile);
                         localLmt = fileInfo.LastWriteTime.Ticks;
                         size = fileInfo.Length;
-                        fileName = gd;
+                        fileName = guidFile;
                     }
-                    if (ZalneRioUtility.IsHidden(gd) && (Path.GetFileName(gd) == Path.GetFileName(guidDir) + ".meta"))
+                    if (ZalneRioUtility.IsHidden(guidFile) && (Path.GetFileName(guidFile) == Path.GetFileName(guidDir) + ".meta"))
                     {
-                        ClientFileMetadataManager.GetMetadata(gd, out newSize, out newLmt);
+                        ClientFileMetadataManager.GetMetadata(guidFile, out newSize, out newLmt);
                     }
                 }
                 // A copy whose write time is not later than the time recorded in its .meta file
