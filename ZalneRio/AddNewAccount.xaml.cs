@@ -460,16 +460,16 @@ namespace GarraNor
                 // open the storage and discover the root directory
 
 
-                CloudStorage storage1 = new CloudStorage();
+                CloudStorage storage = new CloudStorage();
 
                 // The storage is opened with the access token before that token is serialized into
                 // the stored byte form.
-                storage1.Open(dropBoxConfiguration, accessToken);
+                storage.Open(dropBoxConfiguration, accessToken);
 
                 using (System.IO.Stream accessTokenSerialized =
-               storage1.SerializeSecurityToken(accessToken))
+               storage.SerializeSecurityToken(accessToken))
                     token = ZalneRioUtility.GetByte(accessTokenSerialized);
-                storage1.Close();
+                storage.Close();
             }
             else if (provider.Name == StorageProvider.SugarSync.Name)
             {
