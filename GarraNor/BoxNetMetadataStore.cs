@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Data;
-using GarraNor;
 using System.Linq;
 using System.IO;
 

@@ -11,8 +11,6 @@ using BoxApi.V2.Model;
 using BoxApi.V2.Model.Enum;
 using System.ComponentModel;
 using System.Diagnostics;
-using Newtonsoft.Json;
-using System.ServiceModel.Security;
 using Newtonsoft.Json.Linq;
 using BoxApi.V2.Authentication.OAuth2;
 using BoxApi.V2.Model.Fields;
