@@ -1,17 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.IO;
 using AppLimit.CloudComputing.SharpBox;
 using AppLimit.CloudComputing.SharpBox.StorageProvider.DropBox;
 using AppLimit.CloudComputing.SharpBox.DropBox;
-using System.IO.Compression;
-using System.IO.IsolatedStorage;
 using GarraNor.Properties;
 using System.Diagnostics;
-using System.Data.SqlServerCe;
-using System.Data;
 using System.Threading;
 using System.ComponentModel;
 using System.Net;
