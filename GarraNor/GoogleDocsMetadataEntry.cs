@@ -1,7 +1,5 @@
 namespace GarraNor
 {
-    using System;
-
     public sealed class GoogleDocsMetadataEntry : BaseProviderMetadataEntry
     {
         private string _resourceId;

@@ -1,7 +1,6 @@
 namespace GarraNor
 {
     using System;
-    using System.Collections.Concurrent;
     using System.Collections.Generic;
 
     public class GoogleDocsSyncFile : SyncFile

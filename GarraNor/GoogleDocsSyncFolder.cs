@@ -1,7 +1,6 @@
 namespace GarraNor
 {
     using System.Collections.Generic;
-    using System.Linq;
 
     /// <summary>
     /// The base constructor receives the folder's name as its path, so the Google ids below are

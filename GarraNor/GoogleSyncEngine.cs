@@ -1,5 +1,4 @@
 using Google.GData.Extensions;
-using GarraNor;
 using Google.GData.AccessControl;
 using Google.GData.Documents;
 using Google.Documents;
@@ -11,12 +10,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.ComponentModel;
-using System.Collections;
 using System.Net;
 using System.Threading;
 using System.Diagnostics;
-using System.Data;
-using System.ServiceModel;
 using System.Xml;
 
 

@@ -1,8 +1,6 @@
 namespace GoogleSyncEngine
 {
-    using System.Xml.Serialization;
 
-    
     /// <summary>
     /// Every value, including expires_in and verified_email, is held as a string and is not parsed
     /// here.

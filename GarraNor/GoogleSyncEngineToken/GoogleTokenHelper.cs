@@ -2,10 +2,7 @@ using System;
 using GarraNor;
 using Google.GData.Client;
 using Google.GData.Documents;
-using Google.GData.AccessControl;
 using System.IO;
-using Google.GData.Extensions;
-using System.Data.SqlServerCe;
 using System.Net;
 using System.Threading;
 
