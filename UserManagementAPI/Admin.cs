@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.IO;
 using System.Net;
 using System.Xml;

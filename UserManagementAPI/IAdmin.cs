@@ -1,6 +1,3 @@
-using System;
-using GarraNor;
-
 namespace UserManagementAPI
 {
     /// <summary>
