@@ -2,9 +2,6 @@ using System;
 using System.ComponentModel;
 
 using System.Windows;
-using System.Windows.Controls;
-
-using Google.GData.Client;
 using Google.GData.Documents;
 
 using AppLimit.CloudComputing.SharpBox.StorageProvider.DropBox;
@@ -12,8 +9,6 @@ using AppLimit.CloudComputing.SharpBox;
 using System.Threading;
 using System.Windows.Threading;
 using System.Data;
-using GarraNor.SingleSignOn;
-using System.ServiceModel;
 using p = GarraNor.Properties;
 
 

@@ -1,33 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Data;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-
-using System.Security.Policy;
-
-using Application = System.Windows.Application;
-using Button = System.Windows.Controls.Button;
-using Cursors = System.Windows.Input.Cursors;
 using DataFormats = System.Windows.DataFormats;
 using DragEventArgs = System.Windows.DragEventArgs;
-using Image = System.Windows.Controls.Image;
-using ListBox = System.Windows.Controls.ListBox;
 using MessageBox = System.Windows.MessageBox;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Point = System.Windows.Point;
-using TextBox = System.Windows.Controls.TextBox;
-using UserControl = System.Windows.Controls.UserControl;
 using ModernApplication = GarraNor.Properties.Resources;
 using Window = System.Windows.Window;
-using System.IO.Compression;
-using System.Windows.Documents;
-using Google.GData.Client;
-using Google.GData.Documents;
 
 
 

@@ -8,15 +8,11 @@ using System.Reflection;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Microsoft.Win32;
 using System.Windows.Threading;
 using UserManagementAPI;
-using System.ServiceModel;
 using Delay;
-using GarraNor.SingleSignOn;
 
 namespace GarraNor
 {

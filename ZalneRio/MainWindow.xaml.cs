@@ -1,35 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Microsoft.Win32;
 using System.Windows.Threading;
 using WinForms = System.Windows.Forms;
-using System.Runtime.Serialization.Formatters.Binary;
-using System.Windows.Automation;
-using System.Windows.Automation.Peers;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 using GarraNor.SingleSignOn;
-using System.Diagnostics.Eventing.Reader;
-using System.Runtime.Remoting.Contexts;
-using System.Reflection.Emit;
-using System.Windows.Interop;
-using System.ServiceModel;
-using System.Security.Policy;
-using System.Runtime.InteropServices;
 using System.Collections.ObjectModel;
-using BoxApi.V2.Model;
-using System.Collections;
-using System.Security;
-using System.Security.AccessControl;
-using System.Security.Principal;
 namespace GarraNor
 {
     /// <summary>
