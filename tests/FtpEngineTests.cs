@@ -52,11 +52,8 @@ namespace Tests
             OnServer("/b.txt", "b");
             FullSync();
             SyncFile file = engine.GetSyncFile("/a.txt");
-            engine.SynchronizeFile(file);
-            string guid = null;
-            // The guid is stored before the download starts; its sidecar is written once it is done.
-            Assert.True(SpinWait.SpinUntil(() => !string.IsNullOrEmpty(guid = engine.GetFileSyncGuid(file))
-                && File.Exists(Path.Combine(engine.storagePath, guid, guid + ".meta")), 10000));
+            Synchronized("/a.txt");
+            string guid = engine.GetFileSyncGuid(file);
 
             engine.UpdateCredential("wrong");
             List<SyncError> errors = EngineRun.Sync(engine, true);

@@ -275,7 +275,7 @@ namespace Tests
             Assert.Equal("remote b", File.ReadAllText(localB));
         }
 
-        string Synchronized(string relativeName)
+        protected string Synchronized(string relativeName)
         {
             SyncFile file = engine.GetSyncFile(relativeName);
             engine.SynchronizeFile(file);
